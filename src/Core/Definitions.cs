@@ -62,6 +62,34 @@ namespace LivingFactions.Core
         public float BorderFrictionRange = 700f;
         public int ChronicleLimit = 200;
 
+        // Switches for the bands a faction sends out.
+        public bool Campaigns = true;
+        public bool AllyAid = true;
+        public bool Migration = true;
+        public bool Outposts = true;
+        public bool Expeditions = true;
+
+        // Bands in the field. A band covers SquadSpeed world units a day, so a raid at the edge
+        // of RaidRange takes three days one way.
+        public float SquadSpeed = 600f;
+        public float CampaignRange = 1400f;      // reach for targets, allies and counterattacks
+        public float CampaignMinSoldiers = 8f;   // soldiers a home needs to start a campaign
+        public float CampDays = 2f;              // days in camp before the assault
+        public int CampaignAttempts = 2;         // assaults tried before the campaign gives up
+        public float AllyShare = 0.4f;           // share of an ally's soldiers sent to help
+        public float AllyStayDays = 4f;
+        public float MusterDays = 1f;            // gathering time before a band marches
+        public float GatherDays = 3f;            // days an expedition works at its target
+        public float ExpeditionRange = 900f;     // farthest expedition target; must exceed 250
+        public float ExpeditionCooldownDays = 6f;
+        public float MetalPerSoldier = 2f;       // 5 soldiers need 10 metal (SimulationSquads.Arm)
+
+        // Politics.
+        public float LeaderlessDays = 5f;        // days a settlement stays leaderless after its chief fell
+        public float LeaderlessWork = 0.6f;      // work done while leaderless
+        public float CrimeFoundPerDay = 0.1f;    // daily chance that a hidden crime comes out
+        public float ReputationDecay = 1f;       // pace at which reputation drifts back, 0..2
+
         // One raw unit in coin, for expressing prices of goods.
         public static readonly float[] CoinValue = { 1f, 1.5f, 2f, 8f, 1f };
     }
@@ -228,6 +256,12 @@ namespace LivingFactions.Core
         /// Position and facing of a plot, relative to the settlement centre.
         /// Per-settlement phase (seed) so buildings do not line up like a parking lot.
         /// </summary>
+        /// <summary>Where a settlement's plot lies from its centre, and which way it faces.</summary>
+        public static void PlotTransform(Settlement s, int plot, out Vec2 offset, out float yawDeg)
+        {
+            PlotTransform(plot, s.Seed, out offset, out yawDeg);
+        }
+
         public static void PlotTransform(int plot, int seed, out Vec2 offset, out float yawDeg)
         {
             int ring = 0;

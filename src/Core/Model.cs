@@ -8,10 +8,43 @@
  */
 using System;
 using System.Collections.Generic;
-using LivingFactions.Data;
 
 namespace LivingFactions.Core
 {
+    public class Building
+    {
+        public int Id;
+        public BuildingKind Kind;
+        public BuildingState State;
+        public float Work;
+        public int SpawnedPieces;
+
+        // Where the building sits in the settlement's yard, and the terrain revision
+        // that choice was made against.
+        public int Plot = -1;
+        public int TerrainRev;
+
+        // Ground height under the site, sampled once when the building started and then
+        // kept. A foundation grids up in the air and underbuilds down to that height, so
+        // it has to be the same every time the map asks; and not re-sampled a day later,
+        // after something has been built next to it, in case it is measured on top of
+        // what was put there.
+        public float GroundY = float.NaN;
+
+        // Bumped whenever the position on the ground changes, so anything that had already
+        // been placed there knows to be put elsewhere.
+        public int LayoutRev;
+
+        // The palisade's gate layout, as Blueprints.Wall writes it.
+        public string Wall = "";
+
+        // Ramp work around the pad: 0 not yet looked at, 2 done or not needed.
+        public int Graded;
+
+        // The day of the last forced relevel of the pad.
+        public double RelevelDay;
+    }
+
     public class Settlement
     {
         public int Id;

@@ -2,8 +2,6 @@
  * One moving band of a faction, tied by id to its faction, home settlement, campaign and target,
  * carrying people, supplies and cargo as it travels from Pos toward Target.
  */
-using LivingFactions.Data;
-
 namespace LivingFactions.Core
 {
     /// <summary>
