@@ -1,0 +1,8 @@
+// Stand-in skeleton for BepInEx.Configuration.
+using UnityEngine;
+namespace BepInEx.Configuration
+{
+    public class ConfigEntry<T> { }
+    public class ConfigFile { }
+    public struct KeyboardShortcut { }
+}

@@ -1,0 +1,6 @@
+// Stand-in skeleton for BepInEx.Logging.
+using UnityEngine;
+namespace BepInEx.Logging
+{
+    public class ManualLogSource { }
+}

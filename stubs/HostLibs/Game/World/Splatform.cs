@@ -1,0 +1,6 @@
+// Stand-in skeleton for Splatform.
+using UnityEngine;
+namespace Splatform
+{
+    public class PlatformManager { }
+}

@@ -1,0 +1,6 @@
+// Stand-in skeleton for Jotunn.
+using UnityEngine;
+namespace Jotunn
+{
+    public class Main { }
+}

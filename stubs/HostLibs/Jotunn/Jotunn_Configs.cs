@@ -1,0 +1,6 @@
+// Stand-in skeleton for Jotunn.Configs.
+using UnityEngine;
+namespace Jotunn.Configs
+{
+    public class ItemConfig { }
+}

@@ -1,0 +1,6 @@
+// Stand-in skeleton for Jotunn.Extensions.
+using UnityEngine;
+namespace Jotunn.Extensions
+{
+    public static class GameObjectExtensions { }
+}
