@@ -557,5 +557,216 @@ namespace LivingFactions.Core
         {
             { "Hrafn", "Храфн" }, { "Ulf", "Ульф" }, { "Bjorn", "Бьёрн" }, { "Stein", "Стейн" }, { "Eik", "Эйк" }, { "Skog", "Ског" }, { "Vind", "Винд" }, { "Frost", "Фрост" }, { "Gull", "Гулль" }, { "Jarn", "Ярн" }, { "Hval", "Хваль" }, { "Thor", "Тор" }, { "Sig", "Сиг" }, { "Ask", "Аск" }, { "Dal", "Даль" }, { "Fjall", "Фьялль" }, { "Brim", "Брим" }, { "Ketil", "Кетиль" }, { "Geir", "Гейр" }, { "Orm", "Орм" }, { "heim", "хейм" }, { "stad", "стад" }, { "vik", "вик" }, { "gard", "гард" }, { "by", "бю" }, { "holt", "хольт" }, { "nes", "нес" }, { "dal", "даль" }, { "borg", "борг" }, { "fell", "фелл" }, { "lund", "лунд" }, { "thorp", "торп" }, { "Grak", "Грак" }, { "Zug", "Зуг" }, { "Mok", "Мок" }, { "Urg", "Ург" }, { "Naz", "Наз" }, { "Bol", "Бол" }, { "Dru", "Дру" }, { "Skar", "Скар" }, { "Ghaz", "Газ" }, { "Tor", "Тор" }, { "gash", "гаш" }, { "dum", "дум" }, { "rok", "рок" }, { "nak", "нак" }, { "ghul", "гул" }, { "tar", "тар" }, { "mog", "мог" }, { "Dur", "Дур" }, { "Nid", "Нид" }, { "Brok", "Брок" }, { "Sind", "Синд" }, { "Dval", "Дваль" }, { "Mot", "Мот" }, { "Reg", "Рег" }, { "Alv", "Альв" }, { "Thra", "Тра" }, { "Fund", "Фунд" }, { "hold", "хольд" }, { "smid", "смид" }, { "berg", "берг" }, { "grof", "гроф" }, { "hall", "халль" }, { "Moss", "Мохо" }, { "Root", "Корне" }, { "Thorn", "Терно" }, { "Bark", "Коро" }, { "Gloom", "Мрако" }, { "Fern", "Папоро" }, { "Mire", "Топе" }, { "Knot", "Узло" }, { "hollow", "лог" }, { "nest", "гнездо" }, { "thicket", "чаща" }, { "den", "нора" }, { "grove", "роща" }, { "burrow", "лаз" }, { "Hel", "Хель" }, { "Nar", "Нар" }, { "Dauth", "Дауд" }, { "Grav", "Грав" }, { "Myrk", "Мюрк" }, { "Sot", "Сот" }, { "Rot", "Рот" }, { "Bein", "Бейн" }, { "haug", "хауг" }, { "grav", "грав" }, { "myr", "мюр" }, { "tun", "тун" }, { "hjem", "хьем" }, { "vard", "вард" }, { "Ragnar", "Рагнар" }, { "Ivar", "Ивар" }, { "Gunnar", "Гуннар" }, { "Harald", "Харальд" }, { "Leif", "Лейф" }, { "Torsten", "Торстен" }, { "Hakon", "Хакон" }, { "Eirik", "Эйрик" }, { "Knut", "Кнут" }, { "Olaf", "Олаф" }, { "Sigurd", "Сигурд" }, { "Arne", "Арне" }, { "Rolf", "Рольф" }, { "Sten", "Стен" }, { "Sigrid", "Сигрид" }, { "Astrid", "Астрид" }, { "Freydis", "Фрейдис" }, { "Ingrid", "Ингрид" }, { "Ylva", "Ильва" }, { "Solveig", "Сольвейг" }, { "Thyra", "Тира" }, { "Gudrun", "Гудрун" }, { "Helga", "Хельга" }, { "Ragnhild", "Рагнхильд" }, { "Liv", "Лив" }, { "Runa", "Руна" }, { "Grok", "Грок" }, { "Zarg", "Зарг" }, { "Muk", "Мук" }, { "Urzh", "Урж" }, { "Nagh", "Наг" }, { "Bolg", "Болг" }, { "Druz", "Друз" }, { "Skrag", "Скраг" }, { "Durin", "Дурин" }, { "Brokk", "Брокк" }, { "Sindri", "Синдри" }, { "Dvalin", "Двалин" }, { "Nori", "Нори" }, { "Regin", "Регин" }, { "Alviss", "Альвис" }, { "Thrain", "Траин" }, { "Hrrk", "Хррк" }, { "Gnarl", "Гнарл" }, { "Mossk", "Мосск" }, { "Thrum", "Трум" }, { "Krrn", "Кррн" }, { "Brak", "Брак" }, { "Hrolf the Drowned", "Хрольф Утопленник" }, { "Old Styr", "Старый Стюр" }, { "Agnar Bog-King", "Агнар, король болот" }, { "Thorkel Rot", "Торкель Гниль" }, { "Yrsa Pale", "Бледная Ирса" }
         };
+
+        /// <summary>
+        /// The language in use, as a position in Codes: 0 is English, 1 Russian, 2 and up the More
+        /// tables. It starts at 0 and is set from Resolve. A value outside Codes makes every lookup
+        /// throw IndexOutOfRangeException.
+        /// </summary>
+        public static int Lang;
+
+        /// <summary>The code of the language in use, such as "pl" when Lang is 2.</summary>
+        public static string Code => Codes[Lang];
+
+        /// <summary>
+        /// Turns the configured language into a position in Codes. "auto" follows the game's
+        /// language through GameNames, and a game language the mod does not speak, or none at all
+        /// (null), gives English. Any other value is looked up as a code, exactly and
+        /// case-sensitively; a code not in Codes also gives English. Example: "auto" with "Polish"
+        /// gives 2, "auto" with "Swedish" gives 0, and "ru" gives 1 whatever the game speaks.
+        /// </summary>
+        public static int Resolve(string configured, string gameLanguageName)
+        {
+            string code = configured;
+            if (configured == "auto")
+            {
+                code = gameLanguageName != null && GameNames.TryGetValue(gameLanguageName, out var mapped) ? mapped : "en";
+            }
+            return Math.Max(0, Array.IndexOf(Codes, code));
+        }
+
+        /// <summary>
+        /// The text for key in the current language. A More table is read first; a key it lacks,
+        /// and every key when Lang is 0 or 1, is read from T: the Russian entry when Lang is 1,
+        /// otherwise English. A key found nowhere comes back as the key itself, so a missing line
+        /// shows its name rather than failing. With args the text goes through string.Format, so
+        /// positional items such as {0} are filled; without them the text is returned as it is,
+        /// named tokens included.
+        /// </summary>
+        public static string Get(string key, params object[] args)
+        {
+            var table = More[Lang];
+            if (table == null || !table.TryGetValue(key, out var text))
+            {
+                text = T.TryGetValue(key, out var pair) ? pair[Lang == 1 ? 1 : 0] : key;
+            }
+            return args.Length > 0 ? string.Format(text, args) : text;
+        }
+
+        /// <summary>
+        /// True when Get would find the key in T or in the current language's More table, rather
+        /// than hand back the key itself.
+        /// </summary>
+        public static bool Has(string key)
+        {
+            return T.ContainsKey(key) || (More[Lang] != null && More[Lang].ContainsKey(key));
+        }
+
+        /// <summary>
+        /// One wording of a line that has variants: the bare key, then key1, key2 and so on, as
+        /// long as Has finds them. n picks among them by its remainder, and a negative n counts
+        /// the same way, so bark_hit, with three wordings, gives bark_hit2 for n = 5 and for n = -1.
+        /// </summary>
+        public static string Vary(string key, int n)
+        {
+            int count = 1;
+            while (Has(key + count))
+            {
+                count++;
+            }
+            int i = (n % count + count) % count;
+            return Get(i == 0 ? key : key + i);
+        }
+
+        /// <summary>
+        /// A settlement or person name in the current language. In Russian a whole name is looked
+        /// up in Ru, and otherwise the name is split into a prefix and a suffix that Ru both holds,
+        /// trying the shortest prefix first: "Hrafnheim" gives "Храфнхейм". Other languages look
+        /// up "n_" plus the whole name, or "n_" plus each half, in their More table and join the
+        /// halves through n_order (plain joining when the table has none): in Polish "Mosshollow"
+        /// gives "Kotlina Mchu". A name with no translation comes back unchanged.
+        /// </summary>
+        public static string Name(string name)
+        {
+            if (Lang == 1)
+            {
+                if (Ru.TryGetValue(name, out var whole))
+                {
+                    return whole;
+                }
+                for (int i = 1; i < name.Length; i++)
+                {
+                    if (Ru.TryGetValue(name.Substring(0, i), out var head) && Ru.TryGetValue(name.Substring(i), out var tail))
+                    {
+                        return head + tail;
+                    }
+                }
+                return name;
+            }
+            var table = More[Lang];
+            if (table == null)
+            {
+                return name;
+            }
+            if (table.TryGetValue("n_" + name, out var own))
+            {
+                return own;
+            }
+            for (int i = 1; i < name.Length; i++)
+            {
+                if (table.TryGetValue("n_" + name.Substring(0, i), out var head) && table.TryGetValue("n_" + name.Substring(i), out var tail))
+                {
+                    return string.Format(table.TryGetValue("n_order", out var order) ? order : "{0}{1}", head, tail);
+                }
+            }
+            return name;
+        }
+
+        /// <summary>
+        /// A faction's name in the current language, or "?" for no faction. Russian takes the
+        /// culture's NameRu; other languages take "f_" plus the culture id from their More table,
+        /// and English, or a table without the entry, keeps the faction's own Name.
+        /// </summary>
+        public static string FactionName(Faction f)
+        {
+            if (f == null)
+            {
+                return "?";
+            }
+            if (Lang == 1)
+            {
+                return Defs.Culture(f.CultureId).NameRu;
+            }
+            var table = More[Lang];
+            return table != null && table.TryGetValue("f_" + f.CultureId, out var name) ? name : f.Name;
+        }
+
+        /// <summary>
+        /// The chronicle line for an event, in the current language. The key is "ev_" plus the
+        /// kind, with a suffix for five kinds: Incident and PlayerWar add "_" and Args[2] (such as
+        /// "_bad1" or "_player"); CampaignOver adds "_" and the reason in Args[1] only when that
+        /// key exists, so a reason such as "home" reads the plain line; OutpostFounded adds "_road"
+        /// when Args[2] is "road"; BuildingWrecked adds "_p" when a player is blamed. The named
+        /// tokens are then replaced, never formatted: {f} and {o} are the event's factions, {s}
+        /// and {s2} its settlements, all through FactionName and Name, so they follow the
+        /// language and a missing one reads "?". {p} is the blamed or acting player's name as the
+        /// faction knows it. {b} is the building in Args[1], {t} the tier in Args[1], {n} the
+        /// number in Args[2], {r0} and {r1} the resources in Args[2] and Args[3], and {r} the
+        /// resource in Args[1], or in Args[2] for OutpostFounded. A token is read only when the
+        /// line holds it, so an event whose Args are shorter never reaches past their end.
+        /// </summary>
+        public static string Describe(SimEvent e, WorldState w)
+        {
+            var a = e.Args;
+            string key = "ev_" + e.Kind;
+            switch (e.Kind)
+            {
+                case EventKind.Incident:
+                case EventKind.PlayerWar:
+                    key += "_" + a[2];
+                    break;
+                case EventKind.CampaignOver:
+                    if (Has(key + "_" + a[1])) key += "_" + a[1];
+                    break;
+                case EventKind.OutpostFounded:
+                    if (a[2] == "road") key += "_road";
+                    break;
+                case EventKind.BuildingWrecked:
+                    if (e.PlayerId != 0) key += "_p";
+                    break;
+            }
+            var f = w.GetFaction(e.FactionId);
+            string text = Get(key);
+            text = Fill(text, "{f}", () => FactionName(f));
+            text = Fill(text, "{o}", () => FactionName(w.GetFaction(e.OtherFactionId)));
+            text = Fill(text, "{s}", () => SettlementName(w, e.SettlementId));
+            text = Fill(text, "{s2}", () => SettlementName(w, e.OtherSettlementId));
+            text = Fill(text, "{p}", () => f != null && f.Players.TryGetValue(e.PlayerId, out var rel) ? rel.Name : "?");
+            text = Fill(text, "{b}", () => Get("b_" + a[1]));
+            text = Fill(text, "{t}", () => Get("tier_" + a[1]));
+            text = Fill(text, "{n}", () => a[2]);
+            text = Fill(text, "{r0}", () => Get("res_" + a[2]));
+            text = Fill(text, "{r1}", () => Get("res_" + a[3]));
+            return Fill(text, "{r}", () => Get("res_" + a[e.Kind == EventKind.OutpostFounded ? 2 : 1]));
+        }
+
+        /// <summary>Replaces token in text by value, which is worked out only when the token is there.</summary>
+        static string Fill(string text, string token, Func<string> value)
+        {
+            return text.Contains(token) ? text.Replace(token, value()) : text;
+        }
+
+        /// <summary>The settlement's name in the current language, or "?" when the id is unknown.</summary>
+        static string SettlementName(WorldState w, int id)
+        {
+            var s = w.GetSettlement(id);
+            return s == null ? "?" : Name(s.Name);
+        }
+
+        /// <summary>
+        /// The German, French, Spanish and Portuguese lines are not in this source. Each of these
+        /// tables is therefore empty, so Get reads English for every key in those languages and
+        /// Name and FactionName leave names as they are.
+        /// </summary>
+        private static Dictionary<string, string> Table_de() => new Dictionary<string, string>();
+
+        /// <summary>Empty, as Table_de: French reads English.</summary>
+        private static Dictionary<string, string> Table_fr() => new Dictionary<string, string>();
+
+        /// <summary>Empty, as Table_de: Spanish reads English.</summary>
+        private static Dictionary<string, string> Table_es() => new Dictionary<string, string>();
+
+        /// <summary>Empty, as Table_de: Portuguese reads English.</summary>
+        private static Dictionary<string, string> Table_pt() => new Dictionary<string, string>();
     }
 }
