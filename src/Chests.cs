@@ -618,9 +618,9 @@ namespace LivingFactions
             Add(inv, "Coins", rnd.Next(4, 14) * (1 + tier));
             Add(inv, Pick(rnd, "CookedMeat", "Raspberry", "Honey", "CookedDeerMeat", "Mushroom"), rnd.Next(2, 6));
             Add(inv, Pick(rnd, "LeatherScraps", "DeerHide", "Flint", "Resin", "Feathers"), rnd.Next(2, 8));
-            if (rnd.Next(100) < 60) Add(inv, tier >= (int)SettlementTier.Hamlet ? "ArrowFlint" : "ArrowWood", rnd.Next(8, 21));
-            if (tier >= (int)SettlementTier.Hamlet && rnd.Next(100) < 50) Add(inv, Pick(rnd, "Bronze", "Copper", "Tin"), rnd.Next(1, 4));
-            if (tier >= (int)SettlementTier.Stronghold && rnd.Next(100) < 50) Add(inv, Pick(rnd, "Iron", "Amber", "AmberPearl"), rnd.Next(1, 3));
+            if (rnd.Next(100) < 60) Add(inv, tier >= (int)Tier.Hamlet ? "ArrowFlint" : "ArrowWood", rnd.Next(8, 21));
+            if (tier >= (int)Tier.Hamlet && rnd.Next(100) < 50) Add(inv, Pick(rnd, "Bronze", "Copper", "Tin"), rnd.Next(1, 4));
+            if (tier >= (int)Tier.Town && rnd.Next(100) < 50) Add(inv, Pick(rnd, "Iron", "Amber", "AmberPearl"), rnd.Next(1, 3));
             if (b.Kind == BuildingKind.GreatHall) Add(inv, Pick(rnd, "Ruby", "AmberPearl", "SilverNecklace"), rnd.Next(1, 3));
         }
 

@@ -536,7 +536,7 @@ namespace LivingFactions
                 // The wander radius around the patrol point: tight for chiefs, wider for workers,
                 // widest for others; later SetPatrol calls override it.
                 _ai.m_aggravatable = true;
-                _ai.m_randomMoveRange = Role == NpcRole.Chief ? 4f : Role == NpcRole.Worker ? 9f : 14f;
+                _ai.m_randomMoveRange = Role == NpcRole.Chief ? 4f : Role == NpcRole.Villager ? 9f : 14f;
             }
         }
 
@@ -581,7 +581,7 @@ namespace LivingFactions
                 gear.Add(ObjectDB.instance.GetItemPrefab("CapeLinen") != null ? "CapeLinen" : "CapeDeerHide");
                 gear.Add("HelmetHat5");
             }
-            else if (Role == NpcRole.Worker || Role == NpcRole.Trader)
+            else if (Role == NpcRole.Villager || Role == NpcRole.Trader)
             {
                 // Workers and traders get one weapon picked from a tier-dependent list, plus basic
                 // clothes; the helmet (35%) and cape (30%) rolls each use a draw from rnd.
@@ -799,7 +799,7 @@ namespace LivingFactions
             {
                 return true;
             }
-            if (Role != NpcRole.Worker && NightWatch.AngryAt(SettlementId, player))
+            if (Role != NpcRole.Villager && NightWatch.AngryAt(SettlementId, player))
             {
                 return true;
             }
@@ -1783,7 +1783,7 @@ namespace LivingFactions
                 : Role == NpcRole.Trader ? "journey " + (_journeyIn ? "in " : "out ") + _journeyAt.ToString("0")
                 : "idle";
             bool alerted = _ai != null && (_ai.IsAlerted() || _ai.GetTargetCreature() != null);
-            return DisplayName + " [" + Role + (Role == NpcRole.Worker ? "/" + Job : "") + "] " + job
+            return DisplayName + " [" + Role + (Role == NpcRole.Villager ? "/" + Job : "") + "] " + job
                 + (_cargo != null ? " carrying" : "")
                 + (alerted ? " ALERT" + (_ai.GetTargetCreature() != null ? "(" + Utils.GetPrefabName(_ai.GetTargetCreature().gameObject) + " " + Utils.DistanceXZ(_ai.GetTargetCreature().transform.position, transform.position).ToString("0") + "m)" : "") : "")
                 + (Player.m_localPlayer != null && Grudges.AngryAt(this, Player.m_localPlayer) ? " ANGRY" : "")
@@ -2100,7 +2100,7 @@ namespace LivingFactions
                 var own = new List<FactionMember>();
                 foreach (var other in All)
                 {
-                    if (other.SettlementId == SettlementId && other.Role == NpcRole.Worker)
+                    if (other.SettlementId == SettlementId && other.Role == NpcRole.Villager)
                     {
                         own.Add(other);
                     }

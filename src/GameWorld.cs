@@ -89,6 +89,26 @@ namespace LivingFactions
 			return false;
 		}
 
+		// Whether the leg from one point to another can be walked, sampled every 2 m against the
+		// natural land: dry and no step steeper than about 30 degrees. Lenient admits what a guest
+		// may cross: mountain climbs twice as steep and swamp channels a little under the floor.
+		public bool GentleWay(Vec2 from, Vec2 to, bool lenient)
+		{
+			WorldGenerator wg = WorldGenerator.instance;
+			if (wg == null) return false;
+			float floor = lenient ? 30f : 31.5f, rise = lenient ? 2.4f : 1.2f;
+			int steps = Mathf.Max(1, Mathf.CeilToInt(Vec2.Distance(from, to) / 2f));
+			float prev = wg.GetHeight(from.X, from.Z);
+			for (int i = 1; i <= steps; i++)
+			{
+				float t = (float)i / steps;
+				float h = wg.GetHeight(from.X + (to.X - from.X) * t, from.Z + (to.Z - from.Z) * t);
+				if (h < floor || Mathf.Abs(h - prev) > rise) return false;
+				prev = h;
+			}
+			return true;
+		}
+
 		public static float GroundHeight(float x, float z)
 		{
 			Vector3 p = new Vector3(x, 0f, z);

@@ -186,7 +186,7 @@ namespace LivingFactions
             if (Time.time > d.Until) { PlayerAttackers.Remove(other); return false; }
             var player = Player.m_localPlayer;
             // Workers never defend.
-            if (player == null || m.Role == Role.Worker) return false;
+            if (player == null || m.Role == NpcRole.Villager) return false;
             var faction = SimHost.Sim.State.GetFaction(m.FactionId);
             if (faction == null) return false;
             var standing = SimHost.Sim.GetStanding(faction, player.GetPlayerID());

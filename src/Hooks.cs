@@ -179,8 +179,8 @@ namespace LivingFactions
                 Rewards.GuardKilled(member, player);
             }
 
-            // Any role other than None counts as a fighter.
-            bool isFighter = member.Role != NpcRole.None; // chief and guards
+            // Any role other than the plain villager counts as a fighter.
+            bool isFighter = member.Role != NpcRole.Villager; // chief and guards
             bool isChief = member.Role == NpcRole.Chief;
             if (player != null)
             {

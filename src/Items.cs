@@ -69,11 +69,11 @@ namespace LivingFactions
                     if (item == null || !TryValue(item.m_itemData, out _, out unitsPerItem)) unitsPerItem = 2f;
                     return "CookedMeat";
                 }
-                // Settlements at Stockade tier or higher sell Iron at 4 units; lower tiers sell
+                // Settlements at Town tier or higher sell Iron at 4 units; lower tiers sell
                 // Copper at 2.
                 case Res.Metal:
                     // sturdier steadings trade in better metal
-                    if (s.Tier >= Tier.Stockade) { unitsPerItem = 4f; return "Iron"; }
+                    if (s.Tier >= Tier.Town) { unitsPerItem = 4f; return "Iron"; }
                     unitsPerItem = 2f; return "Copper";
                 // Every other resource, Coins included, sells as Coins at one unit each.
                 default: unitsPerItem = 1f; return "Coins";

@@ -533,7 +533,7 @@ namespace LivingFactions
             {
                 // Farms, the Kind None building and unplotted buildings other than the palisade
                 // are never treated as ruins.
-                if (b.State != BuildingState.Complete || b.Kind == BuildingKind.None ||
+                if (b.State != BuildingState.Complete || b.Kind == BuildingKind.Campfire ||
                     b.Kind == BuildingKind.Farm || (b.Plot < 0 && b.Kind != BuildingKind.Palisade))
                 {
                     continue;
@@ -780,7 +780,7 @@ namespace LivingFactions
                     // stale. From 4 upward only the listed kinds are stale, each below its own
                     // revision.
                     bool stale = b.LayoutRev < 4
-                        ? b.Kind != BuildingKind.None && b.Kind != BuildingKind.Farm &&
+                        ? b.Kind != BuildingKind.Campfire && b.Kind != BuildingKind.Farm &&
                           b.Kind != BuildingKind.Palisade && b.Kind != BuildingKind.Watchtower
                         : b.LayoutRev < 5 && b.Kind == BuildingKind.GreatHall
                           || b.LayoutRev < 7 && goblinOrRoot && Blueprints.RoundRadius(b.Kind) > 0f
@@ -788,8 +788,8 @@ namespace LivingFactions
                     // The last clause catches plotted non-farm buildings in the "raven", "wolf"
                     // and "stag" styles at any revision below LayoutRevision.
                     stale = stale
-                            || b.LayoutRev < 11 && !(b.Plot < 0 && b.Kind != BuildingKind.None)
-                            || b.LayoutRev < 12 && (b.Kind == BuildingKind.None && s.CampaignId != 0 ||
+                            || b.LayoutRev < 11 && !(b.Plot < 0 && b.Kind != BuildingKind.Campfire)
+                            || b.LayoutRev < 12 && (b.Kind == BuildingKind.Campfire && s.CampaignId != 0 ||
                                                     b.Kind == BuildingKind.Palisade && style.Id == "goblin")
                             || b.LayoutRev < 13 && style.Id == "goblin" &&
                                (b.Kind == BuildingKind.Storehouse || b.Kind == BuildingKind.Smithy ||
@@ -838,7 +838,7 @@ namespace LivingFactions
                         b.Wall = wall;
                     }
                 }
-                else if (b.Kind == BuildingKind.None && s.CampaignId != 0)
+                else if (b.Kind == BuildingKind.Campfire && s.CampaignId != 0)
                 {
                     pieces = Blueprints.WarCamp(style, s.Seed);
                 }
@@ -991,8 +991,8 @@ namespace LivingFactions
 
             var order = new List<Building>(s.Buildings);
             // The war camp (Kind None) goes first, then the rest by ascending id.
-            order.Sort((x, y) => x.Kind == BuildingKind.None && y.Kind != BuildingKind.None ? -1
-                : y.Kind == BuildingKind.None && x.Kind != BuildingKind.None ? 1
+            order.Sort((x, y) => x.Kind == BuildingKind.Campfire && y.Kind != BuildingKind.Campfire ? -1
+                : y.Kind == BuildingKind.Campfire && x.Kind != BuildingKind.Campfire ? 1
                 : x.Id.CompareTo(y.Id));
             var was = new Dictionary<Building, float>();
             foreach (Building b in order)
@@ -1016,7 +1016,7 @@ namespace LivingFactions
                     continue;
                 }
 
-                float radius = b.Kind == BuildingKind.None && s.CampaignId != 0 ? WarCampRadius : Blueprints.Radius(b.Kind);
+                float radius = b.Kind == BuildingKind.Campfire && s.CampaignId != 0 ? WarCampRadius : Blueprints.Radius(b.Kind);
                 // Destroyed, radius-less and current-revision pads get their old height back as it
                 // was, and so constrain the pads that follow.
                 if (b.State == BuildingState.Destroyed || radius <= 0f || b.TerrainRev >= FitRevision)
@@ -1134,7 +1134,7 @@ namespace LivingFactions
             {
                 // The war camp uses its fixed radius; every other building uses its blueprint
                 // radius.
-                float radius = b.Kind == BuildingKind.None && s.CampaignId != 0 ? WarCampRadius : Blueprints.Radius(b.Kind);
+                float radius = b.Kind == BuildingKind.Campfire && s.CampaignId != 0 ? WarCampRadius : Blueprints.Radius(b.Kind);
                 if (!PadHeight(origin, radius, out float height))
                 {
                     return false;
@@ -1158,7 +1158,7 @@ namespace LivingFactions
                     EnqueueTerrain(new TerrainJob { Pos = pad, Radius = radius + PadMargin, LevelOnly = true });
                     PaintPath(s, b, pad);
                     // The war camp clears 11 m; other pads clear their radius plus 2.5 m.
-                    ClearVegetation(pad, b.Kind == BuildingKind.None ? 11f : radius + MaxPadDrift);
+                    ClearVegetation(pad, b.Kind == BuildingKind.Campfire ? 11f : radius + MaxPadDrift);
                 }
             }
 
@@ -1920,7 +1920,7 @@ namespace LivingFactions
                 return spots;
             }
 
-            if (b.Kind == BuildingKind.None && s.CampaignId != 0)
+            if (b.Kind == BuildingKind.Campfire && s.CampaignId != 0)
             {
                 return spots;
             }

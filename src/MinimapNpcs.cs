@@ -184,7 +184,7 @@ namespace LivingFactions
                 // a grudge against the player; either way the dot turns red.
                 var faction = world.GetFaction(m.FactionId);
                 var s = MapZones.StandingOf(faction, me);
-                dot.Colour = (s == Standing.Enemy || s == Standing.Hostile || Grudges.AngryAt(m, player))
+                dot.Colour = (s == Standing.War || s == Standing.Hostile || Grudges.AngryAt(m, player))
                     ? Hostile
                     : MapZones.ColourOf(faction);
                 dot.Size = m.Role == NpcRole.Chief ? ChiefPixels : DotPixels;

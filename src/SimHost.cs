@@ -715,6 +715,7 @@ namespace LivingFactions
         {
             // Saved before the simulation is dropped, so the world's last state reaches disk.
             Save();
+            _savePath = null;   // a world joined next as a guest must not write into this one's file
             Sim.EventRaised -= OnEvent;   // the next world must not call back into this one
             Sim = null;
             // Every static system tied to this world is reset, so the next world starts without

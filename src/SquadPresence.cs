@@ -50,7 +50,7 @@ namespace LivingFactions
 
             foreach (var q in SimHost.Sim.State.Squads)
             {
-                if (q.State == SquadState.Done || q.State == SquadState.None) continue;
+                if (q.State == SquadState.Done || q.State == SquadState.Gathering) continue;
                 // A squad with under 0.6 men gets no avatars; from 0.6 up, rounding in Spawn gives
                 // it at least one.
                 if (tracked.Contains(q.Id) || q.Men < 0.6f) continue;
