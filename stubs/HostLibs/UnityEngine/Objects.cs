@@ -37,23 +37,21 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) { return !(a == b); }
         public static implicit operator bool(Object o) { return Alive(o); }
 
-        public static T Instantiate<T>(T original) where T : Object { return (T)Copy(original, null); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Copy(original, parent); }
+        public static T Instantiate<T>(T original) where T : Object { return (T)Copy(original, null, null, default); }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Copy(original, parent, null, default); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return Instantiate(original, position, rotation, null);
         }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
-            T copy = (T)Copy(original, parent);
-            Transform t = copy is GameObject g ? g.transform : (copy as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return copy;
+            return (T)Copy(original, parent, position, rotation);
         }
 
         // Copies a GameObject (or a component's GameObject, returning the copied component) with its
         // children; references inside the copy to objects of the original are re-pointed to the copy.
-        private static Object Copy(Object original, Transform parent)
+        // The copy is placed (at the given pose, else at the original's) before its Awake runs.
+        private static Object Copy(Object original, Transform parent, Vector3? position, Quaternion rotation)
         {
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null) { Object plain = (Object)original.MemberwiseClone(); plain.m_id = ++s_lastId; return plain; }
@@ -61,7 +59,11 @@ namespace UnityEngine
             GameObject copy = CopyTree(source, map);
             copy.name = source.name + "(Clone)";
             foreach (Component c in map.Values.OfType<Component>().ToList()) Repoint(c, map);
-            if (parent != null) copy.transform.SetParent(parent, false);
+            Transform t = copy.m_transform;
+            t.m_parent = null;
+            if (parent == null && position == null) { t.localPosition = source.transform.position; t.localRotation = source.transform.rotation; }
+            if (parent != null) t.SetParent(parent, false);
+            if (position != null) { t.position = position.Value; t.rotation = rotation; }
             copy.Wake();
             return (Object)map[original];
         }

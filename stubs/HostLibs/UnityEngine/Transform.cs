@@ -37,6 +37,7 @@ namespace UnityEngine
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position, scale = lossyScale;
+            bool was = gameObject.activeInHierarchy;
             Quaternion rot = rotation;
             m_parent?.m_children.Remove(this);
             m_parent = p;
@@ -48,7 +49,8 @@ namespace UnityEngine
                 Vector3 ps = p != null ? p.lossyScale : Vector3.one;
                 localScale = new Vector3(scale.x / ps.x, scale.y / ps.y, scale.z / ps.z);
             }
-            if (gameObject.activeInHierarchy) gameObject.Wake();
+            if (!was && gameObject.activeInHierarchy) gameObject.Wake();
+            else if (was && !gameObject.activeInHierarchy) gameObject.Sleep();
         }
 
         public void SetAsLastSibling()
