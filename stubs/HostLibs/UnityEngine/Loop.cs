@@ -26,9 +26,9 @@ namespace UnityEngine.StandIn
             Time.unscaledTime += dt;
             Time.deltaTime = dt * Time.timeScale;
             Time.time += Time.deltaTime;
-            List<MonoBehaviour> live = Live.Where(mb => mb.isActiveAndEnabled).ToList();
+            List<MonoBehaviour> live = Live.ToList();
             foreach (MonoBehaviour mb in live)
-                if (!mb.m_started && mb.isActiveAndEnabled) { mb.m_started = true; Send(mb, "Start"); }
+                if (!mb.m_started && Running(mb)) { mb.m_started = true; Send(mb, "Start"); }
             Run(live, "FixedUpdate");
             Run(live, "Update");
             foreach (MonoBehaviour mb in Live.ToList())
@@ -50,8 +50,10 @@ namespace UnityEngine.StandIn
 
         private static void Run(List<MonoBehaviour> live, string message)
         {
-            foreach (MonoBehaviour mb in live) if (mb.isActiveAndEnabled && mb.m_started) Send(mb, message);
+            foreach (MonoBehaviour mb in live) if (mb.m_started && Running(mb)) Send(mb, message);
         }
+
+        private static bool Running(MonoBehaviour mb) { return !mb.m_destroyed && mb.isActiveAndEnabled; }
 
         // Calls a message method the behaviour's class declares (public or not), as the engine does.
         internal static void Send(MonoBehaviour mb, string message)

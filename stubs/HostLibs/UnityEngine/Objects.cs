@@ -94,18 +94,17 @@ namespace UnityEngine
 
         private static void Repoint(object target, Dictionary<object, object> map)
         {
-            for (Type type = target.GetType(); type != null && type != typeof(Object); type = type.BaseType)
+            for (Type type = target.GetType(); type != typeof(Component); type = type.BaseType)
             {
+                if (type == typeof(Transform) || type == typeof(MonoBehaviour)) continue;   // set up by CopyTree
                 foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (f.Name == "m_gameObject" || f.Name == "m_children" || f.Name == "m_parent" || f.Name == "m_coroutines") continue;
                     f.SetValue(target, CopyValue(f.GetValue(target), map));
-                }
             }
         }
 
         // A field's value in the copy: objects of the copied tree map to their copies; arrays, lists and
-        // [Serializable] classes are copied as the engine's serialiser does; anything else is shared.
+        // [Serializable] classes (not the runtime's own) are copied as the engine's serialiser does;
+        // anything else is shared.
         private static object CopyValue(object value, Dictionary<object, object> map)
         {
             if (value == null || value is string || value.GetType().IsValueType) return value;
@@ -126,7 +125,7 @@ namespace UnityEngine
                 foreach (object item in (IList)value) copy.Add(CopyValue(item, map));
                 return copy;
             }
-            if (!type.IsSerializable) return value;
+            if (!type.IsSerializable || type.Assembly == typeof(object).Assembly) return value;
             object clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
             map[value] = clone;
             for (Type t = type; t != null && t != typeof(object); t = t.BaseType)

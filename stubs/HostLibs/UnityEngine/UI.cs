@@ -12,12 +12,14 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
 
+    // Listeners added at run time are not copied with the object that holds the event.
+    [System.Serializable]
     public class UnityEvent
     {
-        private readonly List<UnityAction> m_calls = new List<UnityAction>();
+        [System.NonSerialized] private List<UnityAction> m_calls;
 
-        public void AddListener(UnityAction call) { m_calls.Add(call); }
-        public void Invoke() { foreach (UnityAction call in m_calls.ToArray()) call(); }
+        public void AddListener(UnityAction call) { (m_calls = m_calls ?? new List<UnityAction>()).Add(call); }
+        public void Invoke() { if (m_calls != null) foreach (UnityAction call in m_calls.ToArray()) call(); }
     }
 }
 
@@ -70,6 +72,7 @@ namespace UnityEngine.UI
 
     public class Button : MonoBehaviour
     {
+        [System.Serializable]
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
     }
