@@ -65,10 +65,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Image : Graphic
-    {
-        public Sprite sprite { get; set; }
-    }
+    public class Image : Graphic { }
 
     public class Button : MonoBehaviour
     {
