@@ -1,5 +1,4 @@
-// Stand-in skeleton for Jotunn.Extensions.
-using UnityEngine;
+// Stand-in for Jotunn.Extensions: the mod imports the namespace and uses nothing from it.
 namespace Jotunn.Extensions
 {
     public static class GameObjectExtensions { }
