@@ -1,0 +1,125 @@
+// Stand-in for the game's creature AI and body parts (BaseAI, MonsterAI, Pathfinding.AgentType,
+// VisEquipment, ZSyncAnimation, NpcTalk), written from the mod's calls. The AI keeps what it is
+// told (targets, alert, aggravation, patrol point, follow target); nothing walks.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class BaseAI : MonoBehaviour
+{
+    public enum AggravatedReason { Damage }
+
+    public float m_viewRange = 50f;
+    public float m_viewAngle = 90f;
+    public float m_hearRange = 10f;
+    public Pathfinding.AgentType m_pathAgentType;
+    public float m_moveMinAngle = 10f;
+    public bool m_smoothMovement = true;
+    public float m_randomMoveInterval = 5f;
+    public float m_randomMoveRange = 4f;
+    public bool m_avoidFire;
+    public bool m_afraidOfFire;
+    public bool m_avoidWater = true;
+    public bool m_aggravatable;
+    bool m_aggravated;
+    bool m_alerted;
+    bool m_patrol;
+    Vector3 m_patrolPoint;
+
+    // Enemies are of different factions, and nobody is the enemy of plants and grazing animals;
+    // a tame creature sides with the players.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool IsEnemy(Character a, Character b)
+    {
+        var fa = a.IsTamed() ? Character.Faction.Players : a.m_faction;
+        var fb = b.IsTamed() ? Character.Faction.Players : b.m_faction;
+        return a != b && fa != fb && fa != Character.Faction.AnimalsVeg && fb != Character.Faction.AnimalsVeg;
+    }
+
+    public bool IsAggravated() => m_aggravated;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetAggravated(bool aggro, AggravatedReason reason)
+    {
+        if (m_aggravatable) m_aggravated = aggro;
+    }
+
+    public bool IsAlerted() => m_alerted;
+    public void Alert() => SetAlerted(true);
+    void SetAlerted(bool alert) => m_alerted = alert;
+
+    public void SetPatrolPoint()
+    {
+        m_patrol = true;
+        m_patrolPoint = transform.position;
+    }
+
+    // Nothing walks here, so there is no movement to stop.
+    public void StopMoving() { }
+
+    // A blow alerts the creature; a player's blow aggravates one that can be.
+    internal virtual void OnDamaged(float damage, Character attacker)
+    {
+        SetAlerted(true);
+        if (attacker is Player) SetAggravated(true, AggravatedReason.Damage);
+    }
+}
+
+public class MonsterAI : BaseAI
+{
+    public float m_alertRange = 9999f;
+    public bool m_fleeIfHurtWhenTargetCantBeReached = true;
+    public float m_fleeIfLowHealth;
+    public bool m_enableHuntPlayer;
+    public bool m_attackPlayerObjects = true;
+    public float m_maxChaseDistance;
+    public float m_circleTargetInterval;
+    public bool m_sleeping;
+    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+    Character m_targetCreature;
+    GameObject m_follow;
+
+    public Character GetTargetCreature() => m_targetCreature;
+    public GameObject GetFollowTarget() => m_follow;
+    public void SetFollowTarget(GameObject go) => m_follow = go;
+
+    // The one who struck becomes the target.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal override void OnDamaged(float damage, Character attacker)
+    {
+        base.OnDamaged(damage, attacker);
+        if (attacker != null) m_targetCreature = attacker;
+    }
+}
+
+public class Pathfinding : MonoBehaviour
+{
+    public enum AgentType { Humanoid }
+}
+
+// The joints items hang on and the models shown on them; no renderer, so the models stay empty.
+public class VisEquipment : MonoBehaviour
+{
+    public bool m_isPlayer;
+    public Transform m_rightHand, m_leftHand, m_helmet, m_backMelee, m_backTwohandedMelee, m_backShield,
+        m_backBow, m_backTool, m_backAtgeir;
+    GameObject m_rightItemInstance, m_leftItemInstance, m_helmetItemInstance, m_rightBackItemInstance, m_leftBackItemInstance;
+    int m_modelIndex;
+    Vector3 m_hairColor;
+    Vector3 m_skinColor;
+
+    public void SetModel(int index) => m_modelIndex = index;
+    public void SetHairColor(Vector3 color) => m_hairColor = color;
+    public void SetSkinColor(Vector3 color) => m_skinColor = color;
+}
+
+public class ZSyncAnimation : MonoBehaviour
+{
+    Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
+    string m_lastTrigger;
+
+    public void SetTrigger(string name) => m_lastTrigger = name;
+    public void SetBool(string name, bool value) => m_bools[name] = value;
+}
+
+public class NpcTalk : MonoBehaviour { }
