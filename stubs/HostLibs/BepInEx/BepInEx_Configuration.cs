@@ -99,6 +99,7 @@ namespace BepInEx.Configuration
         internal static object Parse(string text, Type type)
         {
             if (type == typeof(string)) return text;
+            if (type == typeof(KeyboardShortcut)) return KeyboardShortcut.Deserialize(text);
             if (type.IsEnum) return Enum.Parse(type, text, true);
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
@@ -164,5 +165,28 @@ namespace BepInEx.Configuration
         }
 
         public override string Describe() => "From " + ConfigEntryBase.Write(MinValue) + " to " + ConfigEntryBase.Write(MaxValue);
+    }
+
+    // A main key and the modifier keys held with it.
+    public struct KeyboardShortcut
+    {
+        public KeyCode MainKey { get; }
+        public KeyCode[] Modifiers { get; }
+
+        public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
+        {
+            MainKey = mainKey; Modifiers = modifiers;
+        }
+
+        // True in the frame the main key goes down while every modifier is held.
+        public bool IsDown() => Input.GetKeyDown(MainKey) && (Modifiers ?? new KeyCode[0]).All(Input.GetKey);
+
+        public override string ToString() => string.Join(" + ", new[] { MainKey }.Concat(Modifiers ?? new KeyCode[0]));
+
+        public static KeyboardShortcut Deserialize(string text)
+        {
+            var keys = text.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true)).ToArray();
+            return new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
+        }
     }
 }
