@@ -53,7 +53,7 @@ namespace LivingFactions
 					float h2 = wg.GetHeight(x, z);
 					if (h2 < legalFloor) return "shore";
 					if (Mathf.Abs(h2 - h) > slope) return "steep";
-					if (radius >= 20f && wg.GetBiome(x, z, 0.02f, false) != biome) return "mixed";
+					if (radius >= 20f && Map(wg.GetBiome(x, z, 0.02f, false)) != biome) return "mixed";
 				}
 			}
 			// Small sites also keep clear of named locations.
