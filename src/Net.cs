@@ -766,7 +766,7 @@ internal static class Net
     {
         var command = pkg.ReadString();
 
-        if (!ModConfig.DevTools.Value || !IsHost || sender != Me)
+        if (!ModConfig.DevTools.Value || !IsHost)
         {
             yield break;
         }
