@@ -18,6 +18,9 @@ namespace LivingFactions
 			public float WarnedAt = -1f;
 			public bool Resolved;
 			public float AngryUntil;
+			public long Target;
+			public Vector3 At;
+			public int Shown = -1;
 		}
 
 		private static readonly Dictionary<int, Watch> Watches = new Dictionary<int, Watch>();
@@ -30,6 +33,56 @@ namespace LivingFactions
 		public static bool Angry(int settlementId)
 		{
 			return Watches.TryGetValue(settlementId, out Watch w) && Time.time < w.AngryUntil;
+		}
+
+		// The watch is angry only at its target; a raise without a thief leaves it angry at no one.
+		public static bool AngryAt(int settlementId, Player player)
+		{
+			return player != null && Angry(settlementId) && Watches[settlementId].Target == player.GetPlayerID();
+		}
+
+		// While the watch is angry the settlement is alarmed, and its people gather at the spot.
+		public static bool Alarmed(int settlementId, out Vector3 at)
+		{
+			bool alarmed = Angry(settlementId);
+			at = alarmed ? Watches[settlementId].At : Vector3.zero;
+			return alarmed;
+		}
+
+		public static void Raise(int settlementId, Player thief, Vector3 where)
+		{
+			if (!Watches.TryGetValue(settlementId, out Watch w))
+			{
+				w = new Watch();
+				Watches[settlementId] = w;
+			}
+			w.AngryUntil = Time.time + 90f;
+			w.Target = thief != null ? thief.GetPlayerID() : 0L;
+			w.At = where;
+		}
+
+		// Counts down to the local player while a watch is angry at them and they are within its
+		// reach; once they have left it or the anger has ended, tells them they were let go.
+		public static void Update()
+		{
+			Player me = Player.m_localPlayer;
+			if (me == null || !SimHost.Active || MessageHud.instance == null) return;
+			foreach (KeyValuePair<int, Watch> pair in Watches)
+			{
+				Watch w = pair.Value;
+				Settlement s = SimHost.Sim.State.GetSettlement(pair.Key);
+				if (AngryAt(pair.Key, me) && NightThief.WithinReach(s, me.transform.position))
+				{
+					int left = Mathf.CeilToInt(w.AngryUntil - Time.time);
+					if (left != w.Shown) MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, Texts.Get("msg_night_count", left));
+					w.Shown = left;
+				}
+				else if (w.Shown >= 0)
+				{
+					MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, Texts.Get("msg_night_away"));
+					w.Shown = -1;
+				}
+			}
 		}
 
 		public static string Challenge(Settlement s, Faction f, Player player, float distanceToCentre)
@@ -59,8 +112,8 @@ namespace LivingFactions
 			if (UnityEngine.Random.value < ModConfig.NightAttackChance.Value)
 			{
 				w.AngryUntil = Time.time + 90f;
-				foreach (FactionMember m in FactionMember.All)
-					if (m.SettlementId == s.Id && m.Role != SlotRole.Beast) m.Enrage();
+				w.Target = player.GetPlayerID();
+				w.At = player.transform.position;
 				return "night_attack";
 			}
 			return "night_pass";
