@@ -36,11 +36,12 @@ namespace LivingFactions
 
         public static bool IsNpcPrefab(int prefabHash) => NpcHashes.Contains(prefabHash);
         /// <summary>
-        /// Relies on enum order: every role declared at or after Trader counts as temporary, except
-        /// Envoy. DeathPatch uses this to keep war and trade parties out of the settlement
+        /// The roles that come and go: raiders, hired fighters, traders, their escorts and band
+        /// members. DeathPatch uses this to keep war and trade parties out of the settlement
         /// registry.
         /// </summary>
-        public static bool IsTemporary(NpcRole role) => role >= NpcRole.Trader && role != NpcRole.Envoy;
+        public static bool IsTemporary(NpcRole role) => role == NpcRole.Raider || role == NpcRole.Mercenary
+            || role == NpcRole.Trader || role == NpcRole.Escort || role == NpcRole.Squad;
 
         public static void CreatePrefabs()
         {
