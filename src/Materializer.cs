@@ -812,9 +812,9 @@ namespace LivingFactions
                     // upward and 60.5 below.
                     List<float> gates = Roads.Crossings(s, (int)s.Tier >= 4 ? 78f : 60.5f);
                     int colon = b.Wall.IndexOf(':');
-                    // Gates kept from the wall string are reused only if the letter before ':'
-                    // matches the current tier's wall.
-                    if (colon > 0 && b.Wall[colon - 1] == ((int)s.Tier >= 4 ? 'C' : 'T'))
+                    // Gates kept from the wall string are reused only if its tier letter, the one
+                    // before "2:", matches the current tier's wall.
+                    if (colon > 1 && b.Wall[colon - 2] == ((int)s.Tier >= 4 ? 'C' : 'T'))
                     {
                         List<float> kept = Roads.GatesOf(b.Wall);
                         // A kept pair of exactly 0 and 180 is dropped when road crossings exist,

@@ -903,6 +903,117 @@ namespace LivingFactions
         }
 
         /// <summary>
+        /// Fills All with a road from each standing settlement to the first buildable of its three
+        /// nearest partners not at war, 60 m up to RoadReach apart; another faction's settlement
+        /// counts 1.6 times as far. Runs only when the signature of what the plan depends on has
+        /// changed.
+        /// </summary>
+        private static void Plan()
+        {
+            if (!SimHost.Active) return;
+            var state = SimHost.Sim.State;
+            var inv = CultureInfo.InvariantCulture;
+            // The reach leads the signature, so it is never empty, even with no settlements.
+            var sig = new StringBuilder(ModConfig.RoadReach.Value.ToString("0", inv)).Append(';');
+            var towns = new List<LFCore.Settlement>();
+            foreach (var s in state.Settlements)
+            {
+                if (s.Destroyed) continue;
+                towns.Add(s);
+                // Plot index to the radius of the building standing there, and a hash of that.
+                var standing = new Dictionary<int, float>();
+                int hash = 17;
+                foreach (var building in s.Buildings)
+                {
+                    if (building.Plot < 0 || building.State == LFCore.BuildingState.Destroyed) continue;
+                    standing[building.Plot] = Blueprints.Radius(building.Kind);
+                    hash = hash * 31 + building.Plot;
+                    hash = hash * 31 + standing[building.Plot].GetHashCode();
+                }
+                Standing[s.Id] = standing;
+                PlotHashes[s.Id] = hash;
+                sig.Append(s.Id).Append(':').Append(s.FactionId).Append(':').Append((int)s.Tier).Append(':').Append(hash).Append(',');
+            }
+            foreach (var a in state.Factions)
+                foreach (var b in state.Factions)
+                    if (a.Id < b.Id && SimHost.Sim.AreAtWar(a.Id, b.Id)) sig.Append('w').Append(a.Id).Append('-').Append(b.Id);
+            if (sig.ToString() == _signature) return;
+            _signature = sig.ToString();
+            // Beds are laid again for the new plan; tiles laid to an unchanged stretch keep their
+            // stored plan hash and are not touched.
+            All.Clear();
+            BedTilesDone.Clear();
+            BedRetryAt.Clear();
+            // Roads composed this plan by pair key, failed ones as null.
+            var made = new Dictionary<long, Road>();
+            foreach (var town in towns)
+            {
+                var others = new List<KeyValuePair<float, LFCore.Settlement>>();
+                foreach (var other in towns)
+                {
+                    if (other == town || SimHost.Sim.AreAtWar(town.FactionId, other.FactionId)) continue;
+                    float d = LFCore.Vec2.Distance(town.Pos, other.Pos);
+                    if (d > ModConfig.RoadReach.Value || d < 60f) continue;
+                    others.Add(new KeyValuePair<float, LFCore.Settlement>(d * (other.FactionId == town.FactionId ? 1f : 1.6f), other));
+                }
+                others.Sort((x, y) => x.Key.CompareTo(y.Key));
+                for (int i = 0; i < others.Count && i < 3; i++)
+                {
+                    // The lower id is always A, so a pair gives the same road from either end.
+                    var a = town.Id < others[i].Value.Id ? town : others[i].Value;
+                    var b = a == town ? others[i].Value : town;
+                    long key = ((long)a.Id << 32) | (uint)b.Id;
+                    Road road;
+                    if (!made.TryGetValue(key, out road))
+                    {
+                        float street = StreetLength(a, b);
+                        float bearing_a = StreetBearing(a, b, street, StandingOf(a), out _);
+                        float bearing_b = StreetBearing(b, a, street, StandingOf(b), out _);
+                        made[key] = road = Compose(a, b, bearing_a, bearing_b, street);
+                    }
+                    if (road == null) continue;
+                    // A pair already joined from its other end is not added twice.
+                    if (!All.Contains(road)) All.Add(road);
+                    break;
+                }
+            }
+            // A road end within StreetMerge degrees of an earlier end of the same settlement takes
+            // that end's bearing, so both leave by one street and cross a wall at one gate.
+            var ends = new Dictionary<int, List<KeyValuePair<Road, bool>>>();
+            foreach (var road in All)
+            {
+                AddEnd(ends, road.A, road, true);
+                AddEnd(ends, road.B, road, false);
+            }
+            var merged = new Dictionary<Road, Vector2>();
+            foreach (var list in ends.Values)
+            {
+                for (int i = 1; i < list.Count; i++)
+                {
+                    for (int j = 0; j < i; j++)
+                    {
+                        float bearing = BearingOf(list[j]);
+                        if (Mathf.Abs(Mathf.DeltaAngle(BearingOf(list[i]), bearing)) >= StreetMerge) continue;
+                        var road = list[i].Key;
+                        if (!merged.ContainsKey(road)) merged[road] = new Vector2(road.BearingA, road.BearingB);
+                        if (list[i].Value) road.BearingA = bearing; else road.BearingB = bearing;
+                        break;
+                    }
+                }
+            }
+            for (int i = 0; i < All.Count; i++)
+            {
+                var road = All[i];
+                if (!merged.ContainsKey(road)) continue;
+                var joined = Compose(state.GetSettlement(road.A), state.GetSettlement(road.B), road.BearingA, road.BearingB, road.StreetA);
+                // A merged road that cannot be composed keeps its own streets.
+                if (joined != null) All[i] = joined;
+                else { road.BearingA = merged[road].x; road.BearingB = merged[road].y; }
+            }
+            Plugin.Log.LogInfo("roads: planned " + All.Count + " roads between " + towns.Count + " settlements");
+        }
+
+        /// <summary>
         /// Key of a point on a half-metre grid: rounded 2x in the high 32 bits, rounded 2z as an
         /// unsigned value in the low 32. Example: (10.2, -3.1) gives 20 and -6, i.e. (20 &lt;&lt;
         /// 32) ^ 0xFFFFFFFA.
