@@ -306,6 +306,11 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
 
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
+
     // Any piece may be taken down.
     [MethodImpl(MethodImplOptions.NoInlining)]
     bool CheckCanRemovePiece(Piece piece) => true;

@@ -17,11 +17,18 @@ public class Piece : MonoBehaviour
     public string m_name = "";
     public Requirement[] m_resources = new Requirement[0];
     long m_creator;
+    Splatform.PlatformUserID m_creatorPlatformID;
 
     void Awake() => s_allPieces.Add(this);
     void OnDestroy() => s_allPieces.Remove(this);
 
     public long GetCreator() => m_creator;
+
+    public void SetCreator(long uid, Splatform.PlatformUserID platformUserID)
+    {
+        m_creator = uid;
+        m_creatorPlatformID = platformUserID;
+    }
 
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
     {
