@@ -14,6 +14,7 @@ namespace UnityEngine.StandIn
     public static class Loop
     {
         internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
+        public static bool QuitRequested { get; internal set; }
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
 
         public static void Press(KeyCode key) { Input.s_held.Add(key); Input.s_down.Add(key); }

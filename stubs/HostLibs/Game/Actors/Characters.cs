@@ -298,6 +298,16 @@ public class Player : Humanoid
     }
 
     public bool IsTeleporting() => m_teleporting;
+
+    // A portal's jump: the player stands at the destination at once; refused while one is under way.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (m_teleporting) return false;
+        transform.position = pos;
+        transform.rotation = rot;
+        return true;
+    }
     public Skills GetSkills() => GetComponent<Skills>();
     public float GetStamina() => m_stamina;
     public float GetMaxStamina() => m_maxStamina;
