@@ -48,11 +48,11 @@ public class Console : MonoBehaviour
     // hides; drop this once that line says System.Console.
     public static void WriteLine(object value) => System.Console.WriteLine(value);
 
-    // A line typed into the console.
+    // A line typed into the console goes to the commands Jotunn's CommandManager keeps.
     public void TryRunCommand(string text)
     {
         Print("> " + text);
-        // TODO: hand the line to Jotunn's CommandManager through the bepjot stand-in's entry once it lands.
+        if (!Jotunn.Managers.CommandManager.TryRun(text)) Print("Unknown command: " + text);
     }
 }
 
