@@ -170,10 +170,13 @@ public class Minimap : MonoBehaviour
         Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
 }
 
-// The camera's pose only.
+// The camera's pose only: it stands where it was put; LateUpdate is where patches move it.
 public class GameCamera : MonoBehaviour
 {
     public Camera m_skyCamera;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void LateUpdate() { }
 }
 
 public static class ZInput

@@ -216,6 +216,8 @@ public static class WorldStart
         Minimap.instance.m_largeRoot = UiChild("large");
         InventoryGui.instance = s_root.AddComponent<InventoryGui>();
         InventoryGui.instance.m_player = UiChild("player").GetComponent<RectTransform>();
+        var camera = new GameObject("_GameCamera", typeof(Camera), typeof(GameCamera));
+        camera.transform.SetParent(s_root.transform, false);
         if (ObjectDB.instance == null) s_root.AddComponent<ObjectDB>();
 
         var spawn = new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f);
