@@ -229,6 +229,9 @@ public static class WorldStart
         return player;
     }
 
+    // The game's world save: whoever listens to ZNet.WorldSaveStarted writes its part.
+    public static void Save() => ZNet.WorldSaveStarted?.Invoke();
+
     // Leaves the world, as logging out does: every object of it is destroyed.
     public static void Stop()
     {
