@@ -44,10 +44,6 @@ public class Console : MonoBehaviour
 
     public void Print(string text) => System.Console.WriteLine(text);
 
-    // Not the game's: UnityEngine/Engine.cs names Console meaning System.Console, which this global type
-    // hides; drop this once that line says System.Console.
-    public static void WriteLine(object value) => System.Console.WriteLine(value);
-
     // A line typed into the console goes to the commands Jotunn's CommandManager keeps.
     public void TryRunCommand(string text)
     {
