@@ -31,5 +31,33 @@ namespace Jotunn.Entities
         public CustomItem(GameObject itemPrefab, bool fixReference) { ItemPrefab = itemPrefab; }
     }
 
-    public class CustomRPC { }
+    public delegate IEnumerator CoroutineHandler(long sender, ZPackage package);
+
+    public class CustomRPC
+    {
+        public string Name { get; }
+        readonly CoroutineHandler _onServer, _onClient;
+
+        // Each package sent: the peer it went to (0: every peer) and a copy read from its start.
+        public readonly List<(long target, ZPackage package)> Sent = new List<(long, ZPackage)>();
+
+        public CustomRPC(string name, CoroutineHandler onServer, CoroutineHandler onClient)
+        {
+            Name = name; _onServer = onServer; _onClient = onClient;
+        }
+
+        public void SendPackage(long target, ZPackage package) => Sent.Add((target, new ZPackage(package.GetArray())));
+
+        public void SendPackage(List<ZNetPeer> peers, ZPackage package)
+        {
+            foreach (ZNetPeer peer in peers) SendPackage(peer.m_uid, package);
+        }
+
+        // The stand-in's own: runs the server or client handler on the package, to its end.
+        public void Receive(long sender, ZPackage package, bool onServer)
+        {
+            IEnumerator run = (onServer ? _onServer : _onClient)?.Invoke(sender, package);
+            while (run != null && run.MoveNext()) { }
+        }
+    }
 }

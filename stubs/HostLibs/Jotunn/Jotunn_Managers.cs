@@ -87,7 +87,83 @@ namespace Jotunn.Managers
         }
     }
 
-    public class ItemManager { }
-    public class NetworkManager { }
-    public class PrefabManager { }
+    public class PrefabManager
+    {
+        public static PrefabManager Instance { get; } = new PrefabManager();
+        public static event Action OnVanillaPrefabsAvailable;
+        readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
+        GameObject _holder;
+
+        // A registered custom prefab first, then the game's prefabs, then its items.
+        public GameObject GetPrefab(string name)
+        {
+            if (_prefabs.TryGetValue(name, out var custom) && custom != null) return custom;
+            GameObject found = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
+            if (found == null && ObjectDB.instance != null) found = ObjectDB.instance.GetItemPrefab(name);
+            return found;
+        }
+
+        // The copy lies under an inactive holder, so it never wakes or runs as a live object.
+        public GameObject CreateClonedPrefab(string name, string baseName)
+        {
+            GameObject source = GetPrefab(baseName);
+            if (source == null) return null;
+            if (_holder == null)
+            {
+                _holder = new GameObject("Prefabs");
+                _holder.SetActive(false);
+            }
+            GameObject go = UnityEngine.Object.Instantiate(source, _holder.transform);
+            go.name = name;
+            return go;
+        }
+
+        public void AddPrefab(CustomPrefab prefab)
+        {
+            _prefabs[prefab.Prefab.name] = prefab.Prefab;
+            Register();
+        }
+
+        // Puts every custom prefab and item into the game's lists that do not hold it yet.
+        internal void Register()
+        {
+            foreach (GameObject go in _prefabs.Values.Concat(ItemManager.Instance.Items.Select(i => i.ItemPrefab)))
+                if (ZNetScene.instance != null && !ZNetScene.instance.m_prefabs.Contains(go)) ZNetScene.instance.m_prefabs.Add(go);
+            foreach (CustomItem item in ItemManager.Instance.Items)
+                if (ObjectDB.instance != null && !ObjectDB.instance.m_items.Contains(item.ItemPrefab)) ObjectDB.instance.m_items.Add(item.ItemPrefab);
+        }
+
+        // The stand-in's own; see the head of the file.
+        public static void VanillaReady()
+        {
+            OnVanillaPrefabsAvailable?.Invoke();
+            ItemManager.RaiseVanillaItems();
+            Instance.Register();
+        }
+    }
+
+    public class ItemManager
+    {
+        public static ItemManager Instance { get; } = new ItemManager();
+        public static event Action OnVanillaItemsAvailable;
+        public readonly List<CustomItem> Items = new List<CustomItem>();
+
+        public void AddItem(CustomItem item)
+        {
+            Items.Add(item);
+            PrefabManager.Instance.Register();
+        }
+
+        internal static void RaiseVanillaItems() => OnVanillaItemsAvailable?.Invoke();
+    }
+
+    public class NetworkManager
+    {
+        public static NetworkManager Instance { get; } = new NetworkManager();
+        // Every RPC by name, so a test can find the one to replay a sent package into.
+        public readonly Dictionary<string, CustomRPC> Rpcs = new Dictionary<string, CustomRPC>();
+
+        public CustomRPC AddRPC(string name, CoroutineHandler onServer, CoroutineHandler onClient)
+            => Rpcs[name] = new CustomRPC(name, onServer, onClient);
+    }
 }
