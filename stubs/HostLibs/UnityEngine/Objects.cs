@@ -214,6 +214,8 @@ namespace UnityEngine
         {
             foreach (Transform child in m_transform.m_children.ToList()) child.gameObject.Remove();
             m_transform.m_parent?.m_children.Remove(m_transform);
+            // Each behaviour hears OnDestroy while its siblings still stand, as in the engine.
+            foreach (MonoBehaviour mb in m_components.OfType<MonoBehaviour>().ToList()) mb.Destroying();
             foreach (Component c in m_components.ToList()) c.Gone();
             m_destroyed = true;
             s_all.Remove(this);
@@ -309,7 +311,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool m_awake, m_started, m_enabledCalled;
+        internal bool m_awake, m_started, m_enabledCalled, m_dying;
         internal List<Coroutine> m_coroutines = new List<Coroutine>();
 
         internal void Wake()
@@ -324,11 +326,18 @@ namespace UnityEngine
             if (m_enabledCalled) { m_enabledCalled = false; Send("OnDisable"); }
         }
 
+        internal void Destroying()
+        {
+            if (m_destroyed || m_dying) return;
+            m_dying = true;
+            Sleep();
+            if (m_awake) Send("OnDestroy");
+        }
+
         internal override void Gone()
         {
             if (m_destroyed) return;
-            Sleep();
-            if (m_awake) Send("OnDestroy");
+            Destroying();
             m_destroyed = true;
             Loop.Live.Remove(this);
         }

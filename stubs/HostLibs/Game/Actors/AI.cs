@@ -1,6 +1,6 @@
 // Stand-in for the game's creature AI and body parts (BaseAI, MonsterAI, Pathfinding.AgentType,
 // VisEquipment, ZSyncAnimation, NpcTalk), written from the mod's calls. The AI keeps what it is
-// told (targets, alert, aggravation, patrol point, follow target); nothing walks.
+// told (targets, alert, aggravation, patrol point, follow target); it walks only to its patrol point.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -54,8 +54,22 @@ public class BaseAI : MonoBehaviour
         m_patrolPoint = transform.position;
     }
 
-    // Nothing walks here, so there is no movement to stop.
+    // Nothing walks but toward the patrol point, so there is no movement to stop.
     public void StopMoving() { }
+
+    // With a patrol point in its ZDO, the creature walks there on the ground at 2 m/s until it is
+    // within its wander range.
+    void Update()
+    {
+        ZDO zdo = GetComponent<ZNetView>()?.GetZDO();
+        if (zdo == null || !zdo.GetBool(ZDOVars.s_patrol)) return;
+        Vector3 to = zdo.GetVec3(ZDOVars.s_patrolPoint, transform.position) - transform.position;
+        to.y = 0f;
+        if (to.magnitude <= Mathf.Max(m_randomMoveRange, 0.3f)) return;
+        Vector3 at = transform.position + to.normalized * Mathf.Min(to.magnitude, 2f * Time.deltaTime);
+        if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(at, out float ground)) at.y = ground;
+        transform.position = at;
+    }
 
     // A blow alerts the creature; a player's blow aggravates one that can be.
     internal virtual void OnDamaged(float damage, Character attacker)

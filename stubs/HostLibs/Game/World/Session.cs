@@ -219,6 +219,8 @@ public static class WorldStart
         var camera = new GameObject("_GameCamera", typeof(Camera), typeof(GameCamera));
         camera.transform.SetParent(s_root.transform, false);
         if (ObjectDB.instance == null) s_root.AddComponent<ObjectDB>();
+        // Jotunn puts the mod's own prefabs and items into each world's new lists.
+        Jotunn.Managers.PrefabManager.Instance.Register();
 
         var spawn = new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f);
         ZoneSystem.instance.LoadAround(spawn);
@@ -287,7 +289,7 @@ public static class WorldStart
                 go.AddComponent<Humanoid>().m_name = name;
                 go.AddComponent<MonsterAI>();
             }
-            go.AddComponent<VisEquipment>();
+            go.AddComponent<VisEquipment>().m_isPlayer = name == "Player";
             go.AddComponent<ZSyncAnimation>();
             go.AddComponent<Rigidbody>();
             go.AddComponent<CapsuleCollider>();
