@@ -55,6 +55,20 @@ namespace LivingFactions.Tests
 
         static List<FactionMember> People(Settlement s) => FactionMember.All.Where(m => m.SettlementId == s.Id).ToList();
 
+        static List<ItemDrop> Drops() => HarmonyLib.Traverse.Create(typeof(ItemDrop)).Field<List<ItemDrop>>("s_instances").Value;
+
+        static Faction FactionOf(Settlement s) => SimHost.Sim.State.GetFaction(s.FactionId);
+
+        static float Reputation(Settlement s) => SimHost.Sim.PlayerRel(FactionOf(s), Player.m_localPlayer.GetPlayerID()).Reputation;
+
+        /// <summary>A blow, as the game deals it: Character.Damage with a hit that names the attacker.</summary>
+        static void Hit(Character who, Character by, float damage)
+        {
+            var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = damage } };
+            hit.SetAttacker(by);
+            who.Damage(hit);
+        }
+
         [Fact]
         public void ASettlementIsBuiltNearThePlayerABudgetAtATimeOnPadsFittedToTheLand()
         {
@@ -119,6 +133,149 @@ namespace LivingFactions.Tests
                 Assert.Contains(people, m => m.Describe().Contains("working"));
             }
             finally { ModConfig.MaxVisibleNpcs.Value = 10; }
+        }
+
+        [Fact]
+        public void ABandOnTheMarchIsMetOnTheWay()
+        {
+            Settlement s = Visit("WSquad", 40, 300);
+            Assert.Contains("expedition out of", Game.Type("lf expedition " + s.Name + " Metal"));
+            Game.Type("lf skip 1");
+            Game.Frames(300);
+            Squad q = SimHost.Sim.State.Squads.Single(b => b.HomeId == s.Id && b.State == SquadState.Outbound);
+            var men = FactionMember.All.Where(m => m.SquadId == q.Id).ToList();
+            Assert.Equal(Mathf.RoundToInt(q.Men), men.Count);
+            Assert.All(men, m => Assert.Equal(NpcRole.Squad, m.Role));
+            var target = new Vector3(q.Target.X, 0f, q.Target.Z);
+            float far = Utils.DistanceXZ(men[0].transform.position, target);
+            Game.Frames(300);
+            Assert.True(Utils.DistanceXZ(men[0].transform.position, target) < far - 5f);
+        }
+
+        [Fact]
+        public void ARaidIsStagedAroundTheSettlementThePlayerIsIn()
+        {
+            Settlement s = Visit("WRaid", 0, 300);
+            Settlement from = SimHost.Sim.State.Settlements.First(o => o.FactionId != s.FactionId);
+            string seen = Watch(1, () => SimHost.Sim.RaidInterceptor(from, s, 4f));
+            Assert.Contains(Texts.Get("msg_raid", Texts.FactionName(FactionOf(from)), Texts.Name(s.Name)), seen);
+            var raiders = FactionMember.All.Where(m => m.Role == NpcRole.Raider).ToList();
+            Assert.Equal(4, raiders.Count);
+            Assert.All(raiders, r => Assert.InRange(Utils.DistanceXZ(r.transform.position, new Vector3(s.Pos.X, 0f, s.Pos.Z)), 27f, 37f));
+        }
+
+        [Fact]
+        public void TheyGreetThePlayerAndOfferTalk()
+        {
+            _game.StartWorld("WGreet");
+            EnvMan.instance.m_debugTimeOfDay = true;
+            Settlement s = SimHost.Sim.State.Settlements[0];
+            string seen = Watch(600, () => Game.Type("lf tp " + s.Name));
+            Assert.Contains(new[] { "", "1", "2", "3" }, n => seen.Contains("[say LF_Viking(Clone)] " + Texts.Get("greet_Neutral" + n)));
+            Assert.EndsWith(Texts.Get("ui_talk"), People(s).First().Humanoid.GetHoverText());
+        }
+
+        [Fact]
+        public void HittingAMemberCostsReputationAndAngersThemAndTheirAllies()
+        {
+            Settlement s = Visit("WHit", 0, 600);
+            Player me = Player.m_localPlayer;
+            FactionMember guard = People(s).First(m => m.Role == NpcRole.Guard);
+            Settlement other = SimHost.Sim.State.Settlements.First(o => o.FactionId != s.FactionId);
+            SimHost.Sim.Rel(FactionOf(s), FactionOf(other)).Treaty = Treaty.Alliance;
+            var ally = UnityEngine.Object.Instantiate(Npcs.PrefabFor(FactionOf(other)), guard.transform.position + Vector3.right * 3f, Quaternion.identity).GetComponent<FactionMember>();
+            ally.Setup(other.FactionId, other.Id, NpcRole.Guard, 7);
+            float rep = Reputation(s);
+            Hit(guard.Humanoid, me, 1f);
+            Assert.Equal(rep - ModConfig.ReputationPerHit.Value, Reputation(s), 3);
+            Assert.False(guard.IsHostileTo(me) || BaseAI.IsEnemy(ally.Humanoid, me));
+            Game.Frames(30);
+            Hit(guard.Humanoid, me, 1f);
+            Assert.True(guard.IsHostileTo(me) && BaseAI.IsEnemy(ally.Humanoid, me));
+        }
+
+        [Fact]
+        public void KillingAMemberOrTheChiefReachesTheSimulation()
+        {
+            Settlement s = Visit("WKill", 40, 600);
+            Player me = Player.m_localPlayer;
+            float people = s.Population, rep = Reputation(s);
+            Hit(People(s).First(m => m.Role == NpcRole.Villager).Humanoid, me, 1000f);
+            Hit(People(s).Single(m => m.Role == NpcRole.Chief).Humanoid, me, 1000f);
+            Assert.Equal(people - 2f, s.Population);
+            Assert.True(SimHost.Sim.IsLeaderless(s));
+            Assert.True(Reputation(s) < rep - 30f);
+        }
+
+        [Fact]
+        public void ABossSlainNearThePlayerChangesTheirStanding()
+        {
+            Settlement s = Visit("WBoss", 0, 60);
+            Player me = Player.m_localPlayer;
+            BossHunt.Take(me, FactionOf(s), "Eikthyr");
+            float rep = Reputation(s);
+            var boss = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr"), me.transform.position + Vector3.forward * 5f, Quaternion.identity).GetComponent<Character>();
+            Assert.Contains(Texts.Get("msg_boss_slain", "Eikthyr"), Watch(1, () => Hit(boss, me, 1000f)));
+            Assert.True(BossHunt.Done(me));
+            Assert.Equal(rep + 10f + 8f, Reputation(s), 3);
+        }
+
+        [Fact]
+        public void AnEnvoyTakesNoHarm()
+        {
+            Settlement s = Visit("WEnvoyHit", 0, 900);
+            FactionMember envoy = People(s).Single(m => m.Role == NpcRole.Envoy);
+            float health = envoy.Humanoid.GetHealth();
+            Hit(envoy.Humanoid, Player.m_localPlayer, 50f);
+            Assert.Equal(health, envoy.Humanoid.GetHealth());
+            Assert.False(BaseAI.IsEnemy(envoy.Humanoid, Player.m_localPlayer));
+        }
+
+        [Fact]
+        public void SettlementPiecesDoNotWearCannotBeTakenDownAndDropNothing()
+        {
+            Settlement s = Visit("WPieces", 0, 120);
+            Player me = Player.m_localPlayer;
+            GameObject piece = Pieces(s).Values.First().First();
+            var wear = piece.GetComponent<WearNTear>();
+            HarmonyLib.Traverse.Create(wear).Method("UpdateWear").GetValue();
+            Assert.Equal(wear.m_health, HarmonyLib.Traverse.Create(wear).Field<float>("m_healthNow").Value);
+            Assert.False(HarmonyLib.Traverse.Create(me).Method("CheckCanRemovePiece", piece.GetComponent<Piece>()).GetValue<bool>());
+            piece.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 3 } };
+            int drops = Drops().Count;
+            var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = 1000f } };
+            hit.SetAttacker(me);
+            wear.Damage(hit);
+            Assert.True(piece == null);
+            Assert.Equal(drops, Drops().Count);
+        }
+
+        [Fact]
+        public void AHiveOfTheSettlementRefusesThePlayer()
+        {
+            Settlement s = Visit("WHive", 0, 1);
+            Player me = Player.m_localPlayer;
+            var hive = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_beehive"), me.transform.position, Quaternion.identity).GetComponent<Beehive>();
+            hive.m_honeyItem = ObjectDB.instance.GetItemPrefab("Honey").GetComponent<ItemDrop>();
+            hive.m_honey = 3;
+            hive.GetComponent<ZNetView>().GetZDO().Set(Materializer.HashSettlement, s.Id);
+            Assert.False(hive.Interact(me, false, false));
+            Assert.Equal(3, hive.m_honey);
+        }
+
+        [Fact]
+        public void ThePlayersOwnGroundWorkIsRemembered()
+        {
+            Player me = _game.StartWorld("WGround");
+            Vector3 at = me.transform.position + new Vector3(20f, 0f, 0f);
+            Assert.False(Materializer.PlayerWorkedNear(at, 1f));
+            var pkg = new ZPackage();
+            pkg.Write(at);
+            pkg = new ZPackage(pkg.GetArray());
+            var tiles = new List<Heightmap>();
+            Heightmap.FindHeightmap(at, 0f, tiles);
+            HarmonyLib.Traverse.Create(tiles[0].GetAndCreateTerrainCompiler()).Method("RPC_ApplyOperation", 0L, pkg).GetValue();
+            Assert.True(Materializer.PlayerWorkedNear(at, 1f));
         }
     }
 }

@@ -286,9 +286,14 @@ public static class WorldStart
             }
             else
             {
-                go.AddComponent<Humanoid>().m_name = name;
+                var body = go.AddComponent<Humanoid>();
+                body.m_name = name;
+                // The creatures after the first five are the bosses.
+                body.m_boss = Array.IndexOf(Creatures, name) >= 5;
                 go.AddComponent<MonsterAI>();
             }
+            // Bodies are on a layer of their own, out of the ground, piece and default layers.
+            go.layer = LayerMask.NameToLayer("character");
             go.AddComponent<VisEquipment>().m_isPlayer = name == "Player";
             go.AddComponent<ZSyncAnimation>();
             go.AddComponent<Rigidbody>();
