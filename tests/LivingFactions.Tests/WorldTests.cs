@@ -57,6 +57,22 @@ namespace LivingFactions.Tests
 
         static List<ItemDrop> Drops() => HarmonyLib.Traverse.Create(typeof(ItemDrop)).Field<List<ItemDrop>>("s_instances").Value;
 
+        /// <summary>The settlement's chests in its buildings of a kind.</summary>
+        static List<Container> Chests(Settlement s, BuildingKind kind) => Pieces(s)
+            .Where(p => s.Buildings.Any(b => b.Id == p.Key && b.Kind == kind))
+            .SelectMany(p => p.Value).Select(go => go.GetComponent<Container>()).Where(c => c != null).ToList();
+
+        /// <summary>The player opens a chest, puts n of an item in (or takes -n out) and closes it again.</summary>
+        static void Use(Container chest, Player me, string item, int n)
+        {
+            chest.Interact(me, false, false);
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
+            string name = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            (n > 0 ? me.GetInventory() : chest.GetInventory()).RemoveItem(name, Math.Abs(n));
+            (n > 0 ? chest.GetInventory() : me.GetInventory()).AddItem(prefab, Math.Abs(n));
+            chest.SetInUse(false);
+        }
+
         static Faction FactionOf(Settlement s) => SimHost.Sim.State.GetFaction(s.FactionId);
 
         static float Reputation(Settlement s) => SimHost.Sim.PlayerRel(FactionOf(s), Player.m_localPlayer.GetPlayerID()).Reputation;
@@ -276,6 +292,105 @@ namespace LivingFactions.Tests
             Heightmap.FindHeightmap(at, 0f, tiles);
             HarmonyLib.Traverse.Create(tiles[0].GetAndCreateTerrainCompiler()).Method("RPC_ApplyOperation", 0L, pkg).GetValue();
             Assert.True(Materializer.PlayerWorkedNear(at, 1f));
+        }
+
+        [Fact]
+        public void AShelfStocksTheSettlementsGoodsAndGivingIsCreditTakingBackIsLentTakingIsTheft()
+        {
+            Settlement s = Visit("WShelf", 40, 300);
+            Player me = Player.m_localPlayer;
+            Container shelf = Chests(s, BuildingKind.Storehouse).Single(c => c.GetInventory().CountItems("$item_wood") > 0);
+            Assert.True(shelf.GetInventory().CountItems("$item_stone") > 0);
+            me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 20);
+            float wood = s.Stock[(int)Res.Wood], rep = Reputation(s);
+            Use(shelf, me, "Wood", 20);
+            Game.Frames(300);
+            Assert.True(Reputation(s) > rep && s.Stock[(int)Res.Wood] >= wood + 19f);
+            Assert.DoesNotContain(Texts.Get("msg_theft", Texts.Name(s.Name)), Watch(300, () => Use(shelf, me, "Wood", -20)));
+            Assert.Equal(rep, Reputation(s), 3);
+            Assert.Contains(Texts.Get("msg_theft", Texts.Name(s.Name)), Watch(300, () => Use(shelf, me, "Wood", -10)));
+            Assert.True(Reputation(s) < rep && s.Stock[(int)Res.Wood] < wood);
+        }
+
+        [Fact]
+        public void AWorkersChestHoldsACacheAndTakingFromItIsTheft()
+        {
+            Settlement s = Visit("WCache", 40, 300);
+            Container cache = Chests(s, BuildingKind.Hut).First();
+            int coins = cache.GetInventory().CountItems("$item_coins");
+            Assert.True(coins > 0);
+            float rep = Reputation(s);
+            Assert.Contains(Texts.Get("msg_theft", Texts.Name(s.Name)), Watch(300, () => Use(cache, Player.m_localPlayer, "Coins", -coins)));
+            Assert.True(Reputation(s) < rep);
+        }
+
+        [Fact]
+        public void APlayersChestNearATradingSettlementSellsToIt()
+        {
+            Settlement s = Visit("WSell", 40, 60);
+            Player me = Player.m_localPlayer;
+            var chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), new Vector3(s.Pos.X + 15f, me.transform.position.y, s.Pos.Z), Quaternion.identity);
+            chest.GetComponent<Piece>().SetCreator(me.GetPlayerID(), default);
+            var inv = chest.GetComponent<Container>().GetInventory();
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 30);
+            Assert.Contains(Texts.Get("msg_chest_trade", Texts.Name(s.Name), inv.CountItems("$item_coins")).Split(' ')[0], Watch(1500));
+            Assert.Equal(10, inv.CountItems("$item_wood"));
+            Assert.True(inv.CountItems("$item_coins") > 0);
+        }
+
+        [Fact]
+        public void LooseItemsOnSettlementGroundAreSweptButNotThoseNearThePlayer()
+        {
+            ModConfig.LootSweepMinutes.Value = 1;
+            try
+            {
+                Settlement s = Visit("WSweep", 0, 1);
+                Player me = Player.m_localPlayer;
+                var wood = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone();
+                wood.m_dropPrefab = ObjectDB.instance.GetItemPrefab("Wood");
+                ItemDrop away = ItemDrop.DropItem(wood, 5, me.transform.position + new Vector3(20f, 0f, 0f), Quaternion.identity);
+                ItemDrop near = ItemDrop.DropItem(wood, 5, me.transform.position, Quaternion.identity);
+                Assert.Contains("[loot sweep] 1 loose items taken off settlement ground", Watch(7300));
+                Assert.True(away == null);
+                Assert.False(near == null);
+            }
+            finally { ModConfig.LootSweepMinutes.Value = 10; }
+        }
+
+        [Fact]
+        public void AChestOpenedAtNightStartsACountdownThatEndsInTheAlarm()
+        {
+            Settlement s = Visit("WThief", 40, 300);
+            Player me = Player.m_localPlayer;
+            Container shelf = Chests(s, BuildingKind.Storehouse).First(c => c.GetInventory().CountItems("$item_wood") > 0);
+            EnvMan.instance.m_debugTime = 0f;
+            string seen = Watch(1, () => Use(shelf, me, "Wood", -5));
+            Assert.Contains("[night thief] chest opened in " + s.Name, seen);
+            Assert.Matches(Texts.Get("msg_thief_count", "[0-9]+"), seen);
+            Assert.Contains(Texts.Get("msg_thief_alarm", Texts.Name(s.Name)), Watch(1900));
+            Assert.True(NightWatch.AngryAt(s.Id, me));
+        }
+
+        [Fact]
+        public void TradeCfgIsWrittenWithItsDefaultsAndReadSkippingABadLine()
+        {
+            _game.StartWorld("WWares");
+            string file = Path.Combine(SimHost.DataDir, "trade.cfg");
+            File.Delete(file);
+            Game.Type("lf wares");
+            Faction draugr = SimHost.Sim.State.Factions.First(f => f.CultureId == "draugr_court");
+            Ware shield = Wares.For(draugr).Single(w => w.Item == "LF_BonePlateShield");
+            Assert.Equal(("relic", 1, 300, 10, "stout"), (shield.Kind, shield.Amount, shield.Price, shield.MinReputation, shield.Affix));
+            Assert.True(File.Exists(file));
+            File.AppendAllText(file, "draugr_court relic Torch 2 5 0\r\ndraugr_court Mystery AxeBronze 1 90 -20 X extra\r\n");
+            Game.Type("lf wares");
+            var was = System.Console.Out;
+            var seen = new StringWriter();
+            System.Console.SetOut(seen);
+            try { shield = Wares.For(draugr).Last(); }
+            finally { System.Console.SetOut(was); }
+            Assert.Contains("trade.cfg: skipped line 'draugr_court relic Torch 2 5 0'", seen.ToString());
+            Assert.Equal(("mystery", "AxeBronze", -20, "x"), (shield.Kind, shield.Item, shield.MinReputation, shield.Affix));
         }
     }
 }

@@ -11,10 +11,13 @@ public class ItemDrop : MonoBehaviour
     static List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
 
+    // A drop coming into the world is stamped with the time it did, in ticks.
     void Awake()
     {
         m_itemData = m_itemData.Clone();
         s_instances.Add(this);
+        ZDO zdo = GetComponent<ZNetView>()?.GetZDO();
+        if (zdo != null && zdo.GetLong(ZDOVars.s_spawnTime, 0L) == 0L) zdo.Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
     }
 
     void OnDestroy() => s_instances.Remove(this);
@@ -256,11 +259,12 @@ public class ObjectDB : MonoBehaviour
     public Recipe GetRecipe(ItemDrop.ItemData item)
         => m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 
-    // A blank item prefab: a named GameObject with an ItemDrop whose kind follows the name.
+    // A blank item prefab: a named GameObject with a ZNetView and an ItemDrop whose kind follows the name.
     static GameObject Placeholder(string name, Transform holder)
     {
         var go = new GameObject(name);
         go.transform.SetParent(holder, false);
+        go.AddComponent<ZNetView>();
         var shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
         shared.m_name = "$item_" + name.ToLowerInvariant();
         shared.m_itemType = TypeOf(name);
