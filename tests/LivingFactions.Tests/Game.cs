@@ -49,10 +49,11 @@ namespace LivingFactions.Tests
             return me;
         }
 
-        /// <summary>Leaves the world, as logging out does; the next frame unloads (and saves) the factions.</summary>
+        /// <summary>Leaves the world, as logging out does; the next frame unloads (and saves) the factions,
+        /// also a simulation a test outside the game left behind.</summary>
         public void LeaveWorld()
         {
-            if (ZNet.instance == null) return;
+            if (ZNet.instance == null && !SimHost.Active) return;
             WorldStart.Stop();
             Frames(1);
         }

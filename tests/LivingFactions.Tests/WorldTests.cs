@@ -19,13 +19,13 @@ namespace LivingFactions.Tests
         readonly Game _game;
         public WorldTests(Game game) { _game = game; }
 
-        /// <summary>A world whose first settlement has grown for some days, with the player standing in it at noon.</summary>
-        Settlement Visit(string world, int days, int frames = 600)
+        /// <summary>A world grown for some days, with the player standing at noon in the first settlement of a culture.</summary>
+        Settlement Visit(string world, int days, int frames = 600, string culture = "clan_raven")
         {
             _game.StartWorld(world);
             EnvMan.instance.m_debugTimeOfDay = true;
             if (days > 0) Game.Type("lf skip " + days);
-            Settlement s = SimHost.Sim.State.Settlements[0];
+            Settlement s = SimHost.Sim.State.Settlements.First(x => !x.Destroyed && FactionOf(x).CultureId == culture);
             Game.Type("lf tp " + s.Name);
             Game.Frames(frames);
             return s;
@@ -72,6 +72,10 @@ namespace LivingFactions.Tests
             (n > 0 ? chest.GetInventory() : me.GetInventory()).AddItem(prefab, Math.Abs(n));
             chest.SetInUse(false);
         }
+
+        /// <summary>The relics the player carries, with their properties.</summary>
+        static List<string> Relics(Player me) => me.GetInventory().GetAllItems()
+            .Where(i => Wares.AffixOf(i) != null).Select(i => i.m_dropPrefab.name + " " + Wares.AffixOf(i)).ToList();
 
         static Faction FactionOf(Settlement s) => SimHost.Sim.State.GetFaction(s.FactionId);
 
@@ -132,11 +136,12 @@ namespace LivingFactions.Tests
         [Fact]
         public void PeopleLiveThereUpToMaxVisibleNpcsWithNamesRolesGearAndWork()
         {
-            Assert.Null(ZNetScene.instance?.GetPrefab("LF_Viking")?.GetComponent<Player>());
             ModConfig.MaxVisibleNpcs.Value = 5;
             try
             {
                 Settlement s = Visit("WPeople", 40, 900);
+                Assert.All(SimHost.Sim.State.Factions.Select(Npcs.PrefabFor), p => Assert.NotNull(p.GetComponent<FactionMember>()));
+                Assert.Equal((true, false), (Npcs.PrefabFor(FactionOf(s)).GetComponent<Humanoid>() != null, Npcs.PrefabFor(FactionOf(s)).GetComponent<Player>() != null));
                 var people = People(s).Where(m => m.Role != NpcRole.Envoy).ToList();
                 Assert.Equal(5, people.Count);
                 Assert.Single(people, m => m.Role == NpcRole.Chief);
@@ -254,8 +259,9 @@ namespace LivingFactions.Tests
             Player me = Player.m_localPlayer;
             GameObject piece = Pieces(s).Values.First().First();
             var wear = piece.GetComponent<WearNTear>();
+            var health = HarmonyLib.Traverse.Create(wear).Field<float>("m_healthNow");
             HarmonyLib.Traverse.Create(wear).Method("UpdateWear").GetValue();
-            Assert.Equal(wear.m_health, HarmonyLib.Traverse.Create(wear).Field<float>("m_healthNow").Value);
+            Assert.Equal(wear.m_health, health.Value);
             Assert.False(HarmonyLib.Traverse.Create(me).Method("CheckCanRemovePiece", piece.GetComponent<Piece>()).GetValue<bool>());
             piece.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 3 } };
             int drops = Drops().Count;
@@ -264,6 +270,9 @@ namespace LivingFactions.Tests
             wear.Damage(hit);
             Assert.True(piece == null);
             Assert.Equal(drops, Drops().Count);
+            var own = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("woodwall"), me.transform.position, Quaternion.identity).GetComponent<WearNTear>();
+            HarmonyLib.Traverse.Create(own).Method("UpdateWear").GetValue();
+            Assert.True(HarmonyLib.Traverse.Create(own).Field<float>("m_healthNow").Value < own.m_health);
         }
 
         [Fact]
@@ -391,6 +400,144 @@ namespace LivingFactions.Tests
             finally { System.Console.SetOut(was); }
             Assert.Contains("trade.cfg: skipped line 'draugr_court relic Torch 2 5 0'", seen.ToString());
             Assert.Equal(("mystery", "AxeBronze", -20, "x"), (shield.Kind, shield.Item, shield.MinReputation, shield.Affix));
+        }
+
+        [Fact]
+        public void RaidersKilledNearARavenCampEarnTheRavenAxeOnce()
+        {
+            Settlement s = Visit("WRavens", 0, 300);
+            Player me = Player.m_localPlayer;
+            Settlement from = SimHost.Sim.State.Settlements.First(o => o.FactionId != s.FactionId);
+            for (int raid = 0; raid < 2; raid++)
+            {
+                SimHost.Sim.RaidInterceptor(from, s, 2f);
+                string seen = Watch(1, () => { foreach (var r in FactionMember.All.Where(m => m.Role == NpcRole.Raider).ToList()) Hit(r.Humanoid, me, 1e6f); });
+                Assert.Equal(raid == 0, seen.Contains(Texts.Get("msg_jarl_gift", Texts.Name(s.Name))));
+            }
+            Assert.Equal(new[] { "LF_RavenWingAxe keen" }, Relics(me));
+        }
+
+        [Fact]
+        public void TheBroodsChiefLeavesItsAxeAndItsGuardsAClubThenAShield()
+        {
+            Settlement s = Visit("WBrood", 0, 600, "greydwarf_brood");
+            Player me = Player.m_localPlayer;
+            Assert.Contains(Texts.Get("msg_trophy", Texts.FactionName(FactionOf(s))), Watch(1, () => Hit(People(s).Single(m => m.Role == NpcRole.Chief).Humanoid, me, 1e6f)));
+            for (int i = 0; i < 80; i++)
+            {
+                var guard = UnityEngine.Object.Instantiate(Npcs.PrefabFor(FactionOf(s)), me.transform.position + Vector3.right * 3f, Quaternion.identity).GetComponent<FactionMember>();
+                guard.Setup(s.FactionId, s.Id, NpcRole.Guard, i + 1);
+                Hit(guard.Humanoid, me, 1e6f);
+            }
+            Assert.Equal(new[] { "LF_RootAxe living", "LF_RootClub lasting", "LF_BarkShield stout" }, Relics(me));
+        }
+
+        [Fact]
+        public void AnAlliedThaneGivesHisAxeOnce()
+        {
+            Settlement s = Visit("WThane", 0, 600, "dvergr_hold");
+            Player me = Player.m_localPlayer;
+            PlayerRelation rel = SimHost.Sim.PlayerRel(FactionOf(s), me.GetPlayerID());
+            rel.Allied = true;
+            rel.Reputation = Rewards.ThaneStanding + 5;
+            Game.Type("lf diplo open chief");
+            Assert.Contains(Texts.Get("r_thane_gift"), Game.Type("lf diplo press " + Texts.Get("ui_thane_gift")));
+            Assert.DoesNotContain(Texts.Get("ui_thane_gift"), Game.Type("lf diplo state"));
+            Assert.Equal(new[] { "LF_RuneAxe lasting" }, Relics(me));
+        }
+
+        [Fact]
+        public void ARelicChangesDamageArmourBlockWeightDurabilityStaminaAndTooltip()
+        {
+            Player me = _game.StartWorld("WRelics");
+            ItemDrop.ItemData Relic(string affix)
+            {
+                var item = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_damages = new HitData.DamageTypes { m_slash = 40f },
+                    m_armor = 10f, m_blockPower = 10f, m_weight = 2f, m_maxDurability = 100f } };
+                item.m_customData[Wares.RelicKey] = affix;
+                return item;
+            }
+            Assert.Equal(50f, Relic("keen").GetDamage().m_slash);
+            Assert.Equal((12f, 12f), (Relic("stout").GetArmor(1, 0f), Relic("stout").GetBlockPower(1, 0f)));
+            Assert.Equal((1f, 200f), (Relic("light").GetWeight(), Relic("lasting").GetMaxDurability()));
+            Assert.Equal((40f, 2f, 100f), (Relic("").GetDamage().m_slash, Relic("keen").GetWeight(), Relic("light").GetMaxDurability()));
+            Assert.EndsWith(Texts.Get("relic_title") + ": " + Texts.Get("affix_keen") + "</color>", ItemDrop.ItemData.GetTooltip(Relic("keen"), 1, false, 0f));
+            ItemDrop.ItemData merchant = Relic(Wares.MerchantAffix);
+            merchant.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            me.GetInventory().AddItem(merchant);
+            me.EquipItem(merchant);
+            me.UseStamina(10f);
+            Assert.Equal(92f, me.GetStamina());
+        }
+
+        [Fact]
+        public void ALivingWeaponMendsAndAThirstyOneHeals()
+        {
+            Player me = _game.StartWorld("WLiving");
+            ItemDrop.ItemData Held(string affix)
+            {
+                var item = ObjectDB.instance.GetItemPrefab("AxeBronze").GetComponent<ItemDrop>().m_itemData.Clone();
+                item.m_customData[Wares.RelicKey] = affix;
+                me.GetInventory().AddItem(item);
+                me.EquipItem(item);
+                return item;
+            }
+            ItemDrop.ItemData living = Held("living");
+            living.m_durability = 50f;
+            Game.Frames(360);
+            Assert.Equal(52f, living.m_durability);
+            Held("thirst");
+            me.SetHealth(5f);
+            var boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), me.transform.position + Vector3.forward * 2f, Quaternion.identity).GetComponent<Character>();
+            Hit(boar, me, 40f);
+            Assert.Equal(7f, me.GetHealth());
+        }
+
+        [Fact]
+        public void AWoodcuttersEighthSwingFellsATreeWhoseLogsVanishAndASaplingIsPlanted()
+        {
+            Settlement s = Visit("WTrees", 0, 60);
+            var holder = new GameObject("prefabs");
+            holder.SetActive(false);
+            var log = new GameObject("Beech_log", typeof(ZNetView), typeof(TreeLog), typeof(CapsuleCollider));
+            log.transform.SetParent(holder.transform, false);
+            Vector3 at = new Vector3(s.Pos.X + 30f, 0f, s.Pos.Z);
+            ZoneSystem.instance.GetGroundHeight(at, out at.y);
+            var go = new GameObject("Beech1");
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<CapsuleCollider>();
+            TreeBase tree = go.AddComponent<TreeBase>();
+            tree.m_trunkPrefab = log;
+            string seen = Watch(9000);
+            Assert.True(tree == null);
+            Assert.DoesNotContain(Physics.OverlapSphere(at, 22f), c => c.GetComponentInParent<TreeLog>() != null);
+            var near = new List<ZDO>();
+            ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(at), new SimulationDistance(0, 0, true), near);
+            Assert.Contains(near, z => z.GetPrefab() == "Beech_Sapling".GetStableHashCode() && z.GetInt(Materializer.HashSettlement) == s.Id
+                && Utils.DistanceXZ(z.GetPosition(), at) < 0.1f);
+            Assert.Contains("trees felled 1, saplings planted 1", Game.Type("lf diag"));
+        }
+
+        [Fact]
+        public void AHitThatCrossesAStandingLineWarns()
+        {
+            Settlement s = Visit("WWarn", 0, 600);
+            Player me = Player.m_localPlayer;
+            FactionMember chief = People(s).Single(m => m.Role == NpcRole.Chief);
+            PlayerRelation rel = SimHost.Sim.PlayerRel(FactionOf(s), me.GetPlayerID());
+            string name = Texts.FactionName(FactionOf(s));
+            string Hits(float rep, bool allied)
+            {
+                rel.Reputation = rep;
+                rel.Allied = allied;
+                Game.Frames(30);
+                return Watch(0, () => Hit(chief.Humanoid, me, 1f));
+            }
+            Assert.Contains(Texts.Get("warn_alliance", name), Hits(51f, true));
+            Assert.Contains(Texts.Get("warn_war", name), Hits(-59f, false));
+            Assert.Contains(Texts.Get("warn_trust", name), Hits(-14f, false));
+            Assert.DoesNotContain(Texts.Get("warn_trust", name), Hits(-16f, false));
         }
     }
 }

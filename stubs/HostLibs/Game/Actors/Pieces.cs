@@ -64,9 +64,10 @@ public class WearNTear : MonoBehaviour
         m_healthNow = m_health;
     }
 
-    // Weather and support wear are not modelled; the method is here to be patched.
+    // The game's wear timer calls this now and then: the weather takes a hundredth of the piece's
+    // health each time. Support is not modelled.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void UpdateWear() { }
+    void UpdateWear() => m_healthNow -= m_health * 0.01f;
 
     // Takes the hit's total damage; at no health the piece drops its resources and is gone.
     [MethodImpl(MethodImplOptions.NoInlining)]
