@@ -76,8 +76,8 @@ namespace LivingFactions
                 if (m.SettlementId == s.Id) away++;
             }
             if (hired + 2 > limit) return Texts.Get("r_hire_full");
-            // Two go only while at least two soldiers stay at home.
-            if (s.Destroyed || s.Soldiers - away < 4f) return Texts.Get("r_hire_none");
+            // Two go only while the settlement counts two soldiers not already out with someone.
+            if (s.Destroyed || s.Soldiers - away < 2f) return Texts.Get("r_hire_none");
             var inv = player.GetInventory();
             int price = HirePrice(s);
             if (!free && inv.CountItems("$item_coins") < price) return Texts.Get("r_hire_poor");
@@ -102,8 +102,8 @@ namespace LivingFactions
         /// <summary>
         /// Every 5 s looks at the settlements with a road within CaravanRange of the local player
         /// that this peer builds for. A settlement's first caravan comes 30 to 90 s after it is
-        /// first seen near, each next one 4 to 8 minutes after the last, and none while a trader
-        /// of it is still about.
+        /// first seen near, each next one 4 to 8 minutes after the last one sent, and none while a
+        /// trader of it is still about.
         /// </summary>
         public static void Update()
         {
@@ -120,9 +120,8 @@ namespace LivingFactions
                     NextCaravan[s.Id] = Time.time + Random.Range(30f, 90f);
                     continue;
                 }
-                if (Time.time < due || TraderAbout(s)) continue;
+                if (Time.time < due || TraderAbout(s) || !Send(s, Random.Range(0, 2) == 0)) continue;
                 NextCaravan[s.Id] = Time.time + Random.Range(240f, 480f);
-                Send(s, Random.Range(0, 2) == 0);
             }
         }
 
@@ -135,16 +134,17 @@ namespace LivingFactions
 
         /// <summary>
         /// A trader and two escorts on the settlement's road: leaving from 12 m out, or arriving
-        /// from ArriveFrom. Nothing is sent where the road's area is not ready.
+        /// from ArriveFrom. False when no trader could be placed, as where the road's area is not
+        /// ready; Update then tries again on its next look.
         /// </summary>
-        static void Send(Settlement s, bool arriving)
+        static bool Send(Settlement s, bool arriving)
         {
             var prefab = Npcs.PrefabFor(SimHost.Sim.State.GetFaction(s.FactionId));
             float at = arriving ? ArriveFrom : 12f;
             var road = Roads.Along(s, at);
-            if (prefab == null || !ZNetScene.instance.IsAreaReady(road)) return;
+            if (prefab == null || !ZNetScene.instance.IsAreaReady(road)) return false;
             var trader = Spawn(prefab, road, s, NpcRole.Trader, CaravanSeconds);
-            if (trader == null) return;
+            if (trader == null) return false;
             trader.StartJourney(at, arriving);
             // The escorts stand up to 3 m either way of the trader.
             for (int i = 0; i < 2; i++)
@@ -152,6 +152,7 @@ namespace LivingFactions
             if (MessageHud.instance != null)
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft,
                     Texts.Get(arriving ? "msg_caravan_in" : "msg_caravan_out", Texts.Name(s.Name)));
+            return true;
         }
 
         /// <summary>
