@@ -1,6 +1,7 @@
 // Stand-in for the game's network and object store (ZNet, ZNetPeer, ZRoutedRpc, ZPackage, ZDOID, ZDO,
 // ZDOVars, ZDOMan, ZNetView, ZNetScene, SimulationDistance), written from the mod's calls. One machine
-// hosts its world alone: it is the server, has no peers, and owns every object it makes.
+// hosts its world alone: it is the server, has no peers, and owns every object it makes. A test may list
+// peers, and Join plays this machine as a guest instead.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +22,7 @@ public class ZNet : MonoBehaviour
     private World m_world;
     private double m_netTime;
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    private ZNetPeer m_serverPeer;
 
     // The stand-in's own set-up for a hosted world (see WorldStart).
     public void Host(World world, double time)
@@ -28,6 +30,13 @@ public class ZNet : MonoBehaviour
         instance = this;
         m_world = world;
         m_netTime = time;
+    }
+
+    // The stand-in's own: this machine as a guest of the server peer under its own uid; a null peer hosts again.
+    public void Join(ZNetPeer server, long uid)
+    {
+        m_serverPeer = server;
+        s_uid = uid;
     }
 
     private void Update() => m_netTime += Time.deltaTime;
@@ -38,10 +47,10 @@ public class ZNet : MonoBehaviour
     }
 
     public static long GetUID() => s_uid;
-    public bool IsServer() => true;
+    public bool IsServer() => m_serverPeer == null;
     public bool IsDedicated() => false;
     public List<ZNetPeer> GetPeers() => m_peers;
-    public ZNetPeer GetServerPeer() => null;
+    public ZNetPeer GetServerPeer() => m_serverPeer;
     public World GetWorld() => m_world;
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);

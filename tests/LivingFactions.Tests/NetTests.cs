@@ -1,0 +1,113 @@
+/*
+ * The simulation between a host and its guests, one machine playing both ends in turn: each package
+ * one end's code sent (the stand-in RPC keeps it) goes through the other end's real handler. The
+ * guest has its own uid, player and mirror of the factions; a guest's calls, reports, alarm and dev
+ * line reach the host, and the host's state, duties and raids reach the guest.
+ */
+using System.Linq;
+using Jotunn.Entities;
+using Jotunn.Managers;
+using LivingFactions.Core;
+using Newtonsoft.Json;
+using UnityEngine;
+using Xunit;
+
+namespace LivingFactions.Tests
+{
+    [Collection("game")]
+    public class NetTests
+    {
+        const long HostUid = 1, GuestUid = 2, OtherUid = 3, GuestPid = 2222;
+        readonly Game _game;
+        readonly ZNetPeer _server = new ZNetPeer { m_uid = HostUid };
+        ZNetPeer _guest;
+        Player _hostPlayer, _guestPlayer;
+        Simulation _hostSim, _mirror;
+
+        public NetTests(Game game) { _game = game; }
+
+        static CustomRPC Rpc(string name) => NetworkManager.Instance.Rpcs[name];
+
+        // The last package sent to a machine on that RPC, read from its start.
+        static ZPackage Last(string name, long to) => new ZPackage(Rpc(name).Sent.Last(s => s.target == to).package.GetArray());
+
+        /// <summary>A world hosted here and a guest joined to it; its player stands at the far
+        /// settlement's centre (far from the host's player) until moved.</summary>
+        Settlement Host(string world)
+        {
+            _hostPlayer = _game.StartWorld(world);
+            _hostSim = SimHost.Sim;
+            _mirror = null;
+            var far = _hostSim.State.Settlements.Where(s => s.Buildings.Count > 0).OrderByDescending(s => Centre(s).magnitude).First();
+            _guest = new ZNetPeer { m_uid = GuestUid, m_playerID = GuestPid };
+            ZNet.instance.GetPeers().Add(_guest);
+            _guestPlayer = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity).GetComponent<Player>();
+            _guestPlayer.SetPlayerID(GuestPid, "Guest");
+            Place(Centre(far));
+            foreach (var rpc in NetworkManager.Instance.Rpcs.Values) rpc.Sent.Clear();
+            return far;
+        }
+
+        static Vector3 Centre(Settlement s) => new Vector3(s.Pos.X, 0f, s.Pos.Z);
+
+        // A point this far from the settlement, on the side away from the world's centre.
+        static Vector3 Out(Settlement s, float d) => Centre(s) + Centre(s).normalized * d;
+
+        void Place(Vector3 at)
+        {
+            _guest.m_refPos = at;
+            _guestPlayer.transform.position = at;
+        }
+
+        /// <summary>This machine as the guest's: its uid, the host as its server, its player and its mirror.</summary>
+        void AsGuest()
+        {
+            ZNet.instance.Join(_server, GuestUid);
+            Player.m_localPlayer = _guestPlayer;
+            SimHost.Sim = _mirror;
+        }
+
+        void AsHost()
+        {
+            if (!Net.IsHost) _mirror = SimHost.Sim;
+            ZNet.instance.Join(null, HostUid);
+            Player.m_localPlayer = _hostPlayer;
+            SimHost.Sim = _hostSim;
+        }
+
+        // The guest takes in the host's latest duties and state.
+        void Sync()
+        {
+            AsGuest();
+            Rpc("LF_Duty").Receive(HostUid, Last("LF_Duty", GuestUid), false);
+            Rpc("LF_State").Receive(HostUid, Last("LF_State", GuestUid), false);
+        }
+
+        [Fact]
+        public void AGuestsWarGiftAndPurchaseReachTheHostButNotInAnothersName()
+        {
+            var s = Host("NetCalls");
+            Game.Frames(2);
+            try
+            {
+                Sync();
+                var ms = SimHost.Sim.State.GetSettlement(s.Id);
+                var mf = SimHost.Sim.State.GetFaction(s.FactionId);
+                Net.PlayerGift(ms, GuestPid, Res.Wood, 20f);
+                Assert.True(Net.PlayerBuy(ms, Res.Wood, 1, GuestPid, 1000) > 0);
+                Net.PlayerDeclareWar(mf, GuestPid);
+                Net.PlayerDeclareWar(mf, _hostPlayer.GetPlayerID());
+                AsHost();
+                var f = _hostSim.State.GetFaction(s.FactionId);
+                float coins = s.Stock[(int)Res.Coins];
+                Assert.False(f.Players.ContainsKey(GuestPid));
+                foreach (var sent in Rpc("LF_Call").Sent.Where(c => c.target == HostUid)) Rpc("LF_Call").Receive(GuestUid, sent.package, true);
+                Assert.True(_hostSim.PlayerRel(f, GuestPid).GiftFatigue > 0f);
+                Assert.True(s.Stock[(int)Res.Coins] > coins);
+                Assert.Equal(Standing.War, _hostSim.GetStanding(f, GuestPid));
+                Assert.NotEqual(Standing.War, _hostSim.GetStanding(f, _hostPlayer.GetPlayerID()));
+            }
+            finally { AsHost(); }
+        }
+    }
+}
