@@ -87,7 +87,7 @@ namespace LivingFactions.Tests
         public void AGuestsWarGiftAndPurchaseReachTheHostButNotInAnothersName()
         {
             var s = Host("NetCalls");
-            Game.Frames(2);
+            Game.Frames(61);
             try
             {
                 Sync();
@@ -106,6 +106,48 @@ namespace LivingFactions.Tests
                 Assert.True(s.Stock[(int)Res.Coins] > coins);
                 Assert.Equal(Standing.War, _hostSim.GetStanding(f, GuestPid));
                 Assert.NotEqual(Standing.War, _hostSim.GetStanding(f, _hostPlayer.GetPlayerID()));
+            }
+            finally { AsHost(); }
+        }
+
+        [Fact]
+        public void TheHostsStateReachesTheMirrorOverWhichTheGuestsBuildingStaysUntilEchoed()
+        {
+            var s = Host("NetMirror");
+            Game.Frames(61);
+            var hb = s.Buildings[0];
+            try
+            {
+                Sync();
+                Assert.NotSame(_hostSim, SimHost.Sim);
+                Assert.Equal(_hostSim.State.Settlements.Select(x => x.Name), SimHost.Sim.State.Settlements.Select(x => x.Name));
+                var mb = SimHost.Sim.State.GetSettlement(s.Id).Buildings[0];
+                // The guest builds, as its materializer does: pieces placed on a levelled pad.
+                mb.GroundY = 30f;
+                int built = mb.SpawnedPieces += 5;
+                Net.ClientUpdate();
+                // The same state again, before the host had the report: the guest's building stays.
+                Rpc("LF_State").Receive(HostUid, Last("LF_State", GuestUid), false);
+                Assert.Equal(built, SimHost.Sim.State.GetSettlement(s.Id).Buildings[0].SpawnedPieces);
+                Assert.EndsWith("unconfirmed building reports 1", Net.Describe());
+
+                AsHost();
+                Rpc("LF_Report").Receive(GuestUid, Last("LF_Report", HostUid), true);
+                Assert.Equal(built, hb.SpawnedPieces);
+                Game.Frames(70);
+                Sync();
+                Assert.EndsWith("unconfirmed building reports 0", Net.Describe());
+
+                // The host rewound: its next state is another timeline, and the guest's unconfirmed work goes.
+                SimHost.Sim.State.GetSettlement(s.Id).Buildings[0].SpawnedPieces += 5;
+                Net.ClientUpdate();
+                AsHost();
+                _hostSim.State.Epoch++;
+                Game.Frames(500);
+                Sync();
+                Assert.Equal(_hostSim.State.Epoch, SimHost.Sim.State.Epoch);
+                Assert.Equal(built, SimHost.Sim.State.GetSettlement(s.Id).Buildings[0].SpawnedPieces);
+                Assert.EndsWith("unconfirmed building reports 0", Net.Describe());
             }
             finally { AsHost(); }
         }
