@@ -151,5 +151,35 @@ namespace LivingFactions.Tests
             }
             finally { AsHost(); }
         }
+
+        // Whether the duties the host last sent that machine make it the settlement's builder.
+        bool Builds(long uid, Settlement s)
+        {
+            ZNet.instance.Join(_server, uid);
+            Rpc("LF_Duty").Receive(HostUid, Last("LF_Duty", uid), false);
+            bool builds = Net.IsBuilder(s);
+            ZNet.instance.Join(null, HostUid);
+            return builds;
+        }
+
+        [Fact]
+        public void TheNearestPlayerWithin230MetresBuildsASettlementAndKeepsItWithin270()
+        {
+            var s = Host("NetDuty");
+            var other = new ZNetPeer { m_uid = OtherUid, m_playerID = 3333 };
+            ZNet.instance.GetPeers().Add(other);
+            void Stand(float guest, float by) { _guest.m_refPos = Out(s, guest); other.m_refPos = Out(s, by); Game.Frames(61); }
+
+            Stand(240f, 900f);
+            Assert.False(Builds(GuestUid, s));
+            Stand(200f, 900f);
+            Assert.True(Builds(GuestUid, s));
+            Stand(260f, -100f);
+            Assert.True(Builds(GuestUid, s) && !Builds(OtherUid, s));
+            Stand(280f, -100f);
+            Assert.True(!Builds(GuestUid, s) && Builds(OtherUid, s));
+            Stand(900f, -280f);
+            Assert.False(Builds(OtherUid, s));
+        }
     }
 }
