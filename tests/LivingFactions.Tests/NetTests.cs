@@ -62,6 +62,7 @@ namespace LivingFactions.Tests
         /// <summary>This machine as the guest's: its uid, the host as its server, its player and its mirror.</summary>
         void AsGuest()
         {
+            if (!Net.IsHost) return;
             ZNet.instance.Join(_server, GuestUid);
             Player.m_localPlayer = _guestPlayer;
             SimHost.Sim = _mirror;
@@ -69,7 +70,8 @@ namespace LivingFactions.Tests
 
         void AsHost()
         {
-            if (!Net.IsHost) _mirror = SimHost.Sim;
+            if (Net.IsHost) return;
+            _mirror = SimHost.Sim;
             ZNet.instance.Join(null, HostUid);
             Player.m_localPlayer = _hostPlayer;
             SimHost.Sim = _hostSim;
@@ -180,6 +182,40 @@ namespace LivingFactions.Tests
             Assert.True(!Builds(GuestUid, s) && Builds(OtherUid, s));
             Stand(900f, -280f);
             Assert.False(Builds(OtherUid, s));
+        }
+
+        [Fact]
+        public void AReportIsAppliedOnlyWhereItsSenderBuilds()
+        {
+            var s = Host("NetReport");
+            var t = _hostSim.State.Settlements.First(x => x != s && x.Buildings.Count > 0);
+            Game.Frames(61);
+            // The guest builds in both places; only s is its own.
+            void Build()
+            {
+                AsGuest();
+                foreach (var b in new[] { s, t }.Select(x => SimHost.Sim.State.GetSettlement(x.Id).Buildings[0]))
+                {
+                    b.GroundY = 30f;
+                    b.SpawnedPieces += 5;
+                }
+                Net.ClientUpdate();
+                AsHost();
+                Rpc("LF_Report").Receive(GuestUid, Last("LF_Report", HostUid), true);
+            }
+            try
+            {
+                Sync();
+                Build();
+                Assert.Equal(5, s.Buildings[0].SpawnedPieces);
+                Assert.Equal(0, t.Buildings[0].SpawnedPieces);
+                // Gone out of reach, the guest builds s no more.
+                Place(Out(s, 900f));
+                Game.Frames(61);
+                Build();
+                Assert.Equal(5, s.Buildings[0].SpawnedPieces);
+            }
+            finally { AsHost(); }
         }
     }
 }
