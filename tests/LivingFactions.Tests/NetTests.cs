@@ -217,5 +217,23 @@ namespace LivingFactions.Tests
             }
             finally { AsHost(); }
         }
+
+        [Fact]
+        public void ARaidOnTheGuestsSettlementIsStagedOnTheGuest()
+        {
+            var s = Host("NetRaid");
+            var from = _hostSim.State.Settlements.First(x => x.FactionId != s.FactionId);
+            Game.Frames(61);
+            Assert.False(_hostSim.RaidInterceptor(from, s, 4f));
+            try
+            {
+                Sync();
+                int raiders = FactionMember.All.Count(m => m.Role == NpcRole.Raider);
+                ZoneSystem.instance.LoadAround(Centre(s));   // the guest's world around its player
+                Rpc("LF_Raid").Receive(HostUid, Last("LF_Raid", GuestUid), false);
+                Assert.True(FactionMember.All.Count(m => m.Role == NpcRole.Raider) > raiders);
+            }
+            finally { AsHost(); }
+        }
     }
 }
