@@ -235,5 +235,37 @@ namespace LivingFactions.Tests
             }
             finally { AsHost(); }
         }
+
+        [Fact]
+        public void ANightAlarmOnTheGuestReachesTheHostAndIsRelayed()
+        {
+            var s = Host("NetAlarm");
+            ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = OtherUid, m_playerID = 3333 });
+            Game.Frames(61);
+            EnvMan.instance.m_debugTimeOfDay = true;
+            EnvMan.instance.m_debugTime = 0.9f;
+            try
+            {
+                Sync();
+                Net.RaiseAlarm(SimHost.Sim.State.GetSettlement(s.Id), _guestPlayer, Centre(s));
+                byte[] raised = Last("LF_Alarm", HostUid).GetArray();
+                AsHost();
+                // Whether the host took it: its own watch raised, and the other guest told.
+                bool Taken()
+                {
+                    NightWatch.Reset();
+                    Rpc("LF_Alarm").Sent.Clear();
+                    Rpc("LF_Alarm").Receive(GuestUid, new ZPackage(raised), true);
+                    return NightWatch.Alarmed(s.Id, out _) && Rpc("LF_Alarm").Sent.Single().target == OtherUid;
+                }
+                Assert.True(Taken());
+                EnvMan.instance.m_debugTime = 0.5f;
+                Assert.False(Taken());
+                EnvMan.instance.m_debugTime = 0.9f;
+                _guestPlayer.transform.position = Out(s, 300f);
+                Assert.False(Taken());
+            }
+            finally { AsHost(); }
+        }
     }
 }
