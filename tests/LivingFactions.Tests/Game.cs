@@ -42,6 +42,7 @@ namespace LivingFactions.Tests
         public Player StartWorld(string name)
         {
             LeaveWorld();
+            SimHost.Sim = null;   // one a test set up without the game, which would pass for this world's
             Player me = WorldStart.Start(World.GetCreateWorld(name, FileHelpers.FileSource.Local), new PlayerProfile("Lab", FileHelpers.FileSource.Local));
             if (!_ready) { _ready = true; PrefabManager.VanillaReady(); }
             for (int i = 0; i < 600 && !SimHost.Active; i++) Frames(1);

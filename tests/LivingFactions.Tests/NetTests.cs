@@ -41,7 +41,7 @@ namespace LivingFactions.Tests
             var far = _hostSim.State.Settlements.Where(s => s.Buildings.Count > 0).OrderByDescending(s => Centre(s).magnitude).First();
             _guest = new ZNetPeer { m_uid = GuestUid, m_playerID = GuestPid };
             ZNet.instance.GetPeers().Add(_guest);
-            _guestPlayer = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity).GetComponent<Player>();
+            _guestPlayer = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity, ZNet.instance.transform).GetComponent<Player>();
             _guestPlayer.SetPlayerID(GuestPid, "Guest");
             Place(Centre(far));
             foreach (var rpc in NetworkManager.Instance.Rpcs.Values) rpc.Sent.Clear();
@@ -266,6 +266,82 @@ namespace LivingFactions.Tests
                 Assert.False(Taken());
             }
             finally { AsHost(); }
+        }
+
+        [Fact]
+        public void AGuestsDevLineRunsOnTheHostWhenItsDevToolsAreOn()
+        {
+            Host("NetDev");
+            try
+            {
+                AsGuest();
+                Assert.Contains("asked the host to run: skip 1", Game.Type("lf skip 1"));
+            }
+            finally { AsHost(); }
+            double day = _hostSim.State.Day;
+            Rpc("LF_Dev").Receive(GuestUid, Last("LF_Dev", HostUid), true);
+            Assert.Equal(day, _hostSim.State.Day);
+            ModConfig.DevTools.Value = true;
+            try { Rpc("LF_Dev").Receive(GuestUid, Last("LF_Dev", HostUid), true); }
+            finally { ModConfig.DevTools.Value = false; }
+            Assert.True(_hostSim.State.Day >= day + 1);
+        }
+
+        [Fact]
+        public void MalformedCallsAndReportsAreRefused()
+        {
+            var s = Host("NetMalformed");
+            Game.Frames(61);
+            var f = _hostSim.State.GetFaction(s.FactionId);
+            // A war in the guest's own name, then what more is written.
+            ZPackage War(int count, System.Action<ZPackage> more)
+            {
+                var p = new ZPackage();
+                p.Write("war");
+                p.Write(count);
+                p.Write((byte)0); p.Write(f.Id);
+                p.Write((byte)1); p.Write(GuestPid);
+                more(p);
+                return new ZPackage(p.GetArray());
+            }
+            // A burst of count reports, holding one of the guest's building in s.
+            ZPackage Report(int count, int pieces, float groundY, string wall)
+            {
+                var r = new ZPackage();
+                r.Write(s.Id); r.Write(s.Buildings[0].Id); r.Write(pieces); r.Write(groundY); r.Write(0); r.Write(0); r.Write(wall);
+                var p = new ZPackage();
+                p.Write(count);
+                p.Write(r.GetArray());
+                return new ZPackage(p.GetArray());
+            }
+            var sizeBeyond = new ZPackage();
+            sizeBeyond.Write(1);
+            sizeBeyond.Write(1000);
+            sizeBeyond = new ZPackage(sizeBeyond.GetArray());
+
+            string before = JsonConvert.SerializeObject(_hostSim.State);
+            foreach (var call in new[]
+            {
+                War(17, p => { }),
+                War(3, p => { p.Write((byte)9); p.Write(0); }),
+                War(3, p => { p.Write((byte)2); p.Write(float.NaN); }),
+                War(3, p => { p.Write((byte)4); p.Write(new string('x', 1025)); }),
+                War(3, p => { p.Write((byte)4); p.Write(new string('x', 70000)); }),
+                War(3, p => { }),
+            })
+                Rpc("LF_Call").Receive(GuestUid, call, true);
+            foreach (var report in new[]
+            {
+                Report(0, 5, 30f, ""), sizeBeyond, Report(1, 5, float.NaN, ""), Report(1, -1, 30f, ""),
+                Report(1, 5, 30f, new string('x', 513)), Report(2, 5, 30f, ""),
+            })
+                Rpc("LF_Report").Receive(GuestUid, report, true);
+            Assert.Equal(before, JsonConvert.SerializeObject(_hostSim.State));
+
+            Rpc("LF_Call").Receive(GuestUid, War(2, p => { }), true);
+            Rpc("LF_Report").Receive(GuestUid, Report(1, 5, 30f, ""), true);
+            Assert.Equal(Standing.War, _hostSim.GetStanding(f, GuestPid));
+            Assert.Equal(5, s.Buildings[0].SpawnedPieces);
         }
     }
 }
