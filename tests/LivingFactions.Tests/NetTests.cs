@@ -28,8 +28,11 @@ namespace LivingFactions.Tests
 
         static CustomRPC Rpc(string name) => NetworkManager.Instance.Rpcs[name];
 
-        // The last package sent to a machine on that RPC, read from its start.
-        static ZPackage Last(string name, long to) => new ZPackage(Rpc(name).Sent.Last(s => s.target == to).package.GetArray());
+        // A package as the receiving machine reads it: from its start.
+        static ZPackage Arrived(ZPackage p) => new ZPackage(p.GetArray());
+
+        // The last package sent to a machine on that RPC.
+        static ZPackage Last(string name, long to) => Arrived(Rpc(name).Sent.Last(s => s.target == to).package);
 
         /// <summary>A world hosted here and a guest joined to it; its player stands at the far
         /// settlement's centre (far from the host's player) until moved.</summary>
@@ -145,7 +148,7 @@ namespace LivingFactions.Tests
                 Net.ClientUpdate();
                 AsHost();
                 _hostSim.State.Epoch++;
-                Game.Frames(500);
+                Game.Frames(500);   // the next regular state, 8 s on
                 Sync();
                 Assert.Equal(_hostSim.State.Epoch, SimHost.Sim.State.Epoch);
                 Assert.Equal(built, SimHost.Sim.State.GetSettlement(s.Id).Buildings[0].SpawnedPieces);
@@ -302,7 +305,7 @@ namespace LivingFactions.Tests
                 p.Write((byte)0); p.Write(f.Id);
                 p.Write((byte)1); p.Write(GuestPid);
                 more(p);
-                return new ZPackage(p.GetArray());
+                return Arrived(p);
             }
             // A burst of count reports, holding one of the guest's building in s.
             ZPackage Report(int count, int pieces, float groundY, string wall)
@@ -312,14 +315,14 @@ namespace LivingFactions.Tests
                 var p = new ZPackage();
                 p.Write(count);
                 p.Write(r.GetArray());
-                return new ZPackage(p.GetArray());
+                return Arrived(p);
             }
             var sizeBeyond = new ZPackage();
             sizeBeyond.Write(1);
             sizeBeyond.Write(1000);
-            sizeBeyond = new ZPackage(sizeBeyond.GetArray());
 
             string before = JsonConvert.SerializeObject(_hostSim.State);
+            // Too many arguments, an unknown tag, a float not finite, too long a string, too big a package, one cut short.
             foreach (var call in new[]
             {
                 War(17, p => { }),
@@ -330,9 +333,10 @@ namespace LivingFactions.Tests
                 War(3, p => { }),
             })
                 Rpc("LF_Call").Receive(GuestUid, call, true);
+            // No report, more bytes named than sent, pieces on no ground, pieces below none, too long a wall, one cut short.
             foreach (var report in new[]
             {
-                Report(0, 5, 30f, ""), sizeBeyond, Report(1, 5, float.NaN, ""), Report(1, -1, 30f, ""),
+                Report(0, 5, 30f, ""), Arrived(sizeBeyond), Report(1, 5, float.NaN, ""), Report(1, -1, 30f, ""),
                 Report(1, 5, 30f, new string('x', 513)), Report(2, 5, 30f, ""),
             })
                 Rpc("LF_Report").Receive(GuestUid, report, true);
