@@ -1,19 +1,33 @@
 /*
  * The road plan on a small simulated world of two settlements, planned over the stand-in terrain:
  * a road joins friendly neighbours, none joins factions at war or settlements beyond RoadReach.
+ * No world is hosted; the simulation and the land are put back as they were after each test.
  */
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using LivingFactions.Core;
+using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
 namespace LivingFactions.Tests
 {
-    public class RoadsTests
+    public class RoadsTests : IDisposable
     {
         static Settlement Home, Neighbour;
+        readonly Simulation _sim = SimHost.Sim;
+        readonly WorldGenerator _land = WorldGenerator.instance;
+
+        public void Dispose()
+        {
+            SimHost.Sim = _sim;
+            WorldGenerator.instance = _land;
+            Roads.Reset();
+        }
 
         /// <summary>Two camps of two factions at peace, the given distance apart along x.</summary>
         static void World(float apart)
@@ -51,6 +65,28 @@ namespace LivingFactions.Tests
             ModConfig.RoadReach.Value = 300f;
             Roads.StreetBearing(Home, 0);
             Assert.False(Roads.HasRoad(Home));
+        }
+    }
+
+    [Collection("game")]
+    public class WallTests
+    {
+        readonly Game _game;
+        public WallTests(Game game) { _game = game; }
+
+        [Fact]
+        public void AWallKeepsItsGatesOnTheNextPass()
+        {
+            Player me = _game.StartWorld("RoadsWall");
+            var at = me.transform.position;
+            var s = new Settlement { Id = 999, FactionId = SimHost.Sim.State.Factions[0].Id, Name = "Walled", Pos = new Vec2(at.x, at.z), Tier = Tier.City };
+            var gates = Roads.Crossings(s, 78f);
+            gates.Add(90f);
+            Blueprints.Wall(Blueprints.StyleFor(SimHost.Sim.State.Factions[0], s.Tier), s.Tier, gates, out string wall);
+            var b = new Building { Id = 1, Kind = BuildingKind.Palisade, State = BuildingState.Complete, Wall = wall };
+            s.Buildings.Add(b);
+            typeof(Materializer).GetMethod("SyncBuildings", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { s, 1 });
+            Assert.Equal(wall, b.Wall);
         }
     }
 }
