@@ -1015,9 +1015,9 @@ namespace LivingFactions
         /// too close to each other are merged; a banner hangs at each gate post.
         public static List<PieceSpec> Wall(BuildStyle style, Tier tier, List<float> gates, out string signature)
         {
-            // Town tier and above gets the wider ring; fuling and greydwarf styles keep stakes
-            // even then.
-            bool town = (int)tier >= (int)Tier.Town;
+            // City tier gets the wider ring, as Materializer and Roads measure it; fuling and
+            // greydwarf styles keep stakes even then.
+            bool town = (int)tier >= (int)Tier.City;
             bool stone = town && style.Id != "goblin" && style.Id != "root";
             float radius = town ? 78f : 60.5f;
             List<float> gateAngles = new List<float>();
@@ -1043,7 +1043,7 @@ namespace LivingFactions
             // through 360.
             gateAngles.Sort();
 
-            // Identifies the layout, e.g. "stakeT2:0.0,180.0" for a stake wall below town tier
+            // Identifies the layout, e.g. "stakeT2:0.0,180.0" for a stake wall below city tier
             // with two gates; the invariant culture keeps the decimal point fixed.
             signature = (stone ? "stone" : "stake") + (town ? "C" : "T") + "2:"
                 + string.Join(",", gateAngles.ConvertAll(g => g.ToString("0.0", CultureInfo.InvariantCulture)).ToArray());
