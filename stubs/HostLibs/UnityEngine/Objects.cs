@@ -214,7 +214,10 @@ namespace UnityEngine
         {
             foreach (Transform child in m_transform.m_children.ToList()) child.gameObject.Remove();
             m_transform.m_parent?.m_children.Remove(m_transform);
-            foreach (Component c in m_components.ToList()) c.Gone();
+            // Every behaviour hears OnDestroy while its siblings still stand; then all are gone.
+            List<Component> parts = m_components.ToList();
+            foreach (MonoBehaviour mb in parts.OfType<MonoBehaviour>()) mb.Leave();
+            foreach (Component c in parts) c.Gone();
             m_destroyed = true;
             s_all.Remove(this);
         }
@@ -327,10 +330,18 @@ namespace UnityEngine
         internal override void Gone()
         {
             if (m_destroyed) return;
-            Sleep();
-            if (m_awake) Send("OnDestroy");
+            Leave();
             m_destroyed = true;
             Loop.Live.Remove(this);
+        }
+
+        private bool m_left;
+        internal void Leave()
+        {
+            if (m_left) return;
+            m_left = true;
+            Sleep();
+            if (m_awake) Send("OnDestroy");
         }
 
         internal void Send(string message) { Loop.Send(this, message); }
