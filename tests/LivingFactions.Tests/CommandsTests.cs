@@ -39,6 +39,7 @@ namespace LivingFactions.Tests
             Assert.True(Utils.DistanceXZ(me.transform.position, new Vector3(s.Pos.X, 0f, s.Pos.Z)) < 1f);
             Game.Frames(300);
             string npcs = Run("npcs");
+            Assert.NotEmpty(FactionMember.All);
             Assert.All(FactionMember.All, m => Assert.Contains(m.Describe(), npcs));
         }
 
