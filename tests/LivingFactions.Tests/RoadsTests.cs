@@ -11,9 +11,18 @@ using Xunit;
 
 namespace LivingFactions.Tests
 {
-    public class RoadsTests
+    public class RoadsTests : System.IDisposable
     {
         static Settlement Home, Neighbour;
+        readonly ManualLogSource _log = Plugin.Log;
+
+        // The game the other tests share loads its own factions and keeps its own config and log.
+        public void Dispose()
+        {
+            SimHost.Sim = null;
+            if (Plugin.Instance != null) ModConfig.Bind(Plugin.Instance.Config);
+            Plugin.Log = _log;
+        }
 
         /// <summary>Two camps of two factions at peace, the given distance apart along x.</summary>
         static void World(float apart)

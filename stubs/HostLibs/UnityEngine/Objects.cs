@@ -214,6 +214,8 @@ namespace UnityEngine
         {
             foreach (Transform child in m_transform.m_children.ToList()) child.gameObject.Remove();
             m_transform.m_parent?.m_children.Remove(m_transform);
+            // Every behaviour hears OnDestroy before any of them is gone, so it still finds the others.
+            foreach (MonoBehaviour mb in m_components.OfType<MonoBehaviour>().ToList()) mb.Dying();
             foreach (Component c in m_components.ToList()) c.Gone();
             m_destroyed = true;
             s_all.Remove(this);
@@ -324,11 +326,16 @@ namespace UnityEngine
             if (m_enabledCalled) { m_enabledCalled = false; Send("OnDisable"); }
         }
 
+        internal void Dying()
+        {
+            Sleep();
+            if (m_awake) { m_awake = false; Send("OnDestroy"); }
+        }
+
         internal override void Gone()
         {
             if (m_destroyed) return;
-            Sleep();
-            if (m_awake) Send("OnDestroy");
+            Dying();
             m_destroyed = true;
             Loop.Live.Remove(this);
         }
