@@ -101,9 +101,10 @@ internal static class DiplomacyUI
                     : faction != null
                         ? Texts.Get("greet_" + SimHost.Sim.GetStanding(faction, player.GetPlayerID()))
                         : "";
+        // Input blocking is paired with the unblock in Close, so it is asked for only when the
+        // panel opens, not again while it shows.
+        if (!IsOpen) GUIManager.BlockInput(true);
         _panel.SetActive(true);
-        // Input blocking is paired with the unblock in Close.
-        GUIManager.BlockInput(true);
         Refresh();
     }
 

@@ -230,9 +230,9 @@ namespace LivingFactions
             // The inventory is (mostly) a full-screen panel: it would sit on top.
             if (InventoryGui.instance != null && InventoryGui.IsVisible())
                 InventoryGui.instance.Hide();
+            // Paired with the BlockInput(false) in Close, so asked for only when the panel opens.
+            if (!IsOpen) GUIManager.BlockInput(true);
             _panel.SetActive(true);
-            // Paired with the BlockInput(false) in Close.
-            GUIManager.BlockInput(true);
             Refresh();
         }
 

@@ -2,7 +2,8 @@
  * The stand-in's own frame driver, not a part of the engine: the host program calls Loop.Frame
  * about sixty times a second and Loop.Quit at the end. A frame advances Time, runs Start once and
  * then FixedUpdate, Update and LateUpdate of every live, enabled MonoBehaviour (found by name, as
- * the engine does), and steps the coroutines. Keys the host presses count as down for one frame.
+ * the engine does), and steps the coroutines. Keys the host presses count as down for one frame;
+ * Click clicks a button shown by its label.
  */
 using System;
 using System.Collections.Generic;
@@ -19,6 +20,20 @@ namespace UnityEngine.StandIn
 
         public static void Press(KeyCode key) { Input.s_held.Add(key); Input.s_down.Add(key); }
         public static void Release(KeyCode key) { Input.s_held.Remove(key); }
+
+        // Clicks the first button shown whose label holds the text, as the pointer would; false when none does.
+        public static bool Click(string label)
+        {
+            foreach (GameObject go in GameObject.s_all.ToList())
+            {
+                var button = go.activeInHierarchy ? go.GetComponent<UI.Button>() : null;
+                var text = button != null ? go.GetComponentInChildren<UI.Text>() : null;
+                if (text == null || text.text.IndexOf(label, StringComparison.Ordinal) < 0) continue;
+                button.onClick.Invoke();
+                return true;
+            }
+            return false;
+        }
 
         public static void Frame(float dt)
         {

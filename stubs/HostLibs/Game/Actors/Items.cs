@@ -31,6 +31,7 @@ public class ItemDrop : MonoBehaviour
         return drop;
     }
 
+    [System.Serializable]
     public class ItemData
     {
         public enum ItemType
@@ -83,6 +84,7 @@ public class ItemDrop : MonoBehaviour
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool showAll = false)
             => item.m_shared.m_name + "\n" + item.m_shared.m_description;
 
+        [System.Serializable]
         public class SharedData
         {
             public string m_name = "";

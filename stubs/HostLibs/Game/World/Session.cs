@@ -286,7 +286,9 @@ public static class WorldStart
             }
             else
             {
-                go.AddComponent<Humanoid>().m_name = name;
+                var creature = go.AddComponent<Humanoid>();
+                creature.m_name = name;
+                creature.m_boss = Array.IndexOf(Creatures, name) >= Array.IndexOf(Creatures, "Eikthyr");
                 go.AddComponent<MonsterAI>();
             }
             go.AddComponent<VisEquipment>();
