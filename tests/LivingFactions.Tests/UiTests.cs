@@ -221,7 +221,7 @@ namespace LivingFactions.Tests
             Rel(me).AtWar = false; Rel(me).Allied = true; Rel(me).Reputation = 50f;
             string ally = Buttons();
             Assert.All(trade.Concat(new[] { "ui_break", "ui_war", "ui_hunt" }), k => Assert.Contains(Texts.Get(k), ally));
-            Assert.DoesNotContain(Texts.Get("ui_alliance") + " (", ally);
+            Assert.DoesNotContain(Texts.Get("ui_alliance"), ally);
             Diplo("close");
         }
 
@@ -348,6 +348,11 @@ namespace LivingFactions.Tests
             Assert.Contains(Texts.FactionName(_f), pin.m_NamePinData.PinNameText.text);
             Text legend = Minimap.instance.m_largeRoot.GetComponentInChildren<Text>();
             Assert.Contains("■</color> " + Texts.FactionName(_f), legend.text);
+            ModConfig.MapZones.Value = false;
+            Game.Frames(130);
+            ModConfig.MapZones.Value = true;
+            Assert.DoesNotContain(pins, p => p.m_type == Minimap.PinType.EventArea);
+            Assert.False(legend.gameObject.activeSelf);
 
             Minimap.instance.m_mode = Minimap.MapMode.Small;
             ModConfig.MapNpcs.Value = false;
