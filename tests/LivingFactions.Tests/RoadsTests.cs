@@ -1,7 +1,8 @@
 /*
  * The road plan on a small simulated world of two settlements, planned over the stand-in terrain:
  * a road joins friendly neighbours, none joins factions at war or settlements beyond RoadReach.
- * No world is hosted; the simulation and the land are put back as they were after each test.
+ * No world is hosted; the simulation, the land, the config and the log are put back as they were
+ * after each test.
  */
 using System;
 using System.Collections.Generic;
@@ -21,12 +22,16 @@ namespace LivingFactions.Tests
         static Settlement Home, Neighbour;
         readonly Simulation _sim = SimHost.Sim;
         readonly WorldGenerator _land = WorldGenerator.instance;
+        readonly ManualLogSource _log = Plugin.Log;
 
         public void Dispose()
         {
             SimHost.Sim = _sim;
             WorldGenerator.instance = _land;
             Roads.Reset();
+            // The game's own config and log, which World bound elsewhere.
+            if (Plugin.Instance != null) ModConfig.Bind(Plugin.Instance.Config);
+            Plugin.Log = _log;
         }
 
         /// <summary>Two camps of two factions at peace, the given distance apart along x.</summary>
