@@ -214,9 +214,10 @@ namespace UnityEngine
         {
             foreach (Transform child in m_transform.m_children.ToList()) child.gameObject.Remove();
             m_transform.m_parent?.m_children.Remove(m_transform);
-            // Every behaviour hears OnDestroy before any of them is gone, so it still finds the others.
-            foreach (MonoBehaviour mb in m_components.OfType<MonoBehaviour>().ToList()) mb.Dying();
-            foreach (Component c in m_components.ToList()) c.Gone();
+            // Every behaviour hears OnDestroy while its siblings still stand; then all are gone.
+            List<Component> parts = m_components.ToList();
+            foreach (MonoBehaviour mb in parts.OfType<MonoBehaviour>()) mb.Leave();
+            foreach (Component c in parts) c.Gone();
             m_destroyed = true;
             s_all.Remove(this);
         }
@@ -326,18 +327,21 @@ namespace UnityEngine
             if (m_enabledCalled) { m_enabledCalled = false; Send("OnDisable"); }
         }
 
-        internal void Dying()
-        {
-            Sleep();
-            if (m_awake) { m_awake = false; Send("OnDestroy"); }
-        }
-
         internal override void Gone()
         {
             if (m_destroyed) return;
-            Dying();
+            Leave();
             m_destroyed = true;
             Loop.Live.Remove(this);
+        }
+
+        private bool m_left;
+        internal void Leave()
+        {
+            if (m_left) return;
+            m_left = true;
+            Sleep();
+            if (m_awake) Send("OnDestroy");
         }
 
         internal void Send(string message) { Loop.Send(this, message); }
