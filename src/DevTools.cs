@@ -209,6 +209,11 @@ internal static class DevTools
                 }
                 attempt++;
             }
+            if (attempt >= 30 && ZNet.instance == null)
+            {
+                Plugin.Log.LogWarning("[dev] autostart: could not join " + host + " after 30 tries, giving up");
+                yield break;
+            }
             string[] args = Environment.GetCommandLineArgs();
             // The password is the command-line argument right after "+password". If that flag or
             // its value is absent, the loop below is skipped.
