@@ -268,6 +268,7 @@ public class ObjectDB : MonoBehaviour
             && shared.m_itemType != ItemDrop.ItemData.ItemType.Customization;
         shared.m_maxStackSize = gear ? 1 : name == "Coins" ? 999 : 50;
         if (shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) shared.m_food = 10f;
+        if (shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon || shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) shared.m_damages.m_slash = 20f;
         return go;
     }
 

@@ -186,7 +186,7 @@ public static class WorldStart
     private static readonly string[] Creatures =
     {
         "Goblin", "GoblinBrute", "Dverger", "Greydwarf", "Draugr",
-        "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader"
+        "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader", "Boar"
     };
 
     public static FejdStartup Menu()
