@@ -1,6 +1,7 @@
 // Stand-in for the game's creature AI and body parts (BaseAI, MonsterAI, Pathfinding.AgentType,
 // VisEquipment, ZSyncAnimation, NpcTalk), written from the mod's calls. The AI keeps what it is
-// told (targets, alert, aggravation, patrol point, follow target); nothing walks.
+// told (targets, alert, aggravation, patrol point, follow target); nothing walks. A body's joints
+// carry copies of the models of what it holds.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -111,6 +112,67 @@ public class VisEquipment : MonoBehaviour
     public void SetModel(int index) => m_modelIndex = index;
     public void SetHairColor(Vector3 color) => m_hairColor = color;
     public void SetSkinColor(Vector3 color) => m_skinColor = color;
+
+    // The joints equipment hangs on, as empty children of the body at a grown man's height (x to the
+    // right, y up, z forward, metres).
+    public void MakeJoints()
+    {
+        Transform J(string name, float x, float y, float z)
+        {
+            var t = new GameObject(name).transform;
+            t.SetParent(transform, false);
+            t.localPosition = new Vector3(x, y, z);
+            return t;
+        }
+        m_rightHand = J("RightHand", 0.35f, 1.0f, 0.15f);
+        m_leftHand = J("LeftHand", -0.35f, 1.0f, 0.15f);
+        m_helmet = J("Helmet", 0f, 1.65f, 0f);
+        m_backMelee = J("BackMelee", 0.15f, 1.2f, -0.2f);
+        m_backTwohandedMelee = J("BackTwohandedMelee", 0f, 1.3f, -0.2f);
+        m_backShield = J("BackShield", 0f, 1.2f, -0.25f);
+        m_backBow = J("BackBow", -0.1f, 1.3f, -0.2f);
+        m_backTool = J("BackTool", -0.15f, 1.1f, -0.2f);
+        m_backAtgeir = J("BackAtgeir", 0.1f, 1.3f, -0.2f);
+    }
+
+    // After the frame's moves the body shows what its Humanoid holds: a copy of the item's `attach`
+    // model on the hand or helmet joint, and the hand items put away on a back joint by their kind.
+    void LateUpdate()
+    {
+        var h = GetComponent<Humanoid>();
+        if (h == null) return;
+        Show(ref m_rightItemInstance, h.m_rightItem, m_rightHand);
+        Show(ref m_leftItemInstance, h.m_leftItem, m_leftHand);
+        Show(ref m_helmetItemInstance, h.m_helmetItem, m_helmet);
+        Show(ref m_rightBackItemInstance, h.m_hiddenRightItem, Back(h.m_hiddenRightItem));
+        Show(ref m_leftBackItemInstance, h.m_hiddenLeftItem, Back(h.m_hiddenLeftItem));
+    }
+
+    void Show(ref GameObject instance, ItemDrop.ItemData item, Transform joint)
+    {
+        GameObject prefab = item != null ? item.m_dropPrefab : null;
+        Transform attach = prefab != null ? prefab.transform.Find("attach") : null;
+        if (instance != null && attach != null && instance.name == prefab.name && instance.transform.parent == joint) return;
+        if (instance != null) Object.Destroy(instance);
+        instance = null;
+        if (attach == null || joint == null) return;
+        instance = Object.Instantiate(attach.gameObject, joint);
+        instance.name = prefab.name;
+        instance.transform.localPosition = Vector3.zero;
+        instance.transform.localRotation = Quaternion.identity;
+    }
+
+    Transform Back(ItemDrop.ItemData item)
+    {
+        switch (item != null ? item.m_shared.m_itemType : ItemDrop.ItemData.ItemType.None)
+        {
+            case ItemDrop.ItemData.ItemType.Shield: return m_backShield;
+            case ItemDrop.ItemData.ItemType.Bow: return m_backBow;
+            case ItemDrop.ItemData.ItemType.Tool: return m_backTool;
+            case ItemDrop.ItemData.ItemType.TwoHandedWeapon: case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft: return m_backTwohandedMelee;
+            default: return m_backMelee;
+        }
+    }
 }
 
 public class ZSyncAnimation : MonoBehaviour

@@ -109,7 +109,7 @@ public class Humanoid : Character
     public RandomItem[] m_randomItems = new RandomItem[0];
 
     protected Inventory m_inventory;
-    protected ItemDrop.ItemData m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem,
+    protected internal ItemDrop.ItemData m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem,
         m_utilityItem, m_trinketItem, m_hiddenRightItem, m_hiddenLeftItem;
     string m_hairItem = "";
     string m_beardItem = "";

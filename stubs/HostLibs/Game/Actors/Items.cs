@@ -1,6 +1,6 @@
 // Stand-in for the game's items (ItemDrop with ItemData and SharedData, Inventory, ObjectDB, Recipe,
 // stations, PieceTable, Attack, Projectile), written from the mod's calls. ObjectDB holds a blank
-// placeholder prefab for each vanilla item name the mod asks for.
+// placeholder prefab for each vanilla item name the mod asks for; hand items and helmets have a model to wear.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -234,6 +234,12 @@ public class ObjectDB : MonoBehaviour
         "CookedMeat", "CookedDeerMeat", "Honey", "Raspberry", "Mushroom", "Carrot", "Turnip", "Barley", "BarleyFlour",
         "Hair1", "Hair2", "Hair3", "HairNone", "Beard1", "Beard2", "Beard3", "BeardNone"
     };
+    // The kinds shown as a model on a joint: hand items and helmets.
+    static readonly ItemDrop.ItemData.ItemType[] Attached =
+    {
+        ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon, ItemDrop.ItemData.ItemType.Bow,
+        ItemDrop.ItemData.ItemType.Shield, ItemDrop.ItemData.ItemType.Tool, ItemDrop.ItemData.ItemType.Torch, ItemDrop.ItemData.ItemType.Helmet
+    };
     static readonly string[] Foods = { "CookedMeat", "CookedDeerMeat", "Honey", "Raspberry", "Mushroom", "Carrot", "Turnip" };
 
     // The placeholders are kept under an inactive holder, as prefabs: they do not wake, and their copies do.
@@ -269,6 +275,18 @@ public class ObjectDB : MonoBehaviour
         shared.m_maxStackSize = gear ? 1 : name == "Coins" ? 999 : 50;
         if (shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) shared.m_food = 10f;
         if (shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon || shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) shared.m_damages.m_slash = 20f;
+        if (Attached.Contains(shared.m_itemType))
+        {
+            // The model worn on a joint: a strip 4 cm wide from 10 cm behind the joint to 80 cm past it.
+            var attach = new GameObject("attach", typeof(MeshFilter), typeof(MeshRenderer));
+            attach.transform.SetParent(go.transform, false);
+            attach.GetComponent<MeshFilter>().sharedMesh = new Mesh
+            {
+                name = name,
+                vertices = new[] { new Vector3(-0.02f, -0.1f, 0f), new Vector3(0.02f, -0.1f, 0f), new Vector3(0.02f, 0.8f, 0f), new Vector3(-0.02f, 0.8f, 0f) },
+                triangles = new[] { 0, 1, 2, 0, 2, 3 },
+            };
+        }
         return go;
     }
 

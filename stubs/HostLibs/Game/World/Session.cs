@@ -287,7 +287,7 @@ public static class WorldStart
                 go.AddComponent<Humanoid>().m_name = name;
                 go.AddComponent<MonsterAI>();
             }
-            go.AddComponent<VisEquipment>();
+            go.AddComponent<VisEquipment>().MakeJoints();
             go.AddComponent<ZSyncAnimation>();
             go.AddComponent<Rigidbody>();
             go.AddComponent<CapsuleCollider>();
