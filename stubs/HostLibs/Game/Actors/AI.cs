@@ -114,7 +114,7 @@ public class VisEquipment : MonoBehaviour
     public void SetSkinColor(Vector3 color) => m_skinColor = color;
 
     // The joints equipment hangs on, as empty children of the body at a grown man's height (x to the
-    // right, y up, z forward, metres).
+    // right, y up, z forward, metres), and the left forearm a shield rests on.
     public void MakeJoints()
     {
         Transform J(string name, float x, float y, float z)
@@ -133,6 +133,7 @@ public class VisEquipment : MonoBehaviour
         m_backBow = J("BackBow", -0.1f, 1.3f, -0.2f);
         m_backTool = J("BackTool", -0.15f, 1.1f, -0.2f);
         m_backAtgeir = J("BackAtgeir", 0.1f, 1.3f, -0.2f);
+        J("LeftForeArm", -0.35f, 1.02f, -0.15f);
     }
 
     // After the frame's moves the body shows what its Humanoid holds: a copy of the item's `attach`

@@ -275,15 +275,27 @@ public class ObjectDB : MonoBehaviour
         shared.m_maxStackSize = gear ? 1 : name == "Coins" ? 999 : 50;
         if (shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) shared.m_food = 10f;
         if (shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon || shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) shared.m_damages.m_slash = 20f;
+        if (name == "Hoe")
+        {
+            // What the hoe builds: one piece, a terrain tool that levels.
+            var level = new GameObject("hoe_level");
+            level.transform.SetParent(holder, false);
+            level.AddComponent<TerrainOp>().m_settings.m_level = true;
+            shared.m_buildPieces = go.AddComponent<PieceTable>();
+            shared.m_buildPieces.m_pieces.Add(level);
+        }
         if (Attached.Contains(shared.m_itemType))
         {
-            // The model worn on a joint: a strip 4 cm wide from 10 cm behind the joint to 80 cm past it.
+            // The model worn on a joint: a strip 4 cm wide from 10 cm behind the joint to 80 cm past it,
+            // or for a shield a board 60 cm square 6 cm under it.
             var attach = new GameObject("attach", typeof(MeshFilter), typeof(MeshRenderer));
             attach.transform.SetParent(go.transform, false);
             attach.GetComponent<MeshFilter>().sharedMesh = new Mesh
             {
                 name = name,
-                vertices = new[] { new Vector3(-0.02f, -0.1f, 0f), new Vector3(0.02f, -0.1f, 0f), new Vector3(0.02f, 0.8f, 0f), new Vector3(-0.02f, 0.8f, 0f) },
+                vertices = shared.m_itemType == ItemDrop.ItemData.ItemType.Shield
+                    ? new[] { new Vector3(-0.3f, -0.06f, -0.3f), new Vector3(0.3f, -0.06f, -0.3f), new Vector3(0.3f, -0.06f, 0.3f), new Vector3(-0.3f, -0.06f, 0.3f) }
+                    : new[] { new Vector3(-0.02f, -0.1f, 0f), new Vector3(0.02f, -0.1f, 0f), new Vector3(0.02f, 0.8f, 0f), new Vector3(-0.02f, 0.8f, 0f) },
                 triangles = new[] { 0, 1, 2, 0, 2, 3 },
             };
         }

@@ -269,7 +269,7 @@ public class TerrainComp : MonoBehaviour
         return view != null && view.IsOwner();
     }
 
-    private void DoOperation(Vector3 pos, Vector3 unused, TerrainOp.Settings settings) => InternalDoOperation(pos, unused, settings);
+    internal void DoOperation(Vector3 pos, Vector3 unused, TerrainOp.Settings settings) => InternalDoOperation(pos, unused, settings);
 
     // Levels the vertices within the level radius to pos.y (a square when m_square), eases those within
     // the smooth radius toward it by (1 - d/r)^power, and paints those within the paint radius.
@@ -319,10 +319,19 @@ public class TerrainComp : MonoBehaviour
     private void RPC_ApplyOperation(long sender, ZPackage pkg) => pkg.ReadVector3();
 }
 
-// A terrain tool's settings.
+// A terrain tool's settings. Coming alive in the world, it works the land on every tile in its reach
+// and is gone.
 public class TerrainOp : MonoBehaviour
 {
     public Settings m_settings = new Settings();
+
+    private void Awake()
+    {
+        var tiles = new List<Heightmap>();
+        Heightmap.FindHeightmap(transform.position, Mathf.Max(m_settings.m_levelRadius, Mathf.Max(m_settings.m_smoothRadius, m_settings.m_paintRadius)), tiles);
+        foreach (Heightmap tile in tiles) tile.GetAndCreateTerrainCompiler().DoOperation(transform.position, Vector3.zero, m_settings);
+        Destroy(gameObject);
+    }
 
     public class Settings
     {
