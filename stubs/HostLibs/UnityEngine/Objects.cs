@@ -214,6 +214,8 @@ namespace UnityEngine
         {
             foreach (Transform child in m_transform.m_children.ToList()) child.gameObject.Remove();
             m_transform.m_parent?.m_children.Remove(m_transform);
+            // Each behaviour hears OnDestroy while the others on the object still stand; then all are gone.
+            foreach (MonoBehaviour mb in m_components.OfType<MonoBehaviour>().ToList()) mb.Dying();
             foreach (Component c in m_components.ToList()) c.Gone();
             m_destroyed = true;
             s_all.Remove(this);
@@ -322,6 +324,14 @@ namespace UnityEngine
         {
             m_coroutines.Clear();
             if (m_enabledCalled) { m_enabledCalled = false; Send("OnDisable"); }
+        }
+
+        internal void Dying()
+        {
+            if (m_destroyed) return;
+            Sleep();
+            if (m_awake) Send("OnDestroy");
+            m_awake = false;
         }
 
         internal override void Gone()

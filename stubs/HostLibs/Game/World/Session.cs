@@ -219,6 +219,8 @@ public static class WorldStart
         var camera = new GameObject("_GameCamera", typeof(Camera), typeof(GameCamera));
         camera.transform.SetParent(s_root.transform, false);
         if (ObjectDB.instance == null) s_root.AddComponent<ObjectDB>();
+        // What Jotunn registered goes into this world's lists too, as into the first one's.
+        Jotunn.Managers.PrefabManager.Instance.Register();
 
         var spawn = new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f);
         ZoneSystem.instance.LoadAround(spawn);
