@@ -214,9 +214,10 @@ namespace UnityEngine
         {
             foreach (Transform child in m_transform.m_children.ToList()) child.gameObject.Remove();
             m_transform.m_parent?.m_children.Remove(m_transform);
-            // Each behaviour hears OnDestroy while the others on the object still stand; then all are gone.
-            foreach (MonoBehaviour mb in m_components.OfType<MonoBehaviour>().ToList()) mb.Dying();
-            foreach (Component c in m_components.ToList()) c.Gone();
+            // Every behaviour hears OnDestroy while its siblings still stand; then all are gone.
+            List<Component> parts = m_components.ToList();
+            foreach (MonoBehaviour mb in parts.OfType<MonoBehaviour>()) mb.Leave();
+            foreach (Component c in parts) c.Gone();
             m_destroyed = true;
             s_all.Remove(this);
         }
@@ -326,21 +327,21 @@ namespace UnityEngine
             if (m_enabledCalled) { m_enabledCalled = false; Send("OnDisable"); }
         }
 
-        internal void Dying()
-        {
-            if (m_destroyed) return;
-            Sleep();
-            if (m_awake) Send("OnDestroy");
-            m_awake = false;
-        }
-
         internal override void Gone()
         {
             if (m_destroyed) return;
-            Sleep();
-            if (m_awake) Send("OnDestroy");
+            Leave();
             m_destroyed = true;
             Loop.Live.Remove(this);
+        }
+
+        private bool m_left;
+        internal void Leave()
+        {
+            if (m_left) return;
+            m_left = true;
+            Sleep();
+            if (m_awake) Send("OnDestroy");
         }
 
         internal void Send(string message) { Loop.Send(this, message); }
