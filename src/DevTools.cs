@@ -4,8 +4,8 @@
  * command file. Each non-blank line goes through Commands.Run, and the line plus its outcome are
  * appended to the output file and the log. Autostart waits until the title menu has existed for
  * 1.5 seconds, then runs a coroutine. The coroutine creates or loads the lab character and selects
- * it. It then either joins a server, retrying and answering the password dialog, or builds a
- * private local world and starts it.
+ * it. It then either joins a server, retrying and answering the password dialog (giving up with a
+ * line after 30 tries), or builds a private local world and starts it.
  */
 using System;
 using System.Collections;

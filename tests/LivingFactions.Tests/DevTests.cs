@@ -5,6 +5,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -162,16 +163,10 @@ namespace LivingFactions.Tests
             Game.Type("lf gear SwordIron");
             Assert.Contains("slash 25.0, without the mark 20.0, x1.25", Game.Type("lf dmg keen"));
             Game.Type("lf shots reset");
-            new GameObject("arrow").AddComponent<Projectile>().Setup(FirstMember(), Vector3.forward);
+            new GameObject("arrow").AddComponent<Projectile>().Setup(FactionMember.All.First().Humanoid, Vector3.forward);
             Assert.Contains("settlement folk fired 1 projectiles", Game.Type("lf shots"));
             Assert.Contains("reputation 45", Game.Type("lf tradechest 1"));
             Assert.Contains("chest contents: Woodx20 Stonex10", Game.Type("lf chestinfo"));
-        }
-
-        static Character FirstMember()
-        {
-            foreach (FactionMember m in FactionMember.All) return m.Humanoid;
-            return null;
         }
     }
 }
