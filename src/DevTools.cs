@@ -4,8 +4,8 @@
  * command file. Each non-blank line goes through Commands.Run, and the line plus its outcome are
  * appended to the output file and the log. Autostart waits until the title menu has existed for
  * 1.5 seconds, then runs a coroutine. The coroutine creates or loads the lab character and selects
- * it. It then either joins a server, retrying and answering the password dialog, or builds a
- * private local world and starts it.
+ * it. It then either joins a server, retrying and answering the password dialog (giving up with a
+ * line after 30 tries), or builds a private local world and starts it.
  */
 using System;
 using System.Collections;
@@ -208,6 +208,11 @@ internal static class DevTools
                     Plugin.Log.LogInfo("[dev] autostart: not joining yet (" + e.Message + "), trying again");
                 }
                 attempt++;
+            }
+            if (attempt >= 30 && ZNet.instance == null)
+            {
+                Plugin.Log.LogWarning("[dev] autostart: could not join " + host + " after 30 tries, giving up");
+                yield break;
             }
             string[] args = Environment.GetCommandLineArgs();
             // The password is the command-line argument right after "+password". If that flag or

@@ -186,7 +186,7 @@ public static class WorldStart
     private static readonly string[] Creatures =
     {
         "Goblin", "GoblinBrute", "Dverger", "Greydwarf", "Draugr",
-        "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader"
+        "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader", "Boar"
     };
 
     public static FejdStartup Menu()
@@ -291,7 +291,7 @@ public static class WorldStart
                 creature.m_boss = Array.IndexOf(Creatures, name) >= Array.IndexOf(Creatures, "Eikthyr");
                 go.AddComponent<MonsterAI>();
             }
-            go.AddComponent<VisEquipment>();
+            go.AddComponent<VisEquipment>().MakeJoints();
             go.AddComponent<ZSyncAnimation>();
             go.AddComponent<Rigidbody>();
             go.AddComponent<CapsuleCollider>();
