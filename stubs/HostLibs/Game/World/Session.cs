@@ -192,6 +192,8 @@ public static class WorldStart
     public static FejdStartup Menu()
     {
         FejdStartup.instance = new GameObject("_Menu").AddComponent<FejdStartup>();
+        // The console is there at the title menu too.
+        Console.instance = FejdStartup.instance.gameObject.AddComponent<Console>();
         return FejdStartup.instance;
     }
 
