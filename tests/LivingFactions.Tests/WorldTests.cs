@@ -139,7 +139,7 @@ namespace LivingFactions.Tests
             ModConfig.MaxVisibleNpcs.Value = 5;
             try
             {
-                Settlement s = Visit("WPeople", 40, 900);
+                Settlement s = Visit("WPeople", 40, 2700);
                 Assert.All(SimHost.Sim.State.Factions.Select(Npcs.PrefabFor), p => Assert.NotNull(p.GetComponent<FactionMember>()));
                 Assert.Equal((true, false), (Npcs.PrefabFor(FactionOf(s)).GetComponent<Humanoid>() != null, Npcs.PrefabFor(FactionOf(s)).GetComponent<Player>() != null));
                 var people = People(s).Where(m => m.Role != NpcRole.Envoy).ToList();

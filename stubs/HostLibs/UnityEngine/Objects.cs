@@ -214,9 +214,10 @@ namespace UnityEngine
         {
             foreach (Transform child in m_transform.m_children.ToList()) child.gameObject.Remove();
             m_transform.m_parent?.m_children.Remove(m_transform);
-            // Each behaviour hears OnDestroy while its siblings still stand, as in the engine.
-            foreach (MonoBehaviour mb in m_components.OfType<MonoBehaviour>().ToList()) mb.Destroying();
-            foreach (Component c in m_components.ToList()) c.Gone();
+            // Every behaviour hears OnDestroy while its siblings still stand; then all are gone.
+            List<Component> parts = m_components.ToList();
+            foreach (MonoBehaviour mb in parts.OfType<MonoBehaviour>()) mb.Leave();
+            foreach (Component c in parts) c.Gone();
             m_destroyed = true;
             s_all.Remove(this);
         }
@@ -311,7 +312,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool m_awake, m_started, m_enabledCalled, m_dying;
+        internal bool m_awake, m_started, m_enabledCalled;
         internal List<Coroutine> m_coroutines = new List<Coroutine>();
 
         internal void Wake()
@@ -326,20 +327,21 @@ namespace UnityEngine
             if (m_enabledCalled) { m_enabledCalled = false; Send("OnDisable"); }
         }
 
-        internal void Destroying()
-        {
-            if (m_destroyed || m_dying) return;
-            m_dying = true;
-            Sleep();
-            if (m_awake) Send("OnDestroy");
-        }
-
         internal override void Gone()
         {
             if (m_destroyed) return;
-            Destroying();
+            Leave();
             m_destroyed = true;
             Loop.Live.Remove(this);
+        }
+
+        private bool m_left;
+        internal void Leave()
+        {
+            if (m_left) return;
+            m_left = true;
+            Sleep();
+            if (m_awake) Send("OnDestroy");
         }
 
         internal void Send(string message) { Loop.Send(this, message); }

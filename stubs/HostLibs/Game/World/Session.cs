@@ -186,12 +186,14 @@ public static class WorldStart
     private static readonly string[] Creatures =
     {
         "Goblin", "GoblinBrute", "Dverger", "Greydwarf", "Draugr",
-        "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader"
+        "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader", "Boar"
     };
 
     public static FejdStartup Menu()
     {
         FejdStartup.instance = new GameObject("_Menu").AddComponent<FejdStartup>();
+        // The console is there at the title menu too.
+        Console.instance = FejdStartup.instance.gameObject.AddComponent<Console>();
         return FejdStartup.instance;
     }
 
@@ -219,7 +221,7 @@ public static class WorldStart
         var camera = new GameObject("_GameCamera", typeof(Camera), typeof(GameCamera));
         camera.transform.SetParent(s_root.transform, false);
         if (ObjectDB.instance == null) s_root.AddComponent<ObjectDB>();
-        // Jotunn puts the mod's own prefabs and items into each world's new lists.
+        // Jotunn puts the mods' prefabs and items into each new world's lists.
         Jotunn.Managers.PrefabManager.Instance.Register();
 
         var spawn = new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f);
@@ -286,15 +288,16 @@ public static class WorldStart
             }
             else
             {
-                var body = go.AddComponent<Humanoid>();
-                body.m_name = name;
-                // The creatures after the first five are the bosses.
-                body.m_boss = Array.IndexOf(Creatures, name) >= 5;
+                var creature = go.AddComponent<Humanoid>();
+                creature.m_name = name;
+                creature.m_boss = Array.IndexOf(Creatures, name) >= Array.IndexOf(Creatures, "Eikthyr");
                 go.AddComponent<MonsterAI>();
             }
             // Bodies are on a layer of their own, out of the ground, piece and default layers.
             go.layer = LayerMask.NameToLayer("character");
-            go.AddComponent<VisEquipment>().m_isPlayer = name == "Player";
+            var body = go.AddComponent<VisEquipment>();
+            body.m_isPlayer = name == "Player";
+            body.MakeJoints();
             go.AddComponent<ZSyncAnimation>();
             go.AddComponent<Rigidbody>();
             go.AddComponent<CapsuleCollider>();
