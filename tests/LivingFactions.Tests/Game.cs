@@ -50,11 +50,10 @@ namespace LivingFactions.Tests
             return me;
         }
 
-        /// <summary>Leaves the world, as logging out does; the next frame unloads (and saves) the factions,
-        /// also a simulation a test outside the game left behind.</summary>
+        /// <summary>Leaves the world, as logging out does; the next frame unloads (and saves) the factions.</summary>
         public void LeaveWorld()
         {
-            if (ZNet.instance == null && !SimHost.Active) return;
+            if (ZNet.instance == null) return;
             WorldStart.Stop();
             Frames(1);
         }
