@@ -96,12 +96,13 @@ namespace LivingFactions.Tests
             Assert.Equal(ModConfig.PiecesPerFrame.Value, Pieces(s).Values.Sum(l => l.Count));
             Game.Frames(600);
             var pieces = Pieces(s);
-            foreach (Building b in s.Buildings.Where(b => b.State == BuildingState.Complete && b.Kind != BuildingKind.Farm))
+            foreach (Building b in s.Buildings.Where(b => b.State == BuildingState.Complete))
             {
                 Assert.True(pieces.ContainsKey(b.Id), b.Kind + " not built");
-                Assert.False(float.IsNaN(b.GroundY));
-                Defs.PlotTransform(s, Math.Max(0, b.Plot), out Vec2 at, out _);
-                Assert.True(b.Plot < 0 || ZoneSystem.instance.GetGroundHeight(new Vector3(s.Pos.X + at.X, 0f, s.Pos.Z + at.Z), out float y) && Math.Abs(y - b.GroundY) < 0.3f);
+                if (b.Plot < 0) continue;
+                Defs.PlotTransform(s, b.Plot, out Vec2 at, out _);
+                ZoneSystem.instance.GetGroundHeight(new Vector3(s.Pos.X + at.X, 0f, s.Pos.Z + at.Z), out float ground);
+                Assert.Equal(b.GroundY, ground, 0.3f);
             }
             Assert.Matches("pieces placed this session [1-9]", Game.Type("lf diag"));
         }
@@ -125,8 +126,7 @@ namespace LivingFactions.Tests
         [Fact]
         public void AnEnvoyKeepsATentOutsideTheSettlement()
         {
-            Settlement s = Visit("WEnvoy", 0, 0);
-            File.WriteAllText("/tmp/wj-seen.txt", Watch(900) + Game.Type("lf envoy") + Game.Type("lf diag"));
+            Settlement s = Visit("WEnvoy", 0, 900);
             Assert.True(EnvoyPost.PostOf(s, out Vector3 post, out _));
             Assert.Contains(Pieces(s), p => p.Key == EnvoyPost.BuildingId);
             FactionMember envoy = People(s).Single(m => m.Role == NpcRole.Envoy);
@@ -342,9 +342,10 @@ namespace LivingFactions.Tests
             chest.GetComponent<Piece>().SetCreator(me.GetPlayerID(), default);
             var inv = chest.GetComponent<Container>().GetInventory();
             inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 30);
-            Assert.Contains(Texts.Get("msg_chest_trade", Texts.Name(s.Name), inv.CountItems("$item_coins")).Split(' ')[0], Watch(1500));
+            string seen = Watch(1500);
             Assert.Equal(10, inv.CountItems("$item_wood"));
             Assert.True(inv.CountItems("$item_coins") > 0);
+            Assert.Contains(Texts.Get("msg_chest_trade", Texts.Name(s.Name), inv.CountItems("$item_coins")), seen);
         }
 
         [Fact]
@@ -393,12 +394,7 @@ namespace LivingFactions.Tests
             Assert.True(File.Exists(file));
             File.AppendAllText(file, "draugr_court relic Torch 2 5 0\r\ndraugr_court Mystery AxeBronze 1 90 -20 X extra\r\n");
             Game.Type("lf wares");
-            var was = System.Console.Out;
-            var seen = new StringWriter();
-            System.Console.SetOut(seen);
-            try { shield = Wares.For(draugr).Last(); }
-            finally { System.Console.SetOut(was); }
-            Assert.Contains("trade.cfg: skipped line 'draugr_court relic Torch 2 5 0'", seen.ToString());
+            Assert.Contains("trade.cfg: skipped line 'draugr_court relic Torch 2 5 0'", Watch(0, () => shield = Wares.For(draugr).Last()));
             Assert.Equal(("mystery", "AxeBronze", -20, "x"), (shield.Kind, shield.Item, shield.MinReputation, shield.Affix));
         }
 
