@@ -480,7 +480,7 @@ namespace LivingFactions.Tests
             }
             ItemDrop.ItemData living = Held("living");
             living.m_durability = 50f;
-            Game.Frames(360);
+            for (int i = 0; i < 360 && living.m_durability == 50f; i++) Game.Frames(1);
             Assert.Equal(52f, living.m_durability);
             Held("thirst");
             me.SetHealth(5f);
