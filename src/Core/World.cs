@@ -5,31 +5,6 @@ namespace LivingFactions.Core
 {
     // Plain data the simulation works on; nothing here knows the engine exists.
 
-    public class Building
-    {
-        public int Id;
-        public BuildingKind Kind;
-        public BuildingState State;
-        public float Work;
-        public int SpawnedPieces;
-
-        // Where the building sits in the settlement's yard, and the terrain revision
-        // that choice was made against.
-        public int Plot = -1;
-        public int TerrainRev;
-
-        // Ground height under the site, sampled once when the building started and then
-        // kept. A foundation grids up in the air and underbuilds down to that height, so
-        // it has to be the same every time the map asks; and not re-sampled a day later,
-        // after something has been built next to it, in case it is measured on top of
-        // what was put there.
-        public float GroundY = float.NaN;
-
-        // Bumped whenever the position on the ground changes, so anything that had already
-        // been placed there knows to be put elsewhere.
-        public int LayoutRev;
-    }
-
     public class Settlement
     {
         public int Id;
