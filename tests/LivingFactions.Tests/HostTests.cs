@@ -71,12 +71,27 @@ namespace LivingFactions.Tests
             Game.Type("lf skip 1");
             _game.LeaveWorld();
             _game.StartWorld("HostBroken");
-            var names = SimHost.Sim.State.Settlements.Select(s => s.Name).ToList();
+            // A new seed would start on day 0: the day skipped shows the state came from a file.
+            Assert.True(SimHost.Sim.State.Day >= 1);
             _game.LeaveWorld();
             string file = Directory.GetFiles(SimHost.DataDir, "HostBroken_*.json").Single();
             File.WriteAllText(file, "{ not json");
             _game.StartWorld("HostBroken");
-            Assert.Equal(names, SimHost.Sim.State.Settlements.Select(s => s.Name).ToList());
+            Assert.True(SimHost.Sim.State.Day >= 1);
+            // With the backup unreadable too, the newest kept copy in history/ serves.
+            _game.LeaveWorld();
+            File.WriteAllText(file, "{ not json");
+            File.WriteAllText(file + ".bak", "");
+            _game.StartWorld("HostBroken");
+            Assert.True(SimHost.Sim.State.Day >= 1);
+        }
+
+        [Fact]
+        public void AStateFromANewerVersionIsRefused()
+        {
+            Assert.Null(SimHost.ParseState("{\"Version\": 2}", "test state"));
+            Assert.Null(SimHost.ParseState("{ not json", "test state"));
+            Assert.NotNull(SimHost.ParseState("{\"Version\": 1}", "test state"));
         }
 
         [Fact]
