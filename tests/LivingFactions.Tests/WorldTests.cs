@@ -142,7 +142,8 @@ namespace LivingFactions.Tests
                 Settlement s = Visit("WPeople", 40, 2700);
                 Assert.All(SimHost.Sim.State.Factions.Select(Npcs.PrefabFor), p => Assert.NotNull(p.GetComponent<FactionMember>()));
                 Assert.Equal((true, false), (Npcs.PrefabFor(FactionOf(s)).GetComponent<Humanoid>() != null, Npcs.PrefabFor(FactionOf(s)).GetComponent<Player>() != null));
-                var people = People(s).Where(m => m.Role != NpcRole.Envoy).ToList();
+                // The residents: not the envoy, nor a caravan that happens to pass.
+                var people = People(s).Where(m => m.Role != NpcRole.Envoy && !Npcs.IsTemporary(m.Role)).ToList();
                 Assert.Equal(5, people.Count);
                 Assert.Single(people, m => m.Role == NpcRole.Chief);
                 Assert.Contains(people, m => m.Role == NpcRole.Guard);
