@@ -156,24 +156,13 @@ namespace LivingFactions
         }
 
         /// <summary>
-        /// One member of the settlement in the given role, set 0.3 m above the ground at the spot
-        /// and removed once the seconds have passed; null where there is no ground, or when the
-        /// instance has no FactionMember or ZDO (it is destroyed then).
+        /// One member of the settlement in the given role at the spot (Materializer.SpawnAt), removed
+        /// once the seconds have passed; null where it could not be placed.
         /// </summary>
         static FactionMember Spawn(GameObject prefab, Vector3 spot, Settlement s, NpcRole role, double seconds)
         {
-            if (!ZoneSystem.instance.GetGroundHeight(spot, out float ground)) return null;
-            spot.y = ground + 0.3f;
-            var go = Object.Instantiate(prefab, spot, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
-            var member = go.GetComponent<FactionMember>();
-            var view = go.GetComponent<ZNetView>();
-            if (member == null || view == null || view.GetZDO() == null)
-            {
-                Object.Destroy(go);
-                return null;
-            }
-            member.Setup(s.FactionId, s.Id, role, Random.Range(1, int.MaxValue));
-            member.Expire(seconds);
+            var member = Materializer.SpawnAt(prefab, spot, s, role);
+            if (member != null) member.Expire(seconds);
             return member;
         }
     }

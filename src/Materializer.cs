@@ -3463,9 +3463,16 @@ namespace LivingFactions
                 : role == NpcRole.Chief ? Random.Range(3f, 5f)
                 : Random.Range(4f, 8f);
             Vector3 pos = centre + new Vector3(Mathf.Cos(angle) * distance, 0f, Mathf.Sin(angle) * distance);
+            return SpawnAt(prefab, pos, s, role) != null;
+        }
+
+        /// <summary>One member of the settlement in the role, at the spot on the ground; null where
+        /// there is no ground or the instance is not a networked faction member.</summary>
+        internal static FactionMember SpawnAt(GameObject prefab, Vector3 pos, Settlement s, NpcRole role)
+        {
             if (!ZoneSystem.instance.GetGroundHeight(pos, out float ground))
             {
-                return false;
+                return null;
             }
 
             // Set 0.3 m above the ground.
@@ -3478,12 +3485,12 @@ namespace LivingFactions
                 // An instance lacking a faction member or a network ZDO is destroyed and counts as
                 // a failure.
                 Object.Destroy(go);
-                return false;
+                return null;
             }
 
             // Each spawn gets a random seed from 1 upward.
             member.Setup(s.FactionId, s.Id, role, Random.Range(1, int.MaxValue));
-            return true;
+            return member;
         }
 
         private static void RemoveNpc(ZDO zdo)
