@@ -93,7 +93,7 @@ namespace LivingFactions
         /// </summary>
         private const float MaxPadDrift = 2.5f;
         /// <summary>
-        /// Radius used for the war camp pad, which is the Kind None building of a settlement with a
+        /// Radius used for the war camp pad, which is the centre campfire of a settlement with a
         /// campaign id.
         /// </summary>
         private const float WarCampRadius = 8.5f;
@@ -531,7 +531,7 @@ namespace LivingFactions
             Dictionary<int, int> standing = CountPieces(s, centre);
             foreach (Building b in s.Buildings)
             {
-                // Farms, the Kind None building and unplotted buildings other than the palisade
+                // Farms, the centre campfire and unplotted buildings other than the palisade
                 // are never treated as ruins.
                 if (b.State != BuildingState.Complete || b.Kind == BuildingKind.Campfire ||
                     b.Kind == BuildingKind.Farm || (b.Plot < 0 && b.Kind != BuildingKind.Palisade))
@@ -990,7 +990,7 @@ namespace LivingFactions
             }
 
             var order = new List<Building>(s.Buildings);
-            // The war camp (Kind None) goes first, then the rest by ascending id.
+            // The centre campfire (the war camp's pad) goes first, then the rest by ascending id.
             order.Sort((x, y) => x.Kind == BuildingKind.Campfire && y.Kind != BuildingKind.Campfire ? -1
                 : y.Kind == BuildingKind.Campfire && x.Kind != BuildingKind.Campfire ? 1
                 : x.Id.CompareTo(y.Id));

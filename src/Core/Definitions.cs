@@ -252,16 +252,16 @@ namespace LivingFactions.Core
             return n;
         }
 
-        /// <summary>
-        /// Position and facing of a plot, relative to the settlement centre.
-        /// Per-settlement phase (seed) so buildings do not line up like a parking lot.
-        /// </summary>
         /// <summary>Where a settlement's plot lies from its centre, and which way it faces.</summary>
         public static void PlotTransform(Settlement s, int plot, out Vec2 offset, out float yawDeg)
         {
             PlotTransform(plot, s.Seed, out offset, out yawDeg);
         }
 
+        /// <summary>
+        /// Position and facing of a plot, relative to the settlement centre.
+        /// Per-settlement phase (seed) so buildings do not line up like a parking lot.
+        /// </summary>
         public static void PlotTransform(int plot, int seed, out Vec2 offset, out float yawDeg)
         {
             int ring = 0;
