@@ -4,6 +4,8 @@
  * is global, so each test sets it and Dispose puts English back.
  */
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 using LivingFactions.Core;
 using Xunit;
 
@@ -35,6 +37,15 @@ namespace LivingFactions.Tests
             Assert.Equal("no_such_key", Texts.Get("no_such_key"));
             Texts.Lang = 1;
             Assert.Equal("Купить: дерево ×5 за 40 монет", Texts.Get("ui_buy", 5, "дерево", 40));
+        }
+
+        [Fact]
+        public void EveryPolishItemNameHasAnEnglishOne()
+        {
+            var pl = (Dictionary<string, string>)typeof(Texts).GetMethod("Table_pl", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            foreach (var key in pl.Keys)
+                if (key.StartsWith("item")) Assert.True(Texts.Has(key), key);
+            Assert.Equal("Black Beak", Texts.Get("item_LF_BlackBeak"));
         }
 
         [Fact]
