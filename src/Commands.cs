@@ -101,7 +101,7 @@ namespace LivingFactions
             "duel <creature> <item> [mark|none] [hp%]   alone, the tally",
             "swing [secondary]",
             "mats <prefab>...   materials and lights, also to materials.txt",
-            "lang [code | mod <code>]",
+            "lang [game language, e.g. Polish | mod <code>]",
             "dmg [mark|none]   what the mark adds to the weapon in hand",
             "track [seconds]",
             "hoe <half size> <height> [border]",
