@@ -45,6 +45,7 @@ namespace LivingFactions.Tests
             Assert.Equal(2, Hired(me).Length);
             Run("diplo close");
             Run("tp " + SimHost.Sim.State.Settlements.Last(x => !x.Destroyed).Id);
+            Assert.Equal(2, Hired(me).Length);
             Assert.All(Hired(me), m => Assert.True(Vector3.Distance(m.transform.position, me.transform.position) < 4f));
         }
 

@@ -192,8 +192,9 @@ namespace LivingFactions.Tests
         {
             var s = Host("NetReport");
             var t = _hostSim.State.Settlements.First(x => x != s && x.Buildings.Count > 0);
+            ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = OtherUid, m_playerID = 3333, m_refPos = Centre(t) });
             Game.Frames(61);
-            // The guest builds in both places; only s is its own.
+            // The guest builds in both places; only s is its own, t the other guest's.
             void Build()
             {
                 AsGuest();
