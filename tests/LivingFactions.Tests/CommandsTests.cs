@@ -66,9 +66,16 @@ namespace LivingFactions.Tests
             Assert.Equal(s.Name + " (" + s.Id + ") founded for " + f.Name, founded);
             Assert.Equal(s.Name + " taken by " + g.Name, Run("capture " + s.Id + " " + g.Id));
             Assert.Equal(g.Id, s.FactionId);
-            int bands = state.Squads.Count;
-            Assert.Equal(Run("expedition " + s.Id + " Wood").StartsWith("expedition out of"), state.Squads.Count > bands);
+            // Far enough out that better ground for its metal lies within reach.
+            Settlement far = state.GetSettlement(g.CapitalId);
+            Assert.StartsWith("expedition out of " + far.Name + " for Metal", Run("expedition " + far.Id + " Metal"));
+            Assert.Equal((SquadKind.Expedition, far.Id, Res.Metal), (state.Squads.Last().Kind, state.Squads.Last().HomeId, state.Squads.Last().Goal));
             Assert.Equal("not at war with " + s.Name, Run("campaign " + f.Id + " " + s.Id));
+            SimHost.Sim.Rel(f, g).Treaty = Treaty.War;
+            Settlement home = state.GetSettlement(f.CapitalId);
+            home.Soldiers = 20f;
+            Assert.StartsWith("campaign ", Run("campaign " + f.Id + " " + s.Id));
+            Assert.Equal((SquadKind.Scouts, s.Id, home.Id), (state.Squads.Last().Kind, state.Squads.Last().TargetSettlementId, state.Squads.Last().HomeId));
             Assert.Equal(s.Name + " laid waste", Run("destroy " + s.Id));
             Assert.True(s.Destroyed);
         }
