@@ -52,7 +52,6 @@ namespace LivingFactions.Tests
             foreach (var f in sim.State.Factions)
                 Assert.Contains(sim.State.Settlements, s => s.Id == f.CapitalId && s.FactionId == f.Id && s.Tier == Tier.Camp);
             Assert.Contains(events, e => e.Kind == EventKind.SettlementFounded);
-            double day = sim.State.Day;
             sim.Seed();
             Assert.Equal(Defs.Cultures.Count, sim.State.Factions.Count);
         }
@@ -67,8 +66,7 @@ namespace LivingFactions.Tests
             Assert.Contains(EventKind.BuildingCompleted, kinds);
             Assert.Contains(EventKind.TierUp, kinds);
             Assert.Contains(EventKind.WarDeclared, kinds);
-            Assert.True(kinds.Contains(EventKind.ExpeditionOut) || kinds.Contains(EventKind.CampaignBegun) || kinds.Contains(EventKind.Migration)
-                || kinds.Contains(EventKind.OutpostFounded), string.Join(",", kinds));
+            Assert.True(kinds.Contains(EventKind.ExpeditionOut) || kinds.Contains(EventKind.CampaignBegun) || kinds.Contains(EventKind.Migration), string.Join(",", kinds));
         }
 
         [Fact]
