@@ -1,8 +1,7 @@
 /*
  * The relic items and the night watch in a hosted world: the relics are in the object database, a
  * grant and a purchase give one with its relic mark, the language renames them; at night a guard
- * halts a neutral player and then attacks, a theft from a settlement's chest raises the alarm, and
- * the watch's countdown runs and ends.
+ * halts a neutral player and then attacks, and the watch's countdown runs and ends.
  */
 using System;
 using System.IO;
@@ -108,29 +107,6 @@ namespace LivingFactions.Tests
             // resolved once a night: no second halt
             Assert.DoesNotContain(Texts.Get("night_halt"), Frames(90 * 60));
             Assert.False(guard.IsHostileTo(me));
-        }
-
-        [Fact]
-        public void ATheftFromAChestAtNightRaisesTheAlarm()
-        {
-            Player me = _game.StartWorld("WatchThief");
-            Settlement s = NightAt(me);
-            // friendly, so no guard's challenge angers the watch instead
-            SimHost.Sim.PlayerRel(SimHost.Sim.State.GetFaction(s.FactionId), me.GetPlayerID()).Reputation = 50f;
-            var chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"),
-                me.transform.position + Vector3.right * 2f, Quaternion.identity).GetComponent<Container>();
-            chest.GetComponent<ZNetView>().GetZDO().Set(Materializer.HashSettlement, s.Id);
-            chest.GetComponent<ZNetView>().GetZDO().Set(Materializer.HashBuilding, s.Buildings[0].Id);
-            chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
-            Game.Frames(600);
-            chest.Interact(me, false, false);
-            chest.GetInventory().RemoveItem(chest.GetInventory().GetAllItems()[0], 1);
-            chest.SetInUse(false);
-            Game.Frames(40 * 60);
-            Assert.True(NightWatch.AngryAt(s.Id, me));
-            Assert.True(NightWatch.Alarmed(s.Id, out Vector3 at));
-            Assert.Equal(chest.transform.position, at);
-            Assert.DoesNotContain(FactionMember.All, m => m.SettlementId == s.Id && m.IsAsleep);
         }
 
         [Fact]

@@ -374,12 +374,16 @@ namespace LivingFactions.Tests
             Settlement s = Visit("WThief", 40, 300);
             Player me = Player.m_localPlayer;
             Container shelf = Chests(s, BuildingKind.Storehouse).First(c => c.GetInventory().CountItems("$item_wood") > 0);
+            // friendly, so no guard's challenge angers the watch instead
+            SimHost.Sim.PlayerRel(FactionOf(s), me.GetPlayerID()).Reputation = 50f;
             EnvMan.instance.m_debugTime = 0f;
             string seen = Watch(1, () => Use(shelf, me, "Wood", -5));
             Assert.Contains("[night thief] chest opened in " + s.Name, seen);
             Assert.Matches(Texts.Get("msg_thief_count", "[0-9]+"), seen);
             Assert.Contains(Texts.Get("msg_thief_alarm", Texts.Name(s.Name)), Watch(1900));
             Assert.True(NightWatch.AngryAt(s.Id, me));
+            Assert.True(NightWatch.Alarmed(s.Id, out Vector3 at));
+            Assert.Equal(shelf.transform.position, at);
         }
 
         [Fact]
