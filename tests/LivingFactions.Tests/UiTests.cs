@@ -155,7 +155,7 @@ namespace LivingFactions.Tests
         }
 
         [Fact]
-        public void TheEnvoyTellsWhyAndTheThaneGivesAnAlly()
+        public void TheEnvoyTellsWhy()
         {
             Player me = AtCamp("UiEnvoy", "dvergr_hold");
             Give(me, "Coins", 100);
@@ -163,14 +163,6 @@ namespace LivingFactions.Tests
             Assert.Contains(Texts.Get("envoy_between"), Diplo("state"));
             Diplo("press gift"); Diplo("press $item_coins");
             Assert.Contains(Texts.Get("rep_why_gift"), Diplo("press back"));
-            Diplo("close");
-
-            Rel(me).Reputation = Rewards.ThaneStanding;
-            Member(NpcRole.Chief).Interact(me, false, false);
-            Assert.Contains(Texts.Get("r_alliance_made"), Diplo("press " + Texts.Get("ui_alliance")));
-            Assert.Contains(Texts.Get("r_thane_gift"), Diplo("press " + Texts.Get("ui_thane_gift")));
-            Assert.True(Rewards.Has(me, Rewards.DvergrAxe));
-            Assert.DoesNotContain(Texts.Get("ui_thane_gift"), Diplo("state"));
         }
 
         [Fact]

@@ -440,7 +440,7 @@ namespace LivingFactions.Tests
             Player me = Player.m_localPlayer;
             PlayerRelation rel = SimHost.Sim.PlayerRel(FactionOf(s), me.GetPlayerID());
             rel.Allied = true;
-            rel.Reputation = Rewards.ThaneStanding + 5;
+            rel.Reputation = Rewards.ThaneStanding;
             Game.Type("lf diplo open chief");
             Assert.Contains(Texts.Get("r_thane_gift"), Game.Type("lf diplo press " + Texts.Get("ui_thane_gift")));
             Assert.DoesNotContain(Texts.Get("ui_thane_gift"), Game.Type("lf diplo state"));
