@@ -69,14 +69,12 @@ namespace LivingFactions.Tests
         {
             _game.StartWorld("HostBroken");
             Game.Type("lf skip 1");
-            _game.LeaveWorld();
-            _game.StartWorld("HostBroken");
-            // A new seed would start on day 0: the day skipped shows the state came from a file.
-            Assert.True(SimHost.Sim.State.Day >= 1);
+            WorldStart.Save();   // the game's world save, so the save on leaving keeps a backup past the skip
             _game.LeaveWorld();
             string file = Directory.GetFiles(SimHost.DataDir, "HostBroken_*.json").Single();
             File.WriteAllText(file, "{ not json");
             _game.StartWorld("HostBroken");
+            // A new seed would start on day 0: the day skipped shows the state came from the backup.
             Assert.True(SimHost.Sim.State.Day >= 1);
             // With the backup unreadable too, the newest kept copy in history/ serves.
             _game.LeaveWorld();

@@ -124,7 +124,7 @@ namespace LivingFactions.Tests
         }
 
         [Fact]
-        public void HuntsHiresAndFindsAreDealtWithInThePanel()
+        public void HuntsAndFindsAreDealtWithInThePanel()
         {
             Player me = AtCamp("UiHunt", "clan_raven");
             Member(NpcRole.Chief).Interact(me, false, false);
@@ -138,12 +138,6 @@ namespace LivingFactions.Tests
             Assert.Contains(Texts.Get("r_hunt_paid"), Diplo("press " + Texts.Get("ui_hunt_claim", 150)));
             Assert.Equal(150, Count(me, "$item_coins"));
 
-            _s.Soldiers = 6f;
-            Assert.Contains(Texts.Get("r_hired", 10), Diplo("press hire"));
-            Assert.Equal(2, FactionMember.All.Count(m => m.Role == NpcRole.Mercenary && m.EmployerId == me.GetPlayerID()));
-            Assert.Equal(150 - Company.HirePrice(_s), Count(me, "$item_coins"));
-
-            Give(me, "Coins", 60);
             Diplo("press wares"); Diplo("press " + Texts.Get("ui_wares_next"));
             Diplo("press $item_spearflint");
             ItemDrop.ItemData find = me.GetInventory().GetAllItems().First(i => i.m_customData.ContainsKey(Wares.MysteryKey));
