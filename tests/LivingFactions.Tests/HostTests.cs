@@ -6,6 +6,7 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx;
+using BepInEx.Configuration;
 using LivingFactions.Core;
 using UnityEngine;
 using Xunit;
@@ -22,7 +23,8 @@ namespace LivingFactions.Tests
         public void TheProgramStartsWithItsConfigPatchesAndCommand()
         {
             string cfg = File.ReadAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"));
-            Assert.Equal(53, cfg.Split('\n').Count(l => l.Length > 0 && !l.StartsWith("#") && !l.StartsWith("[") && l.Contains(" = ")));
+            Assert.All(typeof(ModConfig).GetFields().Where(f => typeof(ConfigEntryBase).IsAssignableFrom(f.FieldType)),
+                f => Assert.Contains("\n" + ((ConfigEntryBase)f.GetValue(null)).Key + " = ", cfg));
             string log = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
             Assert.Contains("Living Factions 0.8.1 loaded", log);
             Assert.NotEmpty(HarmonyLib.Harmony.GetAllPatchedMethods());
@@ -95,13 +97,20 @@ namespace LivingFactions.Tests
         [Fact]
         public void SettingsInTheCfgReachTheNextWorld()
         {
-            ModConfig.Wars.Value = false;
+            // The .cfg edited by hand and read again, as on the game's next start.
+            string cfg = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), was = File.ReadAllText(cfg);
+            File.WriteAllText(cfg, was.Replace("\nWars = true", "\nWars = false"));
+            ModConfig.Bind(new ConfigFile(cfg));
             try
             {
                 _game.StartWorld("HostPeace");
                 Assert.False(SimHost.Sim.Balance.EnableWars);
             }
-            finally { ModConfig.Wars.Value = true; }
+            finally
+            {
+                File.WriteAllText(cfg, was);
+                ModConfig.Bind(Plugin.Instance.Config);
+            }
         }
     }
 }

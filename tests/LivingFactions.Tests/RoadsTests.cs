@@ -7,7 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
+using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using LivingFactions.Core;
@@ -82,15 +82,17 @@ namespace LivingFactions.Tests
         [Fact]
         public void AWallKeepsItsGatesOnTheNextPass()
         {
-            Player me = _game.StartWorld("RoadsWall");
-            var at = me.transform.position;
-            var s = new Settlement { Id = 999, FactionId = SimHost.Sim.State.Factions[0].Id, Name = "Walled", Pos = new Vec2(at.x, at.z), Tier = Tier.City };
-            var gates = Roads.Crossings(s, 78f);
+            _game.StartWorld("RoadsWall");
+            Settlement s = SimHost.Sim.State.Settlements.First(x => !x.Destroyed);
+            var gates = Roads.Crossings(s, 60.5f);
             gates.Add(90f);
-            Blueprints.Wall(Blueprints.StyleFor(SimHost.Sim.State.Factions[0], s.Tier), s.Tier, gates, out string wall);
-            var b = new Building { Id = 1, Kind = BuildingKind.Palisade, State = BuildingState.Complete, Wall = wall };
+            Blueprints.Wall(Blueprints.StyleFor(SimHost.Sim.State.GetFaction(s.FactionId), s.Tier), s.Tier, gates, out string wall);
+            var b = new Building { Id = s.NextBuildingId++, Kind = BuildingKind.Palisade, State = BuildingState.Complete, Wall = wall };
             s.Buildings.Add(b);
-            typeof(Materializer).GetMethod("SyncBuildings", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { s, 1 });
+            // The materializer's passes over the settlement the player stands in put the wall up.
+            Commands.Run("tp " + s.Id);
+            Game.Frames(300);
+            Assert.True(b.SpawnedPieces > 0);
             Assert.Equal(wall, b.Wall);
         }
     }
