@@ -3,6 +3,7 @@
 // stand-in's own entry (not the game's) that sets up a hosted world with the local player in it.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -64,25 +65,33 @@ public class FileHelpers
 
 public enum SaveDataType { World, Character }
 
-// A world file holds its uid and seed, one a line, under <save path>/worlds.
+// A world file holds its uid, seed and network clock (seconds), one a line, under <save path>/worlds.
 public class World
 {
     public string m_name;
     public long m_uid;
     public int m_seed;
+    internal double m_netTime;
+
+    private static string FilePath(string name) => Path.Combine(Utils.GetSaveDataPath(), "worlds", name + ".fwl");
 
     public static World GetCreateWorld(string name, FileHelpers.FileSource source)
     {
-        string dir = Path.Combine(Utils.GetSaveDataPath(), "worlds"), file = Path.Combine(dir, name + ".fwl");
-        if (File.Exists(file))
+        if (File.Exists(FilePath(name)))
         {
-            string[] lines = File.ReadAllLines(file);
-            return new World { m_name = name, m_uid = long.Parse(lines[0]), m_seed = int.Parse(lines[1]) };
+            string[] lines = File.ReadAllLines(FilePath(name));
+            return new World { m_name = name, m_uid = long.Parse(lines[0]), m_seed = int.Parse(lines[1]),
+                m_netTime = lines.Length > 2 ? double.Parse(lines[2], CultureInfo.InvariantCulture) : 0.0 };
         }
         var world = new World { m_name = name, m_uid = (uint)name.GetStableHashCode(), m_seed = (name + "/seed").GetStableHashCode() };
-        Directory.CreateDirectory(dir);
-        File.WriteAllLines(file, new[] { world.m_uid.ToString(), world.m_seed.ToString() });
+        world.Save();
         return world;
+    }
+
+    internal void Save()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath(m_name)));
+        File.WriteAllLines(FilePath(m_name), new[] { m_uid.ToString(), m_seed.ToString(), m_netTime.ToString("R", CultureInfo.InvariantCulture) });
     }
 }
 
@@ -176,8 +185,9 @@ public class FejdStartup : MonoBehaviour
     }
 }
 
-// The stand-in's own entry, not the game's: the title menu, and a named world hosted on this machine with
-// the local player standing at its centre. Also makes the blank placeholder prefabs ZNetScene holds.
+// The stand-in's own entry, not the game's: the title menu, and a named world hosted on this machine at the
+// clock its file keeps, with the local player standing at its centre. Also makes the blank placeholder
+// prefabs ZNetScene holds.
 public static class WorldStart
 {
     private static GameObject s_root;
@@ -197,7 +207,7 @@ public static class WorldStart
         return FejdStartup.instance;
     }
 
-    public static Player Start(World world, PlayerProfile profile, double time = 0.0)
+    public static Player Start(World world, PlayerProfile profile)
     {
         Stop();
         s_root = new GameObject("_World");
@@ -206,7 +216,7 @@ public static class WorldStart
         WorldGenerator.instance = new WorldGenerator();
         ZNetScene.instance = s_root.AddComponent<ZNetScene>();
         ZNet.instance = s_root.AddComponent<ZNet>();
-        ZNet.instance.Host(world, time);
+        ZNet.instance.Host(world, world.m_netTime);
         ZoneSystem.instance = s_root.AddComponent<ZoneSystem>();
         EnvMan.instance = s_root.AddComponent<EnvMan>();
         Hud.instance = s_root.AddComponent<Hud>();
@@ -233,8 +243,15 @@ public static class WorldStart
         return player;
     }
 
-    // The game's world save: whoever listens to ZNet.WorldSaveStarted writes its part.
-    public static void Save() => ZNet.WorldSaveStarted?.Invoke();
+    // The game's world save: whoever listens to ZNet.WorldSaveStarted writes its part, and the world
+    // file keeps the clock.
+    public static void Save()
+    {
+        ZNet.WorldSaveStarted?.Invoke();
+        World world = ZNet.instance.GetWorld();
+        world.m_netTime = ZNet.instance.GetTimeSeconds();
+        world.Save();
+    }
 
     // Leaves the world, as logging out does: every object of it is destroyed.
     public static void Stop()
