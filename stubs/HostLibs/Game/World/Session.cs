@@ -195,8 +195,8 @@ public static class WorldStart
 
     private static readonly string[] Creatures =
     {
-        "Goblin", "GoblinBrute", "Dverger", "Greydwarf", "Draugr",
-        "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader", "Boar"
+        "Goblin", "GoblinBrute", "Dverger", "Greydwarf", "Draugr", "Boar",
+        "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader"
     };
 
     public static FejdStartup Menu()
