@@ -341,9 +341,9 @@ public class ZNetView : MonoBehaviour
     }
 }
 
-// The prefabs by name and the live object of each ZDO. Items are ObjectDB's; any other vanilla name
-// asked for gets a blank placeholder prefab (WorldStart.Placeholder). Names with the mod's "LF_" prefix
-// are its own prefabs, registered into m_prefabs, and get none.
+// The prefabs by name and the live object of each ZDO. Items are ObjectDB's; a name of the game's other
+// prefabs that WorldStart knows gets a blank placeholder prefab (WorldStart.Placeholder) when first asked
+// for. Any other name is a prefab only once registered into m_prefabs.
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
@@ -366,7 +366,7 @@ public class ZNetScene : MonoBehaviour
     {
         GameObject prefab = m_prefabs.Find(p => p != null && p.name == name);
         if (prefab == null && ObjectDB.instance != null) prefab = ObjectDB.instance.GetItemPrefab(name);
-        if (prefab == null && !name.StartsWith("LF_"))
+        if (prefab == null && WorldStart.Knows(name))
         {
             prefab = WorldStart.Placeholder(name);
             m_prefabs.Add(prefab);

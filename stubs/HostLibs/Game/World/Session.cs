@@ -198,6 +198,28 @@ public static class WorldStart
         "Goblin", "GoblinBrute", "Dverger", "Greydwarf", "Draugr", "Boar",
         "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader"
     };
+    // The game's other prefabs the mod's code asks for by name: the player, the terrain compiler, pieces,
+    // crops and saplings. ZNetScene makes a placeholder for these and no other names.
+    private static readonly string[] Prefabs =
+    {
+        "Player", "_TerrainCompiler", "bed", "goblin_bed", "goblin_strawpile", "piece_cookingstation", "piece_chest_wood",
+        "piece_chest_barrel", "Cart", "CargoCrate", "piece_beehive", "fire_pit", "fire_pit_haldor", "forge", "piece_table",
+        "piece_workbench_ext1", "piece_workbench_ext2", "piece_stonecutter", "piece_groundtorch_wood", "piece_groundtorch",
+        "piece_walltorch", "piece_sharpstakes", "piece_throne01", "piece_bench01", "piece_logbench01", "piece_banner01",
+        "piece_banner02", "piece_banner03", "piece_banner04", "piece_banner05", "piece_banner06", "piece_banner07",
+        "piece_banner08", "piece_banner09", "piece_banner10", "piece_banner11", "rug_deer", "rug_wolf", "bar_copper_stack",
+        "bone_stack", "coal_pile", "stone_pile", "wood_stack", "wood_core_stack", "root07", "root11", "Greydwarf_Root",
+        "goblin_banner", "goblin_pole", "goblin_pole_small", "goblin_roof_45d", "goblin_roof_cap", "goblin_totempole",
+        "goblin_woodwall_2m", "darkwood_pole", "darkwood_raven", "darkwood_wolf", "darkwood_roof", "darkwood_roof_45",
+        "darkwood_roof_ocorner_45", "darkwood_roof_top", "darkwood_roof_top_45", "stake_wall", "stone_arch", "stone_floor_2x2",
+        "stone_pillar", "stone_wall_2x1", "stone_wall_4x2", "wood_door", "wood_fence", "wood_floor", "wood_pole", "wood_pole2",
+        "wood_pole_log", "wood_pole_log_4", "wood_roof", "wood_roof_45", "wood_roof_ocorner_45", "wood_roof_top",
+        "wood_roof_top_45", "wood_stepladder", "wood_wall_half", "wood_wall_log", "wood_wall_roof", "wood_wall_roof_45",
+        "wood_wall_roof_top", "wood_wall_roof_top_45", "woodwall", "Pickable_Barley", "Pickable_Carrot", "Pickable_Flax",
+        "Pickable_Turnip", "Beech_Sapling", "Birch_Sapling", "Oak_Sapling", "PineTree_Sapling", "FirTree_Sapling"
+    };
+
+    internal static bool Knows(string name) => Array.IndexOf(Creatures, name) >= 0 || Array.IndexOf(Prefabs, name) >= 0;
 
     public static FejdStartup Menu()
     {
