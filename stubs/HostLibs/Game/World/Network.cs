@@ -58,12 +58,17 @@ public class ZNet : MonoBehaviour
     public Vector3 GetReferencePosition() =>
         Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
 
+    // The local player and each peer's player, where its machine last told it stood.
     public List<PlayerInfo> GetPlayerList()
     {
         var list = new List<PlayerInfo>();
         if (Player.m_localPlayer != null)
         {
             list.Add(new PlayerInfo { m_position = Player.m_localPlayer.transform.position });
+        }
+        foreach (ZNetPeer peer in m_peers)
+        {
+            list.Add(new PlayerInfo { m_position = peer.m_refPos });
         }
         return list;
     }
