@@ -295,12 +295,8 @@ namespace LivingFactions.Tests
             Player me = _game.StartWorld("WGround");
             Vector3 at = me.transform.position + new Vector3(20f, 0f, 0f);
             Assert.False(Materializer.PlayerWorkedNear(at, 1f));
-            var pkg = new ZPackage();
-            pkg.Write(at);
-            pkg = new ZPackage(pkg.GetArray());
-            var tiles = new List<Heightmap>();
-            Heightmap.FindHeightmap(at, 0f, tiles);
-            HarmonyLib.Traverse.Create(tiles[0].GetAndCreateTerrainCompiler()).Method("RPC_ApplyOperation", 0L, pkg).GetValue();
+            GameObject level = ObjectDB.instance.GetItemPrefab("Hoe").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces[0];
+            UnityEngine.Object.Instantiate(level, at, Quaternion.identity);
             Assert.True(Materializer.PlayerWorkedNear(at, 1f));
         }
 

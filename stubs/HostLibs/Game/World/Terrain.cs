@@ -314,13 +314,19 @@ public class TerrainComp : MonoBehaviour
     // The arrays are this stand-in's only store; nothing more to write.
     private void Save(bool paintOnly) { }
 
-    // A player's edit arrives here; its position is all this stand-in reads of it.
+    // A terrain tool's edit arrives here as a package: its position, then its settings.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void RPC_ApplyOperation(long sender, ZPackage pkg) => pkg.ReadVector3();
+    internal void RPC_ApplyOperation(long sender, ZPackage pkg)
+    {
+        Vector3 pos = pkg.ReadVector3();
+        var settings = new TerrainOp.Settings();
+        settings.Deserialize(pkg);
+        DoOperation(pos, Vector3.zero, settings);
+    }
 }
 
-// A terrain tool's settings. Coming alive in the world, it works the land on every tile in its reach
-// and is gone.
+// A terrain tool's settings. Coming alive in the world, it sends its work to the compiler of every tile
+// in its reach and is gone.
 public class TerrainOp : MonoBehaviour
 {
     public Settings m_settings = new Settings();
@@ -329,7 +335,10 @@ public class TerrainOp : MonoBehaviour
     {
         var tiles = new List<Heightmap>();
         Heightmap.FindHeightmap(transform.position, Mathf.Max(m_settings.m_levelRadius, Mathf.Max(m_settings.m_smoothRadius, m_settings.m_paintRadius)), tiles);
-        foreach (Heightmap tile in tiles) tile.GetAndCreateTerrainCompiler().DoOperation(transform.position, Vector3.zero, m_settings);
+        var pkg = new ZPackage();
+        pkg.Write(transform.position);
+        m_settings.Serialize(pkg);
+        foreach (Heightmap tile in tiles) tile.GetAndCreateTerrainCompiler().RPC_ApplyOperation(ZNet.GetUID(), new ZPackage(pkg.GetArray()));
         Destroy(gameObject);
     }
 
@@ -345,6 +354,34 @@ public class TerrainOp : MonoBehaviour
         public bool m_paintCleared;
         public TerrainModifier.PaintType m_paintType;
         public float m_paintRadius;
+
+        internal void Serialize(ZPackage pkg)
+        {
+            pkg.Write(m_level);
+            pkg.Write(m_raise);
+            pkg.Write(m_levelRadius);
+            pkg.Write(m_square);
+            pkg.Write(m_smooth);
+            pkg.Write(m_smoothRadius);
+            pkg.Write(m_smoothPower);
+            pkg.Write(m_paintCleared);
+            pkg.Write((int)m_paintType);
+            pkg.Write(m_paintRadius);
+        }
+
+        internal void Deserialize(ZPackage pkg)
+        {
+            m_level = pkg.ReadBool();
+            m_raise = pkg.ReadBool();
+            m_levelRadius = pkg.ReadSingle();
+            m_square = pkg.ReadBool();
+            m_smooth = pkg.ReadBool();
+            m_smoothRadius = pkg.ReadSingle();
+            m_smoothPower = pkg.ReadSingle();
+            m_paintCleared = pkg.ReadBool();
+            m_paintType = (TerrainModifier.PaintType)pkg.ReadInt();
+            m_paintRadius = pkg.ReadSingle();
+        }
     }
 }
 
