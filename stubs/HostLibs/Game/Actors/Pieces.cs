@@ -57,6 +57,7 @@ public class WearNTear : MonoBehaviour
     ZNetView m_nview;
     public float m_health = 100f;
     float m_healthNow;
+    float m_wearTimer;
 
     void Awake()
     {
@@ -64,18 +65,36 @@ public class WearNTear : MonoBehaviour
         m_healthNow = m_health;
     }
 
-    // The game's wear timer calls this now and then: the weather takes a hundredth of the piece's
-    // health each time. Support is not modelled.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    void UpdateWear() => m_healthNow -= m_health * 0.01f;
+    // The wear timer: every five seconds the piece's wear is looked at.
+    void Update()
+    {
+        m_wearTimer += Time.deltaTime;
+        if (m_wearTimer < 5f) return;
+        m_wearTimer = 0f;
+        UpdateWear();
+    }
 
-    // Takes the hit's total damage; at no health the piece drops its resources and is gone.
+    // The weather takes a hundredth of the piece's health each time; at none it breaks. Support is
+    // not modelled.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void UpdateWear()
+    {
+        m_healthNow -= m_health * 0.01f;
+        if (m_healthNow <= 0f) Break();
+    }
+
+    // Takes the hit's total damage; at no health the piece breaks.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (m_healthNow <= 0f) return;
         m_healthNow -= hit.GetTotalDamage();
-        if (m_healthNow > 0f) return;
+        if (m_healthNow <= 0f) Break();
+    }
+
+    // A broken piece drops its resources and is gone.
+    void Break()
+    {
         var piece = GetComponent<Piece>();
         if (piece != null) piece.DropResources();
         var drops = GetComponent<DropOnDestroyed>();
