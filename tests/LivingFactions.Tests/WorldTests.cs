@@ -490,26 +490,16 @@ namespace LivingFactions.Tests
         public void AWoodcuttersEighthSwingFellsATreeWhoseLogsVanishAndASaplingIsPlanted()
         {
             Settlement s = Visit("WTrees", 0, 60);
-            var holder = new GameObject("prefabs");
-            holder.SetActive(false);
-            var log = new GameObject("Beech_log", typeof(ZNetView), typeof(TreeLog), typeof(CapsuleCollider));
-            log.transform.SetParent(holder.transform, false);
-            Vector3 at = new Vector3(s.Pos.X + 30f, 0f, s.Pos.Z);
-            ZoneSystem.instance.GetGroundHeight(at, out at.y);
-            var go = new GameObject("Beech1");
-            go.transform.position = at;
-            go.AddComponent<ZNetView>();
-            go.AddComponent<CapsuleCollider>();
-            TreeBase tree = go.AddComponent<TreeBase>();
-            tree.m_trunkPrefab = log;
-            string seen = Watch(9000);
-            Assert.True(tree == null);
-            Assert.DoesNotContain(Physics.OverlapSphere(at, 22f), c => c.GetComponentInParent<TreeLog>() != null);
+            Vector3 centre = new Vector3(s.Pos.X, 0f, s.Pos.Z);
+            var stood = Physics.OverlapSphere(centre, 80f).Select(c => c.GetComponentInParent<TreeBase>()).Where(t => t != null)
+                .ToDictionary(t => t, t => t.transform.position);
+            Watch(9000);
             var near = new List<ZDO>();
-            ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(at), new SimulationDistance(0, 0, true), near);
-            Assert.Contains(near, z => z.GetPrefab() == "Beech_Sapling".GetStableHashCode() && z.GetInt(Materializer.HashSettlement) == s.Id
-                && Utils.DistanceXZ(z.GetPosition(), at) < 0.1f);
-            Assert.Contains("trees felled 1, saplings planted 1", Game.Type("lf diag"));
+            ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(centre), new SimulationDistance(2, 0, true), near);
+            Vector3 at = near.First(z => z.GetInt(Materializer.HashSettlement) == s.Id && ZNetScene.instance.GetPrefab(z.GetPrefab())?.GetComponent<Plant>() != null).GetPosition();
+            Assert.Contains(stood, t => t.Key == null && Utils.DistanceXZ(t.Value, at) < 0.1f);
+            Assert.DoesNotContain(Physics.OverlapSphere(at, 2f), c => c.GetComponentInParent<TreeLog>() != null);
+            Assert.Matches("trees felled [1-9][0-9]*, saplings planted [1-9]", Game.Type("lf diag"));
         }
 
         [Fact]

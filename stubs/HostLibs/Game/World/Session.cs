@@ -65,13 +65,15 @@ public class FileHelpers
 
 public enum SaveDataType { World, Character }
 
-// A world file holds its uid, seed and network clock (seconds), one a line, under <save path>/worlds.
+// A world file holds its uid, seed, network clock (seconds) and the zone trees it has lost, one a line,
+// under <save path>/worlds.
 public class World
 {
     public string m_name;
     public long m_uid;
     public int m_seed;
     internal double m_netTime;
+    internal readonly HashSet<string> m_treesGone = new HashSet<string>();
 
     private static string FilePath(string name) => Path.Combine(Utils.GetSaveDataPath(), "worlds", name + ".fwl");
 
@@ -80,8 +82,11 @@ public class World
         if (File.Exists(FilePath(name)))
         {
             string[] lines = File.ReadAllLines(FilePath(name));
-            return new World { m_name = name, m_uid = long.Parse(lines[0]), m_seed = int.Parse(lines[1]),
-                m_netTime = lines.Length > 2 ? double.Parse(lines[2], CultureInfo.InvariantCulture) : 0.0 };
+            var loaded = new World { m_name = name, m_uid = long.Parse(lines[0]), m_seed = int.Parse(lines[1]) };
+            // An older file ends after the seed.
+            if (lines.Length > 2) loaded.m_netTime = double.Parse(lines[2], CultureInfo.InvariantCulture);
+            if (lines.Length > 3) loaded.m_treesGone.UnionWith(lines[3].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
+            return loaded;
         }
         var world = new World { m_name = name, m_uid = (uint)name.GetStableHashCode(), m_seed = (name + "/seed").GetStableHashCode() };
         world.Save();
@@ -91,7 +96,8 @@ public class World
     internal void Save()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(FilePath(m_name)));
-        File.WriteAllLines(FilePath(m_name), new[] { m_uid.ToString(), m_seed.ToString(), m_netTime.ToString("R", CultureInfo.InvariantCulture) });
+        File.WriteAllLines(FilePath(m_name), new[] { m_uid.ToString(), m_seed.ToString(),
+            m_netTime.ToString("R", CultureInfo.InvariantCulture), string.Join(" ", m_treesGone) });
     }
 }
 
@@ -199,7 +205,8 @@ public static class WorldStart
         "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader"
     };
     // The game's other prefabs the mod's code asks for by name: the player, the terrain compiler, pieces,
-    // crops and saplings. ZNetScene makes a placeholder for these and no other names.
+    // crops, saplings and the trees' logs. ZNetScene makes a placeholder for these, the creatures and the
+    // trees, and no other names.
     private static readonly string[] Prefabs =
     {
         "Player", "_TerrainCompiler", "bed", "goblin_bed", "goblin_strawpile", "piece_cookingstation", "piece_chest_wood",
@@ -216,10 +223,14 @@ public static class WorldStart
         "wood_pole_log", "wood_pole_log_4", "wood_roof", "wood_roof_45", "wood_roof_ocorner_45", "wood_roof_top",
         "wood_roof_top_45", "wood_stepladder", "wood_wall_half", "wood_wall_log", "wood_wall_roof", "wood_wall_roof_45",
         "wood_wall_roof_top", "wood_wall_roof_top_45", "woodwall", "Pickable_Barley", "Pickable_Carrot", "Pickable_Flax",
-        "Pickable_Turnip", "Beech_Sapling", "Birch_Sapling", "Oak_Sapling", "PineTree_Sapling", "FirTree_Sapling"
+        "Pickable_Turnip", "Beech_Sapling", "Birch_Sapling", "Oak_Sapling", "PineTree_Sapling", "FirTree_Sapling",
+        "Beech_log", "Birch_log", "Oak_log", "PineTree_log", "FirTree_log"
     };
+    // The trees the zones grow, broadleaves then conifers; each falls as its own log.
+    internal static readonly string[] Trees = { "Beech", "Birch", "Oak", "PineTree", "FirTree" };
 
-    internal static bool Knows(string name) => Array.IndexOf(Creatures, name) >= 0 || Array.IndexOf(Prefabs, name) >= 0;
+    internal static bool Knows(string name) =>
+        Array.IndexOf(Creatures, name) >= 0 || Array.IndexOf(Trees, name) >= 0 || Array.IndexOf(Prefabs, name) >= 0;
 
     public static FejdStartup Menu()
     {
@@ -266,12 +277,13 @@ public static class WorldStart
     }
 
     // The game's world save: whoever listens to ZNet.WorldSaveStarted writes its part, and the world
-    // file keeps the clock.
+    // file keeps the clock and the trees gone.
     public static void Save()
     {
         ZNet.WorldSaveStarted?.Invoke();
         World world = ZNet.instance.GetWorld();
         world.m_netTime = ZNet.instance.GetTimeSeconds();
+        world.m_treesGone.UnionWith(ZoneSystem.instance.TreesGone());
         world.Save();
     }
 
@@ -304,7 +316,7 @@ public static class WorldStart
     }
 
     // A blank prefab for a vanilla name: a ZNetView, and by the name's kind a creature's parts, a
-    // terrain compiler, a pickable, a sapling, or a piece with what that piece is looked up for. Prefabs hang under
+    // terrain compiler, a pickable, a sapling, a log, a tree, or a piece with what that piece is looked up for. Prefabs hang under
     // an inactive holder, so they neither wake nor update; their copies stand on their own.
     public static GameObject Placeholder(string name)
     {
@@ -344,6 +356,12 @@ public static class WorldStart
         else if (name == "_TerrainCompiler") go.AddComponent<TerrainComp>();
         else if (name.StartsWith("Pickable_")) go.AddComponent<Pickable>();
         else if (name.EndsWith("_Sapling")) go.AddComponent<Plant>();
+        else if (Array.IndexOf(Trees, name) >= 0)
+        {
+            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<TreeBase>().m_trunkPrefab = ZNetScene.instance.GetPrefab(name + "_log");
+        }
+        else if (Array.IndexOf(Trees, name.Replace("_log", "")) >= 0) go.AddComponent<TreeLog>().gameObject.AddComponent<CapsuleCollider>();
         else
         {
             go.AddComponent<Piece>();

@@ -1,6 +1,6 @@
 // Stand-in for the game's land (ZoneSystem, Vector2s, WorldGenerator, Heightmap, TerrainComp, TerrainOp,
 // TerrainModifier, ClutterSystem, EnvMan), written from the mod's calls. The land is a fixed formula; the
-// zones round the player get a height tile each, and a tile's compiler keeps per-vertex offsets and paint.
+// zones round the player get a height tile and trees each, and a tile's compiler keeps per-vertex offsets and paint.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -26,6 +26,7 @@ public class ZoneSystem : MonoBehaviour
     public int m_activeArea = 2;
     public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
     private readonly Dictionary<Vector2s, Heightmap> m_zones = new Dictionary<Vector2s, Heightmap>();
+    private readonly Dictionary<string, GameObject> m_trees = new Dictionary<string, GameObject>();
 
     public class ZoneLocation
     {
@@ -61,8 +62,38 @@ public class ZoneSystem : MonoBehaviour
                 if (!m_zones.ContainsKey(zone))
                 {
                     m_zones[zone] = Heightmap.Create(GetZonePos(zone));
+                    PlaceTrees(zone);
                 }
             }
+        }
+    }
+
+    // The zone's vegetation: eight trees on the dry land, where and which from the world seed and the
+    // zone, broadleaves outside the black forest and conifers in it. A tree the world has lost (felled,
+    // cleared) stays gone.
+    private void PlaceTrees(Vector2s zone)
+    {
+        World world = ZNet.instance.GetWorld();
+        var random = new System.Random(world.m_seed ^ zone.x * 73856093 ^ zone.y * 19349663);
+        for (int i = 0; i < 8; i++)
+        {
+            Vector3 p = GetZonePos(zone) + new Vector3((float)random.NextDouble() - 0.5f, 0f, (float)random.NextDouble() - 0.5f) * ZoneSize;
+            p.y = WorldGenerator.instance.GetHeight(p.x, p.z);
+            bool conifer = WorldGenerator.instance.GetBiome(p) == Heightmap.Biome.BlackForest;
+            string name = WorldStart.Trees[conifer ? 3 + random.Next(2) : random.Next(3)], id = zone.x + "," + zone.y + "," + i;
+            if (p.y > WorldGenerator.WaterLevel && !world.m_treesGone.Contains(id))
+            {
+                m_trees[id] = Object.Instantiate(ZNetScene.instance.GetPrefab(name), p, Quaternion.Euler(0f, random.Next(360), 0f));
+            }
+        }
+    }
+
+    // The trees placed here that are gone since.
+    internal IEnumerable<string> TreesGone()
+    {
+        foreach (KeyValuePair<string, GameObject> tree in m_trees)
+        {
+            if (tree.Value == null) yield return tree.Key;
         }
     }
 
