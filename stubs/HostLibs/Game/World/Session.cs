@@ -3,6 +3,7 @@
 // stand-in's own entry (not the game's) that sets up a hosted world with the local player in it.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -64,25 +65,39 @@ public class FileHelpers
 
 public enum SaveDataType { World, Character }
 
-// A world file holds its uid and seed, one a line, under <save path>/worlds.
+// A world file holds its uid, seed, network clock (seconds) and the zone trees it has lost, one a line,
+// under <save path>/worlds.
 public class World
 {
     public string m_name;
     public long m_uid;
     public int m_seed;
+    internal double m_netTime;
+    internal readonly HashSet<string> m_treesGone = new HashSet<string>();
+
+    private static string FilePath(string name) => Path.Combine(Utils.GetSaveDataPath(), "worlds", name + ".fwl");
 
     public static World GetCreateWorld(string name, FileHelpers.FileSource source)
     {
-        string dir = Path.Combine(Utils.GetSaveDataPath(), "worlds"), file = Path.Combine(dir, name + ".fwl");
-        if (File.Exists(file))
+        if (File.Exists(FilePath(name)))
         {
-            string[] lines = File.ReadAllLines(file);
-            return new World { m_name = name, m_uid = long.Parse(lines[0]), m_seed = int.Parse(lines[1]) };
+            string[] lines = File.ReadAllLines(FilePath(name));
+            var loaded = new World { m_name = name, m_uid = long.Parse(lines[0]), m_seed = int.Parse(lines[1]) };
+            // An older file ends after the seed.
+            if (lines.Length > 2) loaded.m_netTime = double.Parse(lines[2], CultureInfo.InvariantCulture);
+            if (lines.Length > 3) loaded.m_treesGone.UnionWith(lines[3].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
+            return loaded;
         }
         var world = new World { m_name = name, m_uid = (uint)name.GetStableHashCode(), m_seed = (name + "/seed").GetStableHashCode() };
-        Directory.CreateDirectory(dir);
-        File.WriteAllLines(file, new[] { world.m_uid.ToString(), world.m_seed.ToString() });
+        world.Save();
         return world;
+    }
+
+    internal void Save()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath(m_name)));
+        File.WriteAllLines(FilePath(m_name), new[] { m_uid.ToString(), m_seed.ToString(),
+            m_netTime.ToString("R", CultureInfo.InvariantCulture), string.Join(" ", m_treesGone) });
     }
 }
 
@@ -176,8 +191,9 @@ public class FejdStartup : MonoBehaviour
     }
 }
 
-// The stand-in's own entry, not the game's: the title menu, and a named world hosted on this machine with
-// the local player standing at its centre. Also makes the blank placeholder prefabs ZNetScene holds.
+// The stand-in's own entry, not the game's: the title menu, and a named world hosted on this machine at the
+// clock its file keeps, with the local player standing at its centre. Also makes the blank placeholder
+// prefabs ZNetScene holds.
 public static class WorldStart
 {
     private static GameObject s_root;
@@ -185,9 +201,36 @@ public static class WorldStart
 
     private static readonly string[] Creatures =
     {
-        "Goblin", "GoblinBrute", "Dverger", "Greydwarf", "Draugr",
-        "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader", "Boar"
+        "Goblin", "GoblinBrute", "Dverger", "Greydwarf", "Draugr", "Boar",
+        "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader"
     };
+    // The game's other prefabs the mod's code asks for by name: the player, the terrain compiler, pieces,
+    // crops, saplings and the trees' logs. ZNetScene makes a placeholder for these, the creatures and the
+    // trees, and no other names.
+    private static readonly string[] Prefabs =
+    {
+        "Player", "_TerrainCompiler", "bed", "goblin_bed", "goblin_strawpile", "piece_cookingstation", "piece_chest_wood",
+        "piece_chest_barrel", "Cart", "CargoCrate", "piece_beehive", "fire_pit", "fire_pit_haldor", "forge", "piece_table",
+        "piece_workbench_ext1", "piece_workbench_ext2", "piece_stonecutter", "piece_groundtorch_wood", "piece_groundtorch",
+        "piece_walltorch", "piece_sharpstakes", "piece_throne01", "piece_bench01", "piece_logbench01", "piece_banner01",
+        "piece_banner02", "piece_banner03", "piece_banner04", "piece_banner05", "piece_banner06", "piece_banner07",
+        "piece_banner08", "piece_banner09", "piece_banner10", "piece_banner11", "rug_deer", "rug_wolf", "bar_copper_stack",
+        "bone_stack", "coal_pile", "stone_pile", "wood_stack", "wood_core_stack", "root07", "root11", "Greydwarf_Root",
+        "goblin_banner", "goblin_pole", "goblin_pole_small", "goblin_roof_45d", "goblin_roof_cap", "goblin_totempole",
+        "goblin_woodwall_2m", "darkwood_pole", "darkwood_raven", "darkwood_wolf", "darkwood_roof", "darkwood_roof_45",
+        "darkwood_roof_ocorner_45", "darkwood_roof_top", "darkwood_roof_top_45", "stake_wall", "stone_arch", "stone_floor_2x2",
+        "stone_pillar", "stone_wall_2x1", "stone_wall_4x2", "wood_door", "wood_fence", "wood_floor", "wood_pole", "wood_pole2",
+        "wood_pole_log", "wood_pole_log_4", "wood_roof", "wood_roof_45", "wood_roof_ocorner_45", "wood_roof_top",
+        "wood_roof_top_45", "wood_stepladder", "wood_wall_half", "wood_wall_log", "wood_wall_roof", "wood_wall_roof_45",
+        "wood_wall_roof_top", "wood_wall_roof_top_45", "woodwall", "Pickable_Barley", "Pickable_Carrot", "Pickable_Flax",
+        "Pickable_Turnip", "Beech_Sapling", "Birch_Sapling", "Oak_Sapling", "PineTree_Sapling", "FirTree_Sapling",
+        "Beech_log", "Birch_log", "Oak_log", "PineTree_log", "FirTree_log"
+    };
+    // The trees the zones grow, broadleaves then conifers; each falls as its own log.
+    internal static readonly string[] Trees = { "Beech", "Birch", "Oak", "PineTree", "FirTree" };
+
+    internal static bool Knows(string name) =>
+        Array.IndexOf(Creatures, name) >= 0 || Array.IndexOf(Trees, name) >= 0 || Array.IndexOf(Prefabs, name) >= 0;
 
     public static FejdStartup Menu()
     {
@@ -197,7 +240,7 @@ public static class WorldStart
         return FejdStartup.instance;
     }
 
-    public static Player Start(World world, PlayerProfile profile, double time = 0.0)
+    public static Player Start(World world, PlayerProfile profile)
     {
         Stop();
         s_root = new GameObject("_World");
@@ -206,7 +249,7 @@ public static class WorldStart
         WorldGenerator.instance = new WorldGenerator();
         ZNetScene.instance = s_root.AddComponent<ZNetScene>();
         ZNet.instance = s_root.AddComponent<ZNet>();
-        ZNet.instance.Host(world, time);
+        ZNet.instance.Host(world, world.m_netTime);
         ZoneSystem.instance = s_root.AddComponent<ZoneSystem>();
         EnvMan.instance = s_root.AddComponent<EnvMan>();
         Hud.instance = s_root.AddComponent<Hud>();
@@ -233,8 +276,16 @@ public static class WorldStart
         return player;
     }
 
-    // The game's world save: whoever listens to ZNet.WorldSaveStarted writes its part.
-    public static void Save() => ZNet.WorldSaveStarted?.Invoke();
+    // The game's world save: whoever listens to ZNet.WorldSaveStarted writes its part, and the world
+    // file keeps the clock and the trees gone.
+    public static void Save()
+    {
+        ZNet.WorldSaveStarted?.Invoke();
+        World world = ZNet.instance.GetWorld();
+        world.m_netTime = ZNet.instance.GetTimeSeconds();
+        world.m_treesGone.UnionWith(ZoneSystem.instance.TreesGone());
+        world.Save();
+    }
 
     // Leaves the world, as logging out does: every object of it is destroyed.
     public static void Stop()
@@ -265,7 +316,7 @@ public static class WorldStart
     }
 
     // A blank prefab for a vanilla name: a ZNetView, and by the name's kind a creature's parts, a
-    // terrain compiler, a pickable, a sapling, or a piece with what that piece is looked up for. Prefabs hang under
+    // terrain compiler, a pickable, a sapling, a log, a tree, or a piece with what that piece is looked up for. Prefabs hang under
     // an inactive holder, so they neither wake nor update; their copies stand on their own.
     public static GameObject Placeholder(string name)
     {
@@ -305,6 +356,12 @@ public static class WorldStart
         else if (name == "_TerrainCompiler") go.AddComponent<TerrainComp>();
         else if (name.StartsWith("Pickable_")) go.AddComponent<Pickable>();
         else if (name.EndsWith("_Sapling")) go.AddComponent<Plant>();
+        else if (Array.IndexOf(Trees, name) >= 0)
+        {
+            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<TreeBase>().m_trunkPrefab = ZNetScene.instance.GetPrefab(name + "_log");
+        }
+        else if (Array.IndexOf(Trees, name.Replace("_log", "")) >= 0) go.AddComponent<TreeLog>().gameObject.AddComponent<CapsuleCollider>();
         else
         {
             go.AddComponent<Piece>();

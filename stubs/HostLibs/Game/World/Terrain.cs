@@ -1,6 +1,6 @@
 // Stand-in for the game's land (ZoneSystem, Vector2s, WorldGenerator, Heightmap, TerrainComp, TerrainOp,
 // TerrainModifier, ClutterSystem, EnvMan), written from the mod's calls. The land is a fixed formula; the
-// zones round the player get a height tile each, and a tile's compiler keeps per-vertex offsets and paint.
+// zones round the player get a height tile and trees each, and a tile's compiler keeps per-vertex offsets and paint.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -26,6 +26,7 @@ public class ZoneSystem : MonoBehaviour
     public int m_activeArea = 2;
     public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
     private readonly Dictionary<Vector2s, Heightmap> m_zones = new Dictionary<Vector2s, Heightmap>();
+    private readonly Dictionary<string, GameObject> m_trees = new Dictionary<string, GameObject>();
 
     public class ZoneLocation
     {
@@ -61,8 +62,38 @@ public class ZoneSystem : MonoBehaviour
                 if (!m_zones.ContainsKey(zone))
                 {
                     m_zones[zone] = Heightmap.Create(GetZonePos(zone));
+                    PlaceTrees(zone);
                 }
             }
+        }
+    }
+
+    // The zone's vegetation: eight trees on the dry land, where and which from the world seed and the
+    // zone, broadleaves outside the black forest and conifers in it. A tree the world has lost (felled,
+    // cleared) stays gone.
+    private void PlaceTrees(Vector2s zone)
+    {
+        World world = ZNet.instance.GetWorld();
+        var random = new System.Random(world.m_seed ^ zone.x * 73856093 ^ zone.y * 19349663);
+        for (int i = 0; i < 8; i++)
+        {
+            Vector3 p = GetZonePos(zone) + new Vector3((float)random.NextDouble() - 0.5f, 0f, (float)random.NextDouble() - 0.5f) * ZoneSize;
+            p.y = WorldGenerator.instance.GetHeight(p.x, p.z);
+            bool conifer = WorldGenerator.instance.GetBiome(p) == Heightmap.Biome.BlackForest;
+            string name = WorldStart.Trees[conifer ? 3 + random.Next(2) : random.Next(3)], id = zone.x + "," + zone.y + "," + i;
+            if (p.y > WorldGenerator.WaterLevel && !world.m_treesGone.Contains(id))
+            {
+                m_trees[id] = Object.Instantiate(ZNetScene.instance.GetPrefab(name), p, Quaternion.Euler(0f, random.Next(360), 0f));
+            }
+        }
+    }
+
+    // The trees placed here that are gone since.
+    internal IEnumerable<string> TreesGone()
+    {
+        foreach (KeyValuePair<string, GameObject> tree in m_trees)
+        {
+            if (tree.Value == null) yield return tree.Key;
         }
     }
 
@@ -314,13 +345,19 @@ public class TerrainComp : MonoBehaviour
     // The arrays are this stand-in's only store; nothing more to write.
     private void Save(bool paintOnly) { }
 
-    // A player's edit arrives here; its position is all this stand-in reads of it.
+    // A terrain tool's edit arrives here as a package: its position, then its settings.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void RPC_ApplyOperation(long sender, ZPackage pkg) => pkg.ReadVector3();
+    internal void RPC_ApplyOperation(long sender, ZPackage pkg)
+    {
+        Vector3 pos = pkg.ReadVector3();
+        var settings = new TerrainOp.Settings();
+        settings.Deserialize(pkg);
+        DoOperation(pos, Vector3.zero, settings);
+    }
 }
 
-// A terrain tool's settings. Coming alive in the world, it works the land on every tile in its reach
-// and is gone.
+// A terrain tool's settings. Coming alive in the world, it sends its work to the compiler of every tile
+// in its reach and is gone.
 public class TerrainOp : MonoBehaviour
 {
     public Settings m_settings = new Settings();
@@ -329,7 +366,10 @@ public class TerrainOp : MonoBehaviour
     {
         var tiles = new List<Heightmap>();
         Heightmap.FindHeightmap(transform.position, Mathf.Max(m_settings.m_levelRadius, Mathf.Max(m_settings.m_smoothRadius, m_settings.m_paintRadius)), tiles);
-        foreach (Heightmap tile in tiles) tile.GetAndCreateTerrainCompiler().DoOperation(transform.position, Vector3.zero, m_settings);
+        var pkg = new ZPackage();
+        pkg.Write(transform.position);
+        m_settings.Serialize(pkg);
+        foreach (Heightmap tile in tiles) tile.GetAndCreateTerrainCompiler().RPC_ApplyOperation(ZNet.GetUID(), new ZPackage(pkg.GetArray()));
         Destroy(gameObject);
     }
 
@@ -345,6 +385,34 @@ public class TerrainOp : MonoBehaviour
         public bool m_paintCleared;
         public TerrainModifier.PaintType m_paintType;
         public float m_paintRadius;
+
+        internal void Serialize(ZPackage pkg)
+        {
+            pkg.Write(m_level);
+            pkg.Write(m_raise);
+            pkg.Write(m_levelRadius);
+            pkg.Write(m_square);
+            pkg.Write(m_smooth);
+            pkg.Write(m_smoothRadius);
+            pkg.Write(m_smoothPower);
+            pkg.Write(m_paintCleared);
+            pkg.Write((int)m_paintType);
+            pkg.Write(m_paintRadius);
+        }
+
+        internal void Deserialize(ZPackage pkg)
+        {
+            m_level = pkg.ReadBool();
+            m_raise = pkg.ReadBool();
+            m_levelRadius = pkg.ReadSingle();
+            m_square = pkg.ReadBool();
+            m_smooth = pkg.ReadBool();
+            m_smoothRadius = pkg.ReadSingle();
+            m_smoothPower = pkg.ReadSingle();
+            m_paintCleared = pkg.ReadBool();
+            m_paintType = (TerrainModifier.PaintType)pkg.ReadInt();
+            m_paintRadius = pkg.ReadSingle();
+        }
     }
 }
 
