@@ -2,8 +2,8 @@
  * The stand-in's own frame driver, not a part of the engine: the host program calls Loop.Frame
  * about sixty times a second and Loop.Quit at the end. A frame advances Time, runs Start once and
  * then FixedUpdate, Update and LateUpdate of every live, enabled MonoBehaviour (found by name, as
- * the engine does), and steps the coroutines. Keys the host presses count as down for one frame;
- * Click clicks a button shown by its label.
+ * the engine does), and steps the coroutines. Keys the host presses count as down for one frame,
+ * and so does a turn of the mouse wheel; Click clicks a button shown by its label.
  */
 using System;
 using System.Collections.Generic;
@@ -20,6 +20,7 @@ namespace UnityEngine.StandIn
 
         public static void Press(KeyCode key) { Input.s_held.Add(key); Input.s_down.Add(key); }
         public static void Release(KeyCode key) { Input.s_held.Remove(key); }
+        public static void Scroll(float notches) { Input.mouseScrollDelta = new Vector2(0f, notches); }
 
         // Clicks the first button shown whose label holds the text, as the pointer would; false when none does.
         public static bool Click(string label)
@@ -55,6 +56,7 @@ namespace UnityEngine.StandIn
                 }
             Run(live, "LateUpdate");
             Input.s_down.Clear();
+            Input.mouseScrollDelta = Vector2.zero;
         }
 
         // The end of the program: OnApplicationQuit, then every object destroyed (OnDestroy).

@@ -1,6 +1,7 @@
 // Stand-in for the game's creature AI and body parts (BaseAI, MonsterAI, Pathfinding.AgentType,
 // VisEquipment, ZSyncAnimation, NpcTalk), written from the mod's calls. The AI keeps what it is
-// told (targets, alert, aggravation, patrol point, follow target); it walks only to its patrol point.
+// told (targets, alert, aggravation, patrol point, follow target); it walks to its patrol point, and a
+// monster goes for its target creature (or the nearest enemy it sees) and attacks it.
 // A body's joints carry copies of the models of what it holds.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -60,7 +61,7 @@ public class BaseAI : MonoBehaviour
 
     // With a patrol point in its ZDO, the creature walks there on the ground at 2 m/s until it is
     // within its wander range.
-    void Update()
+    protected virtual void Update()
     {
         ZDO zdo = GetComponent<ZNetView>()?.GetZDO();
         if (zdo == null || !zdo.GetBool(ZDOVars.s_patrol)) return;
@@ -94,9 +95,52 @@ public class MonsterAI : BaseAI
     Character m_targetCreature;
     GameObject m_follow;
 
+    float m_nextSearch;
+
     public Character GetTargetCreature() => m_targetCreature;
     public GameObject GetFollowTarget() => m_follow;
     public void SetFollowTarget(GameObject go) => m_follow = go;
+
+    // A target dead, gone or no longer an enemy is dropped; without one, the creature looks every two
+    // seconds for the nearest enemy within its view range. With a target it runs at it on the ground at
+    // 4 m/s, draws what it put away, and within reach of what it holds (30 m for a bow, else 2 m) faces
+    // it and attacks; without one it walks as any creature does.
+    protected override void Update()
+    {
+        var me = GetComponent<Humanoid>();
+        if (me == null || me.IsDead()) return;
+        if (m_targetCreature != null && (m_targetCreature.IsDead() || !IsEnemy(me, m_targetCreature))) m_targetCreature = null;
+        if (m_targetCreature == null && Time.time >= m_nextSearch)
+        {
+            m_nextSearch = Time.time + 2f;
+            float near = m_viewRange;
+            foreach (Character c in Character.GetAllCharacters())
+                if (!c.IsDead() && Vector3.Distance(c.transform.position, transform.position) < near && IsEnemy(me, c))
+                {
+                    near = Vector3.Distance(c.transform.position, transform.position);
+                    m_targetCreature = c;
+                }
+        }
+        if (m_targetCreature == null)
+        {
+            base.Update();
+            return;
+        }
+        if (me.GetCurrentWeapon() == null) me.ShowHandItems(false, true);
+        var weapon = me.GetCurrentWeapon();
+        float reach = weapon != null && weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow ? 30f : 2f;
+        Vector3 to = m_targetCreature.transform.position - transform.position;
+        to.y = 0f;
+        if (to.magnitude > 0.01f) me.SetLookDir(to.normalized);
+        if (to.magnitude <= reach)
+        {
+            me.StartAttack(m_targetCreature, false);
+            return;
+        }
+        Vector3 at = transform.position + to.normalized * Mathf.Min(to.magnitude - reach * 0.8f, 4f * Time.deltaTime);
+        if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(at, out float ground)) at.y = ground;
+        transform.position = at;
+    }
 
     // The one who struck becomes the target.
     [MethodImpl(MethodImplOptions.NoInlining)]

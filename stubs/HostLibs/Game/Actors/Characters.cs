@@ -9,6 +9,8 @@ public class Character : MonoBehaviour
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, PlainsMonsters, Dverger }
 
+    static readonly List<Character> s_characters = new List<Character>();
+
     public string m_name = "";
     public string m_group = "";
     public Faction m_faction;
@@ -25,6 +27,14 @@ public class Character : MonoBehaviour
     {
         m_maxHealth = m_health;
         m_healthNow = m_health;
+        s_characters.Add(this);
+    }
+
+    // Every character in the world; those destroyed drop out.
+    public static List<Character> GetAllCharacters()
+    {
+        s_characters.RemoveAll(c => c == null);
+        return s_characters;
     }
 
     public virtual bool IsPlayer() => false;
@@ -51,6 +61,13 @@ public class Character : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverText() => m_name;
+
+    // The name shown over it: the one its ZDO overrides it with, else its own.
+    public string GetHoverName()
+    {
+        string name = GetComponent<ZNetView>()?.GetZDO()?.GetString(ZDOVars.s_overrideHoverName, "") ?? "";
+        return name.Length > 0 ? name : m_name;
+    }
 
     public void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
@@ -229,7 +246,7 @@ public class Humanoid : Character
         return true;
     }
 
-    void ShowHandItems(bool onlyRight, bool animate)
+    internal void ShowHandItems(bool onlyRight, bool animate)
     {
         if (m_hiddenRightItem != null) m_rightItem = m_hiddenRightItem;
         if (!onlyRight && m_hiddenLeftItem != null) m_leftItem = m_hiddenLeftItem;
@@ -239,7 +256,9 @@ public class Humanoid : Character
 
     public bool InAttack() => Time.time < m_attackEnd;
 
-    // A swing of the weapon in hand: it costs stamina and wears the weapon, and strikes the target.
+    // A swing of the weapon in hand: it costs stamina and wears the weapon. A bow looses an arrow at
+    // the target (or straight ahead) from shoulder height; any other weapon strikes the target, or
+    // without one the nearest creature or piece within 2.5 m in front.
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         var weapon = GetCurrentWeapon();
@@ -247,14 +266,40 @@ public class Humanoid : Character
         m_attackEnd = Time.time + 0.5f;
         UseStamina(weapon.m_shared.m_attack.m_attackStamina);
         weapon.m_durability = Mathf.Max(0f, weapon.m_durability - weapon.m_shared.m_useDurabilityDrain);
-        if (target != null)
+        if (weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow)
         {
-            var hit = new HitData { m_damage = weapon.GetDamage(), m_point = target.transform.position,
-                m_dir = (target.transform.position - transform.position).normalized };
-            hit.SetAttacker(this);
-            target.Damage(hit);
+            Vector3 from = transform.position + Vector3.up * 1.5f;
+            Vector3 aim = target != null ? target.transform.position + Vector3.up - from : transform.forward;
+            var arrow = new GameObject("arrow").AddComponent<Projectile>();
+            arrow.transform.position = from;
+            arrow.m_damage = weapon.GetDamage();
+            arrow.Setup(this, aim.normalized * 40f);
+            return true;
         }
+        GameObject struck = target != null ? target.gameObject : InFront(2.5f);
+        if (struck == null) return true;
+        var hit = new HitData { m_damage = weapon.GetDamage(), m_point = struck.transform.position,
+            m_dir = (struck.transform.position - transform.position).normalized };
+        hit.SetAttacker(this);
+        if (struck.GetComponent<Character>() != null) struck.GetComponent<Character>().Damage(hit);
+        else struck.GetComponent<WearNTear>().Damage(hit);
         return true;
+    }
+
+    // The nearest creature or piece within reach (on the ground plane) and at most 60 degrees off ahead.
+    GameObject InFront(float reach)
+    {
+        GameObject best = null;
+        foreach (GameObject go in GameObject.s_all)
+        {
+            if (go == gameObject || !go.activeInHierarchy || go.GetComponent<Character>() == null && go.GetComponent<WearNTear>() == null) continue;
+            Vector3 to = go.transform.position - transform.position;
+            to.y = 0f;
+            if (to.magnitude > reach || to.magnitude > 0.01f && Vector3.Dot(transform.forward, to.normalized) < 0.5f) continue;
+            best = go;
+            reach = to.magnitude;
+        }
+        return best;
     }
 }
 
@@ -268,6 +313,8 @@ public class Player : Humanoid
     float m_stamina = 100f;
     float m_maxStamina = 100f;
     bool m_teleporting;
+    GameObject m_hovering;
+    int m_swings;
 
     protected override void Awake()
     {
@@ -324,6 +371,74 @@ public class Player : Humanoid
     // Any piece may be taken down.
     [MethodImpl(MethodImplOptions.NoInlining)]
     bool CheckCanRemovePiece(Piece piece) => true;
+
+    // With the hammer in hand, takes down the piece the crosshair is on if the player may: it gives
+    // back what it was built from and is gone.
+    public bool RemovePiece()
+    {
+        var piece = m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
+        if (piece == null || m_rightItem?.m_dropPrefab == null || m_rightItem.m_dropPrefab.name != "Hammer" || !CheckCanRemovePiece(piece)) return false;
+        piece.DropResources();
+        ZNetScene.instance.Destroy(piece.gameObject);
+        return true;
+    }
+
+    public GameObject GetHoverObject() => m_hovering;
+
+    // The use key: the object's Interactable, or its parent's, is used.
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        var interactable = go != null ? go.GetComponentInParent<Interactable>() : null;
+        return interactable != null && interactable.Interact(this, hold, alt);
+    }
+
+    // The stand-in's own, not the game's: the user walks up to the nearest creature, piece or field within
+    // 100 m whose name or shown name holds the text, to 1.2 m from it on the ground, facing it, and so
+    // the crosshair is on it; null when there is none.
+    public GameObject WalkUp(string text)
+    {
+        GameObject best = null;
+        float far = 100f;
+        foreach (GameObject go in GameObject.s_all)
+        {
+            if (go == gameObject || !go.activeInHierarchy) continue;
+            var c = go.GetComponent<Character>();
+            if (c == null && go.GetComponent<Piece>() == null && go.GetComponent<Pickable>() == null) continue;
+            if (go.name.IndexOf(text, System.StringComparison.OrdinalIgnoreCase) < 0
+                && (c == null || c.GetHoverName().IndexOf(text, System.StringComparison.OrdinalIgnoreCase) < 0)) continue;
+            float d = Utils.DistanceXZ(go.transform.position, transform.position);
+            if (d < far) { far = d; best = go; }
+        }
+        if (best == null) return null;
+        Vector3 away = transform.position - best.transform.position;
+        away.y = 0f;
+        Vector3 at = best.transform.position + (away.magnitude > 0.01f ? away.normalized : Vector3.forward) * 1.2f;
+        if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(at, out float ground)) at.y = ground;
+        transform.position = at;
+        Vector3 look = best.transform.position - at;
+        look.y = 0f;
+        SetLookDir(look.normalized);
+        m_hovering = best;
+        return best;
+    }
+
+    // The stand-in's own: the attack button held for that many swings.
+    public void HoldAttack(int swings) => m_swings = swings;
+
+    // The crosshair leaves what is gone, beyond 4 m or no longer in front. A held attack swings again at
+    // what it is on once the last swing is over, and lets go when there is nothing there or nothing to swing.
+    void Update()
+    {
+        if (m_hovering != null)
+        {
+            Vector3 to = m_hovering.transform.position - transform.position;
+            to.y = 0f;
+            if (!m_hovering.activeInHierarchy || to.magnitude > 4f || to.magnitude > 0.01f && Vector3.Dot(transform.forward, to.normalized) < 0.5f) m_hovering = null;
+        }
+        if (m_swings <= 0 || InAttack()) return;
+        if (m_hovering != null && StartAttack(m_hovering.GetComponent<Character>(), false)) m_swings--;
+        else m_swings = 0;
+    }
 }
 
 public class HitData

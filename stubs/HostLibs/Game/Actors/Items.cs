@@ -280,7 +280,8 @@ public class ObjectDB : MonoBehaviour
             && shared.m_itemType != ItemDrop.ItemData.ItemType.Customization;
         shared.m_maxStackSize = gear ? 1 : name == "Coins" ? 999 : 50;
         if (shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) shared.m_food = 10f;
-        if (shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon || shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) shared.m_damages.m_slash = 20f;
+        if (shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon || shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon
+            || shared.m_itemType == ItemDrop.ItemData.ItemType.Bow) shared.m_damages.m_slash = 20f;
         if (name == "Hoe")
         {
             // What the hoe builds: one piece, a terrain tool that levels.
@@ -360,16 +361,40 @@ public class Attack
     public float m_attackStamina = 10f;
 }
 
+// Flies straight at its velocity, with no drop, for at most four seconds, and strikes the first
+// creature it passes within 0.6 m of its middle, one metre up: anyone but its owner for a player's
+// shot, only the owner's enemies for a creature's.
 public class Projectile : MonoBehaviour
 {
+    public HitData.DamageTypes m_damage;
     Character m_owner;
     Vector3 m_vel;
+    float m_ttl = 4f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity)
     {
         m_owner = owner;
         m_vel = velocity;
+    }
+
+    void Update()
+    {
+        Vector3 from = transform.position, to = from + m_vel * Time.deltaTime;
+        transform.position = to;
+        foreach (Character c in Character.GetAllCharacters().ToList())
+        {
+            Vector3 mid = c.transform.position + Vector3.up, path = to - from;
+            float t = path.sqrMagnitude > 0f ? Mathf.Clamp01(Vector3.Dot(mid - from, path) / path.sqrMagnitude) : 0f;
+            if (c == m_owner || c.IsDead() || Vector3.Distance(mid, from + path * t) > 0.6f) continue;
+            if (m_owner != null && !m_owner.IsPlayer() && !BaseAI.IsEnemy(m_owner, c)) continue;
+            var hit = new HitData { m_damage = m_damage, m_point = mid, m_dir = m_vel.normalized };
+            hit.SetAttacker(m_owner);
+            c.Damage(hit);
+            Destroy(gameObject);
+            return;
+        }
+        if ((m_ttl -= Time.deltaTime) <= 0f) Destroy(gameObject);
     }
 }
 

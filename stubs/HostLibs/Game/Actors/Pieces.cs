@@ -84,7 +84,7 @@ public class WearNTear : MonoBehaviour
     }
 }
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Interactable
 {
     public string m_name = "Container";
     public int m_width = 5;
@@ -107,14 +107,19 @@ public class Container : MonoBehaviour
         return true;
     }
 
+    // Granted, the chest is in use and shows in the inventory screen until that closes.
     [MethodImpl(MethodImplOptions.NoInlining)]
     void RPC_OpenResponse(long uid, bool granted)
     {
-        if (granted) m_inUse = true;
+        if (!granted) return;
+        m_inUse = true;
+        if (InventoryGui.instance != null) InventoryGui.instance.Show(this);
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-public class Pickable : MonoBehaviour
+public class Pickable : MonoBehaviour, Interactable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
@@ -128,9 +133,11 @@ public class Pickable : MonoBehaviour
         m_picked = character.GetInventory().AddItem(m_itemPrefab, m_amount);
         return m_picked;
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-public class Beehive : MonoBehaviour
+public class Beehive : MonoBehaviour, Interactable
 {
     public ItemDrop m_honeyItem;
     public int m_honey;
@@ -143,6 +150,8 @@ public class Beehive : MonoBehaviour
         m_honey = 0;
         return true;
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public class Fireplace : MonoBehaviour

@@ -12,8 +12,20 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public bool m_userHidden;
+    string m_hoverText = "";
 
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
+
+    // The crosshair's line, shown when it changes: what the local player's crosshair is on, by its
+    // shown name and hover text for a creature, by name for anything else.
+    void Update()
+    {
+        GameObject go = Player.m_localPlayer != null ? Player.m_localPlayer.GetHoverObject() : null;
+        var c = go != null ? go.GetComponent<Character>() : null;
+        string text = go == null ? "" : c != null ? c.GetHoverName() + ": " + c.GetHoverText() : Utils.GetPrefabName(go);
+        if (text != m_hoverText && text.Length > 0) System.Console.WriteLine("[hover] " + text);
+        m_hoverText = text;
+    }
 }
 
 public class MessageHud : MonoBehaviour
@@ -62,15 +74,55 @@ public static class TextInput
     public static bool IsVisible() => false;
 }
 
+// Shown with a chest, the screen keeps it in use until it closes: on Escape, or when the player is
+// more than 4 m from the chest.
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
     public RectTransform m_player;
     private bool m_visible;
+    private Container m_currentContainer;
 
     public static bool IsVisible() => instance != null && instance.m_visible;
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
+
+    public void Show(Container container = null)
+    {
+        m_visible = true;
+        m_currentContainer = container;
+    }
+
+    public void Hide()
+    {
+        m_visible = false;
+        if (m_currentContainer != null) m_currentContainer.SetInUse(false);
+        m_currentContainer = null;
+    }
+
+    private void Update()
+    {
+        if (m_currentContainer != null && (Input.GetKeyDown(KeyCode.Escape) || Player.m_localPlayer == null
+            || Vector3.Distance(Player.m_localPlayer.transform.position, m_currentContainer.transform.position) > 4f)) Hide();
+    }
+
+    // The stand-in's own, not the game's: up to amount of the first item whose name holds the text is
+    // dragged from the open chest to the player's inventory (or back); how many moved.
+    public int Move(string text, int amount, bool take)
+    {
+        if (m_currentContainer == null || Player.m_localPlayer == null) return 0;
+        Inventory from = take ? m_currentContainer.GetInventory() : Player.m_localPlayer.GetInventory();
+        Inventory to = take ? Player.m_localPlayer.GetInventory() : m_currentContainer.GetInventory();
+        ItemDrop.ItemData item = from.GetAllItems().Find(i => (i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name)
+            .IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
+        if (item == null) return 0;
+        int n = Mathf.Min(amount, item.m_stack);
+        ItemDrop.ItemData moved = item.Clone();
+        moved.m_stack = n;
+        moved.m_equipped = false;
+        if (!to.AddItem(moved)) return 0;
+        if (!take && n == item.m_stack) Player.m_localPlayer.UnequipItem(item, false);
+        from.RemoveItem(item, n);
+        return n;
+    }
 }
 
 public class UITooltip : MonoBehaviour
@@ -131,9 +183,17 @@ public class Minimap : MonoBehaviour
         m_pins.Remove(pin);
     }
 
+    // The map key switches between the small map and the large one, where each notch of the mouse
+    // wheel up zooms in by a tenth (down, out), between 0.01 and 1.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Update()
     {
+        if (Input.GetKeyDown(KeyCode.M))
+        {
+            m_mode = m_mode == MapMode.Large ? MapMode.Small : MapMode.Large;
+            m_pinUpdateRequired = true;
+        }
+        if (m_mode == MapMode.Large) LargeZoom = Mathf.Clamp(LargeZoom * (float)Math.Pow(0.9, Input.mouseScrollDelta.y), 0.01f, 1f);
         if (m_pinUpdateRequired)
         {
             m_pinUpdateRequired = false;
