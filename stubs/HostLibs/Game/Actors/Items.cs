@@ -1,6 +1,7 @@
 // Stand-in for the game's items (ItemDrop with ItemData and SharedData, Inventory, ObjectDB, Recipe,
 // stations, PieceTable, Attack, Projectile), written from the mod's calls. ObjectDB holds a blank
-// placeholder prefab for each vanilla item name the mod asks for; hand items and helmets have a model to wear.
+// placeholder prefab for each vanilla item name the mod asks for (and two of a weapons mod); hand items
+// and helmets have a model to wear. A weapon does 20 slash; an arrow flies and strikes.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -220,7 +221,7 @@ public class ObjectDB : MonoBehaviour
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
 
-    // The vanilla item names the mod's code asks for; each gets a blank placeholder prefab.
+    // The item names the mod's code asks for; each gets a blank placeholder prefab.
     static readonly string[] Vanilla =
     {
         "AxeStone", "AxeFlint", "AxeBronze", "AxeIron", "AxeBlackMetal", "AxeJotunBane", "Club", "KnifeFlint",
@@ -237,7 +238,9 @@ public class ObjectDB : MonoBehaviour
         "Bronze", "Iron", "IronScrap", "Silver", "SilverOre", "BlackMetal", "BlackMetalScrap", "Resin", "Feathers",
         "LeatherScraps", "DeerHide", "Amber", "AmberPearl", "Ruby", "SilverNecklace", "RawMeat", "DeerMeat", "FishRaw",
         "CookedMeat", "CookedDeerMeat", "Honey", "Raspberry", "Mushroom", "Carrot", "Turnip", "Barley", "BarleyFlour",
-        "Hair1", "Hair2", "Hair3", "HairNone", "Beard1", "Beard2", "Beard3", "BeardNone"
+        "Hair1", "Hair2", "Hair3", "HairNone", "Beard1", "Beard2", "Beard3", "BeardNone",
+        // and the two of a weapons mod ("FW_") that the mod's archers take when it is installed
+        "FW_BowDraugrFang", "FW_KnifeSilver"
     };
     // The kinds shown as a model on a joint: hand items and helmets.
     static readonly ItemDrop.ItemData.ItemType[] Attached =
@@ -311,6 +314,7 @@ public class ObjectDB : MonoBehaviour
 
     static ItemDrop.ItemData.ItemType TypeOf(string name)
     {
+        if (name.StartsWith("FW_")) name = name.Substring(3);
         bool Is(params string[] starts) => starts.Any(name.StartsWith);
         if (Foods.Contains(name)) return ItemDrop.ItemData.ItemType.Consumable;
         if (Is("Hair", "Beard")) return ItemDrop.ItemData.ItemType.Customization;

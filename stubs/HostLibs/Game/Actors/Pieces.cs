@@ -42,7 +42,11 @@ public class Piece : MonoBehaviour
     {
         foreach (var r in m_resources)
             if (r.m_resItem != null && r.m_amount > 0)
-                ItemDrop.DropItem(r.m_resItem.m_itemData, r.m_amount, transform.position, Quaternion.identity);
+            {
+                var item = r.m_resItem.m_itemData.Clone();
+                item.m_dropPrefab = r.m_resItem.gameObject;
+                ItemDrop.DropItem(item, r.m_amount, transform.position, Quaternion.identity);
+            }
     }
 
     public class Requirement

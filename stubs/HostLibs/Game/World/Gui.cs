@@ -1,6 +1,6 @@
 // Stand-in for the game's HUD and menus (Hud, MessageHud, Chat, Console, Menu, TextInput, InventoryGui,
 // UITooltip, Minimap, GameCamera, ZInput, Localization), written from the mod's calls. Nothing is drawn:
-// messages, chat lines and console output go to stdout.
+// messages, chat lines, console output, the crosshair's line and a chest's contents go to stdout.
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -13,13 +13,17 @@ public class Hud : MonoBehaviour
     public static Hud instance;
     public bool m_userHidden;
     string m_hoverText = "";
+    bool m_dead;
 
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
 
     // The crosshair's line, shown when it changes: what the local player's crosshair is on, by its
-    // shown name and hover text for a creature, by name for anything else.
+    // shown name and hover text for a creature, by name for anything else; and the local player's death.
     void Update()
     {
+        bool dead = Player.m_localPlayer != null && Player.m_localPlayer.IsDead();
+        if (dead && !m_dead) System.Console.WriteLine("[hud] you died");
+        m_dead = dead;
         GameObject go = Player.m_localPlayer != null ? Player.m_localPlayer.GetHoverObject() : null;
         var c = go != null ? go.GetComponent<Character>() : null;
         string text = go == null ? "" : c != null ? c.GetHoverName() + ": " + c.GetHoverText() : Utils.GetPrefabName(go);
@@ -89,6 +93,8 @@ public class InventoryGui : MonoBehaviour
     {
         m_visible = true;
         m_currentContainer = container;
+        if (container != null) System.Console.WriteLine("[chest] " + string.Join(", ", container.GetInventory().GetAllItems()
+            .ConvertAll(i => (i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name) + " " + i.m_stack)));
     }
 
     public void Hide()

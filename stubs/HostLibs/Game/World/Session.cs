@@ -307,7 +307,10 @@ public static class WorldStart
         else if (name.EndsWith("_Sapling")) go.AddComponent<Plant>();
         else
         {
-            go.AddComponent<Piece>();
+            // A piece is built of one piece of wood.
+            var wood = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Wood") : null;
+            go.AddComponent<Piece>().m_resources = wood != null
+                ? new[] { new Piece.Requirement { m_resItem = wood.GetComponent<ItemDrop>(), m_amount = 1 } } : new Piece.Requirement[0];
             go.AddComponent<WearNTear>();
             if (name.Contains("chest") || name.Contains("barrel") || name == "Cart") go.AddComponent<Container>();
             if (name.Contains("fire") || name.Contains("torch")) go.AddComponent<Fireplace>();
