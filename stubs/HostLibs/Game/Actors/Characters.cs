@@ -287,7 +287,7 @@ public class Humanoid : Character
     }
 
     // The nearest creature or piece within reach (on the ground plane) and at most 60 degrees off ahead.
-    GameObject InFront(float reach)
+    protected virtual GameObject InFront(float reach)
     {
         GameObject best = null;
         foreach (GameObject go in GameObject.s_all)
@@ -384,6 +384,10 @@ public class Player : Humanoid
     }
 
     public GameObject GetHoverObject() => m_hovering;
+
+    // A swing without a target goes where the crosshair is, when that is on a creature or a piece.
+    protected override GameObject InFront(float reach) => m_hovering != null
+        && (m_hovering.GetComponent<Character>() != null || m_hovering.GetComponent<WearNTear>() != null) ? m_hovering : base.InFront(reach);
 
     // The use key: the object's Interactable, or its parent's, is used.
     public bool Interact(GameObject go, bool hold, bool alt)
