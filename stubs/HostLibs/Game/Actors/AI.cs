@@ -104,9 +104,10 @@ public class MonsterAI : BaseAI
     void Awake() => m_nextSearch = Time.time + 2f;
 
     // A target dead, gone or no longer an enemy is dropped; without one, the creature looks every two
-    // seconds (the first time two seconds after it came) for the nearest enemy within its view range. With a target it runs at it on the ground at
-    // 4 m/s, draws what it put away, and within reach of what it holds (30 m for a bow, else 2 m) faces
-    // it and attacks; without one it walks as any creature does.
+    // seconds (the first time two seconds after it came) for the nearest enemy within its view range.
+    // With a target it runs at it on the ground at 4 m/s, draws what it put away, and within reach of
+    // what it holds (30 m for a bow, else 2 m) faces it and attacks; without one it walks as any
+    // creature does.
     protected override void Update()
     {
         var me = GetComponent<Humanoid>();
