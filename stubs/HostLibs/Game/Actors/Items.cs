@@ -1,6 +1,7 @@
 // Stand-in for the game's items (ItemDrop with ItemData and SharedData, Inventory, ObjectDB, Recipe,
 // stations, PieceTable, Attack, Projectile), written from the mod's calls. ObjectDB holds a blank
-// placeholder prefab for each vanilla item name the mod asks for; hand items and helmets have a model to wear.
+// placeholder prefab for each vanilla item name the mod asks for (and two of a weapons mod); hand items
+// and helmets have a model to wear. A weapon does 20 slash; an arrow flies and strikes.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -220,7 +221,7 @@ public class ObjectDB : MonoBehaviour
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
 
-    // The vanilla item names the mod's code asks for; each gets a blank placeholder prefab.
+    // The item names the mod's code asks for; each gets a blank placeholder prefab.
     static readonly string[] Vanilla =
     {
         "AxeStone", "AxeFlint", "AxeBronze", "AxeIron", "AxeBlackMetal", "AxeJotunBane", "Club", "KnifeFlint",
@@ -237,7 +238,9 @@ public class ObjectDB : MonoBehaviour
         "Bronze", "Iron", "IronScrap", "Silver", "SilverOre", "BlackMetal", "BlackMetalScrap", "Resin", "Feathers",
         "LeatherScraps", "DeerHide", "Amber", "AmberPearl", "Ruby", "SilverNecklace", "RawMeat", "DeerMeat", "FishRaw",
         "CookedMeat", "CookedDeerMeat", "Honey", "Raspberry", "Mushroom", "Carrot", "Turnip", "Barley", "BarleyFlour",
-        "Hair1", "Hair2", "Hair3", "HairNone", "Beard1", "Beard2", "Beard3", "BeardNone"
+        "Hair1", "Hair2", "Hair3", "HairNone", "Beard1", "Beard2", "Beard3", "BeardNone",
+        // and the two of a weapons mod ("FW_") that the mod's archers take when it is installed
+        "FW_BowDraugrFang", "FW_KnifeSilver"
     };
     // The kinds shown as a model on a joint: hand items and helmets.
     static readonly ItemDrop.ItemData.ItemType[] Attached =
@@ -280,7 +283,8 @@ public class ObjectDB : MonoBehaviour
             && shared.m_itemType != ItemDrop.ItemData.ItemType.Customization;
         shared.m_maxStackSize = gear ? 1 : name == "Coins" ? 999 : 50;
         if (shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) shared.m_food = 10f;
-        if (shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon || shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) shared.m_damages.m_slash = 20f;
+        if (shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon || shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon
+            || shared.m_itemType == ItemDrop.ItemData.ItemType.Bow) shared.m_damages.m_slash = 20f;
         if (name == "Hoe")
         {
             // What the hoe builds: one piece, a terrain tool that levels.
@@ -310,6 +314,7 @@ public class ObjectDB : MonoBehaviour
 
     static ItemDrop.ItemData.ItemType TypeOf(string name)
     {
+        if (name.StartsWith("FW_")) name = name.Substring(3);
         bool Is(params string[] starts) => starts.Any(name.StartsWith);
         if (Foods.Contains(name)) return ItemDrop.ItemData.ItemType.Consumable;
         if (Is("Hair", "Beard")) return ItemDrop.ItemData.ItemType.Customization;
@@ -360,16 +365,40 @@ public class Attack
     public float m_attackStamina = 10f;
 }
 
+// Flies straight at its velocity, with no drop, for at most four seconds, and strikes the first
+// creature it passes within 0.6 m of its middle, one metre up: anyone but its owner for a player's
+// shot, only the owner's enemies for a creature's.
 public class Projectile : MonoBehaviour
 {
+    public HitData.DamageTypes m_damage;
     Character m_owner;
     Vector3 m_vel;
+    float m_ttl = 4f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity)
     {
         m_owner = owner;
         m_vel = velocity;
+    }
+
+    void Update()
+    {
+        Vector3 from = transform.position, to = from + m_vel * Time.deltaTime;
+        transform.position = to;
+        foreach (Character c in Character.GetAllCharacters().ToList())
+        {
+            Vector3 mid = c.transform.position + Vector3.up, path = to - from;
+            float t = path.sqrMagnitude > 0f ? Mathf.Clamp01(Vector3.Dot(mid - from, path) / path.sqrMagnitude) : 0f;
+            if (c == m_owner || c.IsDead() || Vector3.Distance(mid, from + path * t) > 0.6f) continue;
+            if (m_owner != null && !m_owner.IsPlayer() && !BaseAI.IsEnemy(m_owner, c)) continue;
+            var hit = new HitData { m_damage = m_damage, m_point = mid, m_dir = m_vel.normalized };
+            hit.SetAttacker(m_owner);
+            c.Damage(hit);
+            Destroy(gameObject);
+            return;
+        }
+        if ((m_ttl -= Time.deltaTime) <= 0f) Destroy(gameObject);
     }
 }
 
