@@ -19,7 +19,7 @@ namespace UnityEngine
 
         // The radius of the sphere this collider is taken as.
         internal virtual float Reach => 0.5f;
-        internal Vector3 Centre => transform.TransformPoint(center);
+        internal Vector3 Centre => center == Vector3.zero ? transform.position : transform.TransformPoint(center);
     }
 
     public class CapsuleCollider : Collider
