@@ -101,12 +101,12 @@ namespace LivingFactions.Tests
         public void TheDuelTalliesSwingsBlowsDamageWearAndStamina()
         {
             _game.StartWorld("DevDuel");
-            Assert.Contains("duel: SwordIron [keen] against Boar, health 5/10", Game.Type("lf duel Boar SwordIron keen 50"));
+            Assert.Contains("duel: SwordIron [keen] against Boar, health 500/1000", Game.Type("lf duel Boar SwordIron keen 50"));
             Assert.Contains("swing 1", Game.Type("lf swing"));
             Game.Frames(40);
             Assert.Contains("swing 2", Game.Type("lf swing secondary"));
             Assert.Contains("swings 2, blows landed 2, damage sent 50.0 (25.0 a blow), taken by the target 50.0, "
-                + "player health 5.0 -> 5.0, wear 2.00 of 100, stamina 20.00 (10.00 a swing)", Game.Type("lf duel"));
+                + "player health 500.0 -> 500.0, wear 2.00 of 100, stamina 20.00 (10.00 a swing)", Game.Type("lf duel"));
         }
 
         [Fact]

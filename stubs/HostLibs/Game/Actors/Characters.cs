@@ -18,7 +18,7 @@ public class Character : MonoBehaviour
     public float m_health = 10f;
     float m_maxHealth;
     float m_healthNow;
-    bool m_dead;
+    protected bool m_dead;
     bool m_tamed;
     HitData m_lastHit;
     Vector3 m_lookDir;
@@ -315,6 +315,7 @@ public class Player : Humanoid
     bool m_teleporting;
     GameObject m_hovering;
     int m_swings;
+    float m_deadSince;
 
     protected override void Awake()
     {
@@ -429,10 +430,20 @@ public class Player : Humanoid
     // The stand-in's own: the attack button held for that many swings.
     public void HoldAttack(int swings) => m_swings = swings;
 
-    // The crosshair leaves what is gone, beyond 4 m or no longer in front. A held attack swings again at
-    // what it is on once the last swing is over, and lets go when there is nothing there or nothing to swing.
+    // Ten seconds after death the player stands again at the world's centre, whole. The crosshair leaves
+    // what is gone, beyond 4 m or no longer in front. A held attack swings again at what it is on once the
+    // last swing is over, and lets go when there is nothing there or nothing to swing.
     void Update()
     {
+        if (IsDead())
+        {
+            m_deadSince += Time.deltaTime;
+            if (m_deadSince < 10f) return;
+            m_dead = false;
+            m_deadSince = 0f;
+            SetHealth(GetMaxHealth());
+            transform.position = new Vector3(0f, WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(0f, 0f) : 0f, 0f);
+        }
         if (m_hovering != null)
         {
             Vector3 to = m_hovering.transform.position - transform.position;

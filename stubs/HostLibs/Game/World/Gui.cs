@@ -18,11 +18,11 @@ public class Hud : MonoBehaviour
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
 
     // The crosshair's line, shown when it changes: what the local player's crosshair is on, by its
-    // shown name and hover text for a creature, by name for anything else; and the local player's death.
+    // shown name and hover text for a creature, by name for anything else; and the local player's death and respawn.
     void Update()
     {
         bool dead = Player.m_localPlayer != null && Player.m_localPlayer.IsDead();
-        if (dead && !m_dead) System.Console.WriteLine("[hud] you died");
+        if (dead != m_dead) System.Console.WriteLine(dead ? "[hud] you died" : "[hud] you stand again at the spawn point");
         m_dead = dead;
         GameObject go = Player.m_localPlayer != null ? Player.m_localPlayer.GetHoverObject() : null;
         var c = go != null ? go.GetComponent<Character>() : null;

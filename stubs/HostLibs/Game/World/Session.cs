@@ -332,7 +332,8 @@ public static class WorldStart
         {
             if (name == "Player")
             {
-                go.AddComponent<Player>();
+                // No armour, block or dodge here: the player's health stands in for them, so a fight is fought out.
+                go.AddComponent<Player>().m_health = 1000f;
                 go.AddComponent<Skills>();
                 go.AddComponent<PlayerController>();
                 go.AddComponent<Talker>();
@@ -371,6 +372,8 @@ public static class WorldStart
             go.AddComponent<WearNTear>();
             if (name.Contains("chest") || name.Contains("barrel") || name == "Cart") go.AddComponent<Container>();
             if (name.Contains("fire") || name.Contains("torch")) go.AddComponent<Fireplace>();
+            // A crate or a root leaves loot when it breaks: here a piece of wood.
+            if ((name == "CargoCrate" || name.StartsWith("root") || name.EndsWith("_Root")) && wood != null) go.AddComponent<DropOnDestroyed>().m_drops.Add(wood);
             if (name.Contains("beehive")) go.AddComponent<Beehive>();
             if (name == "bed" || name == "goblin_bed" || name == "goblin_strawpile") go.AddComponent<Bed>();
             if (name == "piece_cookingstation") go.AddComponent<CookingStation>();
