@@ -1,6 +1,7 @@
 // Stand-in for the game's HUD and menus (Hud, MessageHud, Chat, Console, Menu, TextInput, InventoryGui,
 // UITooltip, Minimap, GameCamera, ZInput, Localization), written from the mod's calls. Nothing is drawn:
-// messages, chat lines, console output, the crosshair's line and a chest's contents go to stdout.
+// messages, chat lines, console output, the crosshair's line, a chest's contents and the large map's
+// texts go to stdout.
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -189,8 +190,8 @@ public class Minimap : MonoBehaviour
         m_pins.Remove(pin);
     }
 
-    // The map key switches between the small map and the large one, where each notch of the mouse
-    // wheel up zooms in by a tenth (down, out), between 0.01 and 1.
+    // The map key switches between the small map and the large one, whose texts show as it opens, and
+    // where each notch of the mouse wheel up zooms in by a tenth (down, out), between 0.01 and 1.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Update()
     {
@@ -198,6 +199,7 @@ public class Minimap : MonoBehaviour
         {
             m_mode = m_mode == MapMode.Large ? MapMode.Small : MapMode.Large;
             m_pinUpdateRequired = true;
+            if (m_mode == MapMode.Large) foreach (Text t in m_largeRoot.GetComponentsInChildren<Text>()) System.Console.WriteLine("[map] " + t.text.Replace("\n", " / "));
         }
         if (m_mode == MapMode.Large) LargeZoom = Mathf.Clamp(LargeZoom * (float)Math.Pow(0.9, Input.mouseScrollDelta.y), 0.01f, 1f);
         if (m_pinUpdateRequired)
