@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, PlainsMonsters, Dverger }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, PlainsMonsters, Dverger, Boss }
 
     static readonly List<Character> s_characters = new List<Character>();
 
@@ -138,6 +138,12 @@ public class Humanoid : Character
         m_inventory = new Inventory("Inventory", null, 8, 4);
         m_rightItem = m_leftItem = m_helmetItem = m_chestItem = m_legItem = m_shoulderItem = null;
         m_utilityItem = m_trinketItem = m_hiddenRightItem = m_hiddenLeftItem = null;
+    }
+
+    // A creature comes with its default items on; a player is given them when a character is made.
+    void Start()
+    {
+        if (!IsPlayer()) GiveDefaultItems();
     }
 
     public Inventory GetInventory() => m_inventory;

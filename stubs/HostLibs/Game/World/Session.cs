@@ -343,6 +343,16 @@ public static class WorldStart
                 var creature = go.AddComponent<Humanoid>();
                 creature.m_name = name;
                 creature.m_boss = Array.IndexOf(Creatures, name) >= Array.IndexOf(Creatures, "Eikthyr");
+                // A creature has the health of the mod's ordinary humanoid, a boss five times that, and its
+                // attack is an item it comes with: here a club.
+                creature.m_health = creature.m_boss ? 500f : 100f;
+                var club = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Club") : null;
+                if (club != null) creature.m_defaultItems = new[] { club };
+                // Each stands with its kind, as the mod's settler races and their bosses take them; the other
+                // bosses apart, and a boar with the grazing animals.
+                creature.m_faction = name.StartsWith("Goblin") ? Character.Faction.PlainsMonsters : name == "Dverger" ? Character.Faction.Dverger
+                    : name == "Greydwarf" || name == "gd_king" ? Character.Faction.ForestMonsters
+                    : name == "Draugr" || name == "Bonemass" ? Character.Faction.Undead : creature.m_boss ? Character.Faction.Boss : Character.Faction.AnimalsVeg;
                 go.AddComponent<MonsterAI>();
             }
             // Bodies are on a layer of their own, out of the ground, piece and default layers.
