@@ -69,8 +69,12 @@ namespace LivingFactions.Tests
         {
             _game.StartWorld("CoCaravan");
             Settlement s = SimHost.Sim.State.Settlements.First(x => !x.Destroyed && Roads.HasRoad(x));
+            // No night attack: the watch would fell the player, who then stands again far off at the spawn.
+            float chance = ModConfig.NightAttackChance.Value;
+            ModConfig.NightAttackChance.Value = 0f;
             Run("tp " + s.Id);
             for (int i = 0; i < 120 && !FactionMember.All.Any(m => m.Role == NpcRole.Trader); i++) Loop.Frame(1f);
+            ModConfig.NightAttackChance.Value = chance;
             Assert.Contains(FactionMember.All, m => m.Role == NpcRole.Trader && m.SettlementId == s.Id);
             Assert.Equal(2, FactionMember.All.Count(m => m.Role == NpcRole.Escort && m.SettlementId == s.Id));
         }
