@@ -448,7 +448,7 @@ public class Player : Humanoid
             m_dead = false;
             m_deadSince = 0f;
             SetHealth(GetMaxHealth());
-            transform.position = new Vector3(0f, WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(0f, 0f) : 0f, 0f);
+            transform.position = WorldStart.Spawn;
         }
         if (m_hovering != null)
         {

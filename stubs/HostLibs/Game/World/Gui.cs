@@ -19,7 +19,8 @@ public class Hud : MonoBehaviour
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
 
     // The crosshair's line, shown when it changes: what the local player's crosshair is on, by its
-    // shown name and hover text for a creature, by name for anything else; and the local player's death and respawn.
+    // shown name and hover text for a creature, by name for anything else; and the local player's death
+    // and respawn.
     void Update()
     {
         bool dead = Player.m_localPlayer != null && Player.m_localPlayer.IsDead();

@@ -240,6 +240,9 @@ public static class WorldStart
         return FejdStartup.instance;
     }
 
+    // The spawn point: the ground at the world's centre.
+    internal static Vector3 Spawn => new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f);
+
     public static Player Start(World world, PlayerProfile profile)
     {
         Stop();
@@ -267,9 +270,8 @@ public static class WorldStart
         // Jotunn puts the mods' prefabs and items into each new world's lists.
         Jotunn.Managers.PrefabManager.Instance.Register();
 
-        var spawn = new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f);
-        ZoneSystem.instance.LoadAround(spawn);
-        var player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), spawn, Quaternion.identity).GetComponent<Player>();
+        ZoneSystem.instance.LoadAround(Spawn);
+        var player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Spawn, Quaternion.identity).GetComponent<Player>();
         string name = profile != null ? profile.GetName() : "Player";
         player.SetPlayerID((uint)name.GetStableHashCode(), name);
         Player.m_localPlayer = player;
