@@ -660,6 +660,7 @@ namespace LivingFactions
             // With no local player, the goods go straight to stock and no credit is recorded, so
             // nothing can be taken back as lent.
             if (player == null) { Net.AddStock(s, res, units); return 0f; }
+            Net.NamePlayer(SimHost.Sim.State.GetFaction(s.FactionId), player.GetPlayerID(), player.GetPlayerName());
             return Net.PlayerGift(s, player.GetPlayerID(), res, units);
         }
 

@@ -312,6 +312,7 @@ namespace LivingFactions.Tests
             Use(shelf, me, "Wood", 20);
             Game.Frames(300);
             Assert.True(Reputation(s) > rep && s.Stock[(int)Res.Wood] >= wood + 19f);
+            Assert.Equal(me.GetPlayerName(), SimHost.Sim.State.Chronicle.Last(e => e.Kind == EventKind.PlayerGift).Args[0]);
             Assert.DoesNotContain(Texts.Get("msg_theft", Texts.Name(s.Name)), Watch(300, () => Use(shelf, me, "Wood", -20)));
             Assert.Equal(rep, Reputation(s), 3);
             Assert.Contains(Texts.Get("msg_theft", Texts.Name(s.Name)), Watch(300, () => Use(shelf, me, "Wood", -10)));
