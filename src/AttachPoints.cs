@@ -319,7 +319,7 @@ namespace LivingFactions
             {
                 var child = prefab.transform.GetChild(i);
                 if (onBack && child.name == "attach_back") { attach = child; break; }
-                if (child.name == "attach" || (!onBack && child.name == "attach_skin")) { attach = child; break; }
+                if (attach == null && (child.name == "attach" || (!onBack && child.name == "attach_skin"))) { attach = child; if (!onBack) break; }
             }
             if (attach == null) return parts;
             node = attach.name;
@@ -531,6 +531,7 @@ namespace LivingFactions
         }
 
         private static readonly List<GameObject> Markers = new List<GameObject>();
+        private static readonly List<Material> MarkerMaterials = new List<Material>();
 
         // A sphere, coloured per joint, on every joint point of the local player's body: seeing
         // the numbers on the ground is the way to get them right.
@@ -538,6 +539,8 @@ namespace LivingFactions
         {
             foreach (var m in Markers) if (m != null) UnityEngine.Object.Destroy(m);
             Markers.Clear();
+            foreach (var m in MarkerMaterials) if (m != null) UnityEngine.Object.Destroy(m);
+            MarkerMaterials.Clear();
             if (!on) return "markers off";
             var player = Player.m_localPlayer;
             var vis = player != null ? player.GetComponent<VisEquipment>() : null;
@@ -557,6 +560,7 @@ namespace LivingFactions
                 if (shader != null)
                 {
                     var material = new Material(shader);
+                    MarkerMaterials.Add(material);
                     material.color = j.Color;
                     mark.GetComponent<MeshRenderer>().sharedMaterial = material;
                 }
