@@ -188,10 +188,10 @@ namespace LivingFactions
         /// </summary>
         public static List<PieceSpec> Get(BuildingKind kind, BuildStyle style, Biome biome, int variant)
         {
-            // Only the low two bits of the variant enter the key, and biome is part of it for
+            // The whole variant enters the key, and biome is part of it for
             // every kind although only Farm reads it.
             string key = kind + "|" + style.Id + "|" + style.Banner + "|"
-                         + biome + "|" + (variant & 3);
+                         + biome + "|" + variant;
             if (Cache.TryGetValue(key, out List<PieceSpec> hit))
                 return hit;
 
