@@ -130,7 +130,8 @@ namespace LivingFactions
                     paid += earned;
                 }
                 if (paid <= 0) continue;
-                if (coin != null) inv.AddItem(coin, paid);
+                if (coin != null && inv.CanAddItem(coin, paid)) inv.AddItem(coin, paid);
+                else if (coin != null) UnityEngine.Object.Instantiate(coin, container.transform.position + Vector3.up, Quaternion.identity).GetComponent<ItemDrop>().SetStack(paid);
                 if (MessageHud.instance != null) MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, Texts.Get("msg_chest_trade", Texts.Name(near.Name), paid));
             }
         }
