@@ -201,7 +201,9 @@ namespace LivingFactions
                     inv.RemoveItem(item, take); earned += paid;
                 }
                 if (earned <= 0) continue;
-                if (coins != null) inv.AddItem(coins, earned);
+                // Coins that do not fit in the chest go to the player who was paid, or at their feet.
+                if (coins != null && !inv.AddItem(coins, earned) && !player.GetInventory().AddItem(coins, earned))
+                    ItemDrop.DropItem(coins.GetComponent<ItemDrop>().m_itemData.Clone(), earned, player.transform.position + Vector3.up, Quaternion.identity);
                 MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft,
                     Texts.Get("msg_chest_trade", Texts.Name(s.Name), earned));
             }
@@ -351,7 +353,7 @@ namespace LivingFactions
         // it, otherwise the worker's own chest if that is what it wants
         public static Container DeliveryChest(Settlement s, int workedAt, Res res)
         {
-            var stores = new List<Container>();
+            var stores = new Dictionary<int, List<Container>>();
             Container personal = null;
             foreach (var chest in All)
             {
@@ -363,19 +365,25 @@ namespace LivingFactions
                 // Only completed buildings receive deliveries.
                 if (b == null || b.State != BuildingState.Complete) continue;
                 // A worker's chest is the first one found in the building they work at.
-                if (b.Kind == BuildingKind.Storehouse) stores.Add(chest);
+                if (b.Kind == BuildingKind.Storehouse)
+                {
+                    if (!stores.TryGetValue(bid, out var group)) stores[bid] = group = new List<Container>();
+                    group.Add(chest);
+                }
                 else if (bid == workedAt && personal == null) personal = chest;
             }
             if (stores.Count > 0)
             {
                 // the storehouse chest whose shelf takes this good
-                stores.Sort((x, y) => Order(x).CompareTo(Order(y)));
-                // Sorted like Update, so index i is the chest given role i, but here the chests of
-                // all the settlement's storehouses are ranked together. With only two storehouse
-                // chests, Metal (the third role) finds none and falls back to the worker's chest,
-                // which may be null.
-                for (var i = 0; i < stores.Count && i < StoreRoles.Length; i++)
-                    if (System.Array.IndexOf(StoreRoles[i], res) >= 0) return stores[i];
+                // Sorted like Update within each storehouse, so index i is the chest given role i.
+                // With only two chests in a storehouse, Metal (the third role) finds none there
+                // and may fall back to the worker's chest, which may be null.
+                foreach (var group in stores.Values)
+                {
+                    group.Sort((x, y) => Order(x).CompareTo(Order(y)));
+                    for (var i = 0; i < group.Count && i < StoreRoles.Length; i++)
+                        if (System.Array.IndexOf(StoreRoles[i], res) >= 0) return group[i];
+                }
             }
             return personal;
         }

@@ -344,6 +344,13 @@ namespace LivingFactions.Tests
             Assert.Equal(10, inv.CountItems("$item_wood"));
             Assert.True(inv.CountItems("$item_coins") > 0);
             Assert.Contains(Texts.Get("msg_chest_trade", Texts.Name(s.Name), inv.CountItems("$item_coins")), seen);
+            // A chest with no room left for the coins: the player is paid instead.
+            int had = me.GetInventory().CountItems("$item_coins");
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 30);
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 999 * 9 - inv.CountItems("$item_coins"));
+            Watch(1500);
+            Assert.Equal(20, inv.CountItems("$item_wood"));
+            Assert.True(me.GetInventory().CountItems("$item_coins") > had);
         }
 
         [Fact]
