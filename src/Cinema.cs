@@ -154,6 +154,7 @@ namespace LivingFactions
                     // Update only advances the lapse while _lapseLength is above zero, so zeroing
                     // it ends the lapse; the camera keeps the last pose Step gave it.
                     _move = Move.None;
+                    if (_lapseLength > 0 && _lapseSun && EnvMan.instance != null) EnvMan.instance.m_debugTimeOfDay = false;
                     _lapseLength = 0;
                     return "still";
                 }
@@ -200,7 +201,7 @@ namespace LivingFactions
                 // At 30 days over 30 s and 60 frames a second, one frame adds about 0.017 days,
                 // below 0.02, so roughly every second frame pushes about 0.033 days; assigning
                 // want rather than adding keeps the total from drifting.
-                if (want - _lapseDone >= 0.02)
+                if (want - _lapseDone >= 0.02 || (f >= 1f && want > _lapseDone))
                 {
                     SimHost.FastForward(want - _lapseDone);
                     _lapseDone = want;
@@ -214,7 +215,11 @@ namespace LivingFactions
                     EnvMan.instance.m_debugTimeOfDay = true;
                     EnvMan.instance.m_debugTime = 0.22f + frac * 0.6f;
                 }
-                if (f >= 1f) _lapseLength = 0;
+                if (f >= 1f)
+                {
+                    _lapseLength = 0;
+                    if (_lapseSun && EnvMan.instance != null) EnvMan.instance.m_debugTimeOfDay = false;
+                }
             }
             if (_card != null && _card.gameObject.activeSelf && SimHost.Active)
             {

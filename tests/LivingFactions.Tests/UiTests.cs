@@ -374,6 +374,10 @@ namespace LivingFactions.Tests
                 Game.Type("lf timelapse 2 1");
                 Game.Frames(70);
                 Assert.True(SimHost.Sim.State.Day >= day + 2);
+                // The sky the lapse drove goes back to the world's clock when it ends.
+                Game.Type("lf timelapse 0.5 1 sun");
+                Game.Frames(70);
+                Assert.False(EnvMan.instance.m_debugTimeOfDay);
                 Game.Type("lf daycard on Winter comes");
                 Game.Frames(1);
                 Text card = Jotunn.Managers.GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().First(t => t.text.Contains("Winter comes"));
