@@ -595,7 +595,13 @@ namespace LivingFactions.Core
 
                 bool wiped = target.Population < 2.5f;
                 bool overrun = ratio >= 2.5f && (int)target.Tier <= 1 && _rng.Chance(0.5f);
-                if (wiped || overrun) CaptureSettlement(target, attacker, defender, committed * 0.3f);
+                if (wiped || overrun)
+                {
+                    float garrison = committed * 0.3f;
+                    CaptureSettlement(target, attacker, defender, garrison);
+                    from.Soldiers = Math.Max(0f, from.Soldiers - garrison);
+                    from.Population = Math.Max(1f, from.Population - garrison);
+                }
             }
             else
             {
