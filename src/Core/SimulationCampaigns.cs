@@ -480,6 +480,7 @@ namespace LivingFactions.Core
             foreach (var share in c.Allies)
             {
                 float back = System.Math.Min(band.Men, share.Men * withheld);
+                if (!SquadAlive(share.SquadId)) continue;
                 band.Men -= back;
                 band.Soldiers = System.Math.Max(0f, System.Math.Min(band.Soldiers - back, band.Men));
                 foreach (var q in State.Squads)
