@@ -318,7 +318,7 @@ namespace LivingFactions.Core
                 {
                     // Cargo is capped at storage, or four times storage for coins. Whatever does
                     // not fit is lost as the cargo is emptied.
-                    target.Stock[r] = System.Math.Min(r == (int)Res.Coins ? nstore * 4f : nstore, target.Stock[r] + q.Cargo[r]);
+                    target.Stock[r] = System.Math.Max(target.Stock[r], System.Math.Min(r == (int)Res.Coins ? nstore * 4f : nstore, target.Stock[r] + q.Cargo[r]));
                     q.Cargo[r] = 0f;
                 }
                 SetState(q, SquadState.Returning);
@@ -332,8 +332,8 @@ namespace LivingFactions.Core
                 target.Soldiers = System.Math.Min(target.Population, target.Soldiers + q.Soldiers);
                 float store = StorageCap(target);
                 for (int r = 0; r < 5; r++)
-                    target.Stock[r] = System.Math.Min(r == (int)Res.Coins ? store * 4f : store, target.Stock[r] + q.Cargo[r]);
-                target.Stock[(int)Res.Food] = System.Math.Min(store, target.Stock[(int)Res.Food] + q.Supplies);
+                    target.Stock[r] = System.Math.Max(target.Stock[r], System.Math.Min(r == (int)Res.Coins ? store * 4f : store, target.Stock[r] + q.Cargo[r]));
+                target.Stock[(int)Res.Food] = System.Math.Max(target.Stock[(int)Res.Food], System.Math.Min(store, target.Stock[(int)Res.Food] + q.Supplies));
                 q.State = SquadState.Done;
                 return;
             }
