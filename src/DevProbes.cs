@@ -112,6 +112,11 @@ namespace LivingFactions {
         private static float _hoeHalf;
         private static int _hoeSeams;
         private static int _hoeLeft;
+        /// <summary>
+        /// number of the latest HoeRun; an older run stops at its next stroke once a newer one
+        /// has begun
+        /// </summary>
+        private static int _hoeRun;
 
         /// <summary>
         /// a[1] is half the square's side, a[2] the offset added to the ground height under the
@@ -231,6 +236,7 @@ namespace LivingFactions {
         /// -3, -1, 1, 3, 5, so 36 strokes
         /// </summary>
         private static IEnumerator HoeRun(GameObject level) {
+            int run = ++_hoeRun;
             List<Vector3> strokes = new List<Vector3>();
             for (float x = -_hoeHalf; x <= _hoeHalf + 0.01f; x += 2f)
                 for (float z = -_hoeHalf; z <= _hoeHalf + 0.01f; z += 2f)
@@ -238,6 +244,7 @@ namespace LivingFactions {
             // counts down per stroke; HoeCheck won't measure until it reaches 0
             _hoeLeft = strokes.Count;
             foreach (Vector3 at in strokes) {
+                if (run != _hoeRun) yield break;
                 if (level != null) LevelStroke(level, at);
                 _hoeLeft--;
                 // one stroke every 0.3 s of real time, so 36 strokes take about 11 s
