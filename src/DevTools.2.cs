@@ -118,7 +118,7 @@ namespace LivingFactions
             foreach (string tg in new[] { "m_publicServerToggle", "m_openServerToggle", "m_crossplayServerToggle" })
             {
                 var toggle = t.Field(tg).GetValue<Toggle>();
-                if (toggle != null) toggle.isOn = false;
+                if (toggle != null) toggle.isOn = tg == "m_openServerToggle";
             }
             menu.OnWorldStart();
         }
