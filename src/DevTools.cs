@@ -94,7 +94,14 @@ internal static class DevTools
                 outcome = "ERROR " + e;
             }
             // The output file is only appended to here, so it grows across polls.
-            File.AppendAllText(OutFile, "> " + line + "\n" + outcome + "\n");
+            try
+            {
+                File.AppendAllText(OutFile, "> " + line + "\n" + outcome + "\n");
+            }
+            catch (IOException e)
+            {
+                Plugin.Log.LogError("[dev] could not write " + OutFile + ": " + e.Message);
+            }
             Plugin.Log.LogInfo("[dev] " + line + " => " + outcome);
         }
     }
