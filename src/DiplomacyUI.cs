@@ -741,7 +741,7 @@ internal static class DiplomacyUI
             if (nearest == null) return "no faction member nearby";
             Open(nearest, Player.m_localPlayer);
             // Set after Open, so the distance check in Update will not close the window.
-            _devOpened = true;
+            if (IsOpen) _devOpened = true;
         }
         else if (action == "click" && a.Length > 2)
         {
