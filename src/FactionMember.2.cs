@@ -705,7 +705,7 @@ namespace LivingFactions
                 if (b.Kind == BuildingKind.Storehouse && b.State == BuildingState.Complete && b.Plot >= 0)
                 {
                     Vector3 at = PlotPosition(s, b.Plot);
-                    Vector3 outward = (centre - at).normalized;
+                    Vector3 outward = new Vector3(centre.x - at.x, 0.0f, centre.z - at.z).normalized;
                     Vector3 sideways = new Vector3(-outward.z, 0.0f, outward.x);
                     return at + outward * 3.6f + sideways * ((Mathf.Abs(Seed) % 5 - 2) * 1.3f);
                 }
@@ -967,7 +967,7 @@ namespace LivingFactions
                     continue;
                 }
                 Vector3 at = PlotPosition(s, b.Plot);
-                Vector3 outward = (centre - at).normalized;
+                Vector3 outward = new Vector3(centre.x - at.x, 0.0f, centre.z - at.z).normalized;
                 Vector3 sideways = new Vector3(-outward.z, 0.0f, outward.x);
                 int crew = kind == BuildingKind.Farm ? 3 : 2;
                 for (int i = 0; i < crew; i++)
@@ -1265,7 +1265,7 @@ namespace LivingFactions
                 }
                 Building other = others[UnityEngine.Random.Range(0, others.Count)];
                 Vector3 there = PlotPosition(s, other.Plot);
-                Vector3 stand = there + (centre - there).normalized * (Blueprints.Radius(other.Kind) + 1.2f);
+                Vector3 stand = there + new Vector3(centre.x - there.x, 0.0f, centre.z - there.z).normalized * (Blueprints.Radius(other.Kind) + 1.2f);
                 stand.y = transform.position.y;
                 _errand = "visiting";
                 _phaseUntil = Time.time + UnityEngine.Random.Range(35f, 55f);
