@@ -122,7 +122,7 @@ namespace LivingFactions
         /// Index of the guard's current patrol point; -1 means no leg chosen, which happens on the
         /// tower and for guards who stay home by day.
         /// </summary>
-        int _patrolLeg;
+        int _patrolLeg = -1;
         ItemDrop.ItemData _tool;
 
         /// <summary>
