@@ -141,9 +141,12 @@ namespace LivingFactions
                 else if (a[2] == "top") bearing = s.Bearings[0];
                 else if (!float.TryParse(a[2], NumberStyles.Float, Inv, out bearing)) return "angle is a number of degrees or one of: " + string.Join(" ", s.Labels) + " front rear left right top";
             }
-            _elevation = (a.Length > 2 && a[2] == "top") ? 70f : s.Elevation;
-            if (a.Length > 3) _elevation = float.Parse(a[3], Inv);
-            _zoom = a.Length > 4 ? Mathf.Clamp(float.Parse(a[4], Inv), 0.3f, 6f) : 1f;
+            float elevation = (a.Length > 2 && a[2] == "top") ? 70f : s.Elevation;
+            float zoom = 1f;
+            if (a.Length > 3 && !float.TryParse(a[3], NumberStyles.Float | NumberStyles.AllowThousands, Inv, out elevation)) return "elevation is a number of degrees";
+            if (a.Length > 4 && !float.TryParse(a[4], NumberStyles.Float | NumberStyles.AllowThousands, Inv, out zoom)) return "zoom is a number";
+            _elevation = elevation;
+            _zoom = a.Length > 4 ? Mathf.Clamp(zoom, 0.3f, 6f) : 1f;
             _bearing = bearing;
             _slot = s;
             return "looking at " + s.Name + " bearing " + bearing.ToString("0", Inv) + " elevation " + _elevation.ToString("0", Inv)
