@@ -206,13 +206,18 @@ namespace LivingFactions
             }
 
             // Overhead for "top". Further along the line it takes the elevation after the bearing.
-            _elevation = a.Length > 2 && a[2] == "top" ? 70 : s.Elevation;
+            float elevation = a.Length > 2 && a[2] == "top" ? 70 : s.Elevation;
             // An explicit elevation overrides both the view's default and the 70 used for "top".
             // It is read as an invariant-culture number.
-            if (a.Length > 3) _elevation = float.Parse(a[3], Inv);
+            if (a.Length > 3 && !float.TryParse(a[3], NumberStyles.Float | NumberStyles.AllowThousands, Inv, out elevation))
+                return "elevation is a number of degrees";
             // The zoom is clamped so the camera is never too close or too far. "10" becomes 6,
             // "0.1" becomes 0.3, and an absent zoom resets to 1.
-            _zoom = a.Length > 4 ? Mathf.Clamp(float.Parse(a[4], Inv), 0.3f, 6f) : 1f;   // 2.0 is twice as far
+            float zoom = 1f;
+            if (a.Length > 4 && !float.TryParse(a[4], NumberStyles.Float | NumberStyles.AllowThousands, Inv, out zoom))
+                return "zoom is a number";
+            _elevation = elevation;
+            _zoom = a.Length > 4 ? Mathf.Clamp(zoom, 0.3f, 6f) : 1f;   // 2.0 is twice as far
             _bearing = bearing;
             // Setting the slot is what switches the camera on. Place picks up all these fields on
             // the next camera update.
