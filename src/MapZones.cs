@@ -347,7 +347,7 @@ namespace LivingFactions
                     // unwrapped and never cut short, centred
                     data.PinNameText.textWrappingMode = TextWrappingModes.NoWrap;
                     data.PinNameText.overflowMode = TextOverflowModes.Overflow;
-                    data.PinNameText.alignment = (data.PinNameText.alignment & (TextAlignmentOptions)255) | TextAlignmentOptions.Center;
+                    data.PinNameText.horizontalAlignment = HorizontalAlignmentOptions.Center;
                 }
                 // _hovered still holds last frame's pick because it is replaced only after the
                 // loop; a pin picked on both frames is turned on by the first branch before the

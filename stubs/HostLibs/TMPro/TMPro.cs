@@ -6,6 +6,7 @@
 namespace TMPro
 {
     public enum TextAlignmentOptions { Center = 0x202 }
+    public enum HorizontalAlignmentOptions { Center = 0x2 }
     public enum TextWrappingModes { NoWrap, Normal }
     public enum TextOverflowModes { Overflow }
 
@@ -13,6 +14,11 @@ namespace TMPro
     {
         public string text { get; set; } = "";
         public TextAlignmentOptions alignment { get; set; }
+        public HorizontalAlignmentOptions horizontalAlignment
+        {
+            get => (HorizontalAlignmentOptions)((int)alignment & 0xFF);
+            set => alignment = (TextAlignmentOptions)(((int)alignment & ~0xFF) | (int)value);
+        }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode { get; set; }
     }
