@@ -70,6 +70,7 @@ namespace LivingFactions
             Smooths.Clear();
             TerrainBusy.Clear();
             TileSeen.Clear();
+            Swept.Clear();
             Audited.Clear();
             ReadySince.Clear();
             LastDeath.Clear();
