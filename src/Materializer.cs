@@ -292,6 +292,7 @@ namespace LivingFactions
             ModWorked.Clear();
             PlayerWorked.Clear();
             TileSeen.Clear();
+            Swept.Clear();
             Audited.Clear();
             ReadySince.Clear();
             PeakPieces.Clear();
@@ -1168,7 +1169,7 @@ namespace LivingFactions
             if (b.TerrainRev < TerrainRevision)
             {
                 b.TerrainRev = TerrainRevision;
-                float radius = Blueprints.Radius(b.Kind);
+                float radius = b.Kind == BuildingKind.Campfire && s.CampaignId != 0 ? WarCampRadius : Blueprints.Radius(b.Kind);
                 if (radius > 0f)
                 {
                     EnqueueTerrain(new TerrainJob { Pos = origin, Radius = radius + PadMargin });
