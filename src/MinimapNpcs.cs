@@ -303,11 +303,11 @@ namespace LivingFactions
             var here = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
             foreach (var pair in Dots)
             {
-                if (shown++ >= 6)
-                {
-                    break;
-                }
                 if (pair.Key == null)
+                {
+                    continue;
+                }
+                if (shown++ >= 6)
                 {
                     break;
                 }
