@@ -250,7 +250,7 @@ namespace LivingFactions
                 var a = SimHost.Sim.State.GetSettlement(road.A);
                 var b = SimHost.Sim.State.GetSettlement(road.B);
                 if (a == null || b == null) continue;
-                if (DistanceToSegment(reference, road.Points[0], road.Points[road.Points.Length - 1]) > 110f) continue;
+                if (DistanceToRoad(reference, road) > 110f) continue;
                 for (int i = 0; i < road.Points.Length && budget > 0; i++)
                 {
                     var p = road.Points[i];
@@ -291,7 +291,7 @@ namespace LivingFactions
                 var a = SimHost.Sim.State.GetSettlement(road.A);
                 var b = SimHost.Sim.State.GetSettlement(road.B);
                 if (a == null || b == null) continue;
-                if (DistanceToSegment(reference, road.Points[0], road.Points[road.Points.Length - 1]) > 75f) continue;
+                if (DistanceToRoad(reference, road) > 75f) continue;
                 for (int i = 0; i < road.Points.Length && budget > 0; i++)
                 {
                     var p = road.Points[i];
@@ -385,6 +385,15 @@ namespace LivingFactions
         private static bool Within(Settlement s, Vector3 p)
         {
             return Utils.DistanceXZ(p, new Vector3(s.Pos.X, 0, s.Pos.Z)) < Defs.RingRadius[Defs.RingsByTier[(int)s.Tier] - 1] + 10f;
+        }
+
+        // Horizontal distance from p to the nearest stretch of the road.
+        private static float DistanceToRoad(Vector3 p, Road road)
+        {
+            float best = float.MaxValue;
+            for (int i = 0; i < road.Points.Length - 1; i++)
+                best = Mathf.Min(best, DistanceToSegment(p, road.Points[i], road.Points[i + 1]));
+            return best;
         }
 
         private static float DistanceToSegment(Vector3 p, Vector3 a, Vector3 b)
