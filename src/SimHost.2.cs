@@ -359,6 +359,7 @@ namespace LivingFactions
             Save();
             Sim.EventRaised -= OnEvent;
             Sim = null;
+            _savePath = null;
             Pending.Clear();
             Net.Reset();
             Rewards.Reset();
