@@ -85,13 +85,15 @@ namespace LivingFactions
 
                 if (head == "wait")
                 {
-                    float secs = a.Length > 1 ? float.Parse(a[1], CultureInfo.InvariantCulture) : 1f;
+                    float secs;
+                    if (a.Length < 2 || !float.TryParse(a[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out secs)) secs = 1f;
                     yield return new WaitForSecondsRealtime(secs / Mathf.Max(0.1f, Time.timeScale));
                     continue;
                 }
                 if (head == "waitready" || head == "goto")
                 {
-                    float timeout = head == "waitready" && a.Length > 1 ? float.Parse(a[1], CultureInfo.InvariantCulture) : 240f;
+                    float timeout;
+                    if (head != "waitready" || a.Length < 2 || !float.TryParse(a[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out timeout)) timeout = 240f;
                     float wallStart = Time.unscaledTime;
 
                     float holdSince = Time.unscaledTime;
