@@ -102,7 +102,7 @@ namespace LivingFactions
                 {
                     // The invariant culture makes "1.5" parse the same in every locale; with no
                     // argument the wait is 1 s.
-                    float s = parts.Length > 1 ? float.Parse(parts[1], CultureInfo.InvariantCulture) : 1f;
+                    float s = parts.Length > 1 && float.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float ps) ? ps : 1f;
                     // The real wait is the given seconds divided by timeScale, with the divisor
                     // floored at 0.1. For example, "wait 10" at timeScale 2 waits 5 real seconds.
                     yield return new WaitForSecondsRealtime(s / Mathf.Max(0.1f, Time.timeScale));
@@ -113,7 +113,7 @@ namespace LivingFactions
                     // Only waitready takes a custom timeout; goto always gets 240 s. One t0 covers
                     // both the travel and the settling, so the timeout covers both.
                     float timeout = verb == "waitready" && parts.Length > 1
-                        ? float.Parse(parts[1], CultureInfo.InvariantCulture) : 240f;
+                        && float.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float pt) ? pt : 240f;
                     float t0 = Time.unscaledTime;
                     int lastCount = -1;
                     if (verb == "goto")
