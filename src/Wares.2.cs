@@ -113,15 +113,20 @@ draugr_court relic   LF_RustedBlade        1  450   10  lasting
                     string line = raw.Trim();
                     if (line.Length == 0 || line.StartsWith("#")) continue;
                     var f = line.Split(new[] { ' ', '\t' }, System.StringSplitOptions.RemoveEmptyEntries);
-                    if (f.Length < 6) { Plugin.Log.LogWarning("trade.cfg: skipped line '" + line + "'"); continue; }
+                    int amount, price, minRep;
+                    if (f.Length < 6
+                        || !int.TryParse(f[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out amount)
+                        || !int.TryParse(f[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out price)
+                        || !int.TryParse(f[5], NumberStyles.Integer, CultureInfo.InvariantCulture, out minRep))
+                    { Plugin.Log.LogWarning("trade.cfg: skipped line '" + line + "'"); continue; }
                     _all.Add(new Ware
                     {
                         Culture = f[0],
                         Kind = f[1].ToLowerInvariant(),
                         Item = f[2],
-                        Amount = int.Parse(f[3], CultureInfo.InvariantCulture),
-                        Price = int.Parse(f[4], CultureInfo.InvariantCulture),
-                        MinReputation = int.Parse(f[5], CultureInfo.InvariantCulture),
+                        Amount = amount,
+                        Price = price,
+                        MinReputation = minRep,
                         Affix = f.Length > 6 ? f[6].ToLowerInvariant() : ""
                     });
                 }
