@@ -1333,7 +1333,7 @@ namespace LivingFactions
                 if (store.Kind == BuildingKind.Storehouse && store.State == BuildingState.Complete && store.Plot >= 0)
                 {
                     var at = PlotPosition(s, store.Plot);
-                    var toward = (centre - at).normalized;
+                    var toward = new Vector3(centre.x - at.x, 0f, centre.z - at.z).normalized;
                     var side = new Vector3(-toward.z, 0f, toward.x);
                     return at + toward * 3.6f + side * ((Mathf.Abs(Seed) % 5 - 2) * 1.3f);
                 }
@@ -1677,7 +1677,7 @@ namespace LivingFactions
                     continue;
                 }
                 var at = PlotPosition(s, building.Plot);
-                var toward = (centre - at).normalized;
+                var toward = new Vector3(centre.x - at.x, 0f, centre.z - at.z).normalized;
                 var side = new Vector3(-toward.z, 0f, toward.x);
                 // Farms have three stands and other buildings two; the seed rotates which stand is
                 // tried first, and each stand holds one worker.
@@ -2600,7 +2600,7 @@ namespace LivingFactions
                 var at = PlotPosition(s, place.Plot);
                 // Stands just outside the building's radius plus 1.2 m on the centre side, for
                 // 35–55 s.
-                var spot = at + (centre - at).normalized * (Blueprints.Radius(place.Kind) + 1.2f);
+                var spot = at + new Vector3(centre.x - at.x, 0f, centre.z - at.z).normalized * (Blueprints.Radius(place.Kind) + 1.2f);
                 spot.y = transform.position.y;
                 _errand = "visiting";
                 _phaseUntil = Time.time + UnityEngine.Random.Range(35f, 55f);

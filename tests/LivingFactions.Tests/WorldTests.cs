@@ -153,6 +153,13 @@ namespace LivingFactions.Tests
                 Assert.All(people, m => Assert.NotEmpty(m.Humanoid.GetInventory().GetAllItems()));
                 Assert.NotNull(people.First(m => m.Role == NpcRole.Guard).Humanoid.GetCurrentWeapon());
                 Assert.Contains(people, m => m.Describe().Contains("working"));
+                // A worker stands in front of the building it works at, not inside it.
+                FactionMember worker = people.First(m => m.Role == NpcRole.Villager);
+                Building store = s.Buildings.First(b => b.Kind == BuildingKind.Storehouse && b.State == BuildingState.Complete);
+                var work = HarmonyLib.Traverse.Create(worker);
+                Assert.True(work.Method("WorkAtBuilding", s, BuildingKind.Storehouse, new Vector3(s.Pos.X, worker.transform.position.y, s.Pos.Z), "AxeStone").GetValue<bool>());
+                Defs.PlotTransform(s, store.Plot, out Vec2 plot, out _);
+                Assert.True(Utils.DistanceXZ(work.Field<Vector3>("_workSpot").Value, new Vector3(s.Pos.X + plot.X, 0f, s.Pos.Z + plot.Z)) > 3f);
             }
             finally { ModConfig.MaxVisibleNpcs.Value = 10; }
         }
