@@ -285,8 +285,8 @@ namespace LivingFactions.Core
             rel.GiftFatigue = fatigue;
             float cap = res == Res.Coins ? StorageCap(s) * 4f : StorageCap(s);
             // Goods over storage (four times storage for coins) are lost, but they still earn
-            // their reputation.
-            s.Stock[(int)res] = System.Math.Min(cap, s.Stock[(int)res] + amount);
+            // their reputation; a stock already over it is not lowered.
+            s.Stock[(int)res] = System.Math.Max(s.Stock[(int)res], System.Math.Min(cap, s.Stock[(int)res] + amount));
             AddReputation(f, playerId, gain, "gift");
             // Gifts worth under one point pass without an event.
             if (gain >= 1f)
