@@ -153,6 +153,13 @@ namespace LivingFactions.Tests
                 Assert.All(people, m => Assert.NotEmpty(m.Humanoid.GetInventory().GetAllItems()));
                 Assert.NotNull(people.First(m => m.Role == NpcRole.Guard).Humanoid.GetCurrentWeapon());
                 Assert.Contains(people, m => m.Describe().Contains("working"));
+                // A worker stands in front of the building it works at, not inside it.
+                FactionMember worker = people.First(m => m.Role == NpcRole.Villager);
+                Building store = s.Buildings.First(b => b.Kind == BuildingKind.Storehouse && b.State == BuildingState.Complete);
+                var work = HarmonyLib.Traverse.Create(worker);
+                Assert.True(work.Method("WorkAtBuilding", s, BuildingKind.Storehouse, new Vector3(s.Pos.X, worker.transform.position.y, s.Pos.Z), "AxeStone").GetValue<bool>());
+                Defs.PlotTransform(s, store.Plot, out Vec2 plot, out _);
+                Assert.True(Utils.DistanceXZ(work.Field<Vector3>("_workSpot").Value, new Vector3(s.Pos.X + plot.X, 0f, s.Pos.Z + plot.Z)) > 3f);
             }
             finally { ModConfig.MaxVisibleNpcs.Value = 10; }
         }
@@ -344,6 +351,13 @@ namespace LivingFactions.Tests
             Assert.Equal(10, inv.CountItems("$item_wood"));
             Assert.True(inv.CountItems("$item_coins") > 0);
             Assert.Contains(Texts.Get("msg_chest_trade", Texts.Name(s.Name), inv.CountItems("$item_coins")), seen);
+            // A chest with no room left for the coins: the player is paid instead.
+            int had = me.GetInventory().CountItems("$item_coins");
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 30);
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 999 * 9 - inv.CountItems("$item_coins"));
+            Watch(1500);
+            Assert.Equal(20, inv.CountItems("$item_wood"));
+            Assert.True(me.GetInventory().CountItems("$item_coins") > had);
         }
 
         [Fact]
