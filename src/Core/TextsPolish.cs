@@ -284,7 +284,7 @@ namespace LivingFactions.Core {
             ["itemd_LF_WolfFangAxe"] = "Relikwijny topór Klanu Wilka. Żelazne ostrze, trzonek owinięty skórą, wilczy ogon na końcu.",
             ["item_LF_StagHornAxe"] = "Róg Jelenia",
             ["itemd_LF_StagHornAxe"] = "Kupiecki topór Klanu Jelenia. Trzonek z poroża, okucia z brązu, monety na łańcuszku.",
-            // Milestones: the world map's layers.
+            // The world map's layers.
             ["opt_map_zones"] = "Ziemie frakcji na mapie",
             ["opt_map_all"] = "Wszystkie osady na mapie",
             ["opt_map_npcs"] = "Ludzie frakcji na minimapie",
@@ -292,17 +292,17 @@ namespace LivingFactions.Core {
             ["map_roadpost"] = "posterunek drogowy",
             ["map_threat"] = "atakowane przez: {0}",
             ["map_wars"] = "w wojnie z: {0}",
-            // Milestones: the trust gate and its explanation.
+            // The trust gate and its explanation.
             ["ui_alliance_need"] = "Sojusz wymaga ich zaufania: stosunki {0} z {1}. Zdobywa się je darami, handlem i pomocą w walce.",
             ["ui_alliance_ready"] = "Ufają ci na tyle, by zawrzeć sojusz.",
             ["ui_gift_hint"] = "Liczba to, ile da dar teraz. To, czego im brakuje, liczy się podwójnie; wiele darów jednego dnia liczy się mniej.",
-            // Milestones: site name halves for the built-in content.
+            // Site name halves for the built-in content.
             ["n_order"] = "{1} {0}",
             ["n_Moss"] = "Mchu", ["n_Root"] = "Korzenia", ["n_Thorn"] = "Ciernia", ["n_Bark"] = "Kory",
             ["n_Gloom"] = "Mroku", ["n_Fern"] = "Paproci", ["n_Mire"] = "Bagna", ["n_Knot"] = "Sęka",
             ["n_hollow"] = "Kotlina", ["n_nest"] = "Gniazdo", ["n_thicket"] = "Gąszcz",
             ["n_den"] = "Nora", ["n_grove"] = "Gaj", ["n_burrow"] = "Jama",
-            // Milestones: proper names for bosses and strongholds.
+            // Proper names for bosses and strongholds.
             ["n_Hrolf the Drowned"] = "Hrolf Topielec",
             ["n_Old Styr"] = "Stary Styr",
             ["n_Agnar Bog-King"] = "Agnar Król Bagien",
@@ -312,7 +312,7 @@ namespace LivingFactions.Core {
             ["affix_fury"] = "furia (+25% obrażeń poniżej jednej trzeciej zdrowia)",
             ["affix_thirst"] = "pragnienie (5% zadanych obrażeń leczy ciebie)",
             ["affix_living"] = "żywy (sam się naprawia w dłoni)",
-            // Milestones: the questlines' trophies (names, descriptions,
+            // The questlines' trophies (names, descriptions,
             // identified lines).
             ["ui_thane_gift"] = "Przyjmij dar thana",
             ["r_thane_gift"] = "Niewielu spoza Twierdzy trzymało go w dłoni. Noś go z honorem, przyjacielu Dvergrów.",
@@ -328,7 +328,7 @@ namespace LivingFactions.Core {
             ["itemd_LF_RootAxe"] = "Łupany krzemień na żywym korzeniu, owinięty pnączem, z bursztynowym okiem pomiotu. Nosi go wódz pomiotu Szarych Krasnoludów.",
             ["item_LF_BarrowMoonAxe"] = "Księżyc Kurhanu",
             ["itemd_LF_BarrowMoonAxe"] = "Topór-półksiężyc w rdzy i patynie, z czaszką przy tulei i grobowymi łachmanami. Leży przy wodzu Dworu Draugrów.",
-            // Milestones: gatherers and sweeping.
+            // Gatherers and sweeping.
             ["opt_felling"] = "Drwale ścinają drzewa i sadzą nowe",
             ["opt_loot_sweep"] = "Osady sprzątają porzucone przedmioty",
             // The monster hunt.
