@@ -76,7 +76,7 @@ namespace LivingFactions
                     // Segments are at most two metres long, so a point within best of a segment
                     // lies within best + 2 of its end point on each axis; segments failing that
                     // cannot improve best and are skipped.
-                    if (Mathf.Abs(Points[i].x - p.x) > best + 2f || Mathf.Abs(Points[i].z - p.z) > best + 2f) continue;
+                    if (Mathf.Abs(Points[i].x - p.x) > best + Step || Mathf.Abs(Points[i].z - p.z) > best + Step) continue;
                     best = Mathf.Min(best, DistanceToSegment(p, Points[i - 1], Points[i]));
                 }
                 return best;
@@ -414,7 +414,7 @@ namespace LivingFactions
             ReadPlayerPieces(center, half * 1.42f + 8f);
             int moved = 0;
             // Only ground above the water line is graded.
-            float taught_floor = 30.3f;
+            float floor = 30.3f;
             for (int row = 0; row <= width; row++)
             {
                 for (int col = 0; col <= width; col++)
@@ -422,18 +422,18 @@ namespace LivingFactions
                     var point = new Vector3(center.x + col * scale - half, 0f, center.z + row * scale - half);
                     // The current height, including any offset already written to the tile.
                     float ground = center.y + tile.GetHeight(col, row);
-                    if (ground < taught_floor) continue;
+                    if (ground < floor) continue;
                     int index = row * (width + 1) + col;
                     // Border vertices take the height a neighbouring tile holds and the generated
                     // land height; inner ones take their own height, with the stored offset
                     // removed as the unmodified land.
                     bool border = col == 0 || col == width || row == 0 || row == width;
-                    float land = border ? PadBankBorderHeight(tile, point, ground) : ground;
-                    float baked = border ? WorldGenerator.instance.GetHeight(point.x, point.z) : ground - TerrainOffset(comp, index);
+                    float current = border ? PadBankBorderHeight(tile, point, ground) : ground;
+                    float natural = border ? WorldGenerator.instance.GetHeight(point.x, point.z) : ground - TerrainOffset(comp, index);
                     float wanted;
                     // The current height goes in as ground and the unmodified height as land;
                     // targets below the floor are skipped.
-                    if (!TryPadBankHeight(point, land, baked, BankPads, out wanted) || wanted < taught_floor)
+                    if (!TryPadBankHeight(point, current, natural, BankPads, out wanted) || wanted < floor)
                         continue;
                     // Ground worked by a player or within eight metres of a player's piece keeps
                     // its height.
@@ -486,24 +486,24 @@ namespace LivingFactions
             foreach (var pad in pads)
             {
                 float dx = p.x - pad.x, dz = p.z - pad.z;
-                float current = dx * dx + dz * dz;
+                float distance_sq = dx * dx + dz * dz;
                 // Ground on a pad itself is not touched.
-                if (current <= pad.w * pad.w) return false;
+                if (distance_sq <= pad.w * pad.w) return false;
                 float reach = pad.w + PadBankReach;
-                if (current >= reach * reach) continue;
-                float distance = Mathf.Sqrt(current) - pad.w;
+                if (distance_sq >= reach * reach) continue;
+                float distance = Mathf.Sqrt(distance_sq) - pad.w;
                 // The band is held firm within 8 m of the pad edge and widens with a smoothstep
                 // until, at PadBankReach, it always includes the land height.
                 float blend = Mathf.InverseLerp(8f, PadBankReach, distance);
                 blend = blend * blend * (3f - 2f * blend);
                 float grade = distance * PadBankGrade;
-                float top = pad.y - grade, bottom = pad.y + grade;
-                top = Mathf.Lerp(top, Mathf.Min(top, land), blend);
-                bottom = Mathf.Lerp(bottom, Mathf.Max(bottom, land), blend);
+                float lower = pad.y - grade, upper = pad.y + grade;
+                lower = Mathf.Lerp(lower, Mathf.Min(lower, land), blend);
+                upper = Mathf.Lerp(upper, Mathf.Max(upper, land), blend);
                 // High keeps the highest lower bound and low the lowest upper bound, each with its
                 // pad's height and edge distance.
-                if (top > high) { high = top; high_level = pad.y; high_edge = distance; }
-                if (bottom < low) { low = bottom; low_level = pad.y; low_edge = distance; }
+                if (lower > high) { high = lower; high_level = pad.y; high_edge = distance; }
+                if (upper < low) { low = upper; low_level = pad.y; low_edge = distance; }
             }
             if (float.IsNegativeInfinity(high)) return false;
             // Example: pad heights 40 and 34, both 4 m away (blend 0, grade 1.4): the bands are
@@ -539,13 +539,13 @@ namespace LivingFactions
         /// </summary>
         static float ClearOfPlayerPieces(Vector3 p)
         {
-            float lift = 1f;
+            float clearance = 1f;
             foreach (var piece in Pieces)
             {
                 float d = Utils.DistanceXZ(p, piece);
-                if (d < 8f) lift = Mathf.Min(lift, Mathf.Clamp01((d - 3f) / 5f));
+                if (d < 8f) clearance = Mathf.Min(clearance, Mathf.Clamp01((d - 3f) / 5f));
             }
-            return lift;
+            return clearance;
         }
 
         /// <summary>
@@ -587,7 +587,7 @@ namespace LivingFactions
                 .CompareTo(Utils.DistanceXZ(reference, b.transform.position)));
             // The start time of this pass in real time, against which the four milliseconds are
             // measured.
-            float spent_until = Time.realtimeSinceStartup;
+            float pass_start = Time.realtimeSinceStartup;
             int laid = 0;
             foreach (var tile in BedCandidates)
             {
@@ -601,7 +601,7 @@ namespace LivingFactions
                 // A tile that could not be settled yet is retried a little later.
                 if (!BedTilesDone.Contains(id)) BedRetryAt[id] = Time.time + 0.3f; else BedRetryAt.Remove(id);
                 if (laid >= 2) break;
-                if (Time.realtimeSinceStartup - spent_until > 0.004f) break;
+                if (Time.realtimeSinceStartup - pass_start > 0.004f) break;
             }
         }
 
@@ -644,11 +644,11 @@ namespace LivingFactions
         {
             get
             {
-                int first = 0;
+                int waiting = 0;
                 // BedWaitSince keeps ids after their tile is done, so only ids still missing from
                 // BedTilesDone are counted.
-                foreach (int id in BedWaitSince.Keys) if (!BedTilesDone.Contains(id)) first++;
-                return first;
+                foreach (int id in BedWaitSince.Keys) if (!BedTilesDone.Contains(id)) waiting++;
+                return waiting;
             }
         }
 
@@ -713,7 +713,7 @@ namespace LivingFactions
             // marked done without touching a vertex; its area is still noted.
             if (tile_zdo.GetInt(plan_key, 0) == hash)
             {
-                foreach (var done in Segments) Materializer.NoteModArea(done.A, BedReach);
+                foreach (var stretch in Segments) Materializer.NoteModArea(stretch.A, BedReach);
                 BedTilesDone.Add(tile_id);
                 return false;
             }
@@ -737,7 +737,7 @@ namespace LivingFactions
             }
             ReadPlayerPieces(center, half * 1.5f + BedReach);
             int stride = width + 1, moved = 0;
-            float taught_floor = 30f;
+            float floor = 30f;
             for (int row = 0; row <= width; row++)
             {
                 for (int col = 0; col <= width; col++)
@@ -746,7 +746,7 @@ namespace LivingFactions
                     // division.
                     var p = new Vector3(center.x + (col - width / 2) * scale, 0f, center.z + (row - width / 2) * scale);
                     float ground = center.y + hm.GetHeight(col, row);
-                    float nearest = 0f, at_bed = 0f; float ground_height = float.NaN;
+                    float weighted_bed = 0f, weight_sum = 0f; float ground_height = float.NaN;
                     bool any = false;
                     int owner = -1; float owner_distance = float.MaxValue, owner_bed = 0f;
                     // The loop runs one step past the last stretch so the last road's group is
@@ -766,7 +766,7 @@ namespace LivingFactions
                             // it (nine is three squared).
                             any |= claim != ground_height || owner_distance <= 9f;
                             float w = 1f / (owner_distance + 1f);
-                            nearest += claim * w; at_bed += w;
+                            weighted_bed += claim * w; weight_sum += w;
                         }
                         if (i == Segments.Count) break;
                         var segment = Segments[i];
@@ -775,10 +775,10 @@ namespace LivingFactions
                         if (d < owner_distance) { owner_distance = d; owner_bed = Mathf.Lerp(segment.BedA, segment.BedB, t); }
                     }
                     if (!any) continue;
-                    float bed = nearest / at_bed;
+                    float bed = weighted_bed / weight_sum;
                     // Vertices whose bed would lie at or under the floor, or whose ground is below
                     // it, are left as they are.
-                    if (bed < taught_floor + 0.3f || ground < taught_floor - 0.5f) continue;
+                    if (bed < floor + 0.3f || ground < floor - 0.5f) continue;
                     float keep = 1f;
                     foreach (var grounds in SettlementGrounds)
                         keep = Mathf.Min(keep, Mathf.Clamp01((Utils.DistanceXZ(p, grounds) - grounds.y) / 8f));
@@ -1049,7 +1049,7 @@ namespace LivingFactions
         {
             // Example: a town with a 45 m street gives Max(10.5, Min(56.5, 37)) = 37; a city with
             // a 90 m street gives 74.
-            float wall = s.Tier >= LFCore.Tier.City ? 78f : 60.5f;
+            float wall = s.Tier >= LFCore.Tier.City ? 78f : LFCore.Defs.PalisadeRadius;
             return Mathf.Max(10.5f, Mathf.Min(wall - 4f, street - 8f));
         }
 
@@ -1533,7 +1533,7 @@ namespace LivingFactions
         /// <summary>
         /// The wall radius by tier plus eight metres.
         /// </summary>
-        private static float Keep(LFCore.Settlement s) => (s.Tier >= LFCore.Tier.City ? 78f : 60.5f) + 8f;
+        private static float Keep(LFCore.Settlement s) => (s.Tier >= LFCore.Tier.City ? 78f : LFCore.Defs.PalisadeRadius) + 8f;
 
         /// <summary>
         /// Strict searches refuse steps above PadBankGrade; others accept any grade.
@@ -1939,8 +1939,8 @@ namespace LivingFactions
                     BlockedUntil.Remove(key);
                     // Points within 75 m of a town or larger end are painted with the marked kind
                     // 2; point index 30 is 60 m out.
-                    bool marked = a.Tier >= LFCore.Tier.Town && p * 2f < 75f
-                               || b.Tier >= LFCore.Tier.Town && (road.Points.Length - 1 - p) * 2f < 75f;
+                    bool marked = a.Tier >= LFCore.Tier.Town && p * Step < 75f
+                               || b.Tier >= LFCore.Tier.Town && (road.Points.Length - 1 - p) * Step < 75f;
                     Materializer.QueuePaint(here, width, marked ? 2 : 1, key);
                     Painted.Add(key);
                     _paintedPoints++;
@@ -2045,7 +2045,7 @@ namespace LivingFactions
             var instance = Object.Instantiate(prefab, pos, rot);
             var view = instance.GetComponent<ZNetView>();
             // Every piece put up here is stamped 4, the mark SweepLamps keeps.
-            if (view != null && view.GetZDO() != null) view.GetZDO().Set(HashRoad, 4);
+            if (view != null && view.GetZDO() != null) view.GetZDO().Set(HashRoad, LampMake);
             // A fire put up by the road never runs out of fuel.
             var fire = instance.GetComponent<Fireplace>();
             if (fire != null)
@@ -2092,17 +2092,17 @@ namespace LivingFactions
             foreach (var road in All)
             {
                 if (road.A != s.Id && road.B != s.Id) continue;
-                var ring = new List<Vector3>();
+                var street = new List<Vector3>();
                 // Points are read from this settlement's end, so each street runs outward.
-                int last = road.Points.Length;
-                for (int i = 0; i < last; i++)
+                int count = road.Points.Length;
+                for (int i = 0; i < count; i++)
                 {
-                    var p = road.Points[road.A == s.Id ? i : last - 1 - i];
+                    var p = road.Points[road.A == s.Id ? i : count - 1 - i];
                     if (Utils.DistanceXZ(p, centre) > keep) break;
-                    ring.Add(p);
+                    street.Add(p);
                 }
                 // A street needs at least two points.
-                if (ring.Count >= 2) result.Add(ring);
+                if (street.Count >= 2) result.Add(street);
             }
             return result;
         }
@@ -2111,7 +2111,7 @@ namespace LivingFactions
         internal static bool PlayerBuilt(Vector3 p, float reach)
         {
             // The sphere is centred on the ground where there is one.
-            if (ZoneSystem.instance.GetGroundHeight(p, out float road_ground)) p.y = road_ground;
+            if (ZoneSystem.instance.GetGroundHeight(p, out float ground)) p.y = ground;
             foreach (var hit in Physics.OverlapSphere(p, reach))
             {
                 var piece = hit.GetComponentInParent<Piece>();
@@ -2156,10 +2156,10 @@ namespace LivingFactions
                 var view = hit.GetComponentInParent<ZNetView>();
                 // A solid collider without a valid net view blocks the spot.
                 if (view == null || !view.IsValid()) return false;
-                var prefab = view.gameObject;
-                bool vegetation = prefab.GetComponent<TreeBase>() != null || prefab.GetComponent<TreeLog>() != null
-                    || prefab.GetComponent<Destructible>() != null || prefab.GetComponent<MineRock>() != null
-                    || prefab.GetComponent<MineRock5>() != null || prefab.GetComponent<Pickable>() != null;
+                var go = view.gameObject;
+                bool vegetation = go.GetComponent<TreeBase>() != null || go.GetComponent<TreeLog>() != null
+                    || go.GetComponent<Destructible>() != null || go.GetComponent<MineRock>() != null
+                    || go.GetComponent<MineRock5>() != null || go.GetComponent<Pickable>() != null;
                 // Trees, logs, destructibles, rocks and pickables do not block, since the spot is
                 // cleared of growth before the lamp goes up; pieces stamped by roads do not block
                 // either.
@@ -2190,16 +2190,16 @@ namespace LivingFactions
             // A lamp already standing here is kept; other road pieces here are taken down.
             bool lit = false;
             // Road pieces other than lamps within four metres are collected and taken down.
-            var reinforce = new HashSet<ZNetView>();
+            var stale = new HashSet<ZNetView>();
             foreach (var hit in Physics.OverlapSphere(spot, 4f))
             {
                 var view = hit.GetComponentInParent<ZNetView>();
                 if (view == null || !view.IsValid()) continue;
                 int stamp = view.GetZDO().GetInt(HashRoad, 0);
-                if (stamp == 4) lit = true;
-                else if (stamp != 0) reinforce.Add(view);
+                if (stamp == LampMake) lit = true;
+                else if (stamp != 0) stale.Add(view);
             }
-            foreach (var view in reinforce)
+            foreach (var view in stale)
             {
                 view.ClaimOwnership();
                 ZNetScene.instance.Destroy(view.gameObject);
@@ -2208,25 +2208,25 @@ namespace LivingFactions
             if (lit) return;
             // A pole with a wall torch on it where both exist, otherwise a standing torch.
             var pole = FirstPrefab("wood_pole_log", "wood_pole2");
-            var held_flame = FirstPrefab("piece_walltorch", "piece_groundtorch_wood", "piece_groundtorch");
-            if (held_flame == null) return;   // no fire source in this build: the road goes unlit
+            var torch = FirstPrefab("piece_walltorch", "piece_groundtorch_wood", "piece_groundtorch");
+            if (torch == null) return;   // no fire source in this build: the road goes unlit
             Materializer.ClearVegetation(spot, 1.2f);
             var facing = Quaternion.LookRotation(-side);
             // A pole carries the torch only when the wall torch is what was found; otherwise the
             // flame stands alone.
-            if (pole != null && held_flame.name == "piece_walltorch")
+            if (pole != null && torch.name == "piece_walltorch")
             {
                 // The pole base sits 0.9 m above the ground.
                 PutUp(pole, spot + Vector3.up * 0.9f, facing);
                 var outward = -side; outward.y = 0f; outward.Normalize();
                 // The torch sits at 1.75 m, pushed out by half the pole's thickness plus 0.21 m
                 // and turned to face outward.
-                float rod_leftover = Blueprints.HalfThickness(pole.name) + 0.21f;
-                var torch_pos = spot + Vector3.up * 1.75f + outward * rod_leftover;
-                PutUp(held_flame, torch_pos, Quaternion.Euler(0f, Mathf.Atan2(-outward.z, outward.x) * Mathf.Rad2Deg, 0f));
+                float torch_offset = Blueprints.HalfThickness(pole.name) + 0.21f;
+                var torch_pos = spot + Vector3.up * 1.75f + outward * torch_offset;
+                PutUp(torch, torch_pos, Quaternion.Euler(0f, Mathf.Atan2(-outward.z, outward.x) * Mathf.Rad2Deg, 0f));
             }
-            else PutUp(held_flame, spot, facing);
-            _lampKit = (pole != null && held_flame.name == "piece_walltorch" ? pole.name + " + " : "") + held_flame.name;
+            else PutUp(torch, spot, facing);
+            _lampKit = (pole != null && torch.name == "piece_walltorch" ? pole.name + " + " : "") + torch.name;
             _lamps++;
         }
 
@@ -2251,7 +2251,7 @@ namespace LivingFactions
                     if (road.Near(p, 6f) && road.Distance(p) < 5.5f) { on_road = true; break; }
                 // Kept are lamps (stamp 4) within 5.5 m of a road's line and outside PaintRange of
                 // every settlement; everything else stamped is taken down.
-                if (stamp == 4 && on_road && !NearSettlement(p, PaintRange)) continue;
+                if (stamp == LampMake && on_road && !NearSettlement(p, PaintRange)) continue;
                 var view = ZNetScene.instance.FindInstance(zdo);
                 // A loaded instance is claimed and destroyed through the scene; without one the
                 // ZDO is owned by this session and destroyed directly.
@@ -2470,7 +2470,7 @@ namespace LivingFactions
                     // the two-metre step, and only steps outside the grounds count as steep.
                     if (!float.IsNaN(last))
                     {
-                        float grade = Mathf.Abs(h1 - h0) / 2f;
+                        float grade = Mathf.Abs(h1 - h0) / Step;
                         if (grade > MaxRoadGrade && OutsideGrounds(p1) > 0f && OutsideGrounds(p0) > 0f) steep++;
                         if (grade > steepest) { steepest = grade; steepest_at = Utils.DistanceXZ(p1, centre); }
                     }
@@ -2516,7 +2516,7 @@ namespace LivingFactions
             {
                 if (building.Kind != LFCore.BuildingKind.Palisade || building.State != LFCore.BuildingState.Complete
                     || string.IsNullOrEmpty(building.Wall)) continue;
-                float ring = s.Tier >= LFCore.Tier.City ? 78f : 60.5f;
+                float ring = s.Tier >= LFCore.Tier.City ? 78f : LFCore.Defs.PalisadeRadius;
                 List<float> gates = GatesOf(building.Wall);
                 foreach (float crossing in Crossings(s, ring))
                 {
