@@ -601,7 +601,7 @@ namespace LivingFactions
             foreach (ZDO zdo in SectorObjects.ToArray())
             {
                 if (zdo.GetInt(HashSettlement, 0) != s.Id) continue;
-                RemoveNpc(zdo);
+                RemoveZdo(zdo);
                 removed++;
             }
             return removed;
@@ -616,7 +616,7 @@ namespace LivingFactions
             {
                 if (zdo.GetInt(HashSettlement, 0) != s.Id || Npcs.IsNpcPrefab(zdo.GetPrefab())) continue;
                 if (buildingId != 0 && zdo.GetInt(HashBuilding, 0) != buildingId) continue;
-                RemoveNpc(zdo);
+                RemoveZdo(zdo);
                 removed++;
             }
             return removed;
@@ -845,7 +845,7 @@ namespace LivingFactions
                 else if (role == NpcRole.Guard && guards < guardsWanted) keep = true;
                 else keep = role == NpcRole.Villager && villagers < villagersWanted;
 
-                if (!keep) RemoveNpc(zdo);
+                if (!keep) RemoveZdo(zdo);
                 else if (role == NpcRole.Chief) chiefs++;
                 else if (role == NpcRole.Guard) guards++;
                 else villagers++;
@@ -902,7 +902,7 @@ namespace LivingFactions
             return true;
         }
 
-        private static void RemoveNpc(ZDO zdo)
+        private static void RemoveZdo(ZDO zdo)
         {
             ZNetView view = ZNetScene.instance.FindInstance(zdo);
             if (view != null)

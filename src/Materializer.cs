@@ -440,10 +440,10 @@ namespace LivingFactions
                     {
                         Roads.ShapePadBanks(s, reference);
                     }
-                    Faction ef = SimHost.Sim.State.GetFaction(s.FactionId);
-                    if (ef != null)
+                    Faction faction = SimHost.Sim.State.GetFaction(s.FactionId);
+                    if (faction != null)
                     {
-                        EnvoyPost.Furnish(s, ef);
+                        EnvoyPost.Furnish(s, faction);
                     }
                 }
 
@@ -605,7 +605,7 @@ namespace LivingFactions
             int gone = 0;
             int ahead = 0;
             int unknown = 0;
-            var known = new HashSet<int> { -7 };
+            var known = new HashSet<int> { EnvoyPost.BuildingId };
             foreach (Building b in s.Buildings)
             {
                 known.Add(b.Id);
@@ -811,11 +811,11 @@ namespace LivingFactions
                 {
                     // Gates go where roads cross the wall ring, at a radius of 78 from tier 4
                     // upward and 60.5 below.
-                    List<float> gates = Roads.Crossings(s, (int)s.Tier >= 4 ? 78f : 60.5f);
+                    List<float> gates = Roads.Crossings(s, s.Tier >= Tier.City ? 78f : Defs.PalisadeRadius);
                     int colon = b.Wall.IndexOf(':');
                     // Gates kept from the wall string are reused only if its tier letter, the one
                     // before "2:", matches the current tier's wall.
-                    if (colon > 1 && b.Wall[colon - 2] == ((int)s.Tier >= 4 ? 'C' : 'T'))
+                    if (colon > 1 && b.Wall[colon - 2] == (s.Tier >= Tier.City ? 'C' : 'T'))
                     {
                         List<float> kept = Roads.GatesOf(b.Wall);
                         // A kept pair of exactly 0 and 180 is dropped when road crossings exist,
@@ -1718,7 +1718,7 @@ namespace LivingFactions
 
                     if (FenceInTheWay(s, zdo.GetPosition(), paths))
                     {
-                        RemoveNpc(zdo);
+                        RemoveZdo(zdo);
                         fences++;
                     }
                     continue;
@@ -1748,7 +1748,7 @@ namespace LivingFactions
 
                     if (YardInTheWay(s, pos, spot.Value.w, paths))
                     {
-                        RemoveNpc(zdo);
+                        RemoveZdo(zdo);
                         yards++;
                     }
                     break;
@@ -2028,7 +2028,7 @@ namespace LivingFactions
                 // from tier 3 upward.
                 from = centre + (pad - centre).normalized * 4f;
                 to = pad + (centre - pad).normalized * (Blueprints.Radius(b.Kind) - 0.5f);
-                paint = (int)s.Tier >= 3 ? 2 : 1;
+                paint = s.Tier >= Tier.Town ? 2 : 1;
                 width = 1.3f;
                 return true;
             }
@@ -2591,7 +2591,7 @@ namespace LivingFactions
 
         internal static void RemoveObject(ZDO zdo)
         {
-            RemoveNpc(zdo);
+            RemoveZdo(zdo);
         }
 
         private static void Place(Settlement s, Building b, string prefabName, Vector3 pos, Quaternion rot)
@@ -2677,7 +2677,7 @@ namespace LivingFactions
                 // Unlike RemoveTagged, NPCs tagged with the settlement are removed too.
                 if (zdo.GetInt(HashSettlement, 0) == s.Id)
                 {
-                    RemoveNpc(zdo);
+                    RemoveZdo(zdo);
                     removed++;
                 }
             }
@@ -2703,7 +2703,7 @@ namespace LivingFactions
                 // standing.
                 if (buildingId == 0 || zdo.GetInt(HashBuilding, 0) == buildingId)
                 {
-                    RemoveNpc(zdo);
+                    RemoveZdo(zdo);
                     removed++;
                 }
             }
@@ -3365,7 +3365,7 @@ namespace LivingFactions
                     // found.
                     if (foreign || !envoyWanted || envoys >= 1)
                     {
-                        RemoveNpc(zdo);
+                        RemoveZdo(zdo);
                     }
                     else
                     {
@@ -3382,7 +3382,7 @@ namespace LivingFactions
                              role == NpcRole.Villager && villagers < villagersWanted);
                 if (!keep)
                 {
-                    RemoveNpc(zdo);
+                    RemoveZdo(zdo);
                 }
                 else if (role == NpcRole.Chief)
                 {
@@ -3494,7 +3494,7 @@ namespace LivingFactions
             return member;
         }
 
-        private static void RemoveNpc(ZDO zdo)
+        private static void RemoveZdo(ZDO zdo)
         {
             // Used for every removal, not only NPCs. A loaded instance is claimed and destroyed
             // through the scene.
