@@ -65,9 +65,9 @@ namespace LivingFactions
         private const float BedHide = 1.1f;
         /// <summary>
         /// Half a turn in degrees; used throughout as the yaw for anything that must face the other
-        /// way, not only for stakes.
+        /// way.
         /// </summary>
-        private const float SharpStakesOut = 180f;
+        private const float HalfTurn = 180f;
         /// <summary>
         /// Cloth roof panel; GableRoof forces a steep roof when a style uses it and keeps its
         /// panels at wall-top height.
@@ -277,7 +277,7 @@ namespace LivingFactions
             {
                 float r = (hearthAngle + i * 22f) * Mathf.Deg2Rad;
                 b.Add("piece_sharpstakes", Mathf.Sin(r) * 9.5f, 0f, Mathf.Cos(r) * 9.5f,
-                    hearthAngle + i * 22f + SharpStakesOut);
+                    hearthAngle + i * 22f + HalfTurn);
             }
             // The wood pile's X is jittered between -3.2 and -2.2 m.
             b.Yard("wood_stack", -3.2f + (float)random.NextDouble(), 0.55f, 2.6f, random.Next(360),
@@ -322,7 +322,7 @@ namespace LivingFactions
             {
                 Vector2 a = world(side, 1f), c = world(side, -1f);
                 b.Add("wood_roof_45", a.x, 1.15f, a.y, yawDeg);
-                b.Add("wood_roof_45", c.x, 1.15f, c.y, yawDeg + SharpStakesOut);
+                b.Add("wood_roof_45", c.x, 1.15f, c.y, yawDeg + HalfTurn);
             }
             Vector2 bed = world(0f, 0f);
             b.Add("rug_deer", bed.x, 0.05f, bed.y, yawDeg);
@@ -424,7 +424,7 @@ namespace LivingFactions
             YardFit(b, things, variant >> 1, pad, flank(-sign, 0.3f));
 
             System.Func<float, System.Func<Thing, Vector3>> back = sx =>
-                t => new Vector3(sx * Mathf.Max(0f, halfWidth - t.HalfX - 0.6f), SharpStakesOut,
+                t => new Vector3(sx * Mathf.Max(0f, halfWidth - t.HalfX - 0.6f), HalfTurn,
                     -(halfDepth + face + t.HalfZ));
             // The prefab the second flank tries first is kept off the back wall so the two are
             // less likely to repeat.
@@ -517,9 +517,9 @@ namespace LivingFactions
             }
             // Half a segment past the gap, e.g. 108 degrees on a hut; the two poles are mirrored
             // in X so they frame the doorway.
-            float a0 = (90f + SharpStakesOut / sides) * Mathf.Deg2Rad;
-            b.Add("goblin_pole_small", Mathf.Cos(a0) * r, -0.3f, Mathf.Sin(a0) * r, 0f);
-            b.Add("goblin_pole_small", -Mathf.Cos(a0) * r, -0.3f, Mathf.Sin(a0) * r, 0f);
+            float doorPoleAngle = (90f + HalfTurn / sides) * Mathf.Deg2Rad;
+            b.Add("goblin_pole_small", Mathf.Cos(doorPoleAngle) * r, -0.3f, Mathf.Sin(doorPoleAngle) * r, 0f);
+            b.Add("goblin_pole_small", -Mathf.Cos(doorPoleAngle) * r, -0.3f, Mathf.Sin(doorPoleAngle) * r, 0f);
             b.Add("goblin_roof_cap", 0.05f, 2.95f, 0.4f, 0f);
             // A hut sleeps one, the larger kinds two, and the longhouse a third across the front.
             if (kind == BuildingKind.Hut)
@@ -549,8 +549,8 @@ namespace LivingFactions
             // turn.
             if (kind == BuildingKind.Longhouse)
             {
-                b.Add("goblin_totempole", 2.3f, 0f, r + 1.4f, SharpStakesOut);
-                b.Add("goblin_banner", -2.5f, 0f, r + 1.2f, SharpStakesOut);
+                b.Add("goblin_totempole", 2.3f, 0f, r + 1.4f, HalfTurn);
+                b.Add("goblin_banner", -2.5f, 0f, r + 1.2f, HalfTurn);
             }
             RoundYard(b, kind, variant, r);
         }
@@ -728,10 +728,10 @@ namespace LivingFactions
             // only 0.94 m, so a barrel goes at z 0.76 instead.
             if (wallFace - behindBed >= 1.17f)
                 b.Add("piece_chest_wood", -(bay == 0 ? -1f : 1f) * 0.85f,
-                    WallBase, wallFace - 0.77f, SharpStakesOut);
+                    WallBase, wallFace - 0.77f, HalfTurn);
             else
                 b.Add("piece_chest_barrel", -(bay == 0 ? -1f : 1f) * 0.85f,
-                    WallBase, wallFace - 0.57f, SharpStakesOut);
+                    WallBase, wallFace - 0.57f, HalfTurn);
             Yard(b, BuildingKind.Hut, variant, 2f, 2f);
         }
 
@@ -787,7 +787,7 @@ namespace LivingFactions
                 b.Add("piece_chest_wood", -0.05f, WallBase, long_ - 0.84f, 90f);
             }
             else
-                b.Add("piece_chest_barrel", 0f, WallBase, long_ - 0.58f, SharpStakesOut);
+                b.Add("piece_chest_barrel", 0f, WallBase, long_ - 0.58f, HalfTurn);
             b.Sconce(-1f, 1.97f, -3f, 0f, 1f);
             b.Sconce(1f, 1.97f, -3f, 0f, 1f);
             GableBanners(b, 4);
@@ -876,7 +876,7 @@ namespace LivingFactions
                     // Rows are 1.5 m apart and alternate crops; columns are 1.4 m apart.
                     b.Add(crops[r % 2], -3.5f + c * 1.4f, 0f, -2.4f + r * 1.5f, 0f);
                 }
-            b.Add("piece_beehive", 3.6f, 0.15f, 2.85f, SharpStakesOut);
+            b.Add("piece_beehive", 3.6f, 0.15f, 2.85f, HalfTurn);
         }
 
         private static void HunterLodge(Builder b)
@@ -947,7 +947,7 @@ namespace LivingFactions
                 // A shallow roof of four panels at 6.25 m, the -Z pair turned to meet the +Z pair
                 // at the ridge.
                 b.Add(b.Style.Roof26, sx, roofY, 1f, 0f);
-                b.Add(b.Style.Roof26, sx, roofY, -1f, SharpStakesOut);
+                b.Add(b.Style.Roof26, sx, roofY, -1f, HalfTurn);
             }
             // Banner on the +X, +Z corner post, facing +Z.
             b.Banner(2f, 2f, 0.33f, galY + 1.6f, 0f, 1f);
@@ -970,7 +970,7 @@ namespace LivingFactions
             BuildStyle st = b.Style;
             // The style's own 45 degree panels are saved so they can be written back once the roof
             // is built.
-            string nineOne = st.Roof45, nineTop = st.RoofTop45;
+            string ownRoof45 = st.Roof45, ownRoofTop45 = st.RoofTop45;
             // the hall always takes the dark 45 degree roof
             st.Roof45 = "darkwood_roof_45";
             st.RoofTop45 = "darkwood_roof_top_45";
@@ -982,8 +982,8 @@ namespace LivingFactions
             b.Walls(6, 3, true, 3, false);
             b.GableRoof(6, 3, 3.37f, true);
 
-            st.Roof45 = nineOne;
-            st.RoofTop45 = nineTop;
+            st.Roof45 = ownRoof45;
+            st.RoofTop45 = ownRoofTop45;
             float wallFace = WallFace(st), wide = 6f - wallFace, long_ = 3f - wallFace;
             // the lord's seat, a hearth, and a table with its bench
             b.Add("piece_throne01", -4.6f, WallBase, 0f, 90f);
@@ -1000,7 +1000,7 @@ namespace LivingFactions
             b.Add("bed", bayX, WallBase, bedHead + 2.2f, 90f);
             // The third bed lies along Z, clear of the first one's far end by BedHide plus 0.02 m.
             b.Add("bed", bayX - BedHalfLength - BedHide - 0.02f, WallBase, -long_ + BedHalfLength + 0.02f, 0f);
-            b.Add("piece_chest_wood", -wide + 0.86f, WallBase, long_ - 0.78f, SharpStakesOut);
+            b.Add("piece_chest_wood", -wide + 0.86f, WallBase, long_ - 0.78f, HalfTurn);
             // Four torches along the back wall facing +Z.
             foreach (int sx in new[] { -4, -1, 2, 5 })
                 b.Sconce(sx, 2.37f, -3f, 0f, 1f);
@@ -1017,9 +1017,9 @@ namespace LivingFactions
         {
             // City tier gets the wider ring, as Materializer and Roads measure it; fuling and
             // greydwarf styles keep stakes even then.
-            bool town = (int)tier >= (int)Tier.City;
+            bool town = tier >= Tier.City;
             bool stone = town && style.Id != "goblin" && style.Id != "root";
-            float radius = town ? 78f : 60.5f;
+            float radius = town ? 78f : Defs.PalisadeRadius;
             List<float> gateAngles = new List<float>();
             foreach (float gate in gates)
             {
@@ -1037,7 +1037,7 @@ namespace LivingFactions
             if (gateAngles.Count == 0)
             {
                 gateAngles.Add(0f);
-                gateAngles.Add(SharpStakesOut);
+                gateAngles.Add(HalfTurn);
             }
             // Sorted so each run of wall lies between one gate and the next, the last run wrapping
             // through 360.
@@ -1119,9 +1119,9 @@ namespace LivingFactions
                     float cos = Mathf.Cos(gr), sin = -Mathf.Sin(gr);
                     float nx = Mathf.Sin(gr), nz = Mathf.Cos(gr);
                     b.Add("piece_sharpstakes", nx * outer + cos * 6f, 0f,
-                        nz * outer + sin * 6f, gate + SharpStakesOut);
+                        nz * outer + sin * 6f, gate + HalfTurn);
                     b.Add("piece_sharpstakes", nx * outer - cos * 6f, 0f,
-                        nz * outer - sin * 6f, gate + SharpStakesOut);
+                        nz * outer - sin * 6f, gate + HalfTurn);
                 }
             }
             // The wall list is built anew on every call and not stored in the cache.
@@ -1130,7 +1130,7 @@ namespace LivingFactions
 
         private static void Palisade(Builder b)
         {
-            float radius = 60.5f;
+            float radius = Defs.PalisadeRadius;
             // Stakes about 2 m apart round the ring: 2 pi 60.5 / 2 rounds to 190.
             int n = Mathf.RoundToInt(2f * Mathf.PI * radius / 2f);
             for (int i = 0; i < n; i++)
@@ -1139,7 +1139,7 @@ namespace LivingFactions
                 // Stakes within 2.2 degrees of 0 or 180 are skipped, three at each, leaving gates
                 // on +Z and -Z.
                 if (Mathf.Min(Mathf.Abs(Mathf.DeltaAngle(deg, 0f)),
-                    Mathf.Abs(Mathf.DeltaAngle(deg, SharpStakesOut))) < 2.2f)
+                    Mathf.Abs(Mathf.DeltaAngle(deg, HalfTurn))) < 2.2f)
                     continue;
                 float r = deg * Mathf.Deg2Rad;
                 b.Add("stake_wall", Mathf.Sin(r) * radius, 0f, Mathf.Cos(r) * radius, deg);
@@ -1177,13 +1177,13 @@ namespace LivingFactions
             {
                 // The torch is set off by the measured half thickness of the style's wall panel;
                 // log walls are measured as the plain wood wall.
-                float access = HalfThickness(Style.WallKind == 1 ? "stone_wall_2x1"
+                float wallHalf = HalfThickness(Style.WallKind == 1 ? "stone_wall_2x1"
                     : Style.WallKind == 2 ? "goblin_woodwall_2m" : "woodwall");
                 if (y + SconceTop > 2.37f)
-                    access = Mathf.Max(access, HalfThickness("wood_wall_half"));
+                    wallHalf = Mathf.Max(wallHalf, HalfThickness("wood_wall_half"));
                 // Distance from the wall line to the torch, e.g. a 0.15 m half thickness gives
                 // 0.36 m.
-                float r = access + SconceBack;
+                float r = wallHalf + SconceBack;
                 // The yaw turns the torch toward the normal: (0, 1) gives -90 degrees, (0, -1)
                 // gives 90 and (1, 0) gives 0.
                 Add("piece_walltorch", x + nx * r, y, z + nz * r,
@@ -1201,8 +1201,8 @@ namespace LivingFactions
                 nz /= length;
                 // Distance from the piece's origin to the banner: on a log pole 0.28 + 0.1 + 0.02
                 // = 0.40 m.
-                float byaw = reach + BannerHalfThickness + 0.02f;
-                Add(Style.Banner, x + nx * byaw, top - BannerAbove, z + nz * byaw,
+                float outset = reach + BannerHalfThickness + 0.02f;
+                Add(Style.Banner, x + nx * outset, top - BannerAbove, z + nz * outset,
                     Mathf.Atan2(-nz, nx) * Mathf.Rad2Deg);
             }
 
@@ -1267,7 +1267,7 @@ namespace LivingFactions
                     float x = -nx + 1 + 2 * i;
                     // The back (-Z) wall faces the other way from the front; both gable ends use
                     // yaw 90.
-                    Wall(x, -nz, SharpStakesOut, false);
+                    Wall(x, -nz, HalfTurn, false);
                     if (!openFront)
                         Wall(x, nz, 0f, i == doorBay);
                 }
@@ -1291,12 +1291,12 @@ namespace LivingFactions
                     {
                         // Log walls stack courses 4 and 5 instead of half walls, continuing the
                         // first four from 0.62 to 3.12 m.
-                        Logs(x, -nz, SharpStakesOut, 4, 6);
+                        Logs(x, -nz, HalfTurn, 4, 6);
                         Logs(x, nz, 0f, 4, 6);
                     }
                     else
                     {
-                        Add("wood_wall_half", x, second, -nz, SharpStakesOut);
+                        Add("wood_wall_half", x, second, -nz, HalfTurn);
                         Add("wood_wall_half", x, second, nz, 0f);
                     }
                 }
@@ -1328,20 +1328,20 @@ namespace LivingFactions
             public void HipRoof(int nx, float wallTop)
             {
                 // The outer corner piece matches the panel family, chosen by the name's prefix.
-                string ridge45 = Style.Roof45.StartsWith("darkwood")
+                string corner45 = Style.Roof45.StartsWith("darkwood")
                     ? "darkwood_roof_ocorner_45" : "wood_roof_ocorner_45";
                 foreach (int side in new[] { -1, 1 })
                     foreach (int corner in new[] { -1, 1 })
-                        Add(ridge45, side * (nx - 1), wallTop, corner,
+                        Add(corner45, side * (nx - 1), wallTop, corner,
                             side > 0 ? (corner > 0 ? 0f : 90f)
-                                     : (corner > 0 ? 270f : SharpStakesOut));
+                                     : (corner > 0 ? 270f : HalfTurn));
                 // Panels fill only the bays between the corner pieces, so a two-panel-wide hut
                 // gets corners alone.
                 for (int i = 1; i < nx - 1; i++)
                 {
                     float x = -nx + 1 + 2 * i;
                     Add(Style.Roof45, x, wallTop + 1f, 1f, 0f);
-                    Add(Style.Roof45, x, wallTop + 1f, -1f, SharpStakesOut);
+                    Add(Style.Roof45, x, wallTop + 1f, -1f, HalfTurn);
                 }
             }
 
@@ -1376,7 +1376,7 @@ namespace LivingFactions
                     steep = true;
                 string wall = steep ? "wood_wall_roof_45" : "wood_wall_roof";
                 // Height of the ridge above the wall top: 2 m steep, 1 m shallow.
-                float wallTopN = steep ? 2f : 1f;
+                float ridgeRise = steep ? 2f : 1f;
                 // gable ends
                 foreach (int i in new[] { -1, 1 })
                 {
@@ -1392,7 +1392,7 @@ namespace LivingFactions
                         else
                             Add("wood_wall_half", x, wallTop + 0.5f, 0f, 90f);
                         Add(steep ? "wood_wall_roof_top_45" : "wood_wall_roof_top", x,
-                            wallTop + wallTopN, 0f, 90f);
+                            wallTop + ridgeRise, 0f, 90f);
                     }
                 }
                 // side panels
@@ -1404,10 +1404,10 @@ namespace LivingFactions
                     // Two panel rows at z = plus or minus (nz - 1) meet at the ridge when two
                     // deep; three-deep roofs add a ridge row at z = 0.
                     Add(steep ? Style.Roof45 : Style.Roof26, x, bottom, nz - 1, 0f);
-                    Add(steep ? Style.Roof45 : Style.Roof26, x, bottom, -nz + 1, SharpStakesOut);
+                    Add(steep ? Style.Roof45 : Style.Roof26, x, bottom, -nz + 1, HalfTurn);
                     if (nz == 3)
                         Add(steep ? Style.RoofTop45 : Style.RoofTop26, x,
-                            wallTop + wallTopN, 0f, 0f);
+                            wallTop + ridgeRise, 0f, 0f);
                 }
             }
 
@@ -1434,7 +1434,7 @@ namespace LivingFactions
                 {
                     float x = cx - nx + 1f + 2 * i;
                     // Back wall 1 m behind the centre line, turned half a turn.
-                    Add("woodwall", x, wallTop, cz - 1f, SharpStakesOut);
+                    Add("woodwall", x, wallTop, cz - 1f, HalfTurn);
                 } // back wall
                 foreach (int side in new[] { -1, 1 })
                 {
@@ -1444,7 +1444,7 @@ namespace LivingFactions
                     Add("wood_wall_roof", cx + side * nx, 2.37f, cz, -90f);
                 }
                 for (int i = 0; i < nx; i++)
-                    Add(Style.Roof26, cx - nx + 1f + 2 * i, 2.37f, cz, SharpStakesOut);
+                    Add(Style.Roof26, cx - nx + 1f + 2 * i, 2.37f, cz, HalfTurn);
             }
         }
 
