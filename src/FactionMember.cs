@@ -1584,7 +1584,7 @@ namespace LivingFactions
             // successful fell ends the phase 2.5 s later, which leads into the haul.
             _nextSwing = Time.time + UnityEngine.Random.Range(2.4f, 3.8f);
             Swing();
-            if (_tree != null && ++_treeSwings >= 8)
+            if (_tree != null && ++_treeSwings >= Forestry.SwingsToFell)
             {
                 if (Forestry.Fell(_tree, s))
                 {
@@ -1824,14 +1824,14 @@ namespace LivingFactions
             var band = SquadPresence.Find(SquadId);
             Vector3 dest = transform.position;
             bool arrived = false;
-            var standing = band != null
+            var bandAt = band != null
                 ? new Vector3(band.Pos.X, transform.position.y, band.Pos.Z)
                 : transform.position;
             bool disbanded = band == null || band.State == SquadState.Done
                 || !SquadPresence.Destination(band, out dest, out arrived);
             // Removed when the band is done or more than 180 m away and nobody is within 55 m, or
             // whenever there is no local player or the player is beyond the band's keep distance.
-            if (((disbanded || Utils.DistanceXZ(transform.position, standing) > 180f) && !Watched(55f))
+            if (((disbanded || Utils.DistanceXZ(transform.position, bandAt) > 180f) && !Watched(55f))
                 || player == null || Utils.DistanceXZ(player.transform.position, transform.position) > SquadPresence.KeepDistance)
             {
                 ZNetScene.instance.Destroy(gameObject);
@@ -2089,7 +2089,7 @@ namespace LivingFactions
                     biggest = home;
                 }
             }
-            var home2 = biggest;
+            var bedHome = biggest;
             int rank = 0;
             // Workers are shared out over the homes in order of their seed; the chief's place in the
             // biggest home is kept free. Whoever does not fit is put on a floor spot.
@@ -2107,38 +2107,38 @@ namespace LivingFactions
                 }
                 own.Sort(delegate(FactionMember a, FactionMember b) { return a.Seed.CompareTo(b.Seed); });
                 int index = Mathf.Max(0, own.IndexOf(this));
-                home2 = null;
+                bedHome = null;
                 foreach (var home in homes)
                 {
                     // Each home takes its housing in workers; the biggest takes one fewer, as rank
                     // 0 there is the chief's. Example: with a biggest home of housing 4 first and
                     // a home of housing 2 second, indices 0–2 get ranks 1–3 in the first, 3–4
                     // ranks 0–1 in the second, and index 5 overflows to homes[0] with rank 4.
-                    int slots = Mathf.RoundToInt((float)Defs.Buildings[home.Kind].Housing) - (home == biggest ? 1 : 0);
+                    int slots = Defs.Buildings[home.Kind].Housing - (home == biggest ? 1 : 0);
                     if (index < slots)
                     {
-                        home2 = home;
+                        bedHome = home;
                         rank = index + (home == biggest ? 1 : 0);
                         break;
                     }
                     index -= slots;
                 }
-                if (home2 == null)
+                if (bedHome == null)
                 {
-                    home2 = homes[index % homes.Count];
+                    bedHome = homes[index % homes.Count];
                     rank = 4 + (index / homes.Count);
                 }
             }
 
             // For non-negative seeds the jitter lies between -0.36 and 0.36 m.
-            DoorPoints(s, home2, (Seed % 7 - 3) * 0.12f, out inside, out door);
-            Defs.PlotTransform(s, home2.Plot, out Vec2 plot, out float yaw);
-            var origin = new Vector3(s.Pos.X + plot.X, home2.GroundY, s.Pos.Z + plot.Z);
+            DoorPoints(s, bedHome, (Seed % 7 - 3) * 0.12f, out inside, out door);
+            Defs.PlotTransform(s, bedHome.Plot, out Vec2 plot, out float yaw);
+            var origin = new Vector3(s.Pos.X + plot.X, bedHome.GroundY, s.Pos.Z + plot.Z);
             var rotation = Quaternion.Euler(0, yaw, 0);
-            var beds = BedsOf(s, home2, origin);
+            var beds = BedsOf(s, bedHome, origin);
             // Two ranks share each bed: ranks 0 and 1 take the first bed, 2 and 3 the second.
             int bench = rank / 2;
-            _sleepsIn = home2.Kind + " #" + home2.Id + " " + (bench < beds.Count
+            _sleepsIn = bedHome.Kind + " #" + bedHome.Id + " " + (bench < beds.Count
                 ? "bed " + (bench + 1) + " of " + beds.Count
                 : "floor (" + beds.Count + " beds)");
             _bedPiece = null;
@@ -2210,10 +2210,10 @@ namespace LivingFactions
                 {
                     continue;
                 }
-                var view2 = ZNetScene.instance.FindInstance(zdo);
-                if (view2 != null && view2.IsValid() && !BedScratch.Contains(view2.transform))
+                var view = ZNetScene.instance.FindInstance(zdo);
+                if (view != null && view.IsValid() && !BedScratch.Contains(view.transform))
                 {
-                    BedScratch.Add(view2.transform);
+                    BedScratch.Add(view.transform);
                 }
             }
             // Sorted by a fixed weighting of x and z, so every member sees the beds in the same
@@ -2556,10 +2556,10 @@ namespace LivingFactions
             // Followers stand on a 2.5 m circle, 2.1 radians apart by index: index 0 is along +x,
             // index 1 at about (-1.26, 0, 2.16), all 0.3 m above the destination.
             float angle = index * 2.1f;
-            var too = to + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * 2.5f + Vector3.up * 0.3f;
-            Relocate(too);
+            var spot = to + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * 2.5f + Vector3.up * 0.3f;
+            Relocate(spot);
             // The ZDO position is set too, so the new position is what the network sees.
-            _view.GetZDO().SetPosition(too);
+            _view.GetZDO().SetPosition(spot);
         }
 
         void Relocate(Vector3 position)
@@ -2893,15 +2893,15 @@ namespace LivingFactions
             }
             // At least two guards of this settlement, this one included, are needed before one
             // goes up.
-            int on = 0;
+            int guards = 0;
             foreach (var other in All)
             {
                 if (other.Role == NpcRole.Guard && other.SettlementId == SettlementId)
                 {
-                    on++;
+                    guards++;
                 }
             }
-            if (on < 2)                                    // don't strip the gate down to put one man up here
+            if (guards < 2)                                    // don't strip the gate down to put one man up here
             {
                 return false;
             }
