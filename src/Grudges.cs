@@ -273,7 +273,7 @@ namespace LivingFactions
     }
 
     /// <summary>
-    /// A faction member is not made aggravated the vanilla way; FactionAI decides that.
+    /// A faction member is not made aggravated the vanilla way; FactionMember decides that.
     /// </summary>
     [HarmonyPatch(typeof(BaseAI), "SetAggravated")]
     static class NoVanillaAggroPatch
@@ -284,7 +284,7 @@ namespace LivingFactions
             // members.
             if (!aggro) return true;
             var m = FactionMember.Of(__instance.GetComponent<Character>());
-            return m == null;   // a faction member's aggro is decided in FactionAI, not here
+            return m == null;   // a faction member's aggro is decided in FactionMember, not here
         }
     }
 

@@ -42,11 +42,11 @@ namespace LivingFactions
                     // record for that player id is read. Example: a mercenary hired by the local
                     // player meets a settler whose faction is hostile to that player, so policy is
                     // true and they fight.
-                    var employerSide = merc == ma ? mb : ma;
+                    var otherSide = merc == ma ? mb : ma;
                     long employer = merc.EmployerId;
                     bool policy = (employer == 0) || (Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == employer)
-                        ? (Player.m_localPlayer != null && employerSide.IsHostileTo(Player.m_localPlayer))
-                        : SimHost.Sim.IsHostileToPlayer(employerSide.FactionId, employer);
+                        ? (Player.m_localPlayer != null && otherSide.IsHostileTo(Player.m_localPlayer))
+                        : SimHost.Sim.IsHostileToPlayer(otherSide.FactionId, employer);
                     if (policy) { __result = true; return false; }
                 }
                 // Without mercenary policy, hostility needs war between two different factions, or
@@ -62,10 +62,10 @@ namespace LivingFactions
             if (other is Player p) { __result = f.IsHostileTo(p); return false; }
             if (other.IsTamed())              // player's companion follows the player's standing
             {
-                var mai2 = other.GetComponent<MonsterAI>();
+                var tamedAi = other.GetComponent<MonsterAI>();
                 // The owner is the tamed creature's follow target when that is a player; otherwise
                 // the local player's standing is used.
-                var owner = mai2 != null ? mai2.GetFollowTarget() : null;
+                var owner = tamedAi != null ? tamedAi.GetFollowTarget() : null;
                 var op = owner != null ? owner.GetComponent<Player>() : null;
                 if (op == null) op = Player.m_localPlayer;
                 __result = op != null && f.IsHostileTo(op);
@@ -135,9 +135,8 @@ namespace LivingFactions
 
             if (member != null && attacker != null)
             {
-                // Only a chief's death sets the camp flag passed to Grudges.
-                bool camp = member.Role == NpcRole.Chief;
-                Grudges.OnKilled(member, attacker, camp);
+                // Only a chief's death sets the chief flag passed to Grudges.
+                Grudges.OnKilled(member, attacker, member.Role == NpcRole.Chief);
             }
 
             // Grudges above are fed on every member death that has an attacker, before any of the
