@@ -192,10 +192,10 @@ namespace LivingFactions
         {
             if (Alone) { _peersSeen = 0; return; }
 
-            int now = ZNet.instance.GetPeers().Count;
-            if (now != _peersSeen)
+            int peerCount = ZNet.instance.GetPeers().Count;
+            if (peerCount != _peersSeen)
             {
-                _peersSeen = now;
+                _peersSeen = peerCount;
                 _dirty = true;
                 _dutySent = "";
                 _nextState = Mathf.Min(_nextState, Time.unscaledTime + 1f);

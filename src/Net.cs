@@ -159,7 +159,7 @@ internal static class Net
             bool assigned = Builders.TryGetValue(s.Id, out var chosen);
 
             long wanted = 0;
-            bool heldBy = false;
+            bool holderStillNear = false;
             float best = 230f;
 
             foreach (var peer in peers)
@@ -167,7 +167,7 @@ internal static class Net
                 float d = Utils.DistanceXZ(peer.Value, where);
                 if (assigned && peer.Key == chosen && d < 270f)
                 {
-                    heldBy = true;
+                    holderStillNear = true;
                 }
 
                 if (d < best)
@@ -178,7 +178,7 @@ internal static class Net
             }
 
             // Hand over only when the holder has left; with nobody in reach the assignment is dropped.
-            if (!heldBy)
+            if (!holderStillNear)
             {
                 if (wanted != 0)
                 {
@@ -194,16 +194,16 @@ internal static class Net
         RoadKeepers.Clear();
         foreach (var peer in peers)
         {
-            bool nearer = true;
+            bool keepsRoads = true;
             foreach (var other in peers)
             {
                 if (other.Key < peer.Key && Utils.DistanceXZ(peer.Value, other.Value) < 260f)
                 {
-                    nearer = false;
+                    keepsRoads = false;
                 }
             }
 
-            if (nearer)
+            if (keepsRoads)
             {
                 RoadKeepers.Add(peer.Key);
             }
@@ -241,8 +241,8 @@ internal static class Net
 
         foreach (var item in parts[0].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
         {
-            var f = item.Split(':');
-            Builders[int.Parse(f[0], CultureInfo.InvariantCulture)] = long.Parse(f[1], CultureInfo.InvariantCulture);
+            var pair = item.Split(':');
+            Builders[int.Parse(pair[0], CultureInfo.InvariantCulture)] = long.Parse(pair[1], CultureInfo.InvariantCulture);
         }
 
         if (parts.Length > 1)
@@ -274,10 +274,10 @@ internal static class Net
             return;
         }
 
-        int now = ZNet.instance.GetPeers().Count;
-        if (now != _peersSeen)
+        int peerCount = ZNet.instance.GetPeers().Count;
+        if (peerCount != _peersSeen)
         {
-            _peersSeen = now;
+            _peersSeen = peerCount;
             _dirty = true;
 
             // Who builds what depends on who's here, so the duties are resent and the state goes out within a second.
@@ -335,14 +335,13 @@ internal static class Net
             yield break;
         }
 
-        var s = incoming;
         if (IsHost)
         {
             yield break;
         }
 
         // A different epoch is another world: what this client remembers about the old one doesn't apply.
-        bool anotherWorld = SimHost.Active && s.Epoch != SimHost.Sim.State.Epoch;
+        bool anotherWorld = SimHost.Active && incoming.Epoch != SimHost.Sim.State.Epoch;
         if (SimHost.Active && !anotherWorld)
         {
             // The same world: send what's still unconfirmed first, so the host's next state can carry it.
@@ -350,12 +349,12 @@ internal static class Net
         }
 
         Known.Clear();
-        foreach (var ss in s.Settlements)
+        foreach (var s in incoming.Settlements)
         {
-            foreach (var b in ss.Buildings)
+            foreach (var b in s.Buildings)
             {
                 // A report the host hasn't echoed yet stays as this client reported it.
-                long key = Key(ss.Id, b.Id);
+                long key = Key(s.Id, b.Id);
                 if (!anotherWorld
                     && Unconfirmed.TryGetValue(key, out var unacknowledged))
                 {
@@ -379,26 +378,26 @@ internal static class Net
         }
 
         bool firstWorld = !SimHost.Active;
-        SimHost.SetMirror(s);
+        SimHost.SetMirror(incoming);
         if (anotherWorld)
         {
             // Another world: take its buildings as known, once the mirror holds it.
-            foreach (var ss in s.Settlements)
+            foreach (var s in incoming.Settlements)
             {
-                foreach (var b in ss.Buildings)
+                foreach (var b in s.Buildings)
                 {
-                    Known[Key(ss.Id, b.Id)] = Of(b);
+                    Known[Key(s.Id, b.Id)] = Of(b);
                 }
             }
         }
 
         if (firstWorld)
         {
-            Plugin.Log.LogInfo($"Faction state received from the host: {s.Factions.Count} factions, {s.Settlements.Count} settlements, day {s.Day:0.0}");
+            Plugin.Log.LogInfo($"Faction state received from the host: {incoming.Factions.Count} factions, {incoming.Settlements.Count} settlements, day {incoming.Day:0.0}");
         }
 
         double seen = _lastEventDay;
-        foreach (var e in s.Chronicle)
+        foreach (var e in incoming.Chronicle)
         {
             // Only events newer than the last one seen; the first state sets the mark without announcing anything.
             if (!double.IsNaN(_lastEventDay) && e.Day > _lastEventDay)
@@ -588,11 +587,11 @@ internal static class Net
     {
         if (!Alone && Builders.TryGetValue(target.Id, out var builder) && builder != Me)
         {
-            var gw = new ZPackage();
-            gw.Write(from.Id);
-            gw.Write(target.Id);
-            gw.Write(committed);
-            _raid.SendPackage(builder, gw);
+            var pkg = new ZPackage();
+            pkg.Write(from.Id);
+            pkg.Write(target.Id);
+            pkg.Write(committed);
+            _raid.SendPackage(builder, pkg);
             return false;
         }
 
@@ -878,7 +877,7 @@ internal static class Net
         if (pidArg >= 0)
         {
             var peer = ZNet.instance.GetPeers().Find(p => p.m_uid == sender && p.IsReady());
-            if (peer == null || peer.m_playerID == 0 || pidArg >= a.Length || a[pidArg] is not long named || (long)named != peer.m_playerID)
+            if (peer == null || peer.m_playerID == 0 || pidArg >= a.Length || a[pidArg] is not long named || named != peer.m_playerID)
             {
                 Plugin.Log.LogWarning($"Rejected player action with an unmatched sender: {what}");
                 yield break;
