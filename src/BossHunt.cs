@@ -76,7 +76,7 @@ namespace LivingFactions
             KeyValuePair<string, int>? h = Current(player);
             if (h == null || !Done(player) || h.Value.Value != f.Id) return false;
             int pay = Bounty(h.Value.Key);
-            if (s.Stock[4] < pay) return false;
+            if (s.Stock[(int)Res.Coins] < pay) return false;
             GameObject coins = ObjectDB.instance.GetItemPrefab("Coins");
             if (coins == null) return false;
             Net.AddStock(s, Res.Coins, -pay);

@@ -196,7 +196,7 @@ namespace LivingFactions
             // If that radius were 70 at tier 4 the result is max(78, 81) + 8 = 89, and if it were
             // 40 below tier 3 it is max(48, 0) + 8 = 56.
             var wall = Defs.RingRadius[Mathf.Clamp(Defs.RingsByTier[(int)s.Tier] - 1, 0, Defs.RingRadius.Length - 1)];
-            var corner = (int)s.Tier >= 4 ? 81f : (int)s.Tier >= 3 ? 63.5f : 0f;
+            var corner = s.Tier >= Tier.City ? 81f : s.Tier >= Tier.Town ? 63.5f : 0f;
             return Mathf.Max(wall + 8f, corner) + 8f;
         }
 

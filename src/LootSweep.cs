@@ -125,7 +125,7 @@ namespace LivingFactions
             // farthest ring of 60 the reach is 72, and at tier 4 or higher it is raised to at
             // least 84.
             float r = Defs.RingRadius[Defs.RingsByTier[(int)s.Tier] - 1] + 12f;
-            if ((int)s.Tier >= 4) r = Mathf.Max(r, 84f);
+            if (s.Tier >= Tier.City) r = Mathf.Max(r, 84f);
             return r;
         }
 

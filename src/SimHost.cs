@@ -198,7 +198,7 @@ namespace LivingFactions
             _savePath = Path.Combine(DataDir, Sanitize(world.m_name) + "_" + world.m_uid + ".json");
 
             WorldState loaded = null;
-            bool armed = false;   // written from a copy of an earlier time, so the clock needs aligning
+            bool fromBackup = false;   // written from a copy of an earlier time, so the clock needs aligning
             // Reset on each load, so a flag from the previous world does not carry over.
             _saveFileOk = true;
             if (File.Exists(_savePath))
@@ -226,7 +226,7 @@ namespace LivingFactions
                     loaded = ReadBackupState() ?? ReadKeptState();
                     // Set only when a fallback supplied the state, so that Load writes it back at
                     // the end.
-                    armed = loaded != null;
+                    fromBackup = loaded != null;
                 }
                 // MatchWorld also runs on a state that was read normally; if it throws, the state
                 // as read is kept.
@@ -255,10 +255,10 @@ namespace LivingFactions
             if (!loaded.Seeded)
             {
                 // A fresh world: the first advance starts from the world's current day.
-                loaded.Steps = (long)Math.Floor(WorldDay * 24d);
+                loaded.Steps = (long)Math.Floor(WorldDay * Defs.StepsPerDay);
                 // Steps counts 24 to a day. Example: a world day of 3.7 gives 88 steps and day
                 // 3.6667, so the first advance starts on a whole step.
-                loaded.Day = loaded.Steps / 24d;
+                loaded.Day = loaded.Steps / (double)Defs.StepsPerDay;
                 Sim.Seed();
                 Plugin.Log.LogInfo($"Seeded {loaded.Factions.Count} factions on day {loaded.Day:0.0}");
                 foreach (Settlement st in loaded.Settlements)
@@ -267,7 +267,7 @@ namespace LivingFactions
                 // anew.
                 Save();
             }
-            else if (armed)
+            else if (fromBackup)
                 Save();   // write the aligned clock back out so the next session loads cleanly
         }
 
@@ -306,10 +306,10 @@ namespace LivingFactions
                 }
                 // A save written by a newer version is refused outright rather than read with its
                 // unknown fields dropped and then written back over.
-                if (s.Version > 1)
+                if (s.Version > WorldState.CurrentVersion)
                 {
                     Plugin.Log.LogWarning($"The {what} is from a newer version of the mod " +
-                        $"(format {s.Version}, this one reads {1}); it is not loaded.");
+                        $"(format {s.Version}, this one reads {WorldState.CurrentVersion}); it is not loaded.");
                     return null;
                 }
                 return s;

@@ -127,15 +127,15 @@ namespace LivingFactions.Core
 
         static Defs()
         {
-            var up = new[] { -1, -1, -1, -1, -1 };
+            var unlimited = new[] { -1, -1, -1, -1, -1 };
             Add(new BuildingDef { Kind = BuildingKind.Campfire, Work = 0f, Housing = 4,
                 MinTier = Tier.Camp, MaxByTier = new[] { 1, 1, 1, 1, 1 }, UsesPlot = false });
             Add(new BuildingDef { Kind = BuildingKind.Hut, Wood = 20f, Work = 14f, Housing = 3,
                 MinTier = Tier.Camp, MaxByTier = new[] { 3, 4, 4, 4, 4 } });
             Add(new BuildingDef { Kind = BuildingKind.House, Wood = 45f, Stone = 10f, Work = 34f, Housing = 5,
-                MinTier = Tier.Hamlet, MaxByTier = up });
+                MinTier = Tier.Hamlet, MaxByTier = unlimited });
             Add(new BuildingDef { Kind = BuildingKind.Longhouse, Wood = 110f, Stone = 40f, Work = 90f, Housing = 10,
-                MinTier = Tier.Village, MaxByTier = up });
+                MinTier = Tier.Village, MaxByTier = unlimited });
             Add(new BuildingDef { Kind = BuildingKind.Storehouse, Wood = 45f, Stone = 8f, Work = 30f, Storage = 320,
                 MinTier = Tier.Camp, MaxByTier = new[] { 1, 1, 2, 3, 4 } });
             Add(new BuildingDef { Kind = BuildingKind.Woodcutter, Wood = 25f, Work = 20f, Boosts = Res.Wood, Boost = 0.35f,

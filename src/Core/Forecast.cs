@@ -70,14 +70,14 @@ namespace LivingFactions.Core
                 lines.Add(new Line(Vary("fc_build", 3, day, s.Id,
                     Texts.Get("b_" + proj.Kind), Math.Max(0, Math.Min(99, pct))), Mood.Plain));
             }
-            else if (s.Stock[0] < 30f || s.Stock[1] < 15f)
+            else if (s.Stock[(int)Res.Wood] < 30f || s.Stock[(int)Res.Stone] < 15f)
                 lines.Add(new Line(Vary("fc_gather", 2, day, s.Id), Mood.Plain));
             else
                 lines.Add(new Line(Vary("fc_quiet", 4, day, s.Id), Mood.Plain));
 
             // Troubles, most urgent first, only the two worst — a list of five is a wall.
             var issues = new List<Line>();
-            float foodPer = s.Stock[2] / Math.Max(0.1f, s.Population);
+            float foodPer = s.Stock[(int)Res.Food] / Math.Max(0.1f, s.Population);
             if (s.HungerDays > 0.5f) issues.Add(new Line(Texts.Get("fc_starving"), Mood.Trouble));
             else if (foodPer < 3f) issues.Add(new Line(Texts.Get("fc_food_low"), Mood.Trouble));
             if (day - s.LastAttackedDay < 3.0) issues.Add(new Line(Vary("fc_raided", 2, day, s.Id), Mood.Trouble));
@@ -86,13 +86,13 @@ namespace LivingFactions.Core
             float cap = Math.Min(Simulation.Housing(s), Defs.PopCapByTier[(int)s.Tier]);
             if (s.Population >= cap - 0.5f) issues.Add(new Line(Texts.Get("fc_crowded"), Mood.Trouble));
             if (s.Soldiers < 1f && s.Population >= 4f) issues.Add(new Line(Texts.Get("fc_unguarded"), Mood.Trouble));
-            if (proj != null && s.Stock[0] < 8f) issues.Add(new Line(Texts.Get("fc_no_wood"), Mood.Trouble));
+            if (proj != null && s.Stock[(int)Res.Wood] < 8f) issues.Add(new Line(Texts.Get("fc_no_wood"), Mood.Trouble));
             for (int i = 0; i < issues.Count && i < 2; i++) lines.Add(issues[i]);
 
             // And what it is working towards, or, if nothing is wrong, how well it is doing.
-            if ((int)s.Tier < 4 && Defs.TierRequirementsMet(s, s.Tier + 1))
+            if (s.Tier < Tier.City && Defs.TierRequirementsMet(s, s.Tier + 1))
                 lines.Add(new Line(Texts.Get("fc_grows", Texts.Get("tier_" + (s.Tier + 1))), Mood.Good));
-            else if (issues.Count == 0 && s.Stock[4] > 300f)
+            else if (issues.Count == 0 && s.Stock[(int)Res.Coins] > 300f)
                 lines.Add(new Line(Texts.Get("fc_rich"), Mood.Good));
 
             return lines;
@@ -114,7 +114,7 @@ namespace LivingFactions.Core
                 if (s.HungerDays > 0.5f) hungry = s;
                 if (day - s.LastAttackedDay < 3.0) raided = s;
                 if (Simulation.CurrentProject(s) != null) building = s;
-                if ((int)s.Tier < 4 && Defs.TierRequirementsMet(s, s.Tier + 1)) growing = s;
+                if (s.Tier < Tier.City && Defs.TierRequirementsMet(s, s.Tier + 1)) growing = s;
             }
             string head = Texts.Get("fc_faction", Texts.FactionName(f), settlements, Math.Round(people));
             var enemy = Enemy(sim, f);

@@ -67,7 +67,7 @@ namespace LivingFactions.Core
             // target: from Day 0 with day 0.5 it runs 12 steps. maxSteps limits the work done in
             // one call; the caller gets the count back and can call again to catch up.
             int ran = 0;
-            while (State.Day + 1d / 24d <= day && ran < maxSteps)
+            while (State.Day + 1d / Defs.StepsPerDay <= day && ran < maxSteps)
             {
                 Step();
                 ran++;
@@ -88,10 +88,10 @@ namespace LivingFactions.Core
             State.Steps++;
             // Day is derived from the step count rather than added up, so it never drifts: step 36
             // is exactly day 1.5.
-            State.Day = State.Steps / 24d;
+            State.Day = State.Steps / (double)Defs.StepsPerDay;
             // One hour of simulated time scaled by Pace. Every per-day rate further down is
             // multiplied by this dt.
-            float dt = 1f / 24f * Balance.Pace;
+            float dt = 1f / Defs.StepsPerDay * Balance.Pace;
 
             for (int i = 0; i < State.Settlements.Count; i++)
             {
@@ -494,7 +494,7 @@ namespace LivingFactions.Core
                 s.HungerDays = System.Math.Max(0f, s.HungerDays - dt * 2f);
                 // Growth when fed, up to housing and the tier's cap.
                 float popCap = System.Math.Min(Housing(s), Defs.PopCapByTier[(int)s.Tier]);
-                if (IsOutpost(s)) popCap = System.Math.Min(popCap, 6f);
+                if (IsOutpost(s)) popCap = System.Math.Min(popCap, OutpostPeople);
                 // Growth needs more than two days of food and no campaign, and runs at half speed
                 // under six days of food. Daily growth is the larger of MinGrowthPerDay and
                 // population × GrowthPerDay, so small places still grow at the floor rate.
@@ -527,7 +527,7 @@ namespace LivingFactions.Core
             KeepOutpostSmall(s);
 
             // Growing up.
-            if ((int)s.Tier < 4 && !IsOutpost(s) && Defs.TierRequirementsMet(s, s.Tier + 1))
+            if (s.Tier < Tier.City && !IsOutpost(s) && Defs.TierRequirementsMet(s, s.Tier + 1))
             {
                 // A settlement rises at most one tier per step, and outposts never rise.
                 // Defs.TierRequirementsMet decides what each tier needs.
@@ -592,10 +592,10 @@ namespace LivingFactions.Core
             s.Stock[(int)Res.Metal] -= def.Metal;
             // Building ids are per settlement and only increase, so an id never later refers to a
             // different building.
-            var b2 = new Building { Id = s.NextBuildingId++, Kind = choice.Value, Plot = plot, State = BuildingState.UnderConstruction };
-            s.Buildings.Add(b2);
-            Raise(new SimEvent { Kind = EventKind.BuildingStarted, FactionId = f.Id, SettlementId = s.Id, BuildingId = b2.Id, Args = new[] { s.Name, b2.Kind.ToString() } });
-            return b2;
+            var building = new Building { Id = s.NextBuildingId++, Kind = choice.Value, Plot = plot, State = BuildingState.UnderConstruction };
+            s.Buildings.Add(building);
+            Raise(new SimEvent { Kind = EventKind.BuildingStarted, FactionId = f.Id, SettlementId = s.Id, BuildingId = building.Id, Args = new[] { s.Name, building.Kind.ToString() } });
+            return building;
         }
 
         /// <summary>A free plot the builders can reach: the current tier's ring first, then the next tier's,
@@ -605,20 +605,20 @@ namespace LivingFactions.Core
             // Example: if the current tier has 6 plots and the next tier 10, plots 0..5 are tried,
             // then 6..9, first with a strict path test and then with a lenient one. At the top
             // tier the second range is empty.
-            int ring = Defs.PlotCount(s.Tier);
-            int limit = (int)s.Tier >= 4 ? ring : Defs.PlotCount(s.Tier + 1);
-            int plot = FreePlot(s, 0, ring, false);
-            if (plot < 0) plot = FreePlot(s, ring, limit, false);
-            if (plot < 0) plot = FreePlot(s, 0, ring, true);
-            if (plot < 0) plot = FreePlot(s, ring, limit, true);
+            int tierPlots = Defs.PlotCount(s.Tier);
+            int limit = s.Tier >= Tier.City ? tierPlots : Defs.PlotCount(s.Tier + 1);
+            int plot = FreePlot(s, 0, tierPlots, false);
+            if (plot < 0) plot = FreePlot(s, tierPlots, limit, false);
+            if (plot < 0) plot = FreePlot(s, 0, tierPlots, true);
+            if (plot < 0) plot = FreePlot(s, tierPlots, limit, true);
             return plot;
         }
 
-        int FreePlot(Settlement s, int from, int count, bool lenient)
+        int FreePlot(Settlement s, int from, int end, bool lenient)
         {
             // A plot counts as taken while any building lists it, ruins included. This is why
             // StartProject first drops ruins with nothing left standing.
-            for (int plot = from; plot < count; plot++)
+            for (int plot = from; plot < end; plot++)
             {
                 bool taken = false;
                 foreach (var b in s.Buildings)
@@ -699,7 +699,7 @@ namespace LivingFactions.Core
                 if ((stores == 0 && s.Buildings.Count >= 2) || crowded) return BuildingKind.Storehouse;
             }
             // Growing up: the next tier's buildings, once the people are there.
-            if ((int)s.Tier < 4)
+            if (s.Tier < Tier.City)
             {
                 var nextTier = s.Tier + 1;
                 // Each tier's key buildings come once the population is there. At 10 people a
@@ -758,9 +758,9 @@ namespace LivingFactions.Core
             // longhouses, when CanAdd allows them.
             if (Housing(s) >= Defs.PopCapByTier[(int)s.Tier] + 2f) return null;
             // Longhouses once there are two houses, houses once there are two huts, otherwise huts.
-            if ((int)s.Tier >= 2 && CountBuildings(s, BuildingKind.House, false) >= 2 && CanAdd(s, BuildingKind.Longhouse))
+            if (s.Tier >= Tier.Village && CountBuildings(s, BuildingKind.House, false) >= 2 && CanAdd(s, BuildingKind.Longhouse))
                 return BuildingKind.Longhouse;
-            if ((int)s.Tier >= 1 && CountBuildings(s, BuildingKind.Hut, false) >= 2 && CanAdd(s, BuildingKind.House))
+            if (s.Tier >= Tier.Hamlet && CountBuildings(s, BuildingKind.Hut, false) >= 2 && CanAdd(s, BuildingKind.House))
                 return BuildingKind.House;
             if (CanAdd(s, BuildingKind.Hut)) return BuildingKind.Hut;
             if (CanAdd(s, BuildingKind.House)) return BuildingKind.House;

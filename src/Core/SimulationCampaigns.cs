@@ -236,15 +236,15 @@ namespace LivingFactions.Core
         {
             var f = State.GetFaction(c.FactionId);
             // Look on the home side of the target first, then around it, then near home.
-            var back = target.Pos - home.Pos;
+            var toTarget = target.Pos - home.Pos;
             var site = home.Pos;
             var biome = home.Biome;
             bool found = false;
-            // dir is the unit direction from the target back toward home, and half is that
+            // dir is the unit direction from the target back toward home, and homeAngle is that
             // direction as an angle.
-            float reach = System.Math.Max(1f, back.Length());
-            var dir = back * (-1f / reach);
-            float half = (float)System.Math.Atan2(dir.Z, dir.X); // the direction back toward home, as an angle
+            float reach = System.Math.Max(1f, toTarget.Length());
+            var dir = toTarget * (-1f / reach);
+            float homeAngle = (float)System.Math.Atan2(dir.Z, dir.X); // the direction back toward home, as an angle
             for (int i = 0; i < 36 && !found; i++)
             {
                 Vec2 p;
@@ -253,7 +253,7 @@ namespace LivingFactions.Core
                 // radians of that direction, 200 out to the distance or 600. The last 8 fall
                 // within 140 of home.
                 if (i < 12) p = target.Pos + dir * System.Math.Max(200f, reach * _rng.Range(0.3f, 0.45f)) + Vec2.FromAngle(_rng.Range(0f, 6.28f), _rng.Range(0f, 60f));
-                else if (i < 28) p = target.Pos + Vec2.FromAngle(half + _rng.Range(-1.8f, 1.8f), _rng.Range(200f, System.Math.Max(220f, System.Math.Min(600f, reach))));
+                else if (i < 28) p = target.Pos + Vec2.FromAngle(homeAngle + _rng.Range(-1.8f, 1.8f), _rng.Range(200f, System.Math.Max(220f, System.Math.Min(600f, reach))));
                 else p = home.Pos + Vec2.FromAngle(_rng.Range(0f, 6.28f), _rng.Range(50f, 140f));
                 // No site may be closer than 180 to the target. The probe radius alternates
                 // between 14 and 9, so smaller gaps are tried as well.
@@ -269,9 +269,9 @@ namespace LivingFactions.Core
             var camp = FoundSettlement(f, site, biome, false);
             camp.CampaignId = c.Id;
             // Half the home's soldiers go to the camp.
-            float conduct = System.Math.Max(2f, home.Soldiers * 0.5f);
-            home.Soldiers -= conduct;
-            home.Population = System.Math.Max(1f, home.Population - conduct);
+            float campSoldiers = System.Math.Max(2f, home.Soldiers * 0.5f);
+            home.Soldiers -= campSoldiers;
+            home.Population = System.Math.Max(1f, home.Population - campSoldiers);
             // And a share of the soldiers of their own settlements nearby.
             foreach (var s in State.Settlements)
             {
@@ -280,16 +280,16 @@ namespace LivingFactions.Core
                 var give = s.Soldiers * 0.3f;
                 s.Soldiers -= give;
                 s.Population = System.Math.Max(1f, s.Population - give);
-                conduct += give;
+                campSoldiers += give;
             }
             // The camp holds the soldiers and one more person.
-            camp.Population = conduct + 1;
-            camp.Soldiers = conduct;
+            camp.Population = campSoldiers + 1;
+            camp.Soldiers = campSoldiers;
             // Food for about eight days for the soldiers, but no more than 40 percent of the
             // home's store or the camp's storage.
-            var boardRoom = System.Math.Min(System.Math.Min(home.Stock[(int)Res.Food] * 0.4f, conduct * Balance.FoodPerPopPerDay * 8f), StorageCap(camp));
-            home.Stock[(int)Res.Food] -= boardRoom;
-            camp.Stock[(int)Res.Food] = boardRoom;
+            var campFood = System.Math.Min(System.Math.Min(home.Stock[(int)Res.Food] * 0.4f, campSoldiers * Balance.FoodPerPopPerDay * 8f), StorageCap(camp));
+            home.Stock[(int)Res.Food] -= campFood;
+            camp.Stock[(int)Res.Food] = campFood;
             c.CampId = camp.Id;
             SetStage(c, CampaignStage.Camp);
             Raise(new SimEvent { Kind = EventKind.CampaignCamp, FactionId = c.FactionId, OtherFactionId = c.EnemyId,
@@ -476,10 +476,10 @@ namespace LivingFactions.Core
             // Allies get their share back thinned as the army was: an army that left with 20 and
             // returned with 10 gives 2 of an ally's 4 back. Each return is capped at the men left,
             // so allies earlier in the list are served first.
-            float withheld = band.StartMen > 0 ? System.Math.Min(1f, band.Men / band.StartMen) : 0f;
+            float survived = band.StartMen > 0 ? System.Math.Min(1f, band.Men / band.StartMen) : 0f;
             foreach (var share in c.Allies)
             {
-                float back = System.Math.Min(band.Men, share.Men * withheld);
+                float back = System.Math.Min(band.Men, share.Men * survived);
                 if (!SquadAlive(share.SquadId)) continue;
                 band.Men -= back;
                 band.Soldiers = System.Math.Max(0f, System.Math.Min(band.Soldiers - back, band.Men));

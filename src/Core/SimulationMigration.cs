@@ -30,7 +30,7 @@ namespace LivingFactions.Core
                 var s = State.Settlements[i];
                 if (s.Destroyed || s.CampaignId != 0 || s.Population < 4f) continue;
                 bool hungry = s.HungerDays > 1.5f;
-                bool threatened = (int)s.Tier <= 1 && EnemyCampNear(s, 450f);
+                bool threatened = s.Tier <= Tier.Hamlet && EnemyCampNear(s, 450f);
                 if (!hungry && !threatened) continue;
                 // One party of movers at a time.
                 bool leaving = false;
@@ -204,9 +204,9 @@ namespace LivingFactions.Core
         {
             // People beyond six go to the parent if it still belongs to the faction; otherwise
             // they are lost. Soldiers are capped at the new population.
-            if (!IsOutpost(o) || o.Population <= 6f) return;
-            float give = o.Population - 6f;
-            o.Population = 6f;
+            if (!IsOutpost(o) || o.Population <= OutpostPeople) return;
+            float give = o.Population - OutpostPeople;
+            o.Population = OutpostPeople;
             o.Soldiers = System.Math.Min(o.Soldiers, o.Population);
             var parent = State.GetSettlement(o.ParentId);
             if (parent != null && !parent.Destroyed && parent.FactionId == o.FactionId) parent.Population += give;
@@ -261,8 +261,8 @@ namespace LivingFactions.Core
                 var site = parent.Pos + Vec2.FromAngle(_rng.Range(0f, 6.28f), _rng.Range(300f, 1000f));
                 if (!World.ProbeSite(site, 14f, out var biome) || biome == Biome.Ocean || biome == Biome.Other) continue;
                 if (World.IsReserved(site, 30f) || Crowded(site, 250f)) continue;
-                float s = Defs.Yield(biome, goal) * (1f - Danger(site, biome, f.Id) * 0.5f);
-                if (s > bestScore) { bestScore = s; best = site; bestBiome = biome; }
+                float score = Defs.Yield(biome, goal) * (1f - Danger(site, biome, f.Id) * 0.5f);
+                if (score > bestScore) { bestScore = score; best = site; bestBiome = biome; }
             }
             if (best.X == parent.Pos.X && best.Z == parent.Pos.Z) return false;
             var post = FoundOutpost(f, parent, best, bestBiome, goal, false);

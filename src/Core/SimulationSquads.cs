@@ -52,15 +52,15 @@ namespace LivingFactions.Core
                 // required, only its biome; ocean and unknown biomes are skipped.
                 float dist = _rng.Range(250f, Balance.ExpeditionRange);
                 var p = s.Pos + Vec2.FromAngle(ang, dist);
-                World.ProbeSite(p, 6f, out var b);
-                if (b == Biome.Ocean || b == Biome.Other) continue;
+                World.ProbeSite(p, 6f, out var biome);
+                if (biome == Biome.Ocean || biome == Biome.Other) continue;
                 // The score falls with distance and danger: yield 1.0 at 400 away with danger 0.15
                 // scores 1 / 1.0 × 0.85 = 0.85.
-                float y = Defs.Yield(b, need) / (0.6f + dist / 1000f) * (1f - Danger(p, b, s.FactionId));
-                if (y <= bestYield) continue;
-                bestYield = y;
+                float score = Defs.Yield(biome, need) / (0.6f + dist / 1000f) * (1f - Danger(p, biome, s.FactionId));
+                if (score <= bestYield) continue;
+                bestYield = score;
                 best = p;
-                bestBiome = b;
+                bestBiome = biome;
             }
             // If no spot beat the bar, best is still the home position, and nothing is sent or
             // spent.
@@ -313,12 +313,12 @@ namespace LivingFactions.Core
             if (target.FactionId == q.FactionId && q.Carrier)
             {
                 // A carrying trip: unload the cargo and walk back (the carriers are not counted in or out).
-                float nstore = StorageCap(target);
+                float store = StorageCap(target);
                 for (int r = 0; r < 5; r++)
                 {
                     // Cargo is capped at storage, or four times storage for coins. Whatever does
                     // not fit is lost as the cargo is emptied.
-                    target.Stock[r] = System.Math.Max(target.Stock[r], System.Math.Min(r == (int)Res.Coins ? nstore * 4f : nstore, target.Stock[r] + q.Cargo[r]));
+                    target.Stock[r] = System.Math.Max(target.Stock[r], System.Math.Min(r == (int)Res.Coins ? store * 4f : store, target.Stock[r] + q.Cargo[r]));
                     q.Cargo[r] = 0f;
                 }
                 SetState(q, SquadState.Returning);
@@ -412,8 +412,8 @@ namespace LivingFactions.Core
             q.Cargo[(int)q.Goal] += q.Men * rate * Defs.Yield(q.TargetBiome, q.Goal) * 1.5f * dt;
             // Work at the target is riskier than the road: the skirmish chance is 0.4 × danger per
             // day.
-            float dengerNow = Danger(q.Pos, q.TargetBiome, q.FactionId);
-            if (_rng.Chance(dengerNow * 0.4f * dt)) Skirmish(q, 0.1f, 0.4f);
+            float danger = Danger(q.Pos, q.TargetBiome, q.FactionId);
+            if (_rng.Chance(danger * 0.4f * dt)) Skirmish(q, 0.1f, 0.4f);
             // The stay lasts GatherDays from arrival, because SetState stamped StateSinceDay on
             // arrival.
             if (State.Day - q.StateSinceDay >= Balance.GatherDays) SetState(q, SquadState.Returning);

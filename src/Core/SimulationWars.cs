@@ -344,7 +344,7 @@ namespace LivingFactions.Core
                 // overrun: margin 2.5 or more, tier 1 or lower, and even odds. The garrison is 30
                 // percent of the men committed, taken out of the band.
                 bool emptied = target.Population + GuestSoldiers(target) < 2.5f;
-                bool overrun = margin >= 2.5f && (int)target.Tier <= 1 && _rng.Chance(0.5f);
+                bool overrun = margin >= 2.5f && target.Tier <= Tier.Hamlet && _rng.Chance(0.5f);
                 if (emptied || overrun)
                 {
                     float garrison = committed * 0.3f;
@@ -449,10 +449,10 @@ namespace LivingFactions.Core
             float best = 2500f;
             foreach (var s in State.Settlements)
             {
-                if (s.Destroyed || s.FactionId != a.Id || (int)s.Tier < 1) continue;
+                if (s.Destroyed || s.FactionId != a.Id || s.Tier < Tier.Hamlet) continue;
                 foreach (var t in State.Settlements)
                 {
-                    if (t.Destroyed || t.FactionId != b.Id || (int)t.Tier < 1) continue;
+                    if (t.Destroyed || t.FactionId != b.Id || t.Tier < Tier.Hamlet) continue;
                     float d = Vec2.Distance(s.Pos, t.Pos);
                     if (d < best) { best = d; mine = s; theirs = t; }
                 }
