@@ -456,10 +456,10 @@ namespace LivingFactions
             sb.AppendLine("Joints equipment hangs on. Position is in the character's own space in the current pose: x to their right, y up from the feet, z forward. Metres.");
             foreach (var j in Joints)
             {
-                var degree = j.Get(vis);
-                if (degree == null) { sb.AppendLine("  " + j.Name.PadRight(20) + "missing"); continue; }
-                sb.AppendLine("  " + j.Name.PadRight(20) + V(root.InverseTransformPoint(degree.position)) +
-                              "  scale " + degree.lossyScale.x.ToString("0.###", Inv) + "  " + BonePath(degree, root) + "  - " + j.Holds);
+                var node = j.Get(vis);
+                if (node == null) { sb.AppendLine("  " + j.Name.PadRight(20) + "missing"); continue; }
+                sb.AppendLine("  " + j.Name.PadRight(20) + V(root.InverseTransformPoint(node.position)) +
+                              "  scale " + node.lossyScale.x.ToString("0.###", Inv) + "  " + BonePath(node, root) + "  - " + j.Holds);
             }
             var anim = player.GetComponentInChildren<Animator>();
             if (anim != null && anim.isHuman)

@@ -178,8 +178,8 @@ namespace LivingFactions
                     if (x.Destroyed) continue;
                     // Reach is the outermost ring radius for the settlement's tier plus 8,
                     // measured in the XZ plane. The first settlement in reach takes the chest.
-                    var depth = Defs.RingRadius[Defs.RingsByTier[(int)x.Tier] - 1] + 8f;
-                    if (Utils.DistanceXZ(chest.transform.position, new Vector3(x.Pos.X, 0, x.Pos.Z)) <= depth) { s = x; break; }
+                    var reach = Defs.RingRadius[Defs.RingsByTier[(int)x.Tier] - 1] + 8f;
+                    if (Utils.DistanceXZ(chest.transform.position, new Vector3(x.Pos.X, 0, x.Pos.Z)) <= reach) { s = x; break; }
                 }
                 if (s == null) continue;
                 var f = SimHost.Sim.State.GetFaction(s.FactionId);
@@ -193,8 +193,8 @@ namespace LivingFactions
                     var take = Mathf.Min(item.m_stack, 20);   // at most 20 of a kind a pass
                     // Converts items to the good's units, never below 1. A stack of 35 at value
                     // 0.5 sells 20 items as 10 units.
-                    var shown = Mathf.Max(1, Mathf.RoundToInt(take * value));
-                    var paid = Net.PlayerSell(s, res, shown, player.GetPlayerID());
+                    var units = Mathf.Max(1, Mathf.RoundToInt(take * value));
+                    var paid = Net.PlayerSell(s, res, units, player.GetPlayerID());
                     // Items leave the chest only when the sale paid something, so a refused sale
                     // leaves them in place.
                     if (paid <= 0) continue;
@@ -255,8 +255,8 @@ namespace LivingFactions
                 var res = goods[i];
                 // SalePrefab names the prefab shown for this good and gives its value in units per
                 // item. The shelf counts that prefab by its shared name.
-                var price = Items.SalePrefab(res, s, out var value);
-                var prefab = ObjectDB.instance.GetItemPrefab(price);
+                var saleName = Items.SalePrefab(res, s, out var value);
+                var prefab = ObjectDB.instance.GetItemPrefab(saleName);
                 if (prefab == null) continue;
                 var name = SharedName(prefab);
                 var held = inv.CountItems(name);
@@ -429,11 +429,11 @@ namespace LivingFactions
             for (var i = 0; i < StoreRoles.Length; i++)
                 if (System.Array.IndexOf(StoreRoles[i], res) >= 0) shelf = i;
             if (shelf < 0) return 0;
-            var purchased = Items.SalePrefab(res, s, out var priceValue);
+            var saleName = Items.SalePrefab(res, s, out var priceValue);
             var goodIndex = System.Array.IndexOf(StoreRoles[shelf], res);
             // Only the shelf's own sale prefab stocks the shelf. Other prefabs, of this good or of
             // others, go to the hauled list.
-            if (purchased == prefabName)
+            if (saleName == prefabName)
             {
                 // the shelf's own goods: stock it up to its share of the stock
                 var shelfRoom = Mathf.FloorToInt(s.Stock[(int)res] * MostShown / priceValue);
@@ -449,18 +449,18 @@ namespace LivingFactions
             }
             // any other delivered good is kept as it was carried, up to a
             // quarter of the stock of its kind
-            if (!Items.TryValue(drop.m_itemData, out var res2, out var units) || units <= 0f) return 0;
+            if (!Items.TryValue(drop.m_itemData, out var itemRes, out var units) || units <= 0f) return 0;
             var hauled = Parse(zdo.GetString(HashHauled, ""));
             // Sums the value already hauled into this chest for that good, across all its prefabs.
             var held = 0f;
             foreach (var kv in hauled)
             {
                 var d = DropOf(kv.Key);
-                if (d != null && Items.TryValue(d.m_itemData, out var r, out var v) && r == res2) held += kv.Value * v;
+                if (d != null && Items.TryValue(d.m_itemData, out var r, out var v) && r == itemRes) held += kv.Value * v;
             }
             // Stock 100 gives a quarter of 25; with 20 already held at 2 units per item, floor(5 /
             // 2) = 2 more fit.
-            count = Mathf.Min(count, Mathf.FloorToInt((s.Stock[(int)res2] * 0.25f - held) / units));
+            count = Mathf.Min(count, Mathf.FloorToInt((s.Stock[(int)itemRes] * 0.25f - held) / units));
             if (count <= 0 || !inv.CanAddItem(drop.gameObject, count) || !inv.AddItem(drop.gameObject, count)) return 0;
             hauled[prefabName] = Get(hauled, prefabName) + count;
             zdo.Set(HashHauled, Join(hauled));
@@ -526,7 +526,7 @@ namespace LivingFactions
                 if (taken > 0) Taken(s, Res.Coins, taken * 2f);
                 if (watch) NightThief.Checked(s.Id, taken > 0);
                 // This also lowers the lent amount for items removed while unwatched.
-                foreach (var kv in new List<string>(left.Keys)) left[kv] = Mathf.Min(left[kv], Get(counts, kv));  // what was taken back is no longer to be blamed
+                foreach (var key in new List<string>(left.Keys)) left[key] = Mathf.Min(left[key], Get(counts, key));  // what was taken back is no longer to be blamed
                 zdo.Set(HashLeft, Join(left));
             }
             // The snapshot is rewritten on every pass, so unwatched changes become the new

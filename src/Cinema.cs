@@ -264,11 +264,11 @@ namespace LivingFactions
                     // If the subject is gone the move simply ends; otherwise Follow ignores the
                     // eased value, and t only decides when it stops.
                     if (_subject == null) { _move = Move.None; return; }
-                    Transform t2 = _subject.transform;
+                    Transform followed = _subject.transform;
                     // 3.4 behind, 1.6 to the side scaled by _side, and 1.9 up, looking at a point
                     // 2 ahead and 1.2 up.
-                    Vector3 wantPos = t2.position - t2.forward * 3.4f + t2.right * 1.6f * _side + Vector3.up * 1.9f;
-                    Vector3 wantLook = t2.position + t2.forward * 2f + Vector3.up * 1.2f;
+                    Vector3 wantPos = followed.position - followed.forward * 3.4f + followed.right * 1.6f * _side + Vector3.up * 1.9f;
+                    Vector3 wantLook = followed.position + followed.forward * 2f + Vector3.up * 1.2f;
                     if (_smoothPos == Vector3.zero) { _smoothPos = wantPos; _smoothLook = wantLook; }
                     // Frame rate independent, so a slow computer trails the same distance as a fast one.
                     float k = 1f - Mathf.Exp(-Time.unscaledDeltaTime * 2.5f);

@@ -208,25 +208,25 @@ namespace LivingFactions {
         private static void LevelStroke(GameObject level, Vector3 at) {
             GameObject holder = new GameObject("lf_hoe_holder");
             holder.SetActive(false);
-            GameObject op = UnityEngine.Object.Instantiate(level, holder.transform);
-            op.transform.position = at;
-            TerrainOp s = op.GetComponentInChildren<TerrainOp>(true);
-            s.m_settings.m_level = true;
-            s.m_settings.m_raise = false;
+            GameObject copy = UnityEngine.Object.Instantiate(level, holder.transform);
+            copy.transform.position = at;
+            TerrainOp terrainOp = copy.GetComponentInChildren<TerrainOp>(true);
+            terrainOp.m_settings.m_level = true;
+            terrainOp.m_settings.m_raise = false;
             // a 2 m radius on a 2 m stroke grid from HoeRun, so each stroke overlaps its
             // neighbours
-            s.m_settings.m_levelRadius = 2f;
-            s.m_settings.m_square = false;
-            s.m_settings.m_smooth = true;
-            s.m_settings.m_smoothRadius = 3f;
-            s.m_settings.m_smoothPower = 3f;
-            s.m_settings.m_paintCleared = true;
-            s.m_settings.m_paintType = TerrainModifier.PaintType.Dirt;
-            s.m_settings.m_paintRadius = 2f;
+            terrainOp.m_settings.m_levelRadius = 2f;
+            terrainOp.m_settings.m_square = false;
+            terrainOp.m_settings.m_smooth = true;
+            terrainOp.m_settings.m_smoothRadius = 3f;
+            terrainOp.m_settings.m_smoothPower = 3f;
+            terrainOp.m_settings.m_paintCleared = true;
+            terrainOp.m_settings.m_paintType = TerrainModifier.PaintType.Dirt;
+            terrainOp.m_settings.m_paintRadius = 2f;
             // unparenting keeps the world position and makes the copy active, so it runs with
             // these settings; it must come before the holder is destroyed, or the copy would be
             // destroyed with it
-            op.transform.SetParent(null, true);
+            copy.transform.SetParent(null, true);
             UnityEngine.Object.Destroy(holder);
         }
 

@@ -109,14 +109,14 @@ namespace LivingFactions
             MapZones.Clear();
             var state = SimHost.Sim.State;
             // Zero when there is no local player; passed to MapZones.Names.
-            long peer = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0;
+            long playerId = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0;
             foreach (var id in known)
             {
                 var s = state.GetSettlement(id);
                 if (s == null || s.Destroyed)
                     continue;
                 var f = state.GetFaction(s.FactionId);
-                MapZones.Names(s, f, peer, out var name, out var tip);
+                MapZones.Names(s, f, playerId, out var name, out var tip);
                 MapZones.AddZone(s, f, Pins);
                 var pin = Minimap.instance.AddPin(new Vector3(s.Pos.X, 0, s.Pos.Z),
                     Minimap.PinType.Icon1, name, false, false);

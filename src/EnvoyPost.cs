@@ -170,19 +170,19 @@ namespace LivingFactions
             // The door patch lies 5 units ahead along the yaw and is cleared in a radius of 3.5.
             Materializer.ClearVegetation(at + Quaternion.Euler(0f, spot.w, 0f) * new Vector3(0f, 0f, 5f), 3.5f);
             var rot = Quaternion.Euler(0f, spot.w, 0f);
-            var anchored = true;
+            var anchorPending = true;
             // Pieces sit at the anchor plus their rotated offsets. Only the first piece with an
             // owner and a ZDO carries the anchor keys, and if none does, the next look finds
             // pieces without an anchor and takes the tent down.
             foreach (var piece in Blueprints.EnvoyTent(Blueprints.StyleFor(faction, s.Tier)))
             {
                 var owner = Materializer.PlaceTagged(s, BuildingId, piece.Prefab, at + rot * piece.Pos, rot * Quaternion.Euler(0f, piece.Yaw, 0f));
-                if (anchored && owner != null && owner.GetZDO() != null)
+                if (anchorPending && owner != null && owner.GetZDO() != null)
                 {
                     owner.GetZDO().Set(HashAnchor, 1, false);
                     owner.GetZDO().Set(HashAt, at);
                     owner.GetZDO().Set(HashYaw, spot.w);
-                    anchored = false;
+                    anchorPending = false;
                 }
             }
             Pending.Remove(s.Id);

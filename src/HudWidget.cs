@@ -205,10 +205,10 @@ namespace LivingFactions
             if (!Editing || _text == null) return;
 
             PlaceAt(position);
-            var centre = _text.rectTransform.position;
+            var corner = _text.rectTransform.position;
             // Stores the clamped top right corner as fractions of the screen, so the spot survives
             // a resolution change. For example, (1600, 900) on 1920x1080 becomes (0.833, 0.833).
-            _draftPosition = new Vector2(centre.x / Screen.width, centre.y / Screen.height);
+            _draftPosition = new Vector2(corner.x / Screen.width, corner.y / Screen.height);
         }
 
         /// <summary>

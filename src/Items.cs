@@ -62,8 +62,8 @@ namespace LivingFactions
                 case Res.Stone: unitsPerItem = 1f; return "Stone";
                 case Res.Food:
                 {
-                    var raw = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("CookedMeat") : null;
-                    var item = raw != null ? raw.GetComponent<ItemDrop>() : null;
+                    var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("CookedMeat") : null;
+                    var item = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
                     // When the item database or the CookedMeat prefab is unavailable, or the item
                     // cannot be valued, 2 units is used.
                     if (item == null || !TryValue(item.m_itemData, out _, out unitsPerItem)) unitsPerItem = 2f;
