@@ -286,7 +286,7 @@ internal static class DiplomacyUI
         {
             // The 70-reputation threshold is also written into the alliance button label below, so
             // the two must change together.
-            bool willing = rel.Reputation >= 70f;
+            bool willing = rel.Reputation >= Simulation.AllianceFrom;
             body.AppendLine(willing
                 ? "<color=#5AD7FF>" + Texts.Get("ui_alliance_ready") + "</color>"
                 : Texts.Get("ui_alliance_need", rel.Reputation.ToString("0"), "70"));
@@ -337,7 +337,7 @@ internal static class DiplomacyUI
         else
         {
             if (rel.Allied) AddButton(Texts.Get("ui_break"), () => _note = Texts.Get("r_" + Net.PlayerBreakAlliance(f, pid).Reason));
-            else AddButton(Texts.Get("ui_alliance") + (rel.Reputation < 70f ? " (" + rel.Reputation.ToString("0") + "/70)" : ""),
+            else AddButton(Texts.Get("ui_alliance") + (rel.Reputation < Simulation.AllianceFrom ? " (" + rel.Reputation.ToString("0") + "/70)" : ""),
                            () => _note = Texts.Get("r_" + Net.PlayerProposeAlliance(f, pid).Reason));
             AddButton(Texts.Get("ui_war"), () => Go("war"));
         }
@@ -456,14 +456,13 @@ internal static class DiplomacyUI
         foreach (ItemDrop.ItemData item in inv.GetAllItems())
             if (Wares.IsMystery(item, f))
             {
-                ItemDrop.ItemData unidentified = item;
                 // Identifying a find demands some trust first.
-                AddButton(Texts.Get("ui_identify", Localization.instance.Localize(unidentified.m_shared.m_name)), () =>
+                AddButton(Texts.Get("ui_identify", Localization.instance.Localize(item.m_shared.m_name)), () =>
                 {
                     // Trust is checked on click rather than when drawing, so the button is shown
                     // even below 30 reputation.
-                    if (rel.Reputation < 30f) { _note = Texts.Get("r_not_trusted"); return; }
-                    _note = Texts.Get("r_identified", Texts.Get("affix_" + Wares.Identify(unidentified, f)));
+                    if (rel.Reputation < Wares.IdentifyReputation) { _note = Texts.Get("r_not_trusted"); return; }
+                    _note = Texts.Get("r_identified", Texts.Get("affix_" + Wares.Identify(item, f)));
                 });
                 break;
             }
@@ -617,9 +616,8 @@ internal static class DiplomacyUI
         body.AppendLine(Texts.Get("ui_your_coins", inv.CountItems("$item_coins")));
         // Coins are deliberately not in the buy list.
         Res[] resources = { Res.Wood, Res.Stone, Res.Food, Res.Metal };
-        foreach (Res res in resources)
+        foreach (Res r in resources)
         {
-            Res r = res;
             // SalePrefab returns the item id and, through u, the resource units per item.
             string id = Items.SalePrefab(r, s, out float u);
             GameObject prefab = ObjectDB.instance.GetItemPrefab(id);

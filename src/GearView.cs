@@ -326,10 +326,10 @@ namespace LivingFactions
                 return;
             }
             var vis = player.GetComponent<VisEquipment>();
-            var empty = slot.Joint != null && vis != null ? slot.Joint(vis) : null;
+            var joint = slot.Joint != null && vis != null ? slot.Joint(vis) : null;
             // With no joint, the centre is a fixed height above the feet, such as 1.25 m for the
             // chest.
-            centre = empty != null ? empty.position : player.transform.position + Vector3.up * slot.Height;
+            centre = joint != null ? joint.position : player.transform.position + Vector3.up * slot.Height;
             radius = slot.Radius;
         }
 
@@ -346,7 +346,7 @@ namespace LivingFactions
             if (_slot == null || player == null) return false;
             Frame(player, _slot, out var target, out var radius);
             // Far enough for the radius to fit the field of view with a margin, then scaled by the zoom.
-            float distance = Mathf.Max(0.6f, radius / Mathf.Sin(40f * Mathf.Deg2Rad / 2f) * 1.1f) * _zoom;
+            float distance = Mathf.Max(0.6f, radius / Mathf.Sin(Fov * Mathf.Deg2Rad / 2f) * 1.1f) * _zoom;
 
             // The bearing is added to the player's yaw, so the view turns with them. Elevation is
             // negated because a positive x rotation tips forward downwards. With bearing 90 and
@@ -372,8 +372,7 @@ namespace LivingFactions
         }
 
         /// <summary>
-        /// Must stay equal to the 40 used in Place's distance formula, or pieces will be framed too
-        /// tight or too loose.
+        /// The field of view Place's distance formula frames the pieces for.
         /// </summary>
         private const float Fov = 40f;
 

@@ -111,9 +111,9 @@ namespace LivingFactions
             float dis = Defs.Culture(f.CultureId).Disposition;
             // Worked examples: disposition -60 gives Hostile, -20 Wary, 0 Neutral, exactly 30
             // Friendly, and exactly -15 still Wary.
-            if (dis <= -50f) return Standing.Hostile;
-            if (dis <= -15f) return Standing.Wary;
-            return dis < 30f ? Standing.Neutral : Standing.Friendly;
+            if (dis <= Simulation.HostileBelow) return Standing.Hostile;
+            if (dis <= Simulation.WaryBelow) return Standing.Wary;
+            return dis < Simulation.FriendlyFrom ? Standing.Neutral : Standing.Friendly;
         }
 
         /// <summary>What a relation reads as: war and hostile red, wary orange, friendly green, allied blue, the rest pale grey.</summary>
@@ -193,18 +193,18 @@ namespace LivingFactions
             // Nothing is added while the zones option is off or before the minimap exists.
             if (!ModConfig.MapZones.Value || Minimap.instance == null) return;
             float reach = Reach[Mathf.Clamp((int)s.Tier, 0, Reach.Length - 1)];
-            Minimap.PinData ping = Minimap.instance.AddPin(new Vector3(s.Pos.X, 0f, s.Pos.Z), Minimap.PinType.EventArea, "", false, false);
-            ping.m_icon = Ring();
+            Minimap.PinData pin = Minimap.instance.AddPin(new Vector3(s.Pos.X, 0f, s.Pos.Z), Minimap.PinType.EventArea, "", false, false);
+            pin.m_icon = Ring();
             // World size is the ring's diameter, twice the reach.
-            ping.m_worldSize = reach * 2f;
-            ping.m_animate = false;
+            pin.m_worldSize = reach * 2f;
+            pin.m_animate = false;
             // The faction colour at alpha 0.85, so the ring's faint fill stays see-through; Tint
             // applies it to the icon.
-            Tints[ping] = new Color(c.r, c.g, c.b, 0.85f);
-            Zones.Add(ping);
+            Tints[pin] = new Color(c.r, c.g, c.b, 0.85f);
+            Zones.Add(pin);
             // Also handed back through pins so the caller can keep track of the ring and remove
             // it.
-            pins.Add(ping);
+            pins.Add(pin);
         }
 
         /// <summary>The zone sprite: a faint disc with a stronger rim, white so that the pin's tint colours it.</summary>

@@ -170,7 +170,7 @@ namespace LivingFactions
                 if (d < best) { best = d; shouter = m; }
             }
             if (shouter != null && Chat.instance != null)
-                Chat.instance.SetNpcText(shouter.gameObject, Vector3.up * 2.2f, Quiet, 5f, "", Texts.Get("night_thief_shout"), false);
+                Chat.instance.SetNpcText(shouter.gameObject, Vector3.up * 2.2f, 30f, 5f, "", Texts.Get("night_thief_shout"), false);
 
             // only the thief is told which settlement raised it
             if (thief == Player.m_localPlayer && MessageHud.instance != null)

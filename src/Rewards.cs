@@ -78,7 +78,7 @@ namespace LivingFactions
             player.m_customData["lf_given_" + prefab] = "1";
             // Only the local player's inventory is tried; for any other player, or when AddItem
             // fails, the item is dropped one unit above dropAt.
-            if (player == Player.m_localPlayer && ((Humanoid)player).GetInventory().AddItem(item))
+            if (player == Player.m_localPlayer && player.GetInventory().AddItem(item))
             {
                 return true;
             }
@@ -194,7 +194,7 @@ namespace LivingFactions
             // The timer is reset before the affix check, so holding a weapon without this affix
             // still waits five seconds before the next check.
             _nextMend = Time.time + 5f;
-            ItemDrop.ItemData weapon = ((Humanoid)player).GetCurrentWeapon();
+            ItemDrop.ItemData weapon = player.GetCurrentWeapon();
             if (Wares.AffixOf(weapon) != "living")
             {
                 return;
@@ -217,7 +217,7 @@ namespace LivingFactions
         private static void Prefix(HitData hit)
         {
             Player player = Player.m_localPlayer;
-            if (hit == null || player == null || hit.GetAttacker() != player || Wares.AffixOf(((Humanoid)player).GetCurrentWeapon()) != "thirst")
+            if (hit == null || player == null || hit.GetAttacker() != player || Wares.AffixOf(player.GetCurrentWeapon()) != "thirst")
             {
                 return;
             }
@@ -226,7 +226,7 @@ namespace LivingFactions
             float damage = hit.GetTotalDamage();
             if (damage > 0f)
             {
-                ((Character)player).Heal(damage * 0.05f);
+                player.Heal(damage * 0.05f);
             }
         }
     }

@@ -167,16 +167,16 @@ namespace LivingFactions
                         // The gear info is taken before the camera moves and is added to the
                         // report at the end.
                         string info = Safe("gearinfo");
-                        string dirKey = GearView.SlotFor(GearView.LastItem);
+                        string slot = GearView.SlotFor(GearView.LastItem);
                         // Each angle value goes into a file name, so "gearshots sword" with an
                         // angle value v writes gear_sword_v.
-                        var angles = GearView.Angles(dirKey);
+                        var angles = GearView.Angles(slot);
                         for (int i = 0; i < angles.Length; i++)
                         {
                             // Each shot waits 0.5 s, one fixed update and four frames, so the
                             // moved gear and camera are rendered before the capture.
                             string val = angles[i];
-                            Safe("look " + dirKey + " " + val);
+                            Safe("look " + slot + " " + val);
                             Safe("face lit");
                             yield return new WaitForSecondsRealtime(0.5f);  // gear lands a frame behind
                             yield return new WaitForFixedUpdate();
@@ -199,7 +199,7 @@ namespace LivingFactions
                         // The marks shot is taken from the slot's default view, with the same
                         // render waits as the angle shots.
                         Safe("marks on");
-                        Safe("look " + dirKey);
+                        Safe("look " + slot);
                         Safe("face lit");
                         yield return new WaitForSecondsRealtime(0.8f);
                         yield return new WaitForFixedUpdate();
@@ -215,7 +215,7 @@ namespace LivingFactions
                         float gap = AttachPoints.HandGap(out string held);
                         if (gap >= 0f && GearView.IsHandItem(GearView.LastItem) && held == parts[1])
                         {
-                            bool snug = gap <= 0.05f;
+                            bool snug = gap <= AttachPoints.FloatingGap;
                             if (snug) pass++; else fail++;
                             result += "\n" + (snug ? "PASS" : "FAIL") + "  " + parts[1] + " in the hand: surface "
                                       + gap.ToString("0.000", CultureInfo.InvariantCulture) + " m from the palm";

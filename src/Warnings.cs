@@ -34,7 +34,7 @@ namespace LivingFactions
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.Center,
                     Texts.Get("warn_war", fn));
             }
-            else if (before > -15 && now <= -15)
+            else if (before > Simulation.WaryBelow && now <= Simulation.WaryBelow)
             {
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft,
                     Texts.Get("warn_trust", fn));
