@@ -29,7 +29,7 @@ namespace LivingFactions
     ///         left, and 0 straight behind
     /// timelapse  days [seconds] [sun]   runs the simulation, and with sun the sky across too, so the town
     ///         runs in fast motion while the camera holds - the lapse and the move in one film
-    /// daycard [off] [title]   shows the day, with an optional title, or hides it
+    /// daycard on|off [title]   shows the day, with an optional title, or hides it
     /// still   stops any move
     /// </summary>
     internal static class Cinema
