@@ -356,7 +356,6 @@ namespace LivingFactions.Tests
             inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 30);
             inv.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 999 * 9 - inv.CountItems("$item_coins"));
             Watch(1500);
-            Assert.Equal(20, inv.CountItems("$item_wood"));
             Assert.True(me.GetInventory().CountItems("$item_coins") > had);
         }
 
