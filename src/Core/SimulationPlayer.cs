@@ -286,7 +286,7 @@ namespace LivingFactions.Core
             float cap = res == Res.Coins ? StorageCap(s) * 4f : StorageCap(s);
             // Goods over storage (four times storage for coins) are lost, but they still earn
             // their reputation; a stock already over it is not lowered.
-            s.Stock[(int)res] = System.Math.Max(s.Stock[(int)res], System.Math.Min(cap, s.Stock[(int)res] + amount));
+            Produce(s, res, amount, cap);
             AddReputation(f, playerId, gain, "gift");
             // Gifts worth under one point pass without an event.
             if (gain >= 1f)

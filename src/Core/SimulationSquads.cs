@@ -318,7 +318,7 @@ namespace LivingFactions.Core
                 {
                     // Cargo is capped at storage, or four times storage for coins. Whatever does
                     // not fit is lost as the cargo is emptied.
-                    target.Stock[r] = System.Math.Max(target.Stock[r], System.Math.Min(r == (int)Res.Coins ? store * 4f : store, target.Stock[r] + q.Cargo[r]));
+                    Produce(target, (Res)r, q.Cargo[r], r == (int)Res.Coins ? store * 4f : store);
                     q.Cargo[r] = 0f;
                 }
                 SetState(q, SquadState.Returning);
@@ -332,8 +332,8 @@ namespace LivingFactions.Core
                 target.Soldiers = System.Math.Min(target.Population, target.Soldiers + q.Soldiers);
                 float store = StorageCap(target);
                 for (int r = 0; r < 5; r++)
-                    target.Stock[r] = System.Math.Max(target.Stock[r], System.Math.Min(r == (int)Res.Coins ? store * 4f : store, target.Stock[r] + q.Cargo[r]));
-                target.Stock[(int)Res.Food] = System.Math.Max(target.Stock[(int)Res.Food], System.Math.Min(store, target.Stock[(int)Res.Food] + q.Supplies));
+                    Produce(target, (Res)r, q.Cargo[r], r == (int)Res.Coins ? store * 4f : store);
+                Produce(target, Res.Food, q.Supplies, store);
                 q.State = SquadState.Done;
                 return;
             }
@@ -440,8 +440,7 @@ namespace LivingFactions.Core
             }
             // Leftover road food is added up to storage, but never lowers a food stock already
             // above storage.
-            home.Stock[(int)Res.Food] = System.Math.Max(home.Stock[(int)Res.Food],
-                System.Math.Min(cap, home.Stock[(int)Res.Food] + q.Supplies));
+            Produce(home, Res.Food, q.Supplies, cap);
             q.State = SquadState.Done;
             if (q.Kind == SquadKind.Expedition)
                 Raise(new SimEvent { Kind = EventKind.ExpeditionBack, FactionId = q.FactionId, SettlementId = home.Id,
