@@ -154,12 +154,18 @@ namespace LivingFactions
                     // Update only advances the lapse while _lapseLength is above zero, so zeroing
                     // it ends the lapse; the camera keeps the last pose Step gave it.
                     _move = Move.None;
-                    if (_lapseLength > 0 && _lapseSun && EnvMan.instance != null) EnvMan.instance.m_debugTimeOfDay = false;
-                    _lapseLength = 0;
+                    EndLapse();
                     return "still";
                 }
                 default: return "unknown move";
             }
+        }
+
+        // A lapse that ran with the sun hands the sky back to the world's clock.
+        private static void EndLapse()
+        {
+            if (_lapseLength > 0 && _lapseSun && EnvMan.instance != null) EnvMan.instance.m_debugTimeOfDay = false;
+            _lapseLength = 0;
         }
 
         private static string Begin(Move move, string what)
@@ -215,11 +221,7 @@ namespace LivingFactions
                     EnvMan.instance.m_debugTimeOfDay = true;
                     EnvMan.instance.m_debugTime = 0.22f + frac * 0.6f;
                 }
-                if (f >= 1f)
-                {
-                    _lapseLength = 0;
-                    if (_lapseSun && EnvMan.instance != null) EnvMan.instance.m_debugTimeOfDay = false;
-                }
+                if (f >= 1f) EndLapse();
             }
             if (_card != null && _card.gameObject.activeSelf && SimHost.Active)
             {
