@@ -2600,7 +2600,7 @@ namespace LivingFactions
                 var at = PlotPosition(s, place.Plot);
                 // Stands just outside the building's radius plus 1.2 m on the centre side, for
                 // 35–55 s.
-                var spot = at + new Vector3(centre.x - at.x, 0f, centre.z - at.z).normalized * (Blueprints.Radius(place.Kind) + 1.2f);
+                var spot = StandBeside(at, centre, Blueprints.Radius(place.Kind) + 1.2f);
                 spot.y = transform.position.y;
                 _errand = "visiting";
                 _phaseUntil = Time.time + UnityEngine.Random.Range(35f, 55f);
