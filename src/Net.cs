@@ -872,7 +872,9 @@ internal static class Net
             yield break;
         }
 
-        // An operation that names a player must name the sender's own player.
+        // An operation that a player does by their own hand must name the sender's own player. A
+        // kill, and the thanks or offence it earns, is reported by the machine that owns the one
+        // who fell, and names the killer, who may be another player.
         int pidArg = DirectPlayerArgument(what);
         if (pidArg >= 0)
         {
@@ -900,7 +902,7 @@ internal static class Net
     {
         return what switch
         {
-            "war" or "peace" or "ally" or "gift" or "unally" => 1,
+            "war" or "peace" or "ally" or "gift" or "unally" or "damaged" or "stole" or "rep" => 1,
             "buy" or "sell" => 3,
             "found" => 0,
             _ => -1,

@@ -102,15 +102,17 @@ namespace LivingFactions.Tests
                 Assert.True(Net.PlayerBuy(ms, Res.Wood, 1, GuestPid, 1000) > 0);
                 Net.PlayerDeclareWar(mf, GuestPid);
                 Net.PlayerDeclareWar(mf, _hostPlayer.GetPlayerID());
+                Net.AddReputation(mf, _hostPlayer.GetPlayerID(), -50f);
                 AsHost();
                 var f = _hostSim.State.GetFaction(s.FactionId);
-                float coins = s.Stock[(int)Res.Coins];
+                float coins = s.Stock[(int)Res.Coins], hostRep = _hostSim.PlayerRel(f, _hostPlayer.GetPlayerID()).Reputation;
                 Assert.False(f.Players.ContainsKey(GuestPid));
                 foreach (var sent in Rpc("LF_Call").Sent.Where(c => c.target == HostUid)) Rpc("LF_Call").Receive(GuestUid, sent.package, true);
                 Assert.True(_hostSim.PlayerRel(f, GuestPid).GiftFatigue > 0f);
                 Assert.True(s.Stock[(int)Res.Coins] > coins);
                 Assert.Equal(Standing.War, _hostSim.GetStanding(f, GuestPid));
                 Assert.NotEqual(Standing.War, _hostSim.GetStanding(f, _hostPlayer.GetPlayerID()));
+                Assert.Equal(hostRep, _hostSim.PlayerRel(f, _hostPlayer.GetPlayerID()).Reputation);
             }
             finally { AsHost(); }
         }
