@@ -49,8 +49,8 @@ namespace LivingFactions
             var item = prefabObj.GetComponent<ItemDrop>().m_itemData.Clone();
             item.m_dropPrefab = prefabObj;
             item.m_stack = 1;
-            item.m_durability = item.GetMaxDurability();
             item.m_customData["lf_relic"] = affix;
+            item.m_durability = item.GetMaxDurability();
             item.m_crafterName = Core.Texts.FactionName(from);
             player.m_customData["lf_given_" + prefab] = "1";
             if (player == Player.m_localPlayer && player.GetInventory().AddItem(item)) return true;

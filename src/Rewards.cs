@@ -70,8 +70,10 @@ namespace LivingFactions
             ItemDrop.ItemData item = proto.GetComponent<ItemDrop>().m_itemData.Clone();
             item.m_dropPrefab = proto;
             item.m_stack = 1;
-            item.m_durability = item.GetMaxDurability();
             item.m_customData["lf_relic"] = affix;
+            // Set after the relic tag, so the maximum already includes the property, doubled for
+            // a lasting item.
+            item.m_durability = item.GetMaxDurability();
             item.m_crafterName = Texts.FactionName(from);
             // The flag is set before the inventory attempt, so the relic counts as given even when
             // it ends up dropped on the ground.

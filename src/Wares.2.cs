@@ -147,7 +147,6 @@ draugr_court relic   LF_RustedBlade        1  450   10  lasting
             var inst = drop.m_itemData.Clone();
             inst.m_dropPrefab = prefab;
             inst.m_stack = 1;
-            inst.m_durability = inst.GetMaxDurability();
             if (w.Kind == "relic")
             {
                 inst.m_customData[RelicKey] = w.Affix;
@@ -158,6 +157,7 @@ draugr_court relic   LF_RustedBlade        1  450   10  lasting
                 inst.m_customData[MysteryKey] = f.CultureId;
                 inst.m_crafterName = "?";
             }
+            inst.m_durability = inst.GetMaxDurability(); // after the tag, so a lasting relic is whole
             bool ok = inv.AddItem(inst);
             Plugin.Log.LogInfo("Delivered " + w.Kind + " " + w.Item + (w.Affix != "" ? " [" + w.Affix + "]" : "") + ": " + (ok ? "in inventory" : "refused"));
             return ok;

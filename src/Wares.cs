@@ -234,7 +234,6 @@ namespace LivingFactions
             var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
             item.m_dropPrefab = prefab;
             item.m_stack = 1;
-            item.m_durability = item.GetMaxDurability();
             if (w.Kind == "relic")
             {
                 item.m_customData[RelicKey] = w.Affix;
@@ -247,6 +246,9 @@ namespace LivingFactions
                 item.m_customData[MysteryKey] = f.CultureId;
                 item.m_crafterName = "?";
             }
+            // Set after the relic tag, so the maximum already includes the property, doubled for
+            // a lasting item.
+            item.m_durability = item.GetMaxDurability();
             bool added = inv.AddItem(item);
             Plugin.Log.LogInfo("Delivered " + w.Kind + " " + w.Item + (w.Affix != "" ? " [" + w.Affix + "]" : "") + ": " +
                                (added ? "in inventory" : "refused"));

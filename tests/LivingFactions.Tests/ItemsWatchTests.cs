@@ -70,6 +70,11 @@ namespace LivingFactions.Tests
             var bag = me.GetInventory().GetAllItems();
             Assert.Equal("keen", bag.Single(i => i.m_dropPrefab.name == Rewards.RavenAxe).m_customData[Wares.RelicKey]);
             Assert.Equal("stout", bag.Single(i => i.m_dropPrefab.name == "LF_GreyBlade").m_customData[Wares.RelicKey]);
+            // A lasting relic, bought or granted, comes whole at its doubled maximum.
+            Assert.True(Wares.Deliver(new Ware { Kind = "relic", Item = "ShieldBronzeBuckler", Amount = 1, Affix = "lasting" }, f, me.GetInventory()));
+            Assert.True(Rewards.Give(me, Rewards.DvergrAxe, "lasting", f, me.transform.position));
+            Assert.All(bag.Where(i => Wares.AffixOf(i) == "lasting"), i => Assert.Equal(i.GetMaxDurability(), i.m_durability));
+            Assert.Equal(2, bag.Count(i => Wares.AffixOf(i) == "lasting"));
         }
 
         [Fact]
