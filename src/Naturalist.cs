@@ -32,6 +32,7 @@ namespace LivingFactions
 			public int SettlementId;
 			public float LogsGoneAt;
 			public float PlantAt;
+			public List<TreeLog> Logs;
 		}
 
 		private static readonly List<Pending> Queue = new List<Pending>();
@@ -83,11 +84,27 @@ namespace LivingFactions
 			swing.m_toolTier = 100;
 			swing.m_point = pos + Vector3.up;
 			swing.m_dir = dir;
+			// The logs are the ones that were not lying there before the swing, so a player's own
+			// logs nearby are left to them.
+			List<TreeLog> lying = LogsAround(pos);
 			tree.Damage(swing);
+			List<TreeLog> logs = LogsAround(pos);
+			logs.RemoveAll(lying.Contains);
 			_felled++;
 			Queue.Add(new Pending { Pos = pos, Sapling = sapling, SettlementId = s.Id,
-				LogsGoneAt = Time.time + 9f, PlantAt = Time.time + 12f });
+				LogsGoneAt = Time.time + 9f, PlantAt = Time.time + 12f, Logs = logs });
 			return true;
+		}
+
+		private static List<TreeLog> LogsAround(Vector3 pos)
+		{
+			var logs = new List<TreeLog>();
+			foreach (Collider c in Physics.OverlapSphere(pos, 22f))
+			{
+				var log = c.GetComponentInParent<TreeLog>();
+				if (log != null && !logs.Contains(log)) logs.Add(log);
+			}
+			return logs;
 		}
 
 		public static void Update()
@@ -98,9 +115,8 @@ namespace LivingFactions
 				if (Time.time < job.LogsGoneAt) continue;
 				if (!ZoneSystem.instance.IsZoneLoaded(job.Pos)) { Queue.RemoveAt(i); continue; }
 
-				foreach (Collider c in Physics.OverlapSphere(job.Pos, 22f))
+				foreach (TreeLog log in job.Logs)
 				{
-					var log = c.GetComponentInParent<TreeLog>();
 					var nv = log != null ? log.GetComponent<ZNetView>() : null;
 					if (nv == null || !nv.IsValid()) continue;
 					nv.ClaimOwnership();

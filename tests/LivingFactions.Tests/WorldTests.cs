@@ -511,12 +511,15 @@ namespace LivingFactions.Tests
             Vector3 centre = new Vector3(s.Pos.X, 0f, s.Pos.Z);
             var stood = Physics.OverlapSphere(centre, 80f).Select(c => c.GetComponentInParent<TreeBase>()).Where(t => t != null)
                 .ToDictionary(t => t, t => t.transform.position);
+            // A player's logs, lying beside the trees, are theirs and stay.
+            var mine = stood.Keys.ToDictionary(t => t, t => UnityEngine.Object.Instantiate(t.m_trunkPrefab, t.transform.position + Vector3.right * 3f, Quaternion.identity));
             Watch(9000);
             var near = new List<ZDO>();
             ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(centre), new SimulationDistance(2, 0, true), near);
             Vector3 at = near.First(z => z.GetInt(Materializer.HashSettlement) == s.Id && ZNetScene.instance.GetPrefab(z.GetPrefab())?.GetComponent<Plant>() != null).GetPosition();
             Assert.Contains(stood, t => t.Key == null && Utils.DistanceXZ(t.Value, at) < 0.1f);
-            Assert.DoesNotContain(Physics.OverlapSphere(at, 2f), c => c.GetComponentInParent<TreeLog>() != null);
+            Assert.DoesNotContain(Physics.OverlapSphere(at, 2f), c => c.GetComponentInParent<TreeLog>() != null && !mine.ContainsValue(c.gameObject));
+            Assert.True(mine[stood.First(t => t.Key == null && Utils.DistanceXZ(t.Value, at) < 0.1f).Key] != null);
             Assert.Matches("trees felled [1-9][0-9]*, saplings planted [1-9]", Game.Type("lf diag"));
         }
 
