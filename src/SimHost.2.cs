@@ -313,7 +313,9 @@ namespace LivingFactions
                     write.Write(json);
                 var kept = Directory.GetFiles(HistoryDir, "*.json.gz");
                 Array.Sort(kept, StringComparer.Ordinal);
-                for (int i = 0; i < kept.Length - SnapshotsKept; i++) File.Delete(kept[i]);
+                int count = kept.Length;   // copies more than a minute after this one are of a timeline left behind
+                while (count > 0 && long.TryParse(Path.GetFileName(kept[count - 1]).Split('.')[0], out long t) && t > time + 60) File.Delete(kept[--count]);
+                for (int i = 0; i < count - SnapshotsKept; i++) File.Delete(kept[i]);
             }
             catch (Exception e)
             {

@@ -639,8 +639,13 @@ namespace LivingFactions
                 // The zero-padded names sort in order of the times
                 string[] files = Directory.GetFiles(HistoryDir, "*.json.gz");
                 Array.Sort(files, StringComparer.Ordinal);
-                // Example: with 63 copies the three oldest are deleted, leaving 60.
-                for (int i = 0; i < files.Length - SnapshotsKept; i++)
+                // Copies named more than a minute after this one are of a timeline left behind, as
+                // when a backup of the world was put back, and are deleted; of the rest, the oldest
+                // past SnapshotsKept. Example: with 63 copies the three oldest are deleted, leaving 60.
+                int count = files.Length;
+                while (count > 0 && long.TryParse(Path.GetFileName(files[count - 1]).Split('.')[0], out long t) && t > time + 60)
+                    File.Delete(files[--count]);
+                for (int i = 0; i < count - SnapshotsKept; i++)
                     File.Delete(files[i]);
             }
             catch (System.Exception e)

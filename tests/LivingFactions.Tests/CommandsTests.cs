@@ -3,6 +3,7 @@
  * factions listed and travelled to, the days skipped and rewound, the world changed on demand, the
  * standing, the diagnostics, the menu, the camera, the gear, and mistakes answered in words.
  */
+using System.IO;
 using System.Linq;
 using LivingFactions.Core;
 using UnityEngine;
@@ -48,6 +49,10 @@ namespace LivingFactions.Tests
         {
             _game.StartWorld("CmdSkip");
             double day = SimHost.Sim.State.Day;
+            // Sixty copies of a timeline left behind, as a backup of the world put back leaves them.
+            string kept = Directory.GetDirectories(Path.Combine(SimHost.DataDir, "history"), "CmdSkip_*").Single();
+            string copy = Directory.GetFiles(kept).First();
+            for (long t = 1; t <= 60; t++) File.Copy(copy, Path.Combine(kept, (1000000000 + t).ToString("D12") + ".json.gz"), true);
             Assert.StartsWith("the factions are on day", Run("skip 3"));
             Assert.True(SimHost.Sim.State.Day >= day + 3);
             Assert.Contains("kept copies by day: " + day.ToString("0"), Run("rewind"));
