@@ -108,11 +108,11 @@ namespace LivingFactions
 
         private static void AddButton(string label, Action action)
         {
-            if (Buttons.Count >= 9) return;
+            if (Buttons.Count >= 11) return;   // the main page has eleven; the eleventh sits at -662, inside the 680-pixel panel
             Vector2 top = new Vector2(0.5f, 1f);
-            float y = -342f - Buttons.Count * 36f;
+            float y = -342f - Buttons.Count * 32f;
             GameObject button = GUIManager.Instance.CreateButton(label, _panel.transform, top, top,
-                new Vector2(0f, y), Width - 110f, 32f);
+                new Vector2(0f, y), Width - 110f, 29f);
             button.GetComponent<Button>().onClick.AddListener(() => Click(action));
             Buttons.Add(button);
             Actions.Add(action);
